@@ -1,0 +1,590 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Diagnostics.Eventing;
+
+namespace PatentRuntime
+{
+    public static partial class ProgramCore
+    {
+        #region Official fee query
+
+        public sealed partial class OfficialQueryCoordinator
+        {
+            private bool TryScheduleAutomaticRecheck(string jobId)
+            {
+                bool scheduled = false;
+                OfficialQueryState current = UpdateState(delegate (OfficialQueryState state)
+                {
+                    var job = state.Job;
+                    if (pauseRequested || cancelRequested || job == null || job.Id != jobId
+                        || job.Status != "running" || job.AutomaticRecheckStarted
+                        || job.SettingsSnapshot.MaxServerRetries <= 0)
+                    {
+                        return;
+                    }
+                    if (job.Items.Any(delegate (OfficialQueryItem value)
+                    {
+                        return value.Status == "pending" || value.Status == "in_flight";
+                    }))
+                    {
+                        return;
+                    }
+                    var candidates = job.Items.Where(delegate (OfficialQueryItem value)
+                    {
+                        return value.Status == "failed"
+                            && value.AutoRecheckEligible
+                            && !value.AutoRecheckUsed;
+                    }).ToList();
+                    if (candidates.Count == 0)
+                    {
+                        return;
+                    }
+                    job.AutomaticRecheckStarted = true;
+                    job.AutomaticRecheckNotBeforeUtc = candidates.Max(delegate (OfficialQueryItem value)
+                    {
+                        return value.RetryNotBeforeUtc ?? (value.FinishedAtUtc ?? DateTime.UtcNow).AddSeconds(30);
+                    });
+                    foreach (var candidate in candidates)
+                    {
+                        candidate.Status = "pending";
+                        candidate.ResultCode = string.Empty;
+                        candidate.AutoRecheckUsed = true;
+                        candidate.AutoRecheckEligible = false;
+                        candidate.ExplicitTransientRetry = true;
+                        candidate.FinishedAtUtc = null;
+                    }
+                    job.ParallelBatchClaimed = 0;
+                    job.UpdatedAtUtc = DateTime.UtcNow;
+                    scheduled = true;
+                }, false);
+                if (scheduled)
+                {
+                    RecordQueue(current.Job, "queue_transition", "automatic_recheck", "running", null);
+                    Publish(current);
+                }
+                return scheduled;
+            }
+
+            private static int? SecondsSince(DateTime? prior)
+            {
+                if (!prior.HasValue)
+                {
+                    return null;
+                }
+                var elapsed = DateTime.UtcNow - prior.Value;
+                if (elapsed.TotalSeconds < 0 || elapsed.TotalSeconds > int.MaxValue)
+                {
+                    return null;
+                }
+                return (int)Math.Round(elapsed.TotalSeconds);
+            }
+
+            private void RecordItemException(Exception error)
+            {
+                try
+                {
+                    if (requestScope != null)
+                    {
+                        requestScope.Diagnostic(new OfficialQueryDiagnosticEvent
+                        {
+                            EventName = "exception",
+                            Operation = diagnosticOperation,
+                            Stage = "request",
+                            Path = string.Empty,
+                            WorkflowPhase = currentStage,
+                            ExceptionType = error.GetType().Name,
+                            Outcome = "failure"
+                        });
+                    }
+                }
+                catch
+                {
+                }
+            }
+
+            private void RecordDiagnostic(CnipaFeeQueryResult query, int? intervalSeconds, string outcome, string action, string stage)
+            {
+                var requestSent = query != null
+                    && (query.HttpStatusCode.HasValue
+                        || query.RequestEvents != null
+                            && query.RequestEvents.Any(delegate (OfficialQueryDiagnosticEvent value)
+                            {
+                                return value.RequestSent;
+                            }));
+                if (query != null && query.RequestEvents != null)
+                {
+                    foreach (var current in query.RequestEvents)
+                    {
+                        var currentOutcome = query.Success && !query.FeeMappingFailed
+                            ? query.FeeDataPartial ? "partial" : "ok"
+                            : "failed";
+                        var currentAction = action == "saved"
+                            ? query.FeeDataPartial ? "partial" : "saved"
+                            : action == "failed_to_save" ? "failed" : "preserved";
+                        requestScope.Record(current, currentOutcome, currentAction);
+                    }
+                    query.RequestEvents.Clear();
+                }
+                diagnostics.TryRecord(new OfficialQueryDiagnosticEvent
+                {
+                    EventName = "parse_result",
+                    AccountId = requestScope == null ? string.Empty : requestScope.AccountId,
+                    Operation = diagnosticOperation,
+                    JobId = requestScope == null ? string.Empty : requestScope.JobId,
+                    PatentKey = requestScope == null ? string.Empty : requestScope.Key,
+                    Path = string.Empty,
+                    Stage = stage,
+                    RawState = query != null && !string.IsNullOrEmpty(query.LoginRecoveryState)
+                        ? query.LoginRecoveryState
+                        : query != null && !string.IsNullOrEmpty(query.BrowserState)
+                            ? query.BrowserState
+                            : query != null && query.CacheOnly ? "cache_hit" : outcome == "success" ? "query_complete" : "query_failed",
+                    FailureKind = outcome == "failure" ? query != null && query.Success && query.PartialInformation ? "partial_information" : QueryFailureCode(query) : string.Empty,
+                    HttpStatus = query == null || query.HttpStatusCode == null ? 0 : query.HttpStatusCode.Value,
+                    ServiceCode = query == null ? null : query.ServiceCode,
+                    RetryAfterSeconds = query == null ? null : query.RetryAfterSeconds,
+                    ResponseType = query == null ? "unknown" : query.ResponseType,
+                    AuthenticationPresent = query == null ? null : query.AuthenticationPresent,
+                    AuthenticationRefreshed = query == null ? null : query.AuthenticationRefreshed,
+                    TokenMatchesPage = query == null ? null : query.TokenMatchesPage,
+                    DynamicParameterPresent = query == null ? null : query.DynamicParameterPresent,
+                    DynamicHeaderPresent = query == null ? null : query.DynamicHeaderPresent,
+                    RequestSent = requestSent,
+                    TransportUncertain = query != null && query.AmbiguousRequest || requestScope != null && requestScope.UnknownTransport,
+                    CacheUsed = query != null && query.CacheOnly,
+                    IntervalSeconds = intervalSeconds,
+                    Outcome = outcome,
+                    Action = action
+                });
+            }
+
+            private OfficialQueryProgress CompleteItem(string jobId, string applicationNumber, string itemStatus, string resultCode, bool blocked, DateTime? blockUntil)
+            {
+                var current = UpdateState(delegate (OfficialQueryState state)
+                {
+                    var target = FindInFlight(state, jobId, applicationNumber);
+                    if (itemStatus == "succeeded" || itemStatus == "failed"
+                        || itemStatus == "unknown" && resultCode == "partial_information")
+                    {
+                        state.Job.MeasuredQueries++;
+                    }
+                    target.Status = itemStatus;
+                    target.ResultCode = resultCode;
+                    target.Stage = requestScope != null && !string.IsNullOrEmpty(requestScope.QueryStage) ? requestScope.QueryStage : currentStage;
+                    if (requestScope != null && OfficialLoginStates.IsAuthentication(requestScope.AuthTrigger))
+                    {
+                        target.AuthenticationTrigger = requestScope.AuthTrigger;
+                    }
+                    target.FinishedAtUtc = DateTime.UtcNow;
+                    state.LastRequestFinishedAtUtc = target.FinishedAtUtc;
+                    state.Job.UpdatedAtUtc = DateTime.UtcNow;
+                    if (blocked)
+                    {
+                        if (state.Job.Status != "blocked" || resultCode == "rate_limited")
+                        {
+                            state.Job.Status = "blocked";
+                            state.Job.BlockReason = resultCode;
+                            state.Job.BlockUntilUtc = blockUntil;
+                        }
+                        if (resultCode == "rate_limited" && blockUntil.HasValue
+                            && (!state.RateLimitUntilUtc.HasValue || blockUntil.Value > state.RateLimitUntilUtc.Value))
+                        {
+                            state.RateLimitUntilUtc = blockUntil;
+                            state.RateLimitReason = "server_retry_after";
+                        }
+                    }
+                }, false);
+                if (blocked && parent != null)
+                {
+                    pauseRequested = true;
+                }
+                var item = current.Job.Items.FirstOrDefault(value => value.ApplicationNumber == applicationNumber);
+                if (item != null)
+                {
+                    RecordItem(current.Job, item, "item_finished", null, null);
+                }
+                if (blocked)
+                {
+                    RecordQueue(current.Job, "queue_blocked", resultCode, "running", null);
+                }
+                Publish(current);
+                return OfficialQueryProgress.FromState(current, true);
+            }
+
+            private OfficialQueryProgress FinishJob(string jobId, string status, bool cancelPending)
+            {
+                string previousStatus = null;
+                var current = UpdateState(delegate (OfficialQueryState state)
+                {
+                    if (state.Job == null || state.Job.Id != jobId)
+                    {
+                        throw new InvalidOperationException("查询任务状态已变化。");
+                    }
+                    previousStatus = state.Job.Status;
+                    if (cancelPending)
+                    {
+                        CancelPending(state.Job);
+                    }
+                    else
+                    {
+                        state.Job.Status = status;
+                    }
+                    state.Job.UpdatedAtUtc = DateTime.UtcNow;
+                }, false);
+                RecordQueue(current.Job, "queue_transition", status == "completed"
+                    ? "no_pending_items"
+                    : status == "paused" ? "run_paused" : "run_cancelled", previousStatus, null);
+                Publish(current);
+                return OfficialQueryProgress.FromState(current, true);
+            }
+
+            private static void CancelPending(OfficialQueryJob job)
+            {
+                foreach (var item in job.Items.Where(value => value.Status == "pending"))
+                {
+                    item.Status = "cancelled";
+                    item.ResultCode = "cancelled";
+                    item.FinishedAtUtc = DateTime.UtcNow;
+                }
+                job.Status = "cancelled";
+            }
+
+            private static OfficialQueryItem FindPending(OfficialQueryState state, string jobId, string applicationNumber)
+            {
+                if (state.Job == null || state.Job.Id != jobId || state.Job.Status == "blocked" || state.Job.Status == "cancelled")
+                {
+                    throw new InvalidOperationException("查询任务已变化。");
+                }
+                var item = state.Job.Items.FirstOrDefault(value => value.ApplicationNumber == applicationNumber);
+                if (item == null || item.Status != "pending")
+                {
+                    throw new InvalidOperationException("查询项目已变化。");
+                }
+                return item;
+            }
+
+            private static OfficialQueryItem FindInFlight(OfficialQueryState state, string jobId, string applicationNumber)
+            {
+                if (state.Job == null || state.Job.Id != jobId)
+                {
+                    throw new InvalidOperationException("查询任务已变化。");
+                }
+                var item = state.Job.Items.FirstOrDefault(value => value.ApplicationNumber == applicationNumber);
+                if (item == null || item.Status != "in_flight")
+                {
+                    throw new InvalidOperationException("查询项目已变化。");
+                }
+                return item;
+            }
+
+            private static bool IsTerminal(string status)
+            {
+                return status == "completed" || status == "cancelled";
+            }
+
+            private static string QueryFailureCode(CnipaFeeQueryResult query)
+            {
+                if (query == null)
+                {
+                    return "network_error";
+                }
+                if (!string.IsNullOrEmpty(query.LoginRecoveryState))
+                {
+                    return query.LoginRecoveryState;
+                }
+                if (IsRequestTimeout(query))
+                {
+                    return "timeout";
+                }
+                if (query.HttpStatusCode.HasValue)
+                {
+                    var status = query.HttpStatusCode.Value;
+                    if (status == 400)
+                    {
+                        return "http_400";
+                    }
+                    if (status == 401)
+                    {
+                        return "auth_expired";
+                    }
+                    if (status == 403)
+                    {
+                        return "permission_denied";
+                    }
+                    if (status == 412)
+                    {
+                        return "http_412";
+                    }
+                    if (status == 429)
+                    {
+                        return "rate_limited";
+                    }
+                    if (status >= 400 && status <= 599)
+                    {
+                        return "http_" + status;
+                    }
+                }
+                if (query.ServiceCode != null && query.ServiceCode.Value == 400)
+                {
+                    return "service_400";
+                }
+                if (query.ServiceCode != null && query.ServiceCode.Value == 412)
+                {
+                    return "service_412";
+                }
+                switch (query.FailureKind)
+                {
+                    case CnipaQueryFailureKind.AuthenticationExpired:
+                        return "auth_expired";
+                    case CnipaQueryFailureKind.MissingAuthentication:
+                        return "auth_required";
+                    case CnipaQueryFailureKind.RateLimited:
+                        return "rate_limited";
+                    case CnipaQueryFailureKind.AccessRejected:
+                        return "permission_denied";
+                    case CnipaQueryFailureKind.ResponseTooLarge:
+                    case CnipaQueryFailureKind.InvalidResponse:
+                        return "invalid_response";
+                    case CnipaQueryFailureKind.ServerUnavailable:
+                        return "http_error";
+                    case CnipaQueryFailureKind.NetworkError:
+                        return "network_error";
+                    case CnipaQueryFailureKind.LocalStateError:
+                        return "scheduler_write_failed";
+                    case CnipaQueryFailureKind.ServiceRejected:
+                        return "service_error";
+                    case CnipaQueryFailureKind.InvalidApplicationNumber:
+                        return "invalid_response";
+                    default:
+                        return "unknown";
+                }
+            }
+
+            private static bool IsBlockingFailure(CnipaFeeQueryResult query, string code, OfficialQuerySettings settings)
+            {
+                if (query != null && !string.IsNullOrEmpty(query.LoginRecoveryState))
+                {
+                    return true;
+                }
+                if (IsRequestTimeout(query))
+                {
+                    return false;
+                }
+                if (code == "scheduler_write_failed"
+                    || code == "http_400"
+                    || code == "service_400"
+                    || code == "http_412"
+                    || code == "service_412"
+                    || code == "auth_expired"
+                    || code == "auth_required"
+                    || code == "permission_denied"
+                    || code == "rate_limited"
+                    || code == "schema_changed")
+                {
+                    return true;
+                }
+                return !settings.ContinueOnTransientFailure;
+            }
+
+            internal static bool ShouldIsolateAccountFailure(string code, bool blockingFailure)
+            {
+                if (new[]
+                {
+                    "scheduler_write_failed",
+                    "ledger_write_unknown",
+                    "schema_changed",
+                    "rate_limited",
+                    "account_pool_limited"
+                }.Contains(code))
+                {
+                    return false;
+                }
+                return blockingFailure || IsAccountLocalFailure(code);
+            }
+
+            internal static bool CanSuspendAccountConnection(CnipaFeeQueryResult query, OfficialRequestContext scope)
+            {
+                var loginCanResume = query != null && new[]
+                {
+                    "target_page_frozen",
+                    "target_page_discarded",
+                    "target_page_replacement_failed"
+                }.Contains(query.LoginRecoveryState);
+                if (query != null && scope != null && !query.Success
+                    && !query.AmbiguousRequest && !scope.UnknownTransport
+                    && (!scope.LoginAttempted || loginCanResume && !scope.LoginMutationDispatched && scope.TargetReadinessUnsent)
+                    && !scope.AccountBlockedUntilUtc.HasValue && IsAccountConnectionPrerequisite(query.LoginRecoveryState))
+                {
+                    return query.LoginRecoveryState != "target_status_unavailable"
+                        && query.LoginRecoveryState != "target_page_load_timeout"
+                        && !loginCanResume
+                        || scope.TargetReadinessUnsent;
+                }
+                return false;
+            }
+
+            internal static bool IsAccountLocalFailure(string code)
+            {
+                return IsAccountConnectionPrerequisite(code) || new[]
+                {
+                    "login_failed", "login_timeout", "login_not_configured", "login_disabled",
+                    "credentials_unreadable", "credentials_rejected", "manual_verification",
+                    "login_foreground_required", "login_submission_unknown", "login_environment_rejected",
+                    "slider_unavailable", "slider_low_confidence", "slider_result_unknown",
+                    "slider_retries_exhausted", "login_elements_missing", "form_fill_failed", "submit_unavailable",
+                    "account_type_invalid", "cookies_permission_required", "cookie_store_unavailable",
+                    "cookie_store_unassociated", "cookie_store_changed", "target_environment_changed",
+                    "target_browser_changed", "target_identity_mismatch", "target_session_changed", "target_window_changed",
+                    "target_lookup_failed", "target_url_unsupported", "target_private_session",
+                    "no_target_tab", "query_list_required", "no_normal_window", "ambiguous_target_tabs",
+                    "ambiguous_login_tabs", "ambiguous_browser_windows",
+                    "managed_browser_identity_ambiguous", "managed_browser_record_read_failed", "managed_browser_record_write_failed",
+                    "account_configuration_invalid", "bridge_failed", "browser_bridge_unavailable", "query_bridge_timeout",
+                    "token_missing", "token_expired", "auth_required", "auth_expired", "login_page"
+                }.Contains(code);
+            }
+
+            internal static bool CanRetryAccountFailure(CnipaFeeQueryResult query, OfficialRequestContext scope)
+            {
+                if (query == null || scope == null || query.Success || query.AmbiguousRequest
+                    || scope.UnknownTransport || scope.LoginMutationDispatched
+                    || scope.RecheckAuthenticationOnly || scope.AccountBlockedUntilUtc.HasValue)
+                {
+                    return false;
+                }
+                var code = QueryFailureCode(query);
+                if (code == "http_400")
+                {
+                    return query.BrowserState == "non_json_response"
+                        && query.RequestEvents != null
+                        && query.RequestEvents.Any(e => e != null && e.HttpStatus == 400
+                            && e.RawState == "non_json_response" && e.ResponseBodyKind == "empty"
+                            && e.RequestSent && !e.TransportUncertain
+                            && new[] { "basic", "search", "fee" }.Contains(e.Stage));
+                }
+                return new[]
+                {
+                    "browser_disconnected", "connection_metadata_unavailable", "managed_browser_unavailable",
+                    "browser_launch_failed", "managed_browser_lock_timeout", "managed_browser_launch_failed",
+                    "target_status_unavailable", "target_page_load_timeout", "target_page_frozen", "target_page_discarded",
+                    "target_page_replacement_failed", "target_lookup_failed", "no_target_tab",
+                    "no_normal_window", "login_failed", "login_timeout", "login_elements_missing", "submit_unavailable",
+                    "auth_required",
+                    "auth_expired"
+                }.Contains(code);
+            }
+
+            private static bool IsAccountConnectionPrerequisite(string code)
+            {
+                return new[]
+                {
+                    "browser_disconnected", "connection_metadata_unavailable", "managed_browser_unavailable",
+                    "managed_browser_setup_required", "browser_profile_not_configured",
+                    "browser_profile_unavailable", "browser_launch_failed",
+                    "managed_browser_identity_unavailable", "managed_browser_lock_timeout",
+                    "managed_browser_launch_failed",
+                    "target_status_unavailable", "target_page_load_timeout", "target_page_frozen", "target_page_discarded",
+                    "target_page_replacement_failed"
+                }.Contains(code);
+            }
+
+            internal static bool IsRequestTimeout(CnipaFeeQueryResult query)
+            {
+                return query != null && !query.Success && !query.AmbiguousRequest
+                    && (query.BrowserState == "request_timeout" || query.HttpStatusCode == 408);
+            }
+
+            internal static bool CanRetryTransient(CnipaFeeQueryResult query)
+            {
+                if (query == null || query.AmbiguousRequest || query.DeferredForPause || !string.IsNullOrEmpty(query.LoginRecoveryState))
+                {
+                    return false;
+                }
+                if (query.Success)
+                {
+                    return !query.CacheOnly && query.HttpStatusCode == 200 && query.ServiceCode == 200
+                        && !query.HasAllFourSections
+                        && !((query.ConfirmedTerminated || query.ConfirmedPreGrant)
+                            && !query.HasPayableSection && !query.HasPenaltySection
+                            && query.HasPaidSection && query.HasReceiptNoticeSection && query.HasReceiptNoticeList);
+                }
+                if (query.HttpStatusCode.HasValue && query.HttpStatusCode.Value != 200)
+                {
+                    if (query.HttpStatusCode.Value == 408
+                        || query.HttpStatusCode.Value == 404 && query.BrowserState == "non_json_response" && query.ResponseType == "html")
+                    {
+                        return true;
+                    }
+                    return query.HttpStatusCode.Value >= 500 && query.HttpStatusCode.Value <= 599;
+                }
+                return query.FailureKind == CnipaQueryFailureKind.NetworkError
+                    || query.FailureKind == CnipaQueryFailureKind.ServerUnavailable;
+            }
+
+            internal static bool IsRecoverableFailure(string code)
+            {
+                return code == "network_error"
+                    || code == "timeout"
+                    || code == "http_408"
+                    || code == "http_404"
+                    || code == "partial_information"
+                    || code == "partial_response"
+                    || Regex.IsMatch(code ?? string.Empty, "^http_5[0-9]{2}$");
+            }
+
+            private bool ShouldSkipChangedItem(OfficialQueryJob job, OfficialQueryItem next)
+            {
+                var current = store.Load().Patents.FirstOrDefault(delegate (PatentRecord value)
+                {
+                    return PatentStore.NormalizeApplicationNumber(value.ApplicationNumber) == next.ApplicationNumber;
+                });
+                var code = current == null
+                    ? "removed_from_ledger"
+                    : !job.Force && string.IsNullOrEmpty(next.AuthenticationTrigger) && current.LastVerifiedAtUtc.HasValue && current.LastVerifiedAtUtc.Value > job.CreatedAtUtc
+                        ? "updated_elsewhere"
+                        : string.Empty;
+                if (code.Length == 0)
+                {
+                    return false;
+                }
+                var state = UpdateState(delegate (OfficialQueryState value)
+                {
+                    if (value.Job == null || value.Job.Id != job.Id || value.Job.Status != "running")
+                    {
+                        return;
+                    }
+                    var item = value.Job.Items.FirstOrDefault(delegate (OfficialQueryItem entry)
+                    {
+                        return entry.ApplicationNumber == next.ApplicationNumber;
+                    });
+                    if (item == null || item.Status != "pending")
+                    {
+                        return;
+                    }
+                    var pending = FindPending(value, job.Id, next.ApplicationNumber);
+                    pending.Status = code == "updated_elsewhere"
+                        ? "skipped_cached"
+                        : "skipped_policy";
+                    pending.ResultCode = code;
+                    pending.FinishedAtUtc = DateTime.UtcNow;
+                    value.Job.UpdatedAtUtc = DateTime.UtcNow;
+                }, false);
+                var skipped = state.Job == null ? null : state.Job.Items.FirstOrDefault(delegate (OfficialQueryItem item)
+                {
+                    return item.ApplicationNumber == next.ApplicationNumber && item.ResultCode == code;
+                });
+                if (skipped != null)
+                {
+                    RecordItem(state.Job, skipped, "policy_decision", current, null);
+                }
+                Publish(state);
+                return true;
+            }
+        }
+
+        #endregion
+    }
+}
