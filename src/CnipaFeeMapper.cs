@@ -152,6 +152,8 @@ namespace PatentRuntime
             /// throws FormatException, adds an issue naming its 1-based position, and the remaining
             /// rows are still processed. Other exception types propagate.
             /// </summary>
+            private delegate bool ParseRow(string row, int index);
+
             private static void ParseRows(IList<string> rows, string section, IList<string> issues, ParseRow parse)
             {
                 if (rows == null) { issues.Add(section + "列表缺失。"); return; }

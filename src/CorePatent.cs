@@ -1,6 +1,7 @@
 /*
  * Edits a set of login-account drafts in a dialog, picks accounts for parallel queries, filters
- * the query diagnostic log into a preview, and replaces or appends saved ledger views. In mu,
+ * the query diagnostic log into a preview, and replaces or appends saved ledger views. In
+ * LoginDialogSession,
  * ShowDraft loads the current draft into the form and CaptureDraft writes the form back into it.
  * Most handlers capture first, then change LoginProfileId or the drafts, then re-show. The loading
  * flag stops those handlers from capturing while fields are being set in code. Delegates such as
@@ -155,8 +156,10 @@ internal sealed class DiagnosticLogQuery
 	}
 }
 
-internal sealed partial class mu
+internal sealed partial class LoginDialogSession
 {
+	public PatentRuntime.ProgramCore.PatentWindow.FormDialog dialog;
+
 	public System.Windows.Controls.TextBlock parallelHint;
 
 	public System.Windows.Controls.StackPanel parallelChoices;

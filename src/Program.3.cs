@@ -435,6 +435,13 @@ namespace PatentRuntime
       /// failure. The credential's password and account are blanked in finally after copying, so no
       /// password reaches the snapshot. The method is static and touches no window state.
       /// </summary>
+      sealed class SettingsLoadSnapshot {
+        public OfficialQueryState State;
+        public List<LoginProfileDraft> Accounts;
+        public string CredentialProblem;
+        public OfficialAccountProfile DefaultAccount;
+      }
+
       static SettingsLoadSnapshot ReadSettingsSnapshot(string directory)
       {
         var snapshot = new SettingsLoadSnapshot { State = new OfficialQueryStateStore(directory).Load() };

@@ -22,6 +22,13 @@ namespace PatentRuntime
                 /// count of repeats. Repeats are detected after normalization, so
                 /// "ZL202110123456.7" and "2021 1012 3456 7" count as one number.
                 /// </summary>
+                internal sealed class BatchNumberScan
+                {
+                    public System.Collections.Generic.List<string> Numbers = new System.Collections.Generic.List<string>();
+                    public System.Collections.Generic.List<string> InvalidLines = new System.Collections.Generic.List<string>();
+                    public int Duplicates;
+                }
+
                 private static ProgramCore.PatentWindow.BatchNumberScan ScanPastedNumbers(string value)
                 {
                     ProgramCore.PatentWindow.BatchNumberScan scan =

@@ -56,7 +56,7 @@ namespace PatentRuntime
                 {
                     // Blocks while a browser is being prepared, a refresh or diagnosis runs, a
                     // login test is pending, or the coordinator worker is active.
-                    if (window._preparingBrowser || window._refreshing || window._diagnosing || window._loginTestCancellation != null || window._coordinator.WorkerActive)
+                    if (owner._preparingBrowser || owner._refreshing || owner._diagnosing || owner._loginTestCancellation != null || owner._coordinator.WorkerActive)
                     {
                         hint.Text = "请先等待当前任务结束。";
                         return;
@@ -70,48 +70,48 @@ namespace PatentRuntime
                         hint.Text = "此账号使用已有手动环境；需要自动创建时请勾选上方自动模式。";
                         return;
                     }
-                    await window.PrepareAccountBrowserAsync(dialog, profile, choices, hint);
+                    await owner.PrepareAccountBrowserAsync(dialog, profile, choices, hint);
                 }
 
                 internal async void TestSelectedLogin()
                 {
                     // These are the only checks made before saving, so a click during a running
                     // test still saves.
-                    if (window._refreshing || window._diagnosing) { hint.Text = "当前任务或手动观察仍在执行，请先暂停并等待结束。"; return; }
+                    if (owner._refreshing || owner._diagnosing) { hint.Text = "当前任务或手动观察仍在执行，请先暂停并等待结束。"; return; }
                     // The dialog's edits are saved before the test so the coordinator reads the
                     // current configuration.
-                    var saveError = window.SaveLoginConfiguration(dialog, true, null, null, null, false);
+                    var saveError = owner.SaveLoginConfiguration(dialog, true, null, null, null, false);
                     if (saveError != null) { hint.Text = saveError; return; }
-                    if (window._loginTestCancellation != null) { hint.Text = "已有登录测试正在执行。"; return; }
-                    window._loginTestCancellation = new CancellationTokenSource();
-                    var cancellation = window._loginTestCancellation;
+                    if (owner._loginTestCancellation != null) { hint.Text = "已有登录测试正在执行。"; return; }
+                    owner._loginTestCancellation = new CancellationTokenSource();
+                    var cancellation = owner._loginTestCancellation;
                     // Closing the dialog cancels the running test through this token.
                     EventHandler closing = (sender, e) => cancellation.Cancel();
                     dialog.Closed += closing;
                     // Setting _refreshing blocks Login and further tests until the finally block
                     // clears it.
-                    window._refreshing = true;
+                    owner._refreshing = true;
                     try
                     {
-                        var settingsNow = window._coordinator.LoadSettings();
+                        var settingsNow = owner._coordinator.LoadSettings();
                         // The test is pinned to the selected account with failover off, so another
                         // account cannot stand in for a failed login.
                         settingsNow.DefaultAccountId = dialog.LoginProfileId;
                         settingsNow.AutoAccountFailover = false;
                         var testProfile = dialog.LoginDrafts.First(draft => draft.Profile.Id == dialog.LoginProfileId).Profile.Copy();
-                        var job = window._coordinator.ReadJob();
-                        await window._coordinator.RunExclusiveLoginTestAsync(async runDiagnostics =>
+                        var job = owner._coordinator.ReadJob();
+                        await owner._coordinator.RunExclusiveLoginTestAsync(async runDiagnostics =>
                         {
                             cancellation.Token.ThrowIfCancellationRequested();
-                            var state = await ActionEntry.TestAutomaticLoginAsync(window._context, window._store, window._loginRecovery, settingsNow, job, ReportProgress, cancellation.Token, runDiagnostics).ConfigureAwait(false);
+                            var state = await ActionEntry.TestAutomaticLoginAsync(owner._context, owner._store, owner._loginRecovery, settingsNow, job, ReportLoginPhase, cancellation.Token, runDiagnostics).ConfigureAwait(false);
                             // ConfigureAwait(false) may leave this callback off the UI thread, so
                             // the hint update is posted to the dispatcher.
-                            window.Dispatcher.BeginInvoke(new Action(() =>
+                            owner.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 if (!dialog.IsVisible) return;
                                 hint.Text = state == "login_verified" ? "登录验证成功；原只读请求已确认认证有效。" : OfficialLoginStates.Label(state);
                                 if (testProfile.ManagedBrowser && new[] { "managed_browser_setup_required", "browser_disconnected" }.Contains(state))
-                                    window.ShowExtensionSetupGuide(dialog, testProfile.BrowserKind);
+                                    owner.ShowExtensionSetupGuide(dialog, testProfile.BrowserKind);
                             }));
                         });
                     }
@@ -122,7 +122,7 @@ namespace PatentRuntime
                         // Only the exception type name is shown; the message is not.
                         hint.Text = "登录测试未完成（" + ex.GetType().Name + "），请查看本次日志。";
                     }
-                    finally { window._refreshing = false; dialog.Closed -= closing; cancellation.Dispose(); window._loginTestCancellation = null; window.UpdateQueryProgress(); }
+                    finally { owner._refreshing = false; dialog.Closed -= closing; cancellation.Dispose(); owner._loginTestCancellation = null; owner.UpdateQueryProgress(); }
                 }
             }
 

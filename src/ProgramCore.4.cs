@@ -354,6 +354,22 @@ namespace PatentRuntime
         }
 
         /// <summary>
+        /// What CnipaBasicInfo.Parse read from one reply: the fields by name and which sections
+        /// were checked. Error stays empty until a reason is known.
+        /// </summary>
+        public sealed class CnipaBasicInfoResult
+        {
+            public string Number = "";
+            public bool Success;
+            public string Error = "";
+            public Dictionary<string, string> Fields = new Dictionary<string, string>(StringComparer.Ordinal);
+            public bool GrantDateChecked;
+            public bool InventorsChecked;
+            public bool PartyInfoChecked;
+            public bool ApplicantUnresolved;
+        }
+
+        /// <summary>
         /// Stores one raw official row, tagged with its section, with the first and last time it
         /// was seen and whether the latest query still returned it. The constructor leaves the
         /// string properties empty rather than null.

@@ -66,9 +66,6 @@ return (state=="no_target_tab"||state=="target_lookup_failed"||
 (options.AutoLoginRecovery||scope.ExplicitLoginRetry||scope.RecheckAuthenticationOnly)&&
 (scope.BrowserSession==null||scope.BrowserSession.EnvironmentKnown);
 }
-      private static Task<BrowserAttempt> QueryBrowserAsync(IStepContext context, string normalized, string kind, int timeoutSeconds, OfficialQuerySettings options, CancellationToken cancel) {
-        return QueryBrowserCoreAsync(context, normalized, kind, timeoutSeconds, options, cancel);
-    }
       private static async Task<BrowserAttempt> QueryBrowserCoreAsync(IStepContext context, string normalized, string kind, int timeoutSeconds, OfficialQuerySettings options, CancellationToken cancel) {
         // Fails at once with login_not_configured when no recovery object is attached.
         OfficialRequestContext scope=options.RequestContext;

@@ -97,6 +97,12 @@ namespace PatentRuntime
                 }
             }
 
+            internal sealed class qc
+            {
+                public string normalized;
+                public Func<PatentRecord, bool> cyz;
+            }
+
             internal sealed class BasicInfoFailureScope
             {
                 public CnipaBasicInfoResult search;

@@ -142,7 +142,6 @@ namespace PatentRuntime {
                   return String.Join("\n", lines.ToArray()); } }
       }
       public static partial class PatentBackupBrowsers {
-          const String BindingsFile = "browser-bindings.xml";
           /// <summary>
           /// Missing environment and profile values, and a null login, become empty strings before
           /// hashing. The account name is trimmed, so surrounding spaces do not change the
