@@ -43,8 +43,21 @@ internal sealed class DiagnosticLogPreview
 	public string Text { get; }
 }
 
+internal sealed class ls
+{
+	public System.Func<PatentRuntime.ProgramCore.LedgerSavedView, bool> cgp;
+
+	public string replacedId;
+
+	public PatentRuntime.ProgramCore.LedgerSavedView snapshot;
+}
+
 internal sealed partial class lt
 {
+	public PatentRuntime.ProgramCore.PatentWindow.ls cgr;
+
+	public System.Collections.Generic.List<PatentRuntime.ProgramCore.LedgerSavedView> saved;
+
 	/// <summary>
 	/// If the ledger has no saved views, an empty list is created first, so the lookup below never
 	/// runs on null. A view whose Id equals replacedId is replaced in place, keeping its position.
@@ -153,6 +166,52 @@ internal sealed class DiagnosticLogQuery
 		// the same pass.
 		System.Collections.Generic.List<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent> list = System.Linq.Enumerable.ToList<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent>(System.Linq.Enumerable.Where<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent>(this.source, matches));
 		return new PatentRuntime.ProgramCore.PatentWindow.DiagnosticLogPreview(list, PatentRuntime.ProgramCore.PatentWindow.CompactLogPreview(list));
+	}
+}
+
+/// <summary>
+/// Holds the two projections RefreshParallelChoices lists: a draft's profile, and a stand-in
+/// profile for a selected id that no draft has, shown as not enabled.
+/// </summary>
+private sealed class ic
+{
+	public static readonly PatentRuntime.ProgramCore.PatentWindow.ic big = new PatentRuntime.ProgramCore.PatentWindow.ic();
+
+	internal PatentRuntime.ProgramCore.OfficialAccountProfile btx(PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d)
+	{
+		return d.Profile;
+	}
+
+	internal PatentRuntime.ProgramCore.OfficialAccountProfile bty(string id)
+	{
+		return new PatentRuntime.ProgramCore.OfficialAccountProfile { Id = id, Name = id, Enabled = false };
+	}
+}
+
+/// <summary>
+/// One parallel-account check box: checking adds its id to the dialog's selection and unchecking
+/// removes it, then the count text is refreshed.
+/// </summary>
+internal sealed class my
+{
+	public PatentRuntime.ProgramCore.PatentWindow.LoginDialogSession cmk;
+
+	public PatentRuntime.ProgramCore.OfficialAccountProfile profile;
+
+	public string id;
+
+	public System.Windows.Controls.CheckBox box;
+
+	internal void cml(object a, System.Windows.RoutedEventArgs b)
+	{
+		this.cmk.dialog.ParallelLoginAccountIds.Add(this.id);
+		this.cmk.updateParallelHint();
+	}
+
+	internal void cmm(object a, System.Windows.RoutedEventArgs b)
+	{
+		this.cmk.dialog.ParallelLoginAccountIds.Remove(this.id);
+		this.cmk.updateParallelHint();
 	}
 }
 

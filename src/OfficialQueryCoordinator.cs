@@ -16,6 +16,15 @@ using System.Threading.Tasks;
 
 namespace PatentRuntime {
     public static partial class ProgramCore {
+        /// <summary>
+        /// What LoadSnapshot read: whether a queue run is active and the stored job.
+        /// </summary>
+        public sealed class OfficialQuerySnapshot
+        {
+            public bool Running;
+            public OfficialQueryJob Job;
+        }
+
         public sealed partial class OfficialQueryCoordinator {
             private readonly object gate = new object();
             /// <summary>

@@ -924,6 +924,21 @@ public static partial class ProgramCore
         public readonly string State;
         public OfficialLoginStoppedException(string state) { State = state; }
     }
+    /// <summary>
+    /// A pause that stopped the run before the next request went out; it travels the cancellation
+    /// path, so callers that catch OperationCanceledException also stop on it.
+    /// </summary>
+    public sealed class OfficialPauseBeforeRequestException : OperationCanceledException
+    {
+        public OfficialPauseBeforeRequestException() : base("已在下一次官网请求前暂停。") { }
+    }
+    /// <summary>
+    /// The request pacing record could not be written, so no further request may be sent.
+    /// </summary>
+    public sealed class OfficialSchedulerWriteException : IOException
+    {
+        public OfficialSchedulerWriteException(string message, Exception inner) : base(message, inner) { }
+    }
     public static partial class OfficialLoginStates
     {
         /// <summary>

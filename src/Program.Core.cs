@@ -160,7 +160,7 @@ namespace PatentRuntime
                 // A field is a candidate when it has a non-blank official value that differs from
                 // the field's current value.
                 var candidates = (p.FieldSources ?? new List<PatentFieldSource>()).Where(s => !string.IsNullOrWhiteSpace(s.OfficialValue) && PatentMetadata.Read(p, s.Field) != s.OfficialValue).ToList();
-                if (candidates.Count == 0) { SetStatus("暂无可恢复的官网资料差异。"); return; }
+                if (candidates.Count == 0) { SetStatus("暂无可恢复的官网资料差异。", false); return; }
                 var dialog = NewDialog("恢复官网资料");
                 // Each checkbox key `field<i>` shares its index with `candidates`, and the update
                 // below relies on that to match choices to fields.

@@ -108,6 +108,12 @@ namespace PatentRuntime
             /// At most one query may be in flight for each combination of browser, account and
             /// environment.
             /// </summary>
+            /// <summary>
+            /// One unfinished query task per browser, account and environment, shared by every
+            /// transport of this process; pendingGate guards the map.
+            /// </summary>
+            static readonly object pendingGate = new object();
+            static readonly Dictionary<string, Task> pendingQueries = new Dictionary<string, Task>(StringComparer.Ordinal);
             static string PendingKey(OfficialRequestContext scope)
             { return scope.Browser + "|" + scope.AccountId + "|" + scope.AccountEnvironment; }
             /// <summary>
@@ -219,7 +225,7 @@ namespace PatentRuntime
                 // CompareExchange with 1, 1 only reads factoryActive. Once the finally block sets
                 // it to 0, any late read of the cache entry throws bridge_factory_expired instead
                 // of producing a script.
-                try { context.WriteCache(key, delegate { if (Interlocked.CompareExchange(ref factoryActive, 1, 1) == 0) throw new InvalidOperationException("bridge_factory_expired"); scope.CheckControl(cancel); string script = factory(); scope.Diagnostic(new OfficialQueryDiagnosticEvent{ EventName = "bridge_prepared", BridgeCallId = callId, Stage = query ? scope.QueryStage : "session", SubprogramName = name, TransportChannel = background ? "background" : (isolatedScript ? "user_script" : "main"), BridgeDurationMs = elapsed.ElapsedMilliseconds, Outcome = "info" }); return script; }, 300);
+                try { context.WriteCache(key, (Func<string>)delegate { if (Interlocked.CompareExchange(ref factoryActive, 1, 1) == 0) throw new InvalidOperationException("bridge_factory_expired"); scope.CheckControl(cancel); string script = factory(); scope.Diagnostic(new OfficialQueryDiagnosticEvent{ EventName = "bridge_prepared", BridgeCallId = callId, Stage = query ? scope.QueryStage : "session", SubprogramName = name, TransportChannel = background ? "background" : (isolatedScript ? "user_script" : "main"), BridgeDurationMs = elapsed.ElapsedMilliseconds, Outcome = "info" }); return script; }, 300);
                     IDictionary<string, object> result = null;
                     try
                     {

@@ -161,6 +161,11 @@ public static partial class ProgramCore {
         /// clears the field so that the next call creates a new window.
         /// </summary>
         void ShowColumnManager(){if(_columnManager!=null){_columnManager.Activate();return;}_columnManager=CreateColumnManager();_columnManager.Closed+=delegate{_columnManager=null;};_columnManager.Show();}
+
+        /// <summary>
+        /// One table column as the column manager edits it, applied back on save.
+        /// </summary>
+        sealed class ColumnDraft{public string Key{get;set;}public string Label{get;set;}public bool Visible{get;set;}public double Width{get;set;}public int Order{get;set;}public override string ToString(){return Label;}}
     }
 }
 }

@@ -652,6 +652,31 @@ namespace PatentRuntime
                 // open.
                 guide.Show();
             }
+
+            /// <summary>
+            /// What saving the account editor did: on failure only Message is set; on success the
+            /// saved profile and login settings, and whether the dialog stays open for browser setup.
+            /// </summary>
+            private sealed class AccountSaveResult
+            {
+                public bool Success;
+                public string Message = "";
+                public OfficialAccountProfile Profile;
+                public OfficialLoginSettings LoginSettings;
+                public bool KeepConfigurationDialog;
+                public bool ReusingSavedPassword;
+            }
+
+            /// <summary>
+            /// One enabled account in the parallel check list; Label is what the check box shows.
+            /// </summary>
+            private sealed class ParallelAccountChoice
+            {
+                public ParallelAccountChoice(string id, string label) { Id = id; Label = label; }
+                public string Id { get; private set; }
+                public string Label { get; private set; }
+                public override string ToString() { return Label; }
+            }
         }
     }
 }

@@ -18,6 +18,10 @@ namespace PatentRuntime {
     public static partial class ProgramCore {
         public sealed partial class PatentWindow : Window {
             private sealed partial class RowComparer : IComparer {
+                // fields
+                private readonly string key;
+                private readonly bool descending;
+                public RowComparer(string key, bool descending) { this.key = key; this.descending = descending; }
                 // methods
                 public int Compare(object left, object right) { PatentWindow.PatentRow a = ((PatentWindow.PatentRow)left); PatentWindow.PatentRow b = ((PatentWindow.PatentRow)right); int c; PropertyInfo d;switch (key) {
                     // Nullable.Compare puts a null before any value, so rows with no amount, date

@@ -254,7 +254,7 @@ namespace PatentRuntime
         /// Persisted with XmlSerializer. Members marked XmlIgnore are neither saved nor restored.
         /// </summary>
         [Serializable]
-        public sealed class OfficialQuerySettings
+        public sealed partial class OfficialQuerySettings
         {
             public bool SmartRefreshEnabled { get; set; }
             public bool TraceApplicantChanges { get; set; }
@@ -367,7 +367,7 @@ namespace PatentRuntime
         /// result code and empty stage and account lists, so they can be appended to straight away.
         /// </summary>
         [Serializable]
-        public sealed class OfficialQueryItem
+        public sealed partial class OfficialQueryItem
         {
             public string ApplicationNumber { get; set; }
             public string Status { get; set; }

@@ -119,6 +119,11 @@ namespace PatentRuntime {
             /// "unknown" when the caller never sets it.
             /// </summary>
             public string Stage { get; set; } = "unknown";
+            /// <summary>
+            /// How the request was started (for example retry or manual); empty for queue runs.
+            /// </summary>
+            public string Mode { get; set; }
+            public bool ShouldSerializeMode() { return !string.IsNullOrEmpty(Mode); }
             public string Path { get; set; } = "/api/view/gn/fyxx";
             /// <summary>
             /// HttpStatus is not nullable and has no ShouldSerialize method, so it is always

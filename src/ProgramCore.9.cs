@@ -24,6 +24,12 @@ using System.Windows.Threading;
 namespace PatentRuntime {
     public static partial class ProgramCore {
         public sealed partial class OfficialAccountRouter {
+            private readonly OfficialQueryStateStore store;
+            /// <summary>
+            /// Set when the router switched this request to another account; the next response
+            /// that surely reached the service confirms the switch.
+            /// </summary>
+            private bool switchPending;
             /// <summary>
             /// Confirms a pending account switch on the first response that surely reached the
             /// service and got status 200 at both the HTTP and service level. Anything weaker

@@ -64,6 +64,35 @@ public static partial class ProgramCore {
     /// receives the original value.
     /// </summary>
     internal string CurrentReportedStage = "";
+    public readonly string JobId, Number, Key, RunId;
+    public bool Force, ForceMetadata;
+    private readonly OfficialHttpScheduler scheduler;
+    private readonly OfficialQueryDiagnostics logs;
+    private readonly Action<string> stageChanged;
+    private readonly Func<bool> stop;
+    private bool _sessionPersisted;
+    private OfficialBrowserSession _persistedSession;
+    /// <summary>
+    /// Raised when a changed browser binding or a completed stage should be persisted with the job
+    /// item.
+    /// </summary>
+    public Action<OfficialBrowserSession> SessionSaved;
+    public Action<string> StageSaved;
+    /// <summary>
+    /// How many server-error retries the current attempt of ServerRetryStage has used.
+    /// </summary>
+    public int ServerRetry;
+    public string ServerRetryStage = "";
+    public OfficialLoginRecovery LoginRecovery;
+    public OfficialBrowserSession BrowserSession;
+    public OfficialManagedBrowserProcess ManagedBrowserProcess;
+    public OfficialAccountRouter AccountRouter;
+    public bool UnknownTransport, LoginAttempted, LoginVerified, RecheckAuthenticationOnly, ExplicitLoginRetry;
+    public bool UseInstalledLoginAction, TargetReadinessUnsent, LoginMutationDispatched, FrozenQueryReplacementAttempted;
+    public bool AnyBasicFailure;
+    public Action AuthenticationAttemptStarted, AuthenticationVerified;
+    public DateTime? AccountBlockedUntilUtc;
+    public int ApplicantSearchPage;
     public OfficialRequestContext(string jobId, string number, bool force, OfficialHttpScheduler scheduler,
       OfficialQueryDiagnostics logs, Action<string> stageChanged, Func<bool> stop) {
       // Key comes from logs.PatentKey on the number, and RunId is read once here, so every event
@@ -133,6 +162,7 @@ public static partial class ProgramCore {
     /// StageSaved fires on every call, including duplicates that are not added to the list again.
     /// </summary>
     public void SavedStage(string stage) { if (!CompletedStages.Contains(stage)) CompletedStages.Add(stage); if (StageSaved != null) StageSaved(stage); }
+    public void LoginEvent(string state, string phase) { LoginEvent(state, phase, null, null, ""); }
     public void LoginEvent(string state, string phase, bool? configured, Exception error, string subprogram,
       string browserErrorType = "", string eventName = "", long? bridgeDurationMs = null, bool? executionSucceeded = null,
       bool? resultPresent = null, string decisionCode = "") {

@@ -73,8 +73,20 @@ namespace PatentRuntime
                 }
             }
 
+            internal sealed class qb
+            {
+                public OfficialRequestContext scope;
+                public OfficialQuerySettings options;
+                public CancellationToken cancellationToken;
+            }
+
             internal sealed partial class qd
             {
+                public qb czd;
+                public DateTime started;
+                public long? interval;
+                public System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
+
                 internal void ApplyRequestGap()
                 {
                     // This blocks synchronously on the scope's gap wait for fee requests, so
@@ -155,7 +167,9 @@ namespace PatentRuntime
             ResponseTooLarge,
             InvalidResponse,
             ServiceRejected,
-            LocalStateError
+            LocalStateError,
+            LoginRecoveryRequired,
+            AuthorizationRejected
         }
     }
 }

@@ -519,6 +519,27 @@ namespace PatentRuntime
                         window.StateChanged += (__, ___) => chrome.CornerRadius = new CornerRadius(window.WindowState == WindowState.Maximized ? 0 : 12);
                     };
                 }
+
+            /// <summary>
+            /// One value of a column filter list; Selected raises PropertyChanged so the list and
+            /// the summary follow a click or a bulk change.
+            /// </summary>
+            private sealed class FilterChoice : System.ComponentModel.INotifyPropertyChanged
+            {
+                private bool _selected;
+                public string Value { get; set; }
+                public bool Selected
+                {
+                    get { return _selected; }
+                    set
+                    {
+                        if (_selected == value) return;
+                        _selected = value;
+                        if (PropertyChanged != null) PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("Selected"));
+                    }
+                }
+                public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+            }
         }
     }
 }
