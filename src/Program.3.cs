@@ -435,6 +435,20 @@ namespace PatentRuntime
       /// failure. The credential's password and account are blanked in finally after copying, so no
       /// password reaches the snapshot. The method is static and touches no window state.
       /// </summary>
+      /// <summary>
+      /// The badge text of a payment status: the part before the first full-width comma, so
+      /// "本期人工已付，待官网核实" shows "本期人工已付"; the tooltip keeps the whole status.
+      /// </summary>
+      sealed class PaymentLabelConverter : IValueConverter {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
+          string text = Convert(value);
+          int cut = text.IndexOf('，');
+          return cut > 0 ? text.Substring(0, cut) : text;
+        }
+        static string Convert(object value) { return value == null ? "" : value.ToString(); }
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) { return Binding.DoNothing; }
+      }
+
       sealed class SettingsLoadSnapshot {
         public OfficialQueryState State;
         public List<LoginProfileDraft> Accounts;
@@ -446,6 +460,7 @@ namespace PatentRuntime
       {
         var snapshot = new SettingsLoadSnapshot { State = new OfficialQueryStateStore(directory).Load() };
         snapshot.Accounts = OfficialAccountProfile.List(snapshot.State).Select(p => new LoginProfileDraft { Profile = p }).ToList();
+        snapshot.DefaultAccount = snapshot.Accounts.Select(d => d.Profile).FirstOrDefault(p => p.Id == snapshot.State.Settings.DefaultAccountId);
         foreach (var draft in snapshot.Accounts) {
           OfficialLoginCredential credential = null;
           try {

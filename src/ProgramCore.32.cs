@@ -22,6 +22,21 @@ namespace PatentRuntime {
                 private readonly string key;
                 private readonly bool descending;
                 public RowComparer(string key, bool descending) { this.key = key; this.descending = descending; }
+                /// <summary>
+                /// Ranks a row by its billing severity, most pressing first: danger, urgent, an
+                /// unpaid or unverified period, the next period, paid, then rows that need no
+                /// payment.
+                /// </summary>
+                private static int PaymentPriority(PatentWindow.PatentRow row) {
+                    switch (row.Billing.Severity) {
+                        case "danger": return 0;
+                        case "urgent": return 1;
+                        case "neutral": return 2;
+                        case "upcoming": return 3;
+                        case "paid": return 4;
+                        default: return 5;
+                    }
+                }
                 // methods
                 public int Compare(object left, object right) { PatentWindow.PatentRow a = ((PatentWindow.PatentRow)left); PatentWindow.PatentRow b = ((PatentWindow.PatentRow)right); int c; PropertyInfo d;switch (key) {
                     // Nullable.Compare puts a null before any value, so rows with no amount, date

@@ -103,12 +103,6 @@ namespace PatentRuntime
 
         public sealed partial class PatentWindow : Window
         {
-            private sealed class PaymentLabelConverter : System.Windows.Data.IValueConverter
-            {
-                public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) { throw Unwritten("PaymentLabelConverter.Convert"); }
-                public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) { throw Unwritten("PaymentLabelConverter.ConvertBack"); }
-            }
-            private static int PaymentPriority(PatentRow row) { throw Unwritten("PatentWindow.PaymentPriority"); }
             private static IEnumerable<Geometry> BrandGeometry { get { throw Unwritten("PatentWindow.BrandGeometry"); } }
             private static ImageSource BrandDarkIcon { get { throw Unwritten("PatentWindow.BrandDarkIcon"); } }
             private static ImageSource BrandLightIcon { get { throw Unwritten("PatentWindow.BrandLightIcon"); } }
