@@ -192,7 +192,7 @@ case "": int g = PaymentPriority(a); c = g.CompareTo(PaymentPriority(b)); if (c 
             /// Editable copy of an official account login, starting with a default login type and
             /// empty credentials.
             /// </summary>
-            private sealed class LoginProfileDraft {
+            internal sealed class LoginProfileDraft {
                 // fields
                 public OfficialAccountProfile Profile;
                 public string Type = "自然人登录";

@@ -18,8 +18,6 @@ namespace PatentRuntime
         public sealed partial class OfficialLoginRecovery { }
         public sealed partial class PatentWindow : Window
         {
-            public sealed partial class FormDialog : Window { }
-            public sealed partial class ThemeColors { }
         }
     }
 }
