@@ -155,8 +155,6 @@ namespace PatentRuntime
                 internal static bool EnsureLegacyManagedBinding(List<LoginProfileDraft> drafts, string profileId, string name, Dictionary<string, string> chromeProfiles) { throw Unwritten("AccountProfileEditor.EnsureLegacyManagedBinding"); }
                 internal static AccountSaveResult SaveProfileFromEditor(FormDialog dialog, ComboBox browserMode, Func<LoginProfileDraft, bool> selected) { throw Unwritten("AccountProfileEditor.SaveProfileFromEditor"); }
             }
-            public sealed partial class FormDialog : Window { }
-            public sealed partial class ThemeColors { }
         }
     }
 }
