@@ -435,7 +435,7 @@ namespace PatentRuntime
                                 // applies the transform, and the profile is then re-read from the
                                 // saved state.
                                 lock (_settingsLock)
-                                savedState = new OfficialQueryStateStore(_store.DataDirectory).Save(state =>
+                                savedState = new OfficialQueryStateStore(_store.DataDirectory).Update(state =>
                                     OfficialAccountProfile.ReplaceLoginSettings(state, testProfile, verifiedSettings,
                                         testPassword, testName, null, testAutoRecovery,
                                         testSettings.RecoveryPageSignature, testSettings.RecoveryEnvironment));
