@@ -16,6 +16,8 @@ namespace PatentRuntime
     {
         static Exception Unwritten(string member) { return new NotImplementedException(member + " is not written yet."); }
 
+        // ---- Official query engine (issue 4) ----
+
         public sealed partial class OfficialRequestContext
         {
             public bool AfterHardFailureDelayAndBeforeRequest { get { throw Unwritten("OfficialRequestContext.AfterHardFailureDelayAndBeforeRequest"); } }
@@ -60,8 +62,6 @@ namespace PatentRuntime
             public static List<OfficialAccountProfile> SelectedParallelAccounts(OfficialQueryState state, OfficialQuerySettings settings) { throw Unwritten("OfficialAccountProfile.SelectedParallelAccounts"); }
             public static void ValidateParallelGroup(List<OfficialAccountProfile> profiles) { throw Unwritten("OfficialAccountProfile.ValidateParallelGroup"); }
             public static string ResolveBrowserMode(OfficialQueryState state) { throw Unwritten("OfficialAccountProfile.ResolveBrowserMode"); }
-            public static OfficialAccountProfile Create(string id, string name, OfficialLoginType type, string environment) { throw Unwritten("OfficialAccountProfile.Create"); }
-            public static void ReplaceLoginSettings(OfficialQueryState state, OfficialAccountProfile profile, OfficialLoginSettings settings, string password, string name, string environment, bool autoRecovery, string pageSignature, string recoveryEnvironment) { throw Unwritten("OfficialAccountProfile.ReplaceLoginSettings"); }
         }
 
         internal sealed partial class OfficialQueryStateStore
@@ -71,9 +71,6 @@ namespace PatentRuntime
 
         public sealed partial class OfficialQueryCoordinator
         {
-            public void ReportAccountLoginSuccess(OfficialAccountProfile profile) { throw Unwritten("OfficialQueryCoordinator.ReportAccountLoginSuccess"); }
-            public IEnumerable<OfficialAccountOptions> PendingAccountOptions { get { throw Unwritten("OfficialQueryCoordinator.PendingAccountOptions"); } }
-            public void SaveParallelSelection(List<string> accountIds) { throw Unwritten("OfficialQueryCoordinator.SaveParallelSelection"); }
             public OfficialQuerySnapshot LoadSnapshot() { throw Unwritten("OfficialQueryCoordinator.LoadSnapshot"); }
             private Task QueryOneAsync(string jobId, string number, OfficialQuerySettings settings) { throw Unwritten("OfficialQueryCoordinator.QueryOneAsync"); }
             private static double SafeDouble(Func<double> read, double fallback) { throw Unwritten("OfficialQueryCoordinator.SafeDouble"); }
@@ -93,37 +90,6 @@ namespace PatentRuntime
             public Task<OfficialBrowserReply> CallAsync(Func<string> factory, OfficialBrowserSession session, bool background, int timeout, OfficialRequestContext scope, CancellationToken cancel) { throw Unwritten("OfficialBrowserTransport.CallAsync"); }
         }
 
-        public sealed partial class OfficialLoginSettings
-        {
-            public OfficialLoginSettings(string dataDirectory, string cachePath, OfficialAccountOptions options) { throw Unwritten("OfficialLoginSettings(string, string, OfficialAccountOptions)"); }
-            public static string GenerateManagedQuickerEnvironment() { throw Unwritten("OfficialLoginSettings.GenerateManagedQuickerEnvironment"); }
-            public string LoginType { get { throw Unwritten("OfficialLoginSettings.LoginType"); } }
-            public string Account { get { throw Unwritten("OfficialLoginSettings.Account"); } }
-            public bool ParallelLoginBootstrapRequested { get { throw Unwritten("OfficialLoginSettings.ParallelLoginBootstrapRequested"); } }
-            public bool ParallelAccountSelectionPending { get { throw Unwritten("OfficialLoginSettings.ParallelAccountSelectionPending"); } }
-            public bool ParallelSelectionExplicit { get { throw Unwritten("OfficialLoginSettings.ParallelSelectionExplicit"); } }
-            public List<string> ParallelAccountIds { get { throw Unwritten("OfficialLoginSettings.ParallelAccountIds"); } }
-            public string RecoveryPageSignature { get { throw Unwritten("OfficialLoginSettings.RecoveryPageSignature"); } }
-            public string RecoveryEnvironment { get { throw Unwritten("OfficialLoginSettings.RecoveryEnvironment"); } }
-        }
-
-        public sealed partial class OfficialAccountOptions
-        {
-            public string AccountId { get { throw Unwritten("OfficialAccountOptions.AccountId"); } }
-            public string AccountName { get { throw Unwritten("OfficialAccountOptions.AccountName"); } }
-            public string LoginType { get { throw Unwritten("OfficialAccountOptions.LoginType"); } }
-        }
-
-        public enum OfficialLoginType { NaturalPerson, Corporate }
-
-        public sealed partial class OfficialQueryDiagnostics
-        {
-            public static readonly Func<string, bool> AutoLoginRecoveryBlocker = state => { throw Unwritten("OfficialQueryDiagnostics.AutoLoginRecoveryBlocker"); };
-            public OfficialQueryDiagnostics() { throw Unwritten("OfficialQueryDiagnostics()"); }
-            public Task<string> Probe(string dataDirectory, OfficialLoginSettings settings, bool verifyLogin, bool visible, int timeoutSeconds, CancellationToken cancellation = default(CancellationToken)) { throw Unwritten("OfficialQueryDiagnostics.Probe"); }
-            public List<OfficialQueryDiagnosticEvent> SnapshotSinceLastReset() { throw Unwritten("OfficialQueryDiagnostics.SnapshotSinceLastReset"); }
-        }
-
         public sealed partial class OfficialQueryItem
         {
             [System.Xml.Serialization.XmlIgnore]
@@ -134,6 +100,11 @@ namespace PatentRuntime
         {
             public double LoginWaitMinutes { get { throw Unwritten("OfficialQuerySettings.LoginWaitMinutes"); } set { throw Unwritten("OfficialQuerySettings.LoginWaitMinutes"); } }
         }
+
+
+
+
+        // ---- Main window (issue 6) ----
 
         public sealed partial class PatentWindow : Window
         {
@@ -171,6 +142,15 @@ namespace PatentRuntime
             private void RenderDetail() { throw Unwritten("PatentWindow.RenderDetail"); }
             private FrameworkElement BuildDetailTabs(PatentRecord record, bool full) { throw Unwritten("PatentWindow.BuildDetailTabs"); }
             private static string DaysDescription(int? days) { throw Unwritten("PatentWindow.DaysDescription"); }
+        }
+
+
+
+
+        // ---- Query progress, task centre, automatic notice (issue 7) ----
+
+        public sealed partial class PatentWindow : Window
+        {
             private void ShowQueryTasks(int view = 0, string jobId = null, string patentKey = null) { throw Unwritten("PatentWindow.ShowQueryTasks"); }
             private static bool QueryIsActive(OfficialQueryProgress progress) { throw Unwritten("PatentWindow.QueryIsActive"); }
             private static string QueryReasonLabel(string code) { throw Unwritten("PatentWindow.QueryReasonLabel"); }
@@ -178,6 +158,61 @@ namespace PatentRuntime
             private void CopyDiagnosticText(string text) { throw Unwritten("PatentWindow.CopyDiagnosticText"); }
             private Task OpenCurrentLoginPageAsync() { throw Unwritten("PatentWindow.OpenCurrentLoginPageAsync"); }
             private Task RetryAuthenticationFailuresAsync() { throw Unwritten("PatentWindow.RetryAuthenticationFailuresAsync"); }
+            internal static Task<bool> ShowAutomaticNotice(string summary, PatentAutomaticSettings settings, string theme, Action openPanel, bool preview) { throw Unwritten("PatentWindow.ShowAutomaticNotice"); }
+            internal static string AutomaticBlockReason(string code) { throw Unwritten("PatentWindow.AutomaticBlockReason"); }
+        }
+
+
+
+
+        // ---- Settings centre and login accounts (issues 5 and 7) ----
+
+        public sealed partial class OfficialLoginSettings
+        {
+            public OfficialLoginSettings(string dataDirectory, string cachePath, OfficialAccountOptions options) { throw Unwritten("OfficialLoginSettings(string, string, OfficialAccountOptions)"); }
+            public static string GenerateManagedQuickerEnvironment() { throw Unwritten("OfficialLoginSettings.GenerateManagedQuickerEnvironment"); }
+            public string LoginType { get { throw Unwritten("OfficialLoginSettings.LoginType"); } }
+            public string Account { get { throw Unwritten("OfficialLoginSettings.Account"); } }
+            public bool ParallelLoginBootstrapRequested { get { throw Unwritten("OfficialLoginSettings.ParallelLoginBootstrapRequested"); } }
+            public bool ParallelAccountSelectionPending { get { throw Unwritten("OfficialLoginSettings.ParallelAccountSelectionPending"); } }
+            public bool ParallelSelectionExplicit { get { throw Unwritten("OfficialLoginSettings.ParallelSelectionExplicit"); } }
+            public List<string> ParallelAccountIds { get { throw Unwritten("OfficialLoginSettings.ParallelAccountIds"); } }
+            public string RecoveryPageSignature { get { throw Unwritten("OfficialLoginSettings.RecoveryPageSignature"); } }
+            public string RecoveryEnvironment { get { throw Unwritten("OfficialLoginSettings.RecoveryEnvironment"); } }
+        }
+
+        public sealed partial class OfficialAccountOptions
+        {
+            public string AccountId { get { throw Unwritten("OfficialAccountOptions.AccountId"); } }
+            public string AccountName { get { throw Unwritten("OfficialAccountOptions.AccountName"); } }
+            public string LoginType { get { throw Unwritten("OfficialAccountOptions.LoginType"); } }
+        }
+
+        public enum OfficialLoginType { NaturalPerson, Corporate }
+
+        public sealed partial class OfficialQueryDiagnostics
+        {
+            public static readonly Func<string, bool> AutoLoginRecoveryBlocker = state => { throw Unwritten("OfficialQueryDiagnostics.AutoLoginRecoveryBlocker"); };
+            public OfficialQueryDiagnostics() { throw Unwritten("OfficialQueryDiagnostics()"); }
+            public Task<string> Probe(string dataDirectory, OfficialLoginSettings settings, bool verifyLogin, bool visible, int timeoutSeconds, CancellationToken cancellation = default(CancellationToken)) { throw Unwritten("OfficialQueryDiagnostics.Probe"); }
+            public List<OfficialQueryDiagnosticEvent> SnapshotSinceLastReset() { throw Unwritten("OfficialQueryDiagnostics.SnapshotSinceLastReset"); }
+        }
+
+        public sealed partial class OfficialAccountProfile
+        {
+            public static OfficialAccountProfile Create(string id, string name, OfficialLoginType type, string environment) { throw Unwritten("OfficialAccountProfile.Create"); }
+            public static void ReplaceLoginSettings(OfficialQueryState state, OfficialAccountProfile profile, OfficialLoginSettings settings, string password, string name, string environment, bool autoRecovery, string pageSignature, string recoveryEnvironment) { throw Unwritten("OfficialAccountProfile.ReplaceLoginSettings"); }
+        }
+
+        public sealed partial class OfficialQueryCoordinator
+        {
+            public void ReportAccountLoginSuccess(OfficialAccountProfile profile) { throw Unwritten("OfficialQueryCoordinator.ReportAccountLoginSuccess"); }
+            public IEnumerable<OfficialAccountOptions> PendingAccountOptions { get { throw Unwritten("OfficialQueryCoordinator.PendingAccountOptions"); } }
+            public void SaveParallelSelection(List<string> accountIds) { throw Unwritten("OfficialQueryCoordinator.SaveParallelSelection"); }
+        }
+
+        public sealed partial class PatentWindow : Window
+        {
             private readonly object _settingsLock = new object();
             private const string OfficialSettingsSectionKey = "官网账号";
             private string OpenLogLocation(bool select) { throw Unwritten("PatentWindow.OpenLogLocation"); }
@@ -190,8 +225,6 @@ namespace PatentRuntime
             private void ShowSettingsCenter(string category, bool firstAccountSetup = false) { throw Unwritten("PatentWindow.ShowSettingsCenter"); }
             private void UpdateQueryBandLabels(FormDialog dialog, int urgentDays, int watchDays) { throw Unwritten("PatentWindow.UpdateQueryBandLabels"); }
             private string SaveLoginConfiguration(FormDialog dialog, bool saveAccounts, object a, object b, object c, bool closeOnSuccess) { throw Unwritten("PatentWindow.SaveLoginConfiguration"); }
-            internal static Task<bool> ShowAutomaticNotice(string summary, PatentAutomaticSettings settings, string theme, Action openPanel, bool preview) { throw Unwritten("PatentWindow.ShowAutomaticNotice"); }
-            internal static string AutomaticBlockReason(string code) { throw Unwritten("PatentWindow.AutomaticBlockReason"); }
             private static class AccountProfileEditor
             {
                 internal static void CaptureProfileDraft(List<LoginProfileDraft> drafts, string profileId, string name, string environment, bool managed, bool enabled, Dictionary<string, string> chromeProfiles) { throw Unwritten("AccountProfileEditor.CaptureProfileDraft"); }
