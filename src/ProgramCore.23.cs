@@ -415,6 +415,14 @@ namespace PatentRuntime {
                 return "官网查询已停止；原记录保留，请查看脱敏诊断。";
             }
             /// <summary>
+            /// The headless run's wording of a block reason is QueryBlockedText's, without its
+            /// closing full stop, because the caller ends the sentence itself.
+            /// </summary>
+            internal static string AutomaticBlockReason(string code)
+            {
+                return QueryBlockedText(code).TrimEnd('。');
+            }
+            /// <summary>
             /// May be raised on any thread. Off the UI thread it re-posts itself through
             /// BeginInvoke, and on arrival it checks _closed again before applying the progress.
             /// </summary>

@@ -1,5 +1,6 @@
 /*
- * Resumes, cancels and pauses official-site query jobs through `_coordinator`, and turns saved
+ * Resumes, cancels and pauses official-site query jobs through `_coordinator`, retries their
+ * logins and opens the blocked account's official page, and turns saved
  * official results and penalty tiers into summary text. It also holds the small parsing, matching
  * and formatting helpers the window uses, and switches themes. `_refreshing` and `_diagnosing`
  * gate the query actions, and `_closed` is checked after every await before the UI is touched. The
@@ -80,6 +81,61 @@ namespace PatentRuntime
                 try { await Task.Run(() => _coordinator.Cancel()); }
                 catch { SetStatus("取消任务失败，请刷新台账后重试。", true); }
                 if (!_closed) UpdateQueryProgress();
+            }
+
+            /// <summary>
+            /// Requeues the job's authentication failures with a fresh login through
+            /// `RetryAuthenticationAsync`, under the same `_refreshing` guard and reporting as
+            /// `ResumeQueryAsync`. The coordinator's own refusals, such as no retryable item, are
+            /// shown as they are.
+            /// </summary>
+            async Task RetryAuthenticationFailuresAsync()
+            {
+                if (_coordinator == null || _refreshing) return;
+                if (_diagnosing) { SetStatus("正在观察官网手动请求，请先完成观察再重新登录。", false); return; }
+                _refreshing = true;
+                try
+                {
+                    var result = await _coordinator.RetryAuthenticationAsync(true);
+                    if (!_closed)
+                    {
+                        await LoadLocalAsync();
+                        _sessionDiagnostic = result.Status == "blocked"
+                            ? QueryBlockedText(result.BlockReason)
+                            : result.Status == "paused"
+                                ? "查询任务已暂停；已完成的记录已保存。"
+                                : "";
+                    }
+                }
+                catch (InvalidOperationException exception) { if (!_closed) SetStatus(exception.Message, true); }
+                catch (Exception exception) { if (!_closed) SetStatus(KnownQueryError(exception), true); }
+                finally { _refreshing = false; if (!_closed) UpdateQueryProgress(); }
+            }
+
+            /// <summary>
+            /// Opens the official page in the browser of the account the block concerns: the
+            /// account of a failed item carrying the job's block reason, else the job's account,
+            /// with "legacy" standing in for a missing id as in the progress snapshot. The job,
+            /// state and browser work run on a pool thread; failures go to the status line.
+            /// </summary>
+            async Task OpenCurrentLoginPageAsync()
+            {
+                if (_coordinator == null) return;
+                try
+                {
+                    await Task.Run(() =>
+                    {
+                        var job = _coordinator.ReadJob();
+                        var item = job == null ? null : job.Items.FirstOrDefault(i => i.Status == "failed" && i.ResultCode == job.BlockReason && !string.IsNullOrEmpty(i.AccountId));
+                        string accountId = item != null ? item.AccountId : (job == null ? null : job.AccountId) ?? "legacy";
+                        var profile = OfficialAccountProfile.List(new OfficialQueryStateStore(_store.DataDirectory).Load()).FirstOrDefault(p => p.Id == accountId);
+                        if (profile == null) throw new System.IO.InvalidDataException("该账号已不在账号列表中，请在官网账号设置中检查。");
+                        new OfficialManagedBrowser(_store.DataDirectory, profile.BrowserKind).OpenQueryPage(profile, false);
+                    });
+                }
+                catch (OfficialLoginStoppedException error) { if (!_closed) SetStatus(OfficialLoginStates.Label(error.State), true); }
+                catch (System.IO.InvalidDataException error) { if (!_closed) SetStatus(error.Message, true); }
+                catch { if (!_closed) SetStatus("无法打开官网，请在账号所选浏览器中手动打开国知局查询页。", true); }
             }
 
             /// <summary>

@@ -51,6 +51,15 @@ namespace PatentRuntime
                 catch { if (_logHint != null) _logHint.Text = "日志复制未完成，请稍后重试。"; }
             }
             /// <summary>
+            /// Puts the text on the clipboard and says so in the log hint. A busy clipboard throws
+            /// to the caller, whose catch reports it.
+            /// </summary>
+            private void CopyDiagnosticText(string text)
+            {
+                Clipboard.SetText(text);
+                if (_logHint != null) _logHint.Text = "已复制当前筛选的脱敏日志，可粘贴给维护人员。";
+            }
+            /// <summary>
             /// Waits for the filter task in _pendingLogFilter and loops if a newer one replaced it
             /// during the await; it exits only once the field is unchanged across a wait, and at
             /// once if the field is null. The result is a copied array, so later filtering cannot

@@ -7,7 +7,8 @@
  * passes any problem text to NotifyLocalRisksAsync. Reminders taken from the store are claimed,
  * confirmed only after the notice reports it was shown, and released otherwise; Scan follows the
  * same rule through a host procedure. ResolveDataDirectory picks the ledger folder and copies a
- * legacy ledger into the platform folder when the new one is absent.
+ * legacy ledger into the platform folder when the new one is absent. PatentWindow.ShowAutomaticNotice
+ * at the end builds that notice window.
  */
 using System;
 using System.Collections.Generic;
@@ -20,6 +21,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Threading;
 
 namespace PatentRuntime {
@@ -377,6 +380,80 @@ namespace PatentRuntime {
                     }
                 }
                 return null;
+            }
+        }
+
+        public sealed partial class PatentWindow : Window {
+            /// <summary>
+            /// Shows the headless run's notice: a small topmost window in the ledger's theme at the
+            /// lower right of the work area, opened without taking focus. The task ends when the
+            /// notice closes, through its buttons or after a minute without the pointer over it, so
+            /// the run cannot finish while 打开台账 may still add a panel task; its result is true
+            /// once the notice was rendered. Continuations run asynchronously, so the run never
+            /// resumes on this UI thread. The sound plays when enabled, except from 22:00 to 7:00
+            /// with night mute on; a preview ignores night mute.
+            /// </summary>
+            internal static Task<bool> ShowAutomaticNotice(string summary, PatentAutomaticSettings settings, string theme,
+                Action openPanel, bool preview) {
+                var result = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                bool shown = false;
+                var colors = ThemeColors.For(theme);
+                var notice = new Window {
+                    Title = "专利年费提醒", Width = 420, SizeToContent = SizeToContent.Height,
+                    MaxHeight = SystemParameters.WorkArea.Height - 40, ResizeMode = ResizeMode.NoResize,
+                    WindowStyle = WindowStyle.ToolWindow, Topmost = true, ShowActivated = false,
+                    WindowStartupLocation = WindowStartupLocation.Manual, Background = colors.Bg, Foreground = colors.Fg,
+                    FontFamily = new FontFamily("Microsoft YaHei UI, Microsoft YaHei, Segoe UI"), FontSize = 13
+                };
+                // Txt and UiButton bind their colours by resource key, and there is no panel whose
+                // resources the notice could share, so the palette goes into its own.
+                notice.Resources["Fg"] = colors.Fg;
+                notice.Resources["Muted"] = colors.Muted;
+                notice.Resources["Card"] = colors.Card;
+                notice.Resources["Line"] = colors.Line;
+                notice.Resources["Accent"] = colors.Accent;
+                notice.Resources["Primary"] = colors.Primary;
+                notice.Resources["AccentText"] = colors.AccentText;
+                bool darkTheme = colors.Bg.Color.R < 100;
+                notice.Resources["HoverOverlay"] = ThemeColors.Brush(darkTheme ? "#12FFFFFF" : "#0C2038B1");
+                notice.Resources["PressOverlay"] = ThemeColors.Brush(darkTheme ? "#20FFFFFF" : "#182038B1");
+                var root = new DockPanel { Margin = new Thickness(18, 14, 18, 16) };
+                notice.Content = root;
+                var title = Txt("年费提醒", 15, true);
+                DockPanel.SetDock(title, Dock.Top);
+                root.Children.Add(title);
+                var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+                DockPanel.SetDock(buttons, Dock.Bottom);
+                root.Children.Add(buttons);
+                buttons.Children.Add(UiButton("关闭", notice.Close));
+                // The panel is opened before the notice closes, so its task is recorded before the
+                // run goes on to wait for the panels.
+                buttons.Children.Add(UiButton("打开台账", () => { openPanel(); notice.Close(); }, true));
+                var text = Txt(summary, 13, false);
+                text.TextWrapping = TextWrapping.Wrap;
+                text.Margin = new Thickness(0, 8, 0, 0);
+                root.Children.Add(new ScrollViewer { Content = text, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+                // By Loaded, SizeToContent has measured the height, so the corner position is known.
+                notice.Loaded += delegate {
+                    Rect work = SystemParameters.WorkArea;
+                    notice.Left = work.Right - notice.ActualWidth - 16;
+                    notice.Top = work.Bottom - notice.ActualHeight - 16;
+                };
+                notice.ContentRendered += delegate { shown = true; };
+                var timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+                timer.Tick += delegate { if (!notice.IsMouseOver) notice.Close(); };
+                notice.Closed += delegate { timer.Stop(); result.TrySetResult(shown); };
+                notice.Show();
+                timer.Start();
+                int hour = DateTime.Now.Hour;
+                if (settings.Sound && (preview || !settings.NightMute || (hour >= 7 && hour < 22))) {
+                    // A sound that cannot play must not turn a shown notice into a failed one.
+                    try {
+                        if (string.IsNullOrEmpty(settings.SoundPath)) System.Media.SystemSounds.Asterisk.Play();
+                        else new System.Media.SoundPlayer(settings.SoundPath).Play();
+                    } catch { }
+                }
+                return result.Task;
             }
         }
     }

@@ -505,6 +505,75 @@ namespace PatentRuntime
             }
 
             /// <summary>
+            /// True while the job still has work underway or kept for later: running, pausing,
+            /// paused, interrupted or cancelling. Blocked is left out, because its callers show a
+            /// blocked job on its own terms; none, completed and cancelled are finished.
+            /// </summary>
+            private static bool QueryIsActive(OfficialQueryProgress progress)
+            {
+                return progress != null && new[] { "running", "pausing", "paused", "interrupted", "cancelling" }.Contains(progress.Status);
+            }
+
+            /// <summary>
+            /// Short text for a finished job: no job yet, or the final counts of a completed or
+            /// cancelled one. The skipped count adds both kinds, as the progress line does.
+            /// </summary>
+            private static string FinishedQuerySummary(OfficialQueryProgress progress)
+            {
+                if (progress.Status == "none") return "尚未启动官网查询。";
+                return (progress.Status == "cancelled" ? "任务已取消" : "任务已结束") + (progress.FeesOnly ? "（快速费用）" : "")
+                    + "：成功 " + progress.Succeeded + " · 失败 " + progress.Failed + " · 人工待核实 " + progress.Unknown
+                    + " · 跳过 " + (progress.SkippedCached + progress.SkippedOther) + "。";
+            }
+
+            /// <summary>
+            /// Turns a result or failure code into the reason shown in the queue and failure lists.
+            /// An empty code gives an empty reason. Listed codes come first, then any other http_
+            /// or service_ code with its number, then login states through OfficialLoginStates.
+            /// Anything else, such as a basic-info message already written as text, is shown as it
+            /// is.
+            /// </summary>
+            private static string QueryReasonLabel(string code)
+            {
+                if (string.IsNullOrEmpty(code)) return "";
+                switch (code)
+                {
+                    case "network_error": return "网络错误";
+                    case "timeout": return "接口超时";
+                    case "auth_expired": return "认证过期，需重新登录";
+                    case "auth_required": return "需要登录";
+                    case "login_required": return "需要登录";
+                    case "permission_denied": return "官网拒绝访问";
+                    case "rate_limited": return "官网限流";
+                    case "http_412": case "service_412": return "官网未接受请求（412）";
+                    case "http_400": case "service_400": return "官网拒绝请求（400）";
+                    case "http_error": case "server_error": return "官网服务暂不可用";
+                    case "service_error": return "官网业务返回异常";
+                    case "invalid_response": case "parse_error": return "官网返回无法识别";
+                    case "schema_changed": return "官网费用格式变化";
+                    case "challenge_required": return "需人工验证";
+                    case "scheduler_write_failed": return "本地请求间隔记录无法写入";
+                    case "ledger_write_unknown": return "台账写入结果不明";
+                    case "partial_information": return "资料不全，待补全";
+                    case "partial_response": return "官网返回不完整";
+                    case "interrupted_unknown": return "中断，结果待核实";
+                    case "reconciled_success": return "已核对保存";
+                    case "fresh_cache": return "近期已核查";
+                    case "recent_failure": return "近期失败，暂缓核查";
+                    case "updated_elsewhere": return "已在其他任务更新";
+                    case "removed_from_ledger": return "已从台账移除";
+                    case "archived": return "已归档";
+                    case "stop_renewal": return "已决定不续费";
+                    case "unsupported_number": return "申请号格式不支持";
+                    case "cancelled": return "已取消";
+                    case "unknown": return "原因未知";
+                }
+                if (code.StartsWith("http_", StringComparison.Ordinal)) return "HTTP " + code.Substring("http_".Length);
+                if (code.StartsWith("service_", StringComparison.Ordinal)) return "官网业务码 " + code.Substring("service_".Length);
+                return OfficialLoginStates.Values.Contains(code) ? OfficialLoginStates.Label(code) : code;
+            }
+
+            /// <summary>
             /// Returns an empty string until the snapshot has ElapsedSeconds. The hours part
             /// appears only from one hour on and uses TotalHours, so 3725 seconds shows "01:02:05"
             /// and 90000 seconds shows "25:00:00".

@@ -1,6 +1,7 @@
 /*
  * Builds and refreshes the query-task view: the queue table, the list of failed patents to retry,
- * and the filtered diagnostic log with its auto-versus-manual fee comparison.
+ * and the filtered diagnostic log with its auto-versus-manual fee comparison. ShowQueryTasks builds
+ * the window with these three tabs once; later calls only switch the tab and the focus.
  * LoadQueryTaskDetailsAsync reads the job and the diagnostic events off the UI thread and stores
  * the events in _loadedRequestEvents. It then rebuilds the queue rows and failure choices and
  * calls ApplyLogFilters. Every log text box and combo box also calls ApplyLogFilters when it
@@ -105,6 +106,211 @@ namespace PatentRuntime {
         tab.SetResourceReference(Control.ForegroundProperty, "Fg");
         tab.SetResourceReference(Control.BackgroundProperty, "Input");
         _queryTaskTabs.Items.Add(tab);
+      }
+
+      /// <summary>
+      /// Opens the task window on view 0 (queue), 1 (failures) or 2 (log). The job id and patent
+      /// key become the diagnostic focus; on the log view the newest matching failure is looked up
+      /// once by LoadQueryTaskDetailsAsync. Only one window exists: a second call moves the open
+      /// one to the requested view and focus. Opening, refocusing and closing each raise
+      /// _taskViewVersion, so loads and filter runs started before are dropped; the loading flag
+      /// is cleared with it, because a dropped load leaves it set.
+      /// </summary>
+      private void ShowQueryTasks(int view = 0, string jobId = null, string patentKey = null) {
+        _diagnosticFocusJob = jobId ?? "";
+        _diagnosticFocusKey = patentKey ?? "";
+        _autoFocusFailureLog = view == 2;
+        _taskViewVersion++;
+        _loadingTaskDetails = false;
+        if (_taskWindow != null) {
+          if (view == 2) { _logJob.Text = _diagnosticFocusJob; _logPatent.Text = _diagnosticFocusKey; }
+          _queryTaskTabs.SelectedIndex = view;
+          if (_taskWindow.WindowState == WindowState.Minimized) _taskWindow.WindowState = WindowState.Normal;
+          _taskWindow.Activate();
+          LoadQueryTaskDetailsAsync();
+          return;
+        }
+        var window = AuxiliaryWindow("查询任务", 980, 720);
+        _taskWindow = window;
+        _showQueryTasks = true;
+        _queryTaskTabs = new TabControl { BorderThickness = new Thickness(0), Background = Brushes.Transparent, Margin = new Thickness(14, 10, 14, 14) };
+
+        // 任务队列：进度概况与按钮在上，导入未识别行其次，队列表格填满其余空间。
+        var queuePage = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
+        var overview = Card(new Thickness(0, 0, 0, 10), 14);
+        DockPanel.SetDock(overview, Dock.Top);
+        queuePage.Children.Add(overview);
+        var overviewStack = new StackPanel();
+        overview.Child = overviewStack;
+        _taskSummary = Txt(_coordinator == null ? "官网查询当前不可用。" : "正在读取任务…", 13, false, "Fg");
+        _taskSummary.TextWrapping = TextWrapping.Wrap;
+        overviewStack.Children.Add(_taskSummary);
+        // Same look as the main bar: an explicit empty Style, and the value as a count against a
+        // Maximum that UpdateTaskOverview sets.
+        _taskProgress = new ProgressBar { Style = new Style(typeof(ProgressBar)), Height = 4, Maximum = 1, BorderThickness = new Thickness(0), Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed };
+        _taskProgress.SetResourceReference(Control.BackgroundProperty, "Input");
+        _taskProgress.SetResourceReference(Control.ForegroundProperty, "Accent");
+        overviewStack.Children.Add(_taskProgress);
+        var taskActions = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+        overviewStack.Children.Add(taskActions);
+        // The four buttons start collapsed; UpdateTaskOverview shows those that fit the status.
+        _taskResume = TaskButton("继续任务", async (_, __) => await ResumeQueryAsync(), "primary");
+        _taskPause = TaskButton("暂停", async (_, __) => await PauseQueryAsync());
+        _taskLogin = TaskButton("重新登录", async (_, __) => await RetryAuthenticationFailuresAsync());
+        _taskCancel = TaskButton("取消任务", async (_, __) => await CancelQueryAsync(), "ghost");
+        foreach (var button in new[] { _taskResume, _taskPause, _taskLogin, _taskCancel }) { button.Visibility = Visibility.Collapsed; taskActions.Children.Add(button); }
+        _unrecognizedImportBox = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, MaxHeight = 96, Margin = new Thickness(0, 0, 0, 10), VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Visibility = Visibility.Collapsed };
+        StyleInput(_unrecognizedImportBox);
+        DockPanel.SetDock(_unrecognizedImportBox, Dock.Top);
+        queuePage.Children.Add(_unrecognizedImportBox);
+        var queueHeader = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
+        DockPanel.SetDock(queueHeader, Dock.Top);
+        queuePage.Children.Add(queueHeader);
+        // The choices are the groups ApplyQueueFilter knows, plus exact statuses.
+        _queueFilter = new ComboBox { ItemsSource = new[] { "全部状态", "等待", "查询中", "成功", "失败 / 需登录", "人工待核实", "跳过", "已取消", "待核实" }, SelectedIndex = 0, Width = 150 };
+        _queueFilter.SelectionChanged += (_, __) => ApplyQueueFilter();
+        DockPanel.SetDock(_queueFilter, Dock.Right);
+        queueHeader.Children.Add(_queueFilter);
+        var queueTitle = Txt("本次任务队列", 13, true, "Fg");
+        queueTitle.VerticalAlignment = VerticalAlignment.Center;
+        queueHeader.Children.Add(queueTitle);
+        _queueTable = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, CanUserAddRows = false, CanUserDeleteRows = false, HeadersVisibility = DataGridHeadersVisibility.Column, GridLinesVisibility = DataGridGridLinesVisibility.Horizontal, RowHeight = 44, BorderThickness = new Thickness(1), ItemsSource = _queueRows };
+        _queueTable.Columns.Add(new DataGridTextColumn { Header = "专利", Binding = new System.Windows.Data.Binding("Label"), Width = new DataGridLength(2, DataGridLengthUnitType.Star), ElementStyle = TaskCellText() });
+        _queueTable.Columns.Add(new DataGridTextColumn { Header = "阶段", Binding = new System.Windows.Data.Binding("Stage"), Width = new DataGridLength(1.4, DataGridLengthUnitType.Star), ElementStyle = TaskCellText() });
+        _queueTable.Columns.Add(new DataGridTextColumn { Header = "状态", Binding = new System.Windows.Data.Binding("Status"), Width = new DataGridLength(96), ElementStyle = TaskCellText() });
+        _queueTable.Columns.Add(new DataGridTextColumn { Header = "结果", Binding = new System.Windows.Data.Binding("Result"), Width = new DataGridLength(1.4, DataGridLengthUnitType.Star), ElementStyle = TaskCellText() });
+        queuePage.Children.Add(_queueTable);
+        AddTaskTab("任务队列", queuePage);
+
+        // 失败记录：勾选后重试；选中一行可转到它的日志。
+        var failurePage = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
+        _failureCount = Txt("失败记录", 13, true, "Fg");
+        DockPanel.SetDock(_failureCount, Dock.Top);
+        failurePage.Children.Add(_failureCount);
+        _taskHint = Txt("", 12, false, "Muted");
+        _taskHint.TextWrapping = TextWrapping.Wrap;
+        _taskHint.Margin = new Thickness(0, 4, 0, 8);
+        DockPanel.SetDock(_taskHint, Dock.Top);
+        failurePage.Children.Add(_taskHint);
+        var failureActions = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+        DockPanel.SetDock(failureActions, Dock.Bottom);
+        failurePage.Children.Add(failureActions);
+        failureActions.Children.Add(TaskButton("重试勾选项", async (_, __) => await RetryChosenFailuresAsync(), "primary", "scan"));
+        // A failure's JobId and Key are the filters that find its requests in the log.
+        failureActions.Children.Add(TaskButton("查看所选日志", (_, __) => {
+          var chosen = _failureTable.SelectedItem as FailureChoice;
+          if (chosen == null) { _taskHint.Text = "请先选择一条失败记录。"; return; }
+          _logJob.Text = chosen.JobId;
+          _logPatent.Text = chosen.Key;
+          _queryTaskTabs.SelectedIndex = 2;
+        }, "ghost", "document"));
+        var failureBody = new Grid();
+        failurePage.Children.Add(failureBody);
+        _failureTable = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false, HeadersVisibility = DataGridHeadersVisibility.Column, RowHeight = 44, BorderThickness = new Thickness(1), SelectionMode = DataGridSelectionMode.Single };
+        // Only the check box is editable; RetryChosenFailuresAsync commits a pending edit first.
+        _failureTable.Columns.Add(new DataGridCheckBoxColumn { Header = "重试", Binding = new System.Windows.Data.Binding("Selected") { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = new DataGridLength(56) });
+        _failureTable.Columns.Add(new DataGridTextColumn { Header = "专利", Binding = new System.Windows.Data.Binding("Label"), IsReadOnly = true, Width = new DataGridLength(2, DataGridLengthUnitType.Star), ElementStyle = TaskCellText() });
+        _failureTable.Columns.Add(new DataGridTextColumn { Header = "原因", Binding = new System.Windows.Data.Binding("Reason"), IsReadOnly = true, Width = new DataGridLength(1.6, DataGridLengthUnitType.Star), ElementStyle = TaskCellText() });
+        failureBody.Children.Add(_failureTable);
+        var failureEmpty = Txt("暂无失败或待核实记录。", 13, false, "Muted");
+        failureEmpty.HorizontalAlignment = HorizontalAlignment.Center;
+        failureEmpty.VerticalAlignment = VerticalAlignment.Center;
+        failureEmpty.Visibility = Visibility.Collapsed;
+        _failureEmpty = failureEmpty;
+        failureBody.Children.Add(failureEmpty);
+        AddTaskTab("失败记录", failurePage);
+
+        // 诊断日志：范围按钮与任务、专利筛选在上，进阶筛选折叠；提示、对照与操作在下，日志填满中间。
+        var logPage = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
+        var scopes = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+        DockPanel.SetDock(scopes, Dock.Top);
+        logPage.Children.Add(scopes);
+        var filters = new Grid();
+        filters.ColumnDefinitions.Add(new ColumnDefinition());
+        filters.ColumnDefinitions.Add(new ColumnDefinition());
+        DockPanel.SetDock(filters, Dock.Top);
+        logPage.Children.Add(filters);
+        var jobCell = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
+        filters.Children.Add(jobCell);
+        var patentCell = new StackPanel();
+        Grid.SetColumn(patentCell, 1);
+        filters.Children.Add(patentCell);
+        // As on a later call, the focus fills the boxes only for the log view.
+        _logJob = TaskLogField(jobCell, "任务编号", view == 2 ? _diagnosticFocusJob : "");
+        _logPatent = TaskLogField(patentCell, "申请号或专利标识", view == 2 ? _diagnosticFocusKey : "");
+        var advanced = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
+        _advancedLogFilters = new Expander { Header = "更多筛选", Content = advanced, IsExpanded = false, Margin = new Thickness(0, 0, 0, 8) };
+        _advancedLogFilters.SetResourceReference(Control.ForegroundProperty, "Fg");
+        DockPanel.SetDock(_advancedLogFilters, Dock.Top);
+        logPage.Children.Add(_advancedLogFilters);
+        _logDate = TaskLogField(advanced, "日期（yyyy-MM-dd）", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+        var choices = new WrapPanel();
+        advanced.Children.Add(choices);
+        _logHttp = TaskLogChoice(choices, "HTTP 状态", new[] { "全部HTTP", "0", "200", "400", "401", "403", "404", "408", "412", "429", "500", "502", "503" });
+        _logFailure = TaskLogChoice(choices, "失败类型", new[] { "全部失败类型", "auth_expired", "auth_required", "permission_denied", "http_400", "http_412", "rate_limited", "server_error", "service_error", "timeout", "network_error", "parse_error", "content_unrecognized", "outcome_unknown" });
+        _logStage = TaskLogChoice(choices, "接口", new[] { "全部接口", "basic", "search", "fee", "login", "session", "request", "queue", "manual", "sync" });
+        // An empty first choice applies no raw-state filter; any choice after the two named ones
+        // keeps the decision codes FilterLogsAsync lists.
+        _logRawState = TaskLogChoice(choices, "原始状态与决策", new[] { "", "有原始状态", "结果不确定", "需处理的决策" });
+        foreach (var choice in new[] { _logHttp, _logFailure, _logStage, _logRawState }) choice.MinWidth = 150;
+        AddLogScope(scopes, "全部日志", (_, __) => {
+          _onlyFailedLogs = false;
+          _logJob.Text = ""; _logPatent.Text = "";
+          _logHttp.SelectedIndex = 0; _logFailure.SelectedIndex = 0; _logStage.SelectedIndex = 0; _logRawState.SelectedIndex = 0;
+          ApplyLogFilters();
+        });
+        AddLogScope(scopes, "仅失败", (_, __) => { _onlyFailedLogs = !_onlyFailedLogs; ApplyLogFilters(); });
+        // Current means the job the progress bar shows and the patent selected in the ledger,
+        // falling back to the focus this window was opened with.
+        AddLogScope(scopes, "当前任务", (_, __) => { _logJob.Text = _latestProgress == null || string.IsNullOrEmpty(_latestProgress.JobId) ? _diagnosticFocusJob : _latestProgress.JobId; });
+        AddLogScope(scopes, "当前专利", (_, __) => { var record = SelectedRecord(); _logPatent.Text = record == null ? _diagnosticFocusKey : record.ApplicationNumber; });
+        var logActions = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+        DockPanel.SetDock(logActions, Dock.Bottom);
+        logPage.Children.Add(logActions);
+        logActions.Children.Add(TaskButton("复制筛选日志", async (_, __) => await CopyFilteredLogsAsync(), "secondary", "copy"));
+        logActions.Children.Add(TaskButton("导出筛选日志", (_, __) => ExportFilteredLogs(), "secondary", "export"));
+        logActions.Children.Add(TaskButton("刷新", async (_, __) => await LoadQueryTaskDetailsAsync(), "ghost"));
+        _compareText = Txt("", 12, false, "Muted");
+        _compareText.TextWrapping = TextWrapping.Wrap;
+        _compareText.Margin = new Thickness(0, 6, 0, 0);
+        DockPanel.SetDock(_compareText, Dock.Bottom);
+        logPage.Children.Add(_compareText);
+        _logHint = Txt("", 12, false, "Muted");
+        _logHint.TextWrapping = TextWrapping.Wrap;
+        _logHint.Margin = new Thickness(0, 8, 0, 0);
+        DockPanel.SetDock(_logHint, Dock.Bottom);
+        logPage.Children.Add(_logHint);
+        // The log keeps a fixed-width font; ApplyTaskTypography skips it.
+        _logText = new TextBox { IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.NoWrap, FontFamily = new FontFamily("Consolas, Microsoft YaHei UI"), FontSize = 12, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalContentAlignment = VerticalAlignment.Top, Text = "正在读取日志…" };
+        logPage.Children.Add(_logText);
+        AddTaskTab("诊断日志", logPage);
+
+        _queryTaskTabs.SelectedIndex = view;
+        window.Content = _queryTaskTabs;
+        StyleQueryTaskControls();
+        ApplyQueueFilter();
+        // Tab content enters the visual tree only when its tab is first shown, so the font is
+        // applied again after each switch. Selection changes of the combos and grids inside
+        // bubble up here as well and are ignored.
+        window.ContentRendered += (_, __) => ApplyTaskTypography(window);
+        _queryTaskTabs.SelectionChanged += (sender, e) => {
+          if (e.OriginalSource == _queryTaskTabs) Dispatcher.BeginInvoke(new Action(() => ApplyTaskTypography(window)), System.Windows.Threading.DispatcherPriority.Loaded);
+        };
+        // Closing drops every pending load and filter run and releases the task buttons from
+        // the theme list.
+        window.Closed += (_, __) => {
+          _showQueryTasks = false;
+          _taskViewVersion++;
+          _loadingTaskDetails = false;
+          _taskWindow = null;
+          _queueTable = null;
+          foreach (var button in _taskButtons) _buttons.Remove(button);
+          _taskButtons.Clear();
+          _logScopes.Clear();
+        };
+        window.Show();
+        UpdateQueryProgress();
+        LoadQueryTaskDetailsAsync();
       }
 
       /// <summary>

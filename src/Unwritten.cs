@@ -147,24 +147,6 @@ namespace PatentRuntime
 
 
 
-        // ---- Query progress, task centre, automatic notice (issue 7) ----
-
-        public sealed partial class PatentWindow : Window
-        {
-            private void ShowQueryTasks(int view = 0, string jobId = null, string patentKey = null) { throw Unwritten("PatentWindow.ShowQueryTasks"); }
-            private static bool QueryIsActive(OfficialQueryProgress progress) { throw Unwritten("PatentWindow.QueryIsActive"); }
-            private static string QueryReasonLabel(string code) { throw Unwritten("PatentWindow.QueryReasonLabel"); }
-            private static string FinishedQuerySummary(OfficialQueryProgress progress) { throw Unwritten("PatentWindow.FinishedQuerySummary"); }
-            private void CopyDiagnosticText(string text) { throw Unwritten("PatentWindow.CopyDiagnosticText"); }
-            private Task OpenCurrentLoginPageAsync() { throw Unwritten("PatentWindow.OpenCurrentLoginPageAsync"); }
-            private Task RetryAuthenticationFailuresAsync() { throw Unwritten("PatentWindow.RetryAuthenticationFailuresAsync"); }
-            internal static Task<bool> ShowAutomaticNotice(string summary, PatentAutomaticSettings settings, string theme, Action openPanel, bool preview) { throw Unwritten("PatentWindow.ShowAutomaticNotice"); }
-            internal static string AutomaticBlockReason(string code) { throw Unwritten("PatentWindow.AutomaticBlockReason"); }
-        }
-
-
-
-
         // ---- Settings centre and login accounts (issues 5 and 7) ----
 
         public sealed partial class OfficialLoginSettings
