@@ -204,6 +204,7 @@ namespace PatentRuntime
                     AddMenu(m, "导入 CSV", ImportCsv);
                     AddMenu(m, "导出全部", ExportCsv);
                     AddMenu(m, "导出当前筛选", ExportFilteredLedger);
+                    AddMenu(m, "备份与恢复", () => ShowBackupCenter());
                     m.Items.Add(new Separator());
                     AddMenu(m, "统计分析", ShowAnalytics);
                     AddMenu(m, "管理列与视图", ManageColumns);

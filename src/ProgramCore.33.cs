@@ -129,7 +129,7 @@ namespace PatentRuntime
             #endregion
             #region Query, queue, parallel, backup
 
-            private async Task FinishBackgroundWorkAsync()
+            internal async Task FinishBackgroundWorkAsync()
             {
                 if (_coordinator != null)
                 {

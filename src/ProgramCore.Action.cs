@@ -166,12 +166,12 @@ internal static async Task ExtractApplicantAsync(IStepContext context,PatentStor
    // created. Only this path notifies the window of ledger changes; queryWithAuth passes no
    // callback.
    Func<string,OfficialQuerySettings,CancellationToken,Task<CnipaFeeQueryResult>> query=(applicationNumber,settings,cancellationToken)=>QueryOfficialAsync(context,applicationNumber,string.Empty,string.Empty,cancellationToken,settings,store,delegate(){if(window!=null)window.NotifyLedgerChanged();});
-   // The close task completes only after running queries go idle, and any error from that wait is
-   // carried in the task.
+   // The close task completes only after running queries go idle and the close-time backup has
+   // run, and any error from that wait is carried in the task.
    window=new PatentWindow(store,context,queryWithAuth,query,initialLedger,loadError);TaskCompletionSource<string> closed=new TaskCompletionSource<string>();window.Closed+=async delegate(object sender,EventArgs args){
     // Quicker script actions must return a string; the awaited result also preserves
     // exceptions if the shutdown path itself fails instead of hiding them behind a completed Task.
-    try{await window.WaitForQueryIdleAsync().ConfigureAwait(false);closed.TrySetResult(string.Empty);}
+    try{await window.FinishBackgroundWorkAsync().ConfigureAwait(false);closed.TrySetResult(string.Empty);}
     catch(Exception ex){closed.TrySetException(ex);}
     };window.Show();opened(window);lifetime=closed.Task;}));
   return await lifetime.ConfigureAwait(false);}
