@@ -371,6 +371,22 @@ namespace PatentRuntime
                 }
                 public string Slice(JsonSpan span) { return source.Substring(span.Start, span.End - span.Start); }
                 /// <summary>
+                /// Unescapes the string at stringSpan with ParseString, the one string decoder that
+                /// member keys and CnipaFeeMapper.DecodeString also use. A span of any other kind
+                /// throws FormatException.
+                /// </summary>
+                public string Decode(JsonSpan stringSpan)
+                {
+                    if (stringSpan.Kind != '"') throw new FormatException();
+                    position = stringSpan.Start;
+                    return ParseString(true);
+                }
+                /// <summary>
+                /// A value as the callers read a member: a string is decoded, and any other kind
+                /// gives its raw JSON text, so 200 gives "200" and null gives "null".
+                /// </summary>
+                public string Text(JsonSpan value) { return value.Kind == '"' ? Decode(value) : Slice(value); }
+                /// <summary>
                 /// Scans the object's members in order and returns the first whose decoded key
                 /// equals name ordinally, so duplicate keys resolve to the first and an escaped key
                 /// still matches. A span of any other kind returns false.

@@ -105,13 +105,14 @@ namespace PatentRuntime
             static CnipaReceiptNotice CloneNotice(CnipaReceiptNotice source) { return new CnipaReceiptNotice { ReceiptNumber = source.ReceiptNumber, FeeType = source.FeeType, YearNo = source.YearNo, Amount = source.Amount, PaymentDate = source.PaymentDate, IssuedAt = source.IssuedAt }; }
             static CnipaPenaltyTier ClonePenaltyTier(CnipaPenaltyTier source) { return new CnipaPenaltyTier { PeriodStart = source.PeriodStart, PeriodEnd = source.PeriodEnd, AnnualBaseAmount = source.AnnualBaseAmount, PenaltyAmount = source.PenaltyAmount, TotalAmount = source.TotalAmount, YearNo = source.YearNo }; }
             /// <summary>
-            /// Builds a deterministic dedup key as the lowercase hex SHA-256 of section, a U+001F
-            /// separator and row. The result is 64 characters and stays the same across runs.
+            /// Builds a deterministic dedup key as the lowercase hex SHA-256 of the parts joined by
+            /// U+001F separators: section and row here, a fee's fields for CnipaFeeMapper.StableKey.
+            /// The result is 64 characters and stays the same across runs.
             /// </summary>
-            static string StableKey(string section, string row)
+            internal static string StableKey(params string[] parts)
             {
                 // The separator keeps the pair ("ab", "c") from hashing the same as ("a", "bc").
-                var bytes = Encoding.UTF8.GetBytes(section + "\u001F" + row);
+                var bytes = Encoding.UTF8.GetBytes(string.Join("\u001F", parts));
                 // BitConverter.ToString gives dash-separated uppercase pairs such as "AB-CD", so
                 // the dashes are stripped and the text lowercased.
                 using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
