@@ -188,6 +188,47 @@ namespace PatentRuntime
                 return result;
             }
             /// <summary>
+            /// False when obj is not an object or has no member called key.
+            /// </summary>
+            static bool Member(CnipaClient.JsonScanner json, CnipaClient.JsonSpan obj, string key, out CnipaClient.JsonSpan value)
+            {
+                return json.TryGetMember(obj, key, out value);
+            }
+            /// <summary>
+            /// Reads a member as OfficialRequestContext and OfficialBrowserReply do, through the
+            /// scanner's Text, except that a JSON null gives "" like a missing member.
+            /// </summary>
+            static string Text(CnipaClient.JsonScanner json, CnipaClient.JsonSpan obj, string key)
+            {
+                CnipaClient.JsonSpan value;
+                return Member(json, obj, key, out value) && json.Slice(value) != "null" ? json.Text(value) : "";
+            }
+            /// <summary>
+            /// True only for a JSON number equal to expected; the string "200" does not count.
+            /// </summary>
+            static bool NumberEquals(CnipaClient.JsonScanner json, CnipaClient.JsonSpan obj, string key, int expected)
+            {
+                CnipaClient.JsonSpan value; int number;
+                return Member(json, obj, key, out value) && value.Kind == 'n' &&
+                    CnipaClient.TryParseInt32Value(json.Slice(value), out number) && number == expected;
+            }
+            /// <summary>
+            /// A section is hidden only when its isShow is literally false; a missing flag shows it.
+            /// </summary>
+            static bool Shown(CnipaClient.JsonScanner json, CnipaClient.JsonSpan section)
+            {
+                CnipaClient.JsonSpan shown;
+                return !Member(json, section, "isShow", out shown) || json.Slice(shown) != "false";
+            }
+            /// <summary>
+            /// Blank values are skipped, so Fields holds only what the reply really gave and
+            /// Success means at least one field.
+            /// </summary>
+            static void Add(CnipaBasicInfoResult result, string field, string value)
+            {
+                if (!String.IsNullOrWhiteSpace(value)) result.Fields[field] = value.Trim();
+            }
+            /// <summary>
             /// Comparison key for party names. It strips ASCII and full-width spaces and turns
             /// full-width parentheses into ASCII ones, so "甲（乙）" and "甲 (乙)" match. A null name
             /// gives an empty key.
