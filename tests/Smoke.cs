@@ -6,7 +6,7 @@ namespace PatentRuntime.Tests
         [Fact]
         public void BridgeOfWrongLengthIsRefused()
         {
-            Assert.Throws<System.InvalidOperationException>(() => PackageApi.Execute(new object[3]));
+            Assert.Throws<System.InvalidOperationException>(() => { PackageApi.Execute(new object[3]); });
         }
     }
 }
