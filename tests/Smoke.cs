@@ -6,7 +6,8 @@ namespace PatentRuntime.Tests
         [Fact]
         public void BridgeOfWrongLengthIsRefused()
         {
-            Assert.Throws<System.InvalidOperationException>(() => { PackageApi.Execute(new object[3]); });
+            var error = Record.Exception(() => { PackageApi.Execute(new object[3]); });
+            Assert.IsType<System.InvalidOperationException>(error);
         }
     }
 }
