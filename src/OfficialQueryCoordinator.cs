@@ -338,6 +338,66 @@ namespace PatentRuntime {
                 finally { EndRun(worker); }
             }
 
+            /// <summary>
+            /// A login verified outside a run, such as the settings page's test, lifts the login or
+            /// connection block of that account's lane in the stored job, so a resumed parallel job
+            /// sends the lane again. Rate and other blocks stay.
+            /// </summary>
+            public void ReportAccountLoginSuccess(OfficialAccountProfile profile) {
+                if (profile == null) throw new ArgumentNullException("profile");
+                UpdateState(delegate(OfficialQueryState state) {
+                    if (state.Job == null) return;
+                    foreach (OfficialAccountSession lane in state.Job.AccountSessions.Where(s => s.AccountId == profile.Id && LoginBlocked(s.QueryBlockReason))) {
+                        lane.QueryBlockReason = ""; lane.RecoveryAttempts = 0; lane.RecoveryNotBeforeUtc = null; lane.RecoveryItemNumber = ""; lane.ConsecutiveBridgeTimeouts = 0;
+                    }
+                });
+            }
+
+            /// <summary>
+            /// The enabled accounts whose lanes in the stored job still wait on a login or a
+            /// connection, in lane order. The account type comes from the saved login; one that
+            /// cannot be read is left empty.
+            /// </summary>
+            public IEnumerable<OfficialAccountOptions> PendingAccountOptions {
+                get {
+                    OfficialQueryState state = stateStore.Load();
+                    if (state.Job == null) return new List<OfficialAccountOptions>();
+                    List<OfficialAccountProfile> profiles = OfficialAccountProfile.List(state);
+                    return state.Job.AccountSessions.Where(s => LoginBlocked(s.QueryBlockReason))
+                        .Select(s => profiles.FirstOrDefault(p => p.Id == s.AccountId && p.Enabled)).Where(p => p != null)
+                        .Select(p => new OfficialAccountOptions { AccountId = p.Id, AccountName = p.Name, LoginType = SavedLoginType(p.Id) }).ToList();
+                }
+            }
+
+            /// <summary>
+            /// Stores the accounts chosen for new parallel jobs as an explicit selection; a running
+            /// or saved job keeps its own accounts. A selection the settings rules refuse throws
+            /// InvalidDataException and leaves the stored settings as they were.
+            /// </summary>
+            public void SaveParallelSelection(List<string> accountIds) {
+                if (accountIds == null) throw new ArgumentNullException("accountIds");
+                UpdateState(delegate(OfficialQueryState state) {
+                    state.Settings.ParallelSelectionExplicit = true;
+                    state.Settings.ParallelAccountIds = new List<string>(accountIds);
+                    state.Settings.ParallelAccountCount = Math.Max(2, accountIds.Count);
+                });
+            }
+
+            /// <summary>
+            /// Block codes a successful login clears: authentication codes and the login and
+            /// connection states of OfficialLoginStates.
+            /// </summary>
+            private static bool LoginBlocked(string code) {
+                return !string.IsNullOrEmpty(code) && (OfficialLoginStates.IsAuthentication(code) || OfficialLoginStates.Values.Contains(code));
+            }
+
+            private string SavedLoginType(string accountId) {
+                try {
+                    OfficialLoginCredential credential = new OfficialLoginCredentialStore(store.DataDirectory, accountId).Read();
+                    return credential == null ? "" : credential.AccountType;
+                } catch (Exception) { return ""; }
+            }
+
             public Task<OfficialQueryProgress> ResumeAsync() {
                 return ResumeAsync(false);
             }

@@ -867,6 +867,73 @@ public static partial class ProgramCore
         }
     }
 
+    /// <summary>
+    /// The login one account is tested or started with: its saved account type and account (the
+    /// password stays in Credential Manager), and the parallel selection it belongs to. Built from
+    /// options, it reads the selection from the stored settings of the data directory; the account
+    /// editor builds it from the form instead.
+    /// </summary>
+    public sealed class OfficialLoginSettings
+    {
+        public OfficialLoginSettings(string dataDirectory, string cachePath, OfficialAccountOptions options)
+            : this(dataDirectory, options, new OfficialQueryStateStore(dataDirectory).Load()) { }
+
+        private OfficialLoginSettings(string dataDirectory, OfficialAccountOptions options, OfficialQueryState state)
+            : this(dataDirectory, options, "", state.Settings.ParallelAccounts,
+                state.Settings.ParallelSelectionExplicit ? state.Settings.ParallelAccountIds : null,
+                OfficialAccountProfile.List(state).FirstOrDefault(p => p.Id == options.AccountId)) { }
+
+        /// <summary>
+        /// A selection of two to five accounts in parallel mode is explicit, and asks that this
+        /// account's login be bootstrapped with the group when it is one of them; parallel mode
+        /// with any other count leaves the selection pending. RecoveryEnvironment is the browser
+        /// binding of the profile the settings were built for.
+        /// </summary>
+        internal OfficialLoginSettings(string dataDirectory, OfficialAccountOptions options, string account, bool parallel,
+            IEnumerable<string> selection, OfficialAccountProfile profile)
+        {
+            DataDirectory = dataDirectory;
+            AccountId = options.AccountId;
+            AccountName = options.AccountName ?? "";
+            LoginType = options.LoginType ?? "";
+            Account = account ?? "";
+            ParallelAccountIds = selection == null ? new List<string>() : selection.ToList();
+            bool complete = ParallelAccountIds.Count >= 2 && ParallelAccountIds.Count <= 5;
+            ParallelSelectionExplicit = parallel && complete;
+            ParallelAccountSelectionPending = parallel && !complete;
+            ParallelLoginBootstrapRequested = ParallelSelectionExplicit && ParallelAccountIds.Contains(AccountId);
+            RecoveryPageSignature = "";
+            RecoveryEnvironment = profile == null ? "" : profile.BindingKey;
+        }
+
+        public string DataDirectory { get; private set; }
+        public string AccountId { get; private set; }
+        public string AccountName { get; private set; }
+        public string LoginType { get; private set; }
+        public string Account { get; private set; }
+        /// <summary>
+        /// Withdrawn by the window when the account's browser cannot be started for the group.
+        /// </summary>
+        public bool ParallelLoginBootstrapRequested { get; internal set; }
+        public bool ParallelAccountSelectionPending { get; private set; }
+        public bool ParallelSelectionExplicit { get; private set; }
+        public List<string> ParallelAccountIds { get; private set; }
+        /// <summary>
+        /// The state the last login test of these settings ended in.
+        /// </summary>
+        public string RecoveryPageSignature { get; internal set; }
+        public string RecoveryEnvironment { get; private set; }
+
+        /// <summary>
+        /// A fresh extension environment name for a new dedicated browser: the old shared name's
+        /// stem and eight hex digits, which ExplicitEnvironment accepts.
+        /// </summary>
+        public static string GenerateManagedQuickerEnvironment()
+        {
+            return "QUICKER环境" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+    }
+
     public sealed partial class OfficialManagedBrowser
     {
         /// <summary>

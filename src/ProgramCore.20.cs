@@ -339,6 +339,13 @@ public static partial class ProgramCore
         FormDialog _settingsWindow;
         int _settingsSessionVersion;
         string _requestedSettingsCategory;
+        /// <summary>
+        /// Serializes the settings page's writes of the query state; _settingsTasks chains the
+        /// page's background work, such as clearing a credential, so it runs one task at a time.
+        /// </summary>
+        readonly object _settingsLock = new object();
+        Task _settingsTasks = Task.CompletedTask;
+        const string OfficialSettingsSectionKey = "官网账号";
         ListCollectionView _rowView;
         Border _detailHost;
         ColumnDefinition _detailColumn;

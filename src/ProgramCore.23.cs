@@ -5,7 +5,8 @@
  * _startingQuery, _diagnosing and _refreshing flags, runs the job through _coordinator, reloads
  * the ledger and picks a result message. Progress events are moved onto the UI thread and applied,
  * and the ledger is reloaded each time the completed count grows. Diagnostic and backup exports
- * write to a temporary sibling file first, then replace or move it into place.
+ * write to a temporary sibling file first, then replace or move it into place. ShowSettingsCenter
+ * opens the one settings window that holds the form.
  */
 using System;
 using System.Collections;
@@ -174,6 +175,79 @@ namespace PatentRuntime {
                 // Validate signals out-of-range values by throwing. Any exception becomes one
                 // generic message, so the offending field is not named.
                 try { candidate.Validate(); return null; } catch { return "查询设置超出允许范围，请核对进阶参数。"; }
+            }
+            /// <summary>
+            /// The 设置 rail button, 去配置 and the first-start account guide all open this one
+            /// settings window. A request while it is open or still loading shows the named page
+            /// there instead. The stored settings and accounts are read on a pool thread, then the
+            /// pages of AddQuerySettingsFields are built and the named one shown; a name that is no
+            /// page leaves the first. 保存 reads the form through TryReadQuerySettings and saves the
+            /// accounts and settings through SaveLoginConfiguration, and a message keeps the window
+            /// open. _settingsWindow holds the window until it closes.
+            /// </summary>
+            private async void ShowSettingsCenter(string category, bool firstAccountSetup = false)
+            {
+                _requestedSettingsCategory = category;
+                if (_settingsWindow != null)
+                {
+                    if (_settingsWindow.IsVisible) { _settingsWindow.SelectCategory(category); _settingsWindow.Activate(); }
+                    return;
+                }
+                if (_ledger == null || _coordinator == null) { SetStatus("台账尚未加载完成，请稍后再打开设置。", true); return; }
+                FormDialog d = NewDialog("设置");
+                _settingsWindow = d;
+                // A new session makes the first-start guide drop a check begun before it.
+                _settingsSessionVersion++;
+                d.Closed += delegate { if (ReferenceEquals(_settingsWindow, d)) _settingsWindow = null; };
+                SettingsLoadSnapshot loaded;
+                try { loaded = await Task.Run(() => ReadSettingsSnapshot(_store.DataDirectory)); }
+                catch (Exception error)
+                {
+                    // The window was never shown, so its Closed handler cannot free the field.
+                    _settingsWindow = null;
+                    if (!_closed) SetStatus(error is InvalidDataException ? error.Message : "设置暂时无法读取（" + error.GetType().Name + "），已有配置保留。", true);
+                    return;
+                }
+                if (_closed) { _settingsWindow = null; return; }
+                OfficialQuerySettings settings = loaded.State.Settings.Copy();
+                d.EnableCategories();
+                d.SetSubmitText("保存");
+                AddQuerySettingsFields(d, settings, loaded, firstAccountSetup);
+                d.SelectCategory(_requestedSettingsCategory);
+                d.Validate = form =>
+                {
+                    OfficialQuerySettings candidate;
+                    return TryReadQuerySettings(form, settings, out candidate) ?? SaveLoginConfiguration(form, true, candidate, null, null, false);
+                };
+                d.ShowModeless(saved => { if (saved && !_closed) { SetStatus("设置已保存。", false); UpdateQueryProgress(); } });
+            }
+            /// <summary>
+            /// Names the day range of each check band in its field's label, from the reminder
+            /// rules' urgent and watch days: for example 30 and 90 give within 30 days, 31–90 days
+            /// and beyond 90 days.
+            /// </summary>
+            private void UpdateQueryBandLabels(FormDialog dialog, int urgentDays, int watchDays)
+            {
+                dialog.SetLabel("nearRefresh", "紧急范围内（" + urgentDays + "天内）：隔几天核查");
+                dialog.SetLabel("mediumRefresh", "关注范围内（" + (urgentDays + 1) + "–" + watchDays + "天）：隔几天核查");
+                dialog.SetLabel("farRefresh", "关注范围外（超过" + watchDays + "天）：隔几天核查");
+            }
+            /// <summary>
+            /// Opens the diagnostic log folder in Explorer, with select marking the newest log
+            /// segment. Returns null once opened, and otherwise the message to show.
+            /// </summary>
+            private string OpenLogLocation(bool select)
+            {
+                string folder = _diagnostics.LogDirectory;
+                try
+                {
+                    if (!Directory.Exists(folder)) return "日志目录尚未创建；完成一次官网查询后再打开。";
+                    string newest = select ? new DirectoryInfo(folder).GetFiles("requests-*.log").OrderByDescending(f => f.LastWriteTimeUtc).Select(f => f.FullName).FirstOrDefault() : null;
+                    if (newest != null) System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + newest + "\"");
+                    else System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(folder) { UseShellExecute = true });
+                    return null;
+                }
+                catch (Exception error) { return "日志目录无法打开：" + error.Message; }
             }
             /// <summary>
             /// Runs the session-probe action and reads its "probe" output. The regex pulls the

@@ -18,6 +18,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -287,20 +288,39 @@ namespace PatentRuntime
                 dialog.AddInfo("首次配置独立环境会显示浏览器窗口：安装Quicker扩展，开启“允许运行用户脚本”，并在扩展图标的可选权限中允许 cookies（用于核对登录会话，不读取Cookie值）。配置完成后日常任务后台启动，无需填写环境名。切换为独立环境可沿用本动作保存的账号密码，但不会搬迁日常浏览器的登录态，也不会修改原环境。\n下方保存账号或测试登录会同时保存全局浏览器模式，立即生效；清除凭据也是独立操作。关闭设置不撤销已执行的操作；其他设置仅在右下角保存时提交。已创建的浏览器数据不会因取消设置而删除。");
                 TextBlock hint = dialog.AddPreview();
                 hint.Text = editorProblem;
+                // The editor's session shows the current draft in the fields and captures them
+                // back, loads the browsers' profile lists and the recent verifications after the
+                // dialog is shown, adds drafts, applies the browser mode to every draft, refreshes
+                // the parallel list when an account is switched on or off, and blanks the drafts'
+                // logins when the dialog closes.
+                var session = new LoginDialogSession { dialog = dialog, owner = this, settings = settings, hint = hint, choices = choices,
+                    accountSummary = accountSummary, chromeChoice = chromeChoice, profileLists = profileLists, chromeProfiles = chromeProfiles,
+                    recentLogin = recentLogin, parallelHint = parallelHint, refreshParallel = refreshParallel,
+                    updateParallelHint = updateParallelHint, updateParallelControls = updateParallelControls };
                 // Set while refresh repopulates the account list. Setting ItemsSource and
                 // SelectedItem raises SelectionChanged, and without this guard the form would be
                 // captured into the wrong draft.
                 bool loading = false;
-                Action capture = () => { };
+                Action capture = session.CaptureDraft;
                 dialog.CaptureLoginDraft = () => { if (!loading) capture(); };
                 enabled.Checked += (sender, argument) => { if (!loading) capture(); };
                 enabled.Unchecked += (sender, argument) => { if (!loading) capture(); };
-                Action show = () => { };
+                enabled.Checked += session.ProfileOptionChecked;
+                enabled.Unchecked += session.ProfileOptionUnchecked;
+                // Showing a draft sets the fields, so loading keeps the handlers below from
+                // capturing them half set.
+                Action show = () => { loading = true; session.ShowDraft(); loading = false; };
+                session.capture = capture;
+                session.show = show;
+                dialog.AfterShown(session.LoadProfilesAsync);
+                dialog.AfterShown(session.LoadRecentLoginsAsync);
+                dialog.Closed += session.DialogClosed;
                 // GuideLoginSetupOnOpenAsync acts only on its first call, so later dialogs do not
                 // repeat the guided setup.
                 dialog.AfterShown(() => GuideLoginSetupOnOpenAsync());
                 if (firstAccountSetup)
                     dialog.AfterShown(() => { QueueFirstAccountBrowserSetup(dialog, loaded.DefaultAccount); return Task.CompletedTask; });
+                browserMode.SelectionChanged += session.BrowserModeChanged;
                 browserMode.SelectionChanged += (sender, argument) =>
                 {
                     // The edited fields are written into the draft named by the current list
@@ -318,12 +338,14 @@ namespace PatentRuntime
                     loading = false;
                     show();
                 };
+                session.refresh = refresh;
                 // Capturing uses LoginProfileId before it is updated, so unsaved edits go to the
                 // account being left, not the newly selected one. A null selection falls back to
                 // legacy.
                 choices.SelectionChanged += (sender, argument) =>
                 {
                     if (loading) return;
+                    capture();
                     AccountProfileEditor.CaptureProfileDraft(dialog.LoginDrafts, dialog.LoginProfileId,
                         dialog.Values["profileName"], dialog.Values["profileEnvironment"], managed.IsChecked == true, enabled.IsChecked == true, chromeProfiles);
                     dialog.LoginProfileId = choices.SelectedItem as string ?? "legacy";
@@ -332,6 +354,7 @@ namespace PatentRuntime
                 managed.Checked += (sender, argument) =>
                 {
                     if (loading) return;
+                    capture();
                     // EnsureLegacyManagedBinding can move the legacy account to an
                     // account-specific environment; the hint then tells the user to choose or
                     // create a profile. The draft is captured with managed forced on.
@@ -344,6 +367,7 @@ namespace PatentRuntime
                 managed.Unchecked += (sender, argument) =>
                 {
                     if (loading) return;
+                    capture();
                     AccountProfileEditor.CaptureProfileDraft(dialog.LoginDrafts, dialog.LoginProfileId,
                         dialog.Values["profileName"], dialog.Values["profileEnvironment"], false, enabled.IsChecked == true, chromeProfiles);
                     show();
@@ -353,8 +377,11 @@ namespace PatentRuntime
                 dialog.Closed += (sender, argument) => { _taskWindow = null; };
                 dialog.AddAction("新增账号", (sender, argument) =>
                 {
-                    // Resets the form fields and generates a fresh environment name; the account
-                    // list selection is not changed here.
+                    // The session adds the draft and selects it, unless it refuses; the form fields
+                    // are then reset and a fresh environment name generated.
+                    int count = dialog.LoginDrafts.Count;
+                    session.AddAccount(sender, argument);
+                    if (dialog.LoginDrafts.Count == count) return;
                     dialog.Values["profileName"] = "";
                     dialog.Values["profileEnvironment"] = OfficialLoginSettings.GenerateManagedQuickerEnvironment();
                     managed.IsChecked = true;
@@ -374,9 +401,11 @@ namespace PatentRuntime
                     AccountProfileEditor.CaptureProfileDraft(dialog.LoginDrafts, dialog.LoginProfileId,
                         dialog.Values["profileName"], dialog.Values["profileEnvironment"], true, enabled.IsChecked == true, chromeProfiles);
                     // Saves the current account first, then prepares the browser for the saved
-                    // profile; the returned task is not awaited.
-                    PrepareAccountBrowserAsync(dialog, AccountProfileEditor.SaveProfileFromEditor(dialog, browserMode,
-                        (Func<LoginProfileDraft, bool>)(draft => draft.Profile.Id == dialog.LoginProfileId)).Profile, choices, hint);
+                    // profile; the returned task is not awaited. A refused save has no profile.
+                    AccountSaveResult saved = AccountProfileEditor.SaveProfileFromEditor(dialog, browserMode,
+                        (Func<LoginProfileDraft, bool>)(draft => draft.Profile.Id == dialog.LoginProfileId));
+                    if (!saved.Success) { hint.Text = saved.Message; return; }
+                    PrepareAccountBrowserAsync(dialog, saved.Profile, choices, hint);
                 });
                 dialog.AddAction("保存账号与登录配置", (sender, argument) =>
                 {
@@ -410,9 +439,9 @@ namespace PatentRuntime
                     bool testExistingPassword = result.ReusingSavedPassword;
                     Task.Run(() =>
                     {
-                        (bool readySucceeded, string message, string detail) = RunReadyProbeAsCompatibilityFailure(dialog, testSettings, token => new OfficialQueryDiagnostics().Probe(
-                            _store.DataDirectory, testSettings, true, false, 600, cancellation: token), testAutoRecovery ? OfficialQueryDiagnostics.AutoLoginRecoveryBlocker : null);
-                        recentLogin = _diagnostics.SnapshotSinceLastReset();
+                        (bool readySucceeded, string message, string detail) = RunReadyProbeAsCompatibilityFailure(dialog, testSettings, token => _diagnostics.Probe(
+                            _context, _store.DataDirectory, testSettings, true, false, 600, cancellation: token), testAutoRecovery ? OfficialQueryDiagnostics.AutoLoginRecoveryBlocker : null);
+                        session.recentLogin = _diagnostics.SnapshotSinceLastReset();
                         if (readySucceeded)
                         {
                             OfficialLoginSettings verifiedSettings = testSettings;
@@ -660,6 +689,212 @@ namespace PatentRuntime
                 // Shown modelessly, so the user can follow the steps in the browser while it stays
                 // open.
                 guide.Show();
+            }
+
+            /// <summary>
+            /// Runs a settings update on the UI thread once the pool work that produced it is done;
+            /// nothing runs after the main window has closed. The update itself checks whether the
+            /// dialog is still open.
+            /// </summary>
+            private void PostSettingsUi(FormDialog dialog, Action update)
+            {
+                dialog.Dispatcher.BeginInvoke(new Action(() => { if (!_closed) update(); }));
+            }
+            /// <summary>
+            /// Chains settings work, such as clearing a credential or a dispatched login, onto
+            /// _settingsTasks, so it runs on the pool one task at a time. A failure is reported on
+            /// the status line.
+            /// </summary>
+            private void QueueBackgroundTask(Action work)
+            {
+                lock (_settingsLock)
+                    _settingsTasks = _settingsTasks.ContinueWith(previous =>
+                    {
+                        try { work(); }
+                        catch (Exception error)
+                        {
+                            Dispatcher.BeginInvoke(new Action(() => { if (!_closed) SetStatus("后台设置任务未完成（" + error.GetType().Name + "），已保存的配置保留。", true); }));
+                        }
+                    }, TaskScheduler.Default);
+            }
+            /// <summary>
+            /// The account editor's twin of QueueFirstAccountBrowserSetup: the busy flag is set at
+            /// once, and the browser is prepared after the save's handler has returned, reporting
+            /// to the dialog's list and hint while the dialog is open and to the main window after.
+            /// </summary>
+            private void QueueAccountBrowserSetup(FormDialog dialog, OfficialAccountProfile profile, ComboBox choices, TextBlock hint)
+            {
+                _preparingBrowser = true;
+                Dispatcher.BeginInvoke(new Action(async () =>
+                {
+                    if (_closed) { _preparingBrowser = false; return; }
+                    bool open = dialog.IsVisible;
+                    await PrepareAccountBrowserAsync(open ? dialog : (Window)this, profile, open ? choices : null, open ? hint : null);
+                }));
+            }
+            /// <summary>
+            /// Runs the login test probe on the calling pool thread under the coordinator's worker
+            /// lock, so it cannot overlap a query run, and cancels it when the dialog closes. Only
+            /// login_verified succeeds; any other state fails with its label, and with blocker set a
+            /// state that still needs the user fails as one automatic recovery cannot handle.
+            /// Refusals and errors fail with their message.
+            /// </summary>
+            private (bool, string, string) RunReadyProbeAsCompatibilityFailure(FormDialog dialog, OfficialLoginSettings settings,
+                Func<CancellationToken, Task<string>> probe, Func<string, bool> blocker)
+            {
+                using (var cancellation = new CancellationTokenSource())
+                {
+                    EventHandler closed = (sender, argument) => cancellation.Cancel();
+                    dialog.Dispatcher.Invoke(() => { if (dialog.HasContent) dialog.Closed += closed; else cancellation.Cancel(); });
+                    string state = "";
+                    try
+                    {
+                        _coordinator.RunExclusiveLoginTestAsync(async () => { state = await probe(cancellation.Token).ConfigureAwait(false); }).GetAwaiter().GetResult();
+                    }
+                    catch (OperationCanceledException) { return (false, "登录测试已取消。", ""); }
+                    catch (InvalidDataException error) { return (false, error.Message, ""); }
+                    catch (InvalidOperationException error) { return (false, error.Message, ""); }
+                    catch (Exception error) { return (false, "登录测试未完成（" + error.GetType().Name + "），请查看本次日志。", ""); }
+                    finally { dialog.Dispatcher.Invoke(() => dialog.Closed -= closed); }
+                    if (state == "login_verified") return (true, "", "");
+                    return (false, OfficialLoginStates.Label(state), blocker != null && blocker(state)
+                        ? "“登录失效后自动恢复”无法自行处理此情况；请按提示在" + settings.AccountName + "的浏览器中完成后重新测试。" : "");
+                }
+            }
+            /// <summary>
+            /// An account of the parallel group has its dedicated browser started in the
+            /// background, so its lane can log in when the group runs. When that cannot be done, or
+            /// the account is gone, the request is withdrawn and the caller logs the account in
+            /// another way. Settings without the request are left alone.
+            /// </summary>
+            private void ProcessParallelLoginBootstrap(OfficialLoginSettings settings)
+            {
+                if (!settings.ParallelLoginBootstrapRequested) return;
+                try
+                {
+                    OfficialAccountProfile profile = OfficialAccountProfile.List(new OfficialQueryStateStore(_store.DataDirectory).Load()).FirstOrDefault(p => p.Id == settings.AccountId);
+                    if (profile == null) settings.ParallelLoginBootstrapRequested = false;
+                    else if (profile.ManagedBrowser) new OfficialManagedBrowser(_store.DataDirectory, profile.BrowserKind).Ensure(profile.Id, false, false);
+                }
+                catch (Exception) { settings.ParallelLoginBootstrapRequested = false; }
+            }
+            /// <summary>
+            /// Queues the action's automatic login test for the account, pinned to it with account
+            /// failover off, as the settings page's test runs it. A verified login is reported to
+            /// the coordinator; the outcome goes to the status line under the settings' account name.
+            /// </summary>
+            private void DispatchOfficialLoginForProfile(OfficialLoginSettings settings, OfficialAccountProfile profile, OfficialQueryState state)
+            {
+                OfficialQuerySettings login = state.Settings.Copy();
+                login.DefaultAccountId = profile.Id;
+                login.AutoAccountFailover = false;
+                QueueBackgroundTask(() =>
+                {
+                    string result = "";
+                    _coordinator.RunExclusiveLoginTestAsync(async diagnostics => { result = await ActionEntry.TestAutomaticLoginAsync(_context, _store, _loginRecovery, login, state.Job, null, CancellationToken.None, diagnostics).ConfigureAwait(false); }).GetAwaiter().GetResult();
+                    if (result == "login_verified") _coordinator.ReportAccountLoginSuccess(profile);
+                    Dispatcher.BeginInvoke(new Action(() => { if (!_closed) SetStatus(settings.AccountName + "：" + OfficialLoginStates.Label(result), result != "login_verified"); }));
+                });
+            }
+            /// <summary>
+            /// Saves the login configuration the dialog holds, the one body behind the settings
+            /// window's 保存, the account editor's saves and the login test. With saveAccounts the
+            /// chosen drafts (every draft when selected is null) go into the stored accounts, all
+            /// under the browser mode of browserMode or, when null, of the form; a typed password
+            /// goes to Windows Credential Manager. With settings the query settings are saved too.
+            /// Returns null once saved, closing the dialog if asked, and otherwise the message to
+            /// show.
+            /// </summary>
+            private string SaveLoginConfiguration(FormDialog dialog, bool saveAccounts, OfficialQuerySettings settings, ComboBox browserMode,
+                Func<LoginProfileDraft, bool> selected, bool closeOnSuccess)
+            {
+                if (dialog.CaptureLoginDraft != null) dialog.CaptureLoginDraft();
+                string browser = (browserMode == null ? dialog.Value("browserMode") : browserMode.SelectedItem as string) == "Edge" ? "msedge" : "chrome";
+                List<LoginProfileDraft> drafts = saveAccounts ? dialog.LoginDrafts.Where(selected ?? (draft => true)).ToList() : new List<LoginProfileDraft>();
+                try
+                {
+                    lock (_settingsLock)
+                    {
+                        if (drafts.Count > 0)
+                            new OfficialQueryStateStore(_store.DataDirectory).Update(state =>
+                                OfficialAccountProfile.SaveEditorProfiles(state, drafts.Select(draft => draft.Profile.Copy()).ToList(), browser));
+                        foreach (LoginProfileDraft draft in drafts.Where(draft => !string.IsNullOrEmpty(draft.Password)))
+                            new OfficialLoginCredentialStore(_store.DataDirectory, draft.Profile.Id).Save(
+                                new OfficialLoginCredential { AccountType = draft.Type, Account = draft.Account, Password = draft.Password });
+                        if (settings != null)
+                        {
+                            settings.BrowserMode = browser;
+                            _coordinator.SaveSettings(settings);
+                        }
+                    }
+                }
+                catch (InvalidDataException error) { return error.Message; }
+                catch (Exception error) { return "登录配置保存失败（" + error.GetType().Name + "），请核对后重试。"; }
+                if (closeOnSuccess) dialog.Close();
+                return null;
+            }
+
+            /// <summary>
+            /// The settings page's account editor: writing the shown fields into a draft, freeing
+            /// the default account's old binding, and saving one draft. The rules themselves are
+            /// OfficialAccountProfile's.
+            /// </summary>
+            private static class AccountProfileEditor
+            {
+                /// <summary>
+                /// chromeProfiles keeps, by account id, the manual bindings set aside while
+                /// editing; a draft that is not there is skipped.
+                /// </summary>
+                internal static void CaptureProfileDraft(List<LoginProfileDraft> drafts, string profileId, string name, string environment, bool managed, bool enabled, Dictionary<string, string> chromeProfiles)
+                {
+                    LoginProfileDraft draft = drafts.FirstOrDefault(item => item.Profile.Id == profileId);
+                    if (draft != null) draft.Profile.CaptureEditorFields(name, environment, managed, enabled, chromeProfiles);
+                }
+                internal static bool EnsureLegacyManagedBinding(List<LoginProfileDraft> drafts, string profileId, string name, Dictionary<string, string> chromeProfiles)
+                {
+                    LoginProfileDraft draft = drafts.FirstOrDefault(item => item.Profile.Id == profileId);
+                    return draft != null && draft.Profile.ReleaseLegacyBinding(name, chromeProfiles);
+                }
+                /// <summary>
+                /// Saves the first selected draft through SaveLoginConfiguration and describes the
+                /// result: the saved profile; the login settings a test runs with, carrying the
+                /// typed account or, with no password typed, the saved one (empty when none can be
+                /// read); and whether the dialog stays open because the account's dedicated browser
+                /// is still to be set up.
+                /// </summary>
+                internal static AccountSaveResult SaveProfileFromEditor(FormDialog dialog, ComboBox browserMode, Func<LoginProfileDraft, bool> selected)
+                {
+                    PatentWindow owner = (PatentWindow)dialog.Owner;
+                    if (dialog.CaptureLoginDraft != null) dialog.CaptureLoginDraft();
+                    LoginProfileDraft draft = dialog.LoginDrafts.FirstOrDefault(selected);
+                    if (draft == null) return new AccountSaveResult { Message = "请先选择要保存的账号。" };
+                    string problem = owner.SaveLoginConfiguration(dialog, true, null, browserMode, item => ReferenceEquals(item, draft), false);
+                    if (problem != null) return new AccountSaveResult { Message = problem };
+                    string directory = owner._store.DataDirectory;
+                    bool typed = !string.IsNullOrEmpty(draft.Password);
+                    string type = draft.Type, account = draft.Account;
+                    if (!typed)
+                    {
+                        OfficialLoginCredential saved = null;
+                        try { saved = new OfficialLoginCredentialStore(directory, draft.Profile.Id).Read(); }
+                        catch (Exception) { }
+                        type = saved == null ? "" : saved.AccountType;
+                        account = saved == null ? "" : saved.Account;
+                        if (saved != null) saved.Password = "";
+                    }
+                    OfficialAccountProfile profile = draft.Profile.Copy();
+                    bool setup = profile.ManagedBrowser && !Directory.Exists(new OfficialManagedBrowser(directory, profile.BrowserKind).ProfileDirectory(profile.Id));
+                    return new AccountSaveResult
+                    {
+                        Success = true,
+                        Message = setup ? "账号已保存；请在即将打开的专用浏览器中安装并连接扩展。" : typed ? "账号已保存，密码保存在Windows凭据管理器。" : "账号已保存，沿用已保存的密码。",
+                        Profile = profile,
+                        LoginSettings = new OfficialLoginSettings(directory, new OfficialAccountOptions { AccountId = profile.Id, AccountName = profile.Name, LoginType = type },
+                            account, dialog.Value("accountQueryMode") == "多账号并行", dialog.ParallelLoginAccountIds, profile),
+                        KeepConfigurationDialog = setup,
+                        ReusingSavedPassword = !typed
+                    };
+                }
             }
 
             /// <summary>

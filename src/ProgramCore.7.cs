@@ -7,6 +7,7 @@
  * then drops duplicates and events outside the fourteen-day window. PatentKey turns an application
  * number into a short keyed hash whose key is kept in a salt file beside the segments. Failures
  * are not thrown to callers; only the first one is kept as a message readable through Warning.
+ * Probe runs the settings page's login test of one account under a fresh run id.
  */
 using System;
 using System.Collections.Generic;
@@ -16,6 +17,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Serialization;
 
@@ -430,6 +432,53 @@ namespace PatentRuntime {
             /// windowed events.
             /// </summary>
             public string ExportText() { return ExportText(Read()); }
+            /// <summary>
+            /// The events this process recorded for the directory since the current run began,
+            /// newest first. BeginRun is the reset, and Probe begins a run, so after a probe this
+            /// holds just the probe's events.
+            /// </summary>
+            public List<OfficialQueryDiagnosticEvent> SnapshotSinceLastReset() {
+                string run = CurrentRunId;
+                lock (RecentGate) return Memory.Items.Where(e => e.RunId == run).OrderByDescending(e => e.Sequence).ToList();
+            }
+            /// <summary>
+            /// True for the states a login can end in that still need the user even with automatic
+            /// login recovery on: the recovery failures that neither resume automatically nor allow
+            /// the login once their prerequisite is met, such as manual verification, rejected
+            /// credentials and slider failures.
+            /// </summary>
+            public static readonly Func<string, bool> AutoLoginRecoveryBlocker = state =>
+                OfficialLoginStates.IsTargetRecoveryFailure(state) && !OfficialLoginStates.CanResumeAutomatically(state, true) &&
+                !OfficialLoginStates.CanLoginAfterPrerequisiteResume(state, true);
+            /// <summary>
+            /// The settings page's login test of one account. It begins a new run, then runs the
+            /// action's automatic login test pinned to the account, with account failover off and
+            /// these diagnostics recording. visible first opens the account's query page; without
+            /// verifyLogin nothing is tested and the state is not_checked. The final state is
+            /// returned and kept as the settings' RecoveryPageSignature; a test still running after
+            /// timeoutSeconds ends as login_timeout, while cancellation throws. An account no longer
+            /// stored throws InvalidDataException.
+            /// </summary>
+            public async Task<string> Probe(IStepContext context, string dataDirectory, OfficialLoginSettings settings, bool verifyLogin, bool visible,
+                int timeoutSeconds, CancellationToken cancellation = default(CancellationToken)) {
+                BeginRun();
+                OfficialQueryState state = new OfficialQueryStateStore(dataDirectory).Load();
+                OfficialAccountProfile profile = OfficialAccountProfile.List(state).FirstOrDefault(p => p.Id == settings.AccountId);
+                if (profile == null) throw new InvalidDataException("该账号已不在账号列表中，请重新打开账号设置。");
+                if (visible) new OfficialManagedBrowser(dataDirectory, profile.BrowserKind).OpenQueryPage(profile, true);
+                if (!verifyLogin) return settings.RecoveryPageSignature = "not_checked";
+                OfficialQuerySettings login = state.Settings.Copy();
+                login.DefaultAccountId = profile.Id;
+                login.AutoAccountFailover = false;
+                using (CancellationTokenSource limit = CancellationTokenSource.CreateLinkedTokenSource(cancellation)) {
+                    limit.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
+                    try {
+                        settings.RecoveryPageSignature = await ActionEntry.TestAutomaticLoginAsync(context, new PatentStore(dataDirectory),
+                            new OfficialLoginRecovery(context, dataDirectory), login, state.Job, null, limit.Token, this).ConfigureAwait(false);
+                    } catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { settings.RecoveryPageSignature = "login_timeout"; }
+                    return settings.RecoveryPageSignature;
+                }
+            }
         }
     }
 }

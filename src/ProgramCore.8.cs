@@ -271,6 +271,112 @@ namespace PatentRuntime
             private static string BoolText(bool? value) { return !value.HasValue ? "未知" : value.Value ? "是" : "否"; }
         }
 
+        /// <summary>
+        /// The two kinds of official-site user a login can be; the agency login counts as a natural
+        /// person here.
+        /// </summary>
+        public enum OfficialLoginType { NaturalPerson, Corporate }
+
+        /// <summary>
+        /// One account the coordinator still waits to see logged in: its id and name, and the
+        /// account type of its saved login, empty when none can be read.
+        /// </summary>
+        public sealed class OfficialAccountOptions
+        {
+            public string AccountId { get; internal set; }
+            public string AccountName { get; internal set; }
+            public string LoginType { get; internal set; }
+        }
+
+        public sealed partial class OfficialAccountProfile
+        {
+            /// <summary>
+            /// A new enabled profile for a valid id; an invalid id throws, as the credential store
+            /// does. The login type belongs to the saved credential, not the profile, so it only
+            /// names an account given no name.
+            /// </summary>
+            public static OfficialAccountProfile Create(string id, string name, OfficialLoginType type, string environment)
+            {
+                if (!ValidId(id)) throw new InvalidDataException("无效的账号标识。");
+                return new OfficialAccountProfile
+                {
+                    Id = id,
+                    Name = string.IsNullOrWhiteSpace(name) ? (type == OfficialLoginType.Corporate ? "法人账号" : "自然人账号") : name.Trim(),
+                    Environment = environment ?? "",
+                    Enabled = true
+                };
+            }
+            /// <summary>
+            /// Saves a login the settings page has just tested. The test counts only when it ended
+            /// verified (pageSignature) in the browser binding the stored profile still has
+            /// (recoveryEnvironment, empty for no check): then the profile replaces the stored one,
+            /// or is added, and automatic login recovery takes the tested choice. A profile whose
+            /// binding changed during the test keeps the stored profile and recovery setting. Either
+            /// way a name given here is written, an environment only with the profile, and a typed
+            /// password goes to Windows Credential Manager with the settings' type and account.
+            /// </summary>
+            public static void ReplaceLoginSettings(OfficialQueryState state, OfficialAccountProfile profile, OfficialLoginSettings settings, string password, string name, string environment, bool autoRecovery, string pageSignature, string recoveryEnvironment)
+            {
+                int index = state.Accounts.FindIndex(p => p.Id == profile.Id);
+                bool verified = pageSignature == "login_verified" &&
+                    (index < 0 || string.IsNullOrEmpty(recoveryEnvironment) || state.Accounts[index].BindingKey == recoveryEnvironment);
+                OfficialAccountProfile saved = verified || index < 0 ? profile.Copy() : state.Accounts[index];
+                if (!string.IsNullOrWhiteSpace(name)) saved.Name = name.Trim();
+                if (verified && environment != null) saved.BrowserEnvironment = environment.Trim();
+                if (index < 0) state.Accounts.Add(saved); else state.Accounts[index] = saved;
+                if (verified) state.Settings.AutoLoginRecovery = autoRecovery;
+                if (!string.IsNullOrEmpty(password))
+                    new OfficialLoginCredentialStore(settings.DataDirectory, profile.Id).Save(new OfficialLoginCredential { AccountType = settings.LoginType, Account = settings.Account, Password = password });
+            }
+            /// <summary>
+            /// Writes the account editor's profiles into the state: each replaces the stored profile
+            /// with its id in place, or is added at the end. Every stored account then uses the
+            /// browser the editor chose, which also becomes the stored browser mode.
+            /// </summary>
+            public static void SaveEditorProfiles(OfficialQueryState state, List<OfficialAccountProfile> profiles, string browser)
+            {
+                foreach (OfficialAccountProfile profile in profiles)
+                {
+                    int index = state.Accounts.FindIndex(p => p.Id == profile.Id);
+                    if (index < 0) state.Accounts.Add(profile); else state.Accounts[index] = profile;
+                }
+                state.Settings.BrowserMode = OfficialManagedBrowser.NormalizeBrowser(browser);
+                foreach (OfficialAccountProfile profile in state.Accounts) profile.Browser = state.Settings.BrowserMode;
+            }
+            /// <summary>
+            /// Writes the account editor's fields into this profile, trimmed. A manual profile
+            /// binding that ReleaseLegacyBinding set aside while editing comes back when the managed
+            /// browser is turned off again and no other binding was chosen.
+            /// </summary>
+            internal void CaptureEditorFields(string name, string environment, bool managed, bool enabled, Dictionary<string, string> setAside)
+            {
+                Name = (name ?? "").Trim();
+                BrowserEnvironment = (environment ?? "").Trim();
+                ManagedBrowser = managed;
+                Enabled = enabled;
+                string directory;
+                if (!managed && ProfileDirectory.Length == 0 && setAside.TryGetValue(Id, out directory))
+                {
+                    ProfileDirectory = directory;
+                    setAside.Remove(Id);
+                }
+            }
+            /// <summary>
+            /// The default account cannot take a dedicated browser while it stays bound to a
+            /// personal profile of the old shared environment: that binding is set aside under the
+            /// account's id and cleared, with the name given, and true is returned. Other accounts,
+            /// and a default account without a profile binding, are left alone.
+            /// </summary>
+            internal bool ReleaseLegacyBinding(string name, Dictionary<string, string> setAside)
+            {
+                if (Id != "legacy" || ProfileDirectory.Length == 0) return false;
+                setAside[Id] = ProfileDirectory;
+                ProfileDirectory = "";
+                Name = (name ?? "").Trim();
+                return true;
+            }
+        }
+
         [Serializable]
         public sealed partial class OfficialAccountProfile
         {

@@ -194,8 +194,12 @@ namespace PatentRuntime
                     _outsideAdvanced = null;
                 }
 
+                /// <summary>
+                /// A name that is no page leaves the shown page as it is.
+                /// </summary>
                 public void SelectCategory(string name)
                 {
+                    if (!_categoryPages.ContainsKey(name)) return;
                     _categoryList.SelectedItem = name;
                     ShowCategory(name);
                 }
@@ -399,6 +403,11 @@ namespace PatentRuntime
                 public string PasswordValue(string key) { return ((PasswordBox)_fields[key]).Password; }
 
                 public void SetFieldText(string key, string text) { ((TextBox)_fields[key]).Text = text ?? ""; }
+
+                /// <summary>
+                /// Rewrites the caption above a labelled field.
+                /// </summary>
+                public void SetLabel(string key, string label) { ((TextBlock)((Panel)_fields[key].Parent).Children[0]).Text = label; }
 
                 public void SetChoice(string key, string item) { ((ComboBox)_fields[key]).SelectedItem = item; }
 
