@@ -694,8 +694,8 @@ namespace PatentRuntime
                     }
                     try
                     {
-                        ExportManagementCsv(dialog.FileName, _rows);
                         SetStatus("", false);
+                        ExportManagementCsv(dialog.FileName, _rows);
                     }
                     catch (System.Exception ex)
                     {

@@ -112,7 +112,7 @@ namespace PatentRuntime
                         {
                             // A stored value missing from the combo's items is added first, so
                             // selecting it succeeds.
-                            if (combo.Value != null && !combo.Key.Items.Contains(combo.Value)) combo.Key.Items.Add(combo.Value);
+                            if (combo.Value != null && !combo.Key.Items.Contains(combo.Value)) combo.Key.ItemsSource = combo.Key.Items.Cast<string>().Concat(new[] { combo.Value }).ToArray();
                             combo.Key.SelectedItem = combo.Value;
                             // A null stored value leaves nothing selected, so the first item is
                             // selected instead.
