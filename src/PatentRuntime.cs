@@ -322,6 +322,12 @@ namespace PatentRuntime {
         }
 
         /// <summary>
+        /// Icon geometries by key, filled by UiIcon on the first use of each key and shared by
+        /// every window; UiIcon locks it while reading and adding.
+        /// </summary>
+        private static readonly Dictionary<string, Geometry> UiGeometries = new Dictionary<string, Geometry>(StringComparer.Ordinal);
+
+        /// <summary>
         /// Parses each key's path data once and caches it in UiGeometries under a lock. An unknown
         /// key gets the fallback path, which is cached under that key. The path is drawn on a 24×24
         /// canvas and the Viewbox scales it uniformly to size.

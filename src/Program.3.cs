@@ -221,6 +221,51 @@ namespace PatentRuntime
         offset.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(24, 0, TimeSpan.FromMilliseconds(180)) { FillBehavior = FillBehavior.Stop });
       }
       /// <summary>
+      /// Redraws the drawer for the selection: the compact record header over the record's tabs,
+      /// or an empty state when no single row is selected. _detailSignature holds what was drawn
+      /// last (record, ledger write time, day and pin state), so the many calls after renders and
+      /// selection changes rebuild the drawer only when one of those changed; callers clear it to
+      /// force a redraw. A hidden drawer is not drawn, and showing it draws it afresh.
+      /// </summary>
+      void RenderDetail() {
+        if (_detailHost == null) return;
+        if (_detailHost.Visibility != Visibility.Visible) { _detailSignature = ""; return; }
+        var record = _ledger == null ? null : SelectedRecord();
+        var signature = record == null
+          ? "empty|" + _table.SelectedItems.Count + "|" + _drawerPinned
+          : PatentStore.NormalizeApplicationNumber(record.ApplicationNumber) + "|" + _ledger.LastUpdatedAtUtc.Ticks + "|" + DateTime.Today.Ticks + "|" + _drawerPinned;
+        if (signature == _detailSignature) return;
+        _detailSignature = signature;
+        // The previous drawer's buttons leave _buttons with it, so theme changes skip them.
+        foreach (var button in _detailButtons) _buttons.Remove(button);
+        _detailButtons.Clear();
+        _detail.Children.Clear();
+        if (record != null) {
+          var header = RecordHeader(record, false);
+          DockPanel.SetDock(header, Dock.Top);
+          _detail.Children.Add(header);
+          _detail.Children.Add(BuildDetailTabs(record, false));
+          return;
+        }
+        // The empty state keeps the pin and close icons, so a pinned drawer can still be released.
+        var icons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        DockPanel.SetDock(icons, Dock.Top);
+        icons.Children.Add(DetailIcon("pin", _drawerPinned ? "取消固定" : "固定详情", (s, e) => ToggleDrawerPin()));
+        icons.Children.Add(DetailIcon("close", "收起详情", (s, e) => ShowDetail(false)));
+        _detail.Children.Add(icons);
+        var many = _table.SelectedItems.Count > 1;
+        var empty = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, MaxWidth = 280 };
+        var title = Txt(many ? "已选择 " + _table.SelectedItems.Count + " 件专利" : "未选择专利", 14, true, "Fg");
+        title.HorizontalAlignment = HorizontalAlignment.Center;
+        empty.Children.Add(title);
+        var tip = Txt(many ? "批量操作在底部选择栏；选择单件专利可查看详情。" : "在台账中选择一件专利，这里显示费用、票据与续费决定。", 12, false, "Muted");
+        tip.TextWrapping = TextWrapping.Wrap;
+        tip.TextAlignment = TextAlignment.Center;
+        tip.Margin = new Thickness(0, 6, 0, 0);
+        empty.Children.Add(tip);
+        _detail.Children.Add(empty);
+      }
+      /// <summary>
       /// Builds a badge template that shows ApplicationNumber with NumberBadgeTip as its tooltip;
       /// inline gives the smaller, left-aligned variant used under titles. By default the colors
       /// are the neutral Input and Muted, and DataTriggers on NumberBadgeType switch both

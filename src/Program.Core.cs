@@ -48,6 +48,18 @@ namespace PatentRuntime
                 panel.Children.Add(line);
             }
             /// <summary>
+            /// A read-only, borderless and transparent text box, so a value reads as plain text
+            /// but can be selected and copied through the box's own menu. Long values wrap.
+            /// DenseOverview finds these boxes in the detail lines by type.
+            /// </summary>
+            private static FrameworkElement CopyText(string text)
+            {
+                var box = new TextBox { Text = text ?? "", IsReadOnly = true, BorderThickness = new Thickness(0), Padding = new Thickness(0), Background = System.Windows.Media.Brushes.Transparent, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+                box.SetResourceReference(Control.ForegroundProperty, "Fg");
+                box.SetResourceReference(System.Windows.Controls.Primitives.TextBoxBase.SelectionBrushProperty, "Accent");
+                return box;
+            }
+            /// <summary>
             /// Selects the record in the grid before running an action, because the actions work on
             /// the current selection rather than on `p` directly.
             /// </summary>
@@ -179,6 +191,14 @@ namespace PatentRuntime
                 // in table order.
                 if (dialog.ShowDialog(this).GetValueOrDefault()) ExportManagementCsv(dialog.FileName, _rows.Where(r => selected.Contains(PatentStore.NormalizeApplicationNumber(r.ApplicationNumber))));
             }
+            private void ExportFilteredLedger()
+            {
+                if (_ledger == null || _rowView == null) return;
+                var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "CSV 文件|*.csv", FileName = "筛选专利台账.csv" };
+                // Exports the rows the current search and filters leave in the table, in the
+                // table's sort order. Errors are reported by `ExportManagementCsv`.
+                if (dialog.ShowDialog(this).GetValueOrDefault()) ExportManagementCsv(dialog.FileName, _rowView.Cast<PatentRow>().ToList());
+            }
             private void ExportManagementCsv(string path, IEnumerable<PatentRow> rows)
             {
                 try
@@ -287,6 +307,19 @@ namespace PatentRuntime
                     _rowView.CustomSort = new RowComparer(_sortKey, _sortDescending);
                 }
                 finally { _applyingLayout = false; }
+            }
+            /// <summary>
+            /// Replaces the day shortcuts with the saved order. Entries that are not "N天内" keys,
+            /// repeats and entries past the shortcut limit are dropped. Only a list that was
+            /// never saved (null) keeps the defaults; a saved empty list leaves the strip empty.
+            /// </summary>
+            private void RestoreQuickFilterOrder(List<string> order)
+            {
+                if (order == null) return;
+                var restored = order.Where(k => TryDeadlineFilter(k, out _)).Distinct().Take(MaxQuickShortcuts).ToList();
+                _quickFilterOrder.Clear();
+                _quickFilterOrder.AddRange(restored);
+                RenderQuickShortcuts();
             }
             private void ScheduleLayoutSave()
             {

@@ -240,6 +240,18 @@ namespace PatentRuntime
             /// </summary>
             void SetStatus(string text, bool error) { _status.Text = text ?? ""; _status.ToolTip = _status.Text; _status.Visibility = string.IsNullOrWhiteSpace(text) ? Visibility.Collapsed : Visibility.Visible; _status.SetResourceReference(TextBlock.ForegroundProperty, error ? "Danger" : "Muted"); }
             /// <summary>
+            /// Shows the diagnostic log's write warning in the status line once per window. The
+            /// log keeps only its first failure message, so later checks would only repeat it.
+            /// </summary>
+            void CheckDiagnosticWarning()
+            {
+                if (_diagnosticWarningShown || _closed) return;
+                string warning = _diagnostics.Warning;
+                if (string.IsNullOrEmpty(warning)) return;
+                _diagnosticWarningShown = true;
+                SetStatus(warning, true);
+            }
+            /// <summary>
             /// `Find` returns the first patent whose number matches after normalisation, or null.
             /// `Require` turns a miss into an exception whose message says another window removed
             /// the patent.

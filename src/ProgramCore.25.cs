@@ -75,6 +75,75 @@ public static partial class ProgramCore {
         }
         FrameworkElement FullDetailPage(PatentRecord p) {var grid=new DockPanel{Margin=new Thickness(24,20,24,20)};var header=RecordHeader(p,true);DockPanel.SetDock(header,Dock.Top);grid.Children.Add(header);grid.Children.Add(BuildDetailTabs(p,true));return grid;}
         /// <summary>
+        /// The record's tabs below its header: an overview of the basic data beside the fee and
+        /// verification lines, the fee records with the official penalty tiers, the receipts,
+        /// the renewal decisions and the field change history. The drawer packs the overview into
+        /// DenseOverview's compact grid, and the full page splits it into basic and fee columns
+        /// with TwoColumnOverview. The chosen tab is kept in _detailTab, so a redraw for another
+        /// record stays on it.
+        /// </summary>
+        FrameworkElement BuildDetailTabs(PatentRecord p, bool full) {
+            var tabs=new TabControl{BorderThickness=new Thickness(0),Background=Brushes.Transparent,Margin=new Thickness(0,4,0,0)};
+            Action<string,UIElement> addTab=(label,content)=>{var tab=new TabItem{Header=label,Content=new ScrollViewer{Content=content,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Padding=new Thickness(0,10,full?12:4,0)}};tab.SetResourceReference(ForegroundProperty,"Fg");tab.SetResourceReference(BackgroundProperty,"Input");tabs.Items.Add(tab);};
+            Func<DateTime?,string> localTime=t=>t.HasValue?t.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm"):"";
+            var billing=PatentBilling.Evaluate(p,DateTime.Today,_ledger.Settings);var risk=billing.Risk;
+            // Each line's Tag is its label; TwoColumnOverview moves the fee labels to the right.
+            var overview=new StackPanel();
+            AddDetailLine(overview,"申请号",p.ApplicationNumber);AddDetailLine(overview,"专利类型",p.PatentType);AddDetailLine(overview,"当前权利人",p.Owner);AddDetailLine(overview,"申请人",p.Applicant);AddDetailLine(overview,"发明人",p.Inventors);
+            AddDetailLine(overview,"申请日",DateText(p.ApplicationDate));AddDetailLine(overview,"授权日",DateText(p.GrantDate));AddDetailLine(overview,"法律状态",p.LegalStatus);AddDetailLine(overview,"案件状态",p.CaseStatus);
+            if(!string.IsNullOrWhiteSpace(p.Agency))AddDetailLine(overview,"代理机构",p.Agency);if(!string.IsNullOrWhiteSpace(p.Notes))AddDetailLine(overview,"备注",p.Notes);
+            AddDetailLine(overview,"本期缴费",billing.Status);AddDetailLine(overview,"下次截止日",risk.DueDate.HasValue?DateText(risk.DueDate)+(risk.Basis=="predicted"?"（预计）":""):"");
+            AddDetailLine(overview,"应缴年费",Money(billing.Annual));AddDetailLine(overview,"当前滞纳金",Money(billing.Penalty));AddDetailLine(overview,"应缴合计",Money(billing.Total));AddDetailLine(overview,"剩余/超期",DaysDescription(risk.DaysRemaining));
+            AddDetailLine(overview,"费用依据",DueSource(risk)+"；滞纳金："+billing.PenaltyBasis);AddDetailLine(overview,"资料状态",PatentMetadata.Status(p));AddDetailLine(overview,"资料核实",localTime(p.BasicInfoVerifiedAtUtc));
+            AddDetailLine(overview,"费用核实",localTime(p.LastVerifiedAtUtc)+(string.IsNullOrWhiteSpace(p.LastQueryError)?"":"；最近查询未完成："+p.LastQueryError));
+            addTab("概览",full?TwoColumnOverview(overview):DenseOverview(overview,false));
+            // Fees: the saved official summary first, then every fee newest year first, then the
+            // official penalty tiers in date order.
+            var fees=new StackPanel();
+            if(p.LastVerifiedAtUtc.HasValue){var summary=Txt(FormatSavedOfficialSummary(p),12,false,"Muted");summary.TextWrapping=TextWrapping.Wrap;summary.Margin=new Thickness(0,0,0,10);fees.Children.Add(summary);}
+            foreach(var f in (p.Fees??new List<FeeRecord>()).Where(f=>f!=null).OrderByDescending(f=>f.YearNo).ThenByDescending(f=>f.PaymentDate??f.DueDate))
+                AddDetailLine(fees,f.YearNo>0?"第 "+f.YearNo+" 年":"年度待核实",FeeKind(f.Kind)+" · "+Money(PatentBilling.Known(f)?(decimal?)f.Amount:null)+(f.DueDate.HasValue?" · 截止 "+DateText(f.DueDate):"")+(f.PaymentDate.HasValue?" · 缴费 "+DateText(f.PaymentDate):"")+(f.IsHistorical?" · 历史记录":""));
+            var tiers=(p.OfficialPenaltyTiers??new List<CnipaPenaltyTier>()).Where(t=>t!=null).OrderBy(t=>t.PeriodStart).ToList();
+            if(tiers.Count>0){var heading=Txt("官网滞纳金缴费区间（按缴费日期选用一档，不相加）",12.5,true,"Fg");heading.Margin=new Thickness(0,12,0,6);fees.Children.Add(heading);
+                foreach(var t in tiers){var line=Txt(FormatPenaltyTier(t,DateTime.Today),12,false,"Fg");line.TextWrapping=TextWrapping.Wrap;line.Margin=new Thickness(0,2,0,2);fees.Children.Add(line);}}
+            if(fees.Children.Count==0)fees.Children.Add(Txt("暂无费用记录，可核查官网或登记缴费。",12,false,"Muted"));
+            addTab("费用记录",fees);
+            // Receipts: each with open, locate and edit; the add button goes through UseRecord so
+            // it acts on this record.
+            var receipts=new StackPanel();
+            foreach(var r in (p.Receipts??new List<ReceiptRecord>()).OrderByDescending(r=>r.YearNo)){var receipt=r;var item=new StackPanel{Margin=new Thickness(0,0,0,12)};
+                var caption=Txt((r.YearNo>0?"第 "+r.YearNo+" 年":"年度待核实")+" · 票据号 "+Empty(r.ReceiptNumber)+" · 开票 "+(r.IssuedAt.HasValue?DateText(r.IssuedAt):"待核实"),12.5,true,"Fg");caption.TextWrapping=TextWrapping.Wrap;item.Children.Add(caption);item.Children.Add(CopyText(r.LocalPath));
+                if(!string.IsNullOrWhiteSpace(r.Notes)){var notes=Txt(r.Notes,12,false,"Muted");notes.TextWrapping=TextWrapping.Wrap;item.Children.Add(notes);}
+                var buttons=new StackPanel{Orientation=Orientation.Horizontal,Margin=new Thickness(0,6,0,0)};
+                foreach(var action in new[]{new KeyValuePair<string,Action>("打开",()=>OpenReceipt(receipt)),new KeyValuePair<string,Action>("定位文件",()=>LocateReceipt(receipt)),new KeyValuePair<string,Action>("编辑",()=>EditReceipt(p,receipt))}){var b=UiButton(action.Key,action.Value,false);b.Height=30;b.MinWidth=0;buttons.Children.Add(b);}
+                item.Children.Add(buttons);receipts.Children.Add(item);}
+            if(receipts.Children.Count==0)receipts.Children.Add(Txt("暂无关联票据。",12,false,"Muted"));
+            var attach=UiButton("关联票据",()=>UseRecord(p,AddReceipt),false);attach.HorizontalAlignment=HorizontalAlignment.Left;attach.Margin=new Thickness(0,8,0,0);receipts.Children.Add(attach);
+            addTab("票据",receipts);
+            // Decisions, newest first, with the same labels as the table's decision column.
+            var decisions=new StackPanel();
+            foreach(var d in (p.Decisions??new List<DecisionRecord>()).OrderByDescending(d=>d.DecidedAtUtc))
+                AddDetailLine(decisions,d.DecidedAtUtc.ToLocalTime().ToString("yyyy-MM-dd"),(d.Decision=="continue"?"继续维持":d.Decision=="stop"?"不再续费":"暂未决定")+(string.IsNullOrWhiteSpace(d.DecidedBy)?"":" · 决定人 "+d.DecidedBy)+(string.IsNullOrWhiteSpace(d.Reason)?"":" · "+d.Reason)+(string.IsNullOrWhiteSpace(d.ApprovalFilePath)?"":" · 审批文件 "+d.ApprovalFilePath));
+            if(decisions.Children.Count==0)decisions.Children.Add(Txt("暂无续费决定。",12,false,"Muted"));
+            var decide=UiButton("记录续费决定",()=>UseRecord(p,AddDecision),false);decide.HorizontalAlignment=HorizontalAlignment.Left;decide.Margin=new Thickness(0,8,0,0);decisions.Children.Add(decide);
+            addTab("续费决定",decisions);
+            // Field changes, the newest 50.
+            var changes=new StackPanel();
+            foreach(var c in (p.Changes??new List<PatentChange>()).Where(c=>c!=null).OrderByDescending(c=>c.AtUtc).Take(50))
+                AddDetailLine(changes,c.AtUtc.ToLocalTime().ToString("yyyy-MM-dd"),c.Field+"：「"+c.Before+"」→「"+c.After+"」 · "+(c.Source=="official"?"官网":c.Source=="manual"?"人工":Empty(c.Source)));
+            if(changes.Children.Count==0)changes.Children.Add(Txt("暂无资料变更记录。",12,false,"Muted"));
+            addTab("资料变更",changes);
+            tabs.SelectedIndex=Math.Min(_detailTab,tabs.Items.Count-1);
+            // Only the tab control's own selection counts; inner selectors raise the same event.
+            tabs.SelectionChanged+=(s,e)=>{if(e.Source==tabs&&tabs.SelectedIndex>=0)_detailTab=tabs.SelectedIndex;};
+            return tabs;
+        }
+        /// <summary>
+        /// The days to the due date in words: unknown without a due date, "今日截止" on the day,
+        /// and a negative count as days overdue, e.g. -3 gives "已超期 3 天".
+        /// </summary>
+        static string DaysDescription(int? days){if(!days.HasValue)return "剩余天数待核实";if(days.Value<0)return "已超期 "+(-days.Value)+" 天";return days.Value==0?"今日截止":"剩余 "+days.Value+" 天";}
+        /// <summary>
         /// Children whose Tag is one of feeTags move to the right column. All others, including
         /// untagged elements and non-FrameworkElements, go to the left. The children are copied to
         /// an array and the original is cleared first, because an element can have only one parent.

@@ -6,14 +6,21 @@
  * assembles the caption bar, the navigation rail and a rounded content page holding header, filter
  * rows, extra filters and bottom bands. It keeps the key controls in fields and wires their events
  * to handlers elsewhere in the partial class. TryDeadlineFilter parses quick-filter keys of the
- * form "N天内".
+ * form "N天内". The caption bar, the shared implicit styles, the WindowChrome frame, the workbench
+ * button roles, the day shortcut strip and the help page are built here as well.
  */
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Shapes;
+using System.Windows.Shell;
 using Brushes = System.Windows.Media.Brushes;
 using Orientation = System.Windows.Controls.Orientation;
 using Panel = System.Windows.Controls.Panel;
@@ -92,6 +99,36 @@ namespace PatentRuntime
                 return _colors != null && ((SolidColorBrush)_colors.Bg).Color.R < 100 ? BrandDarkIcon : BrandLightIcon;
             }
 
+            private static Geometry[] _brandGeometry;
+            private static ImageSource _brandDarkIcon;
+            private static ImageSource _brandLightIcon;
+
+            /// <summary>
+            /// The two brand shapes of LoadBrandGeometry, loaded on first use and then shared by
+            /// both icons.
+            /// </summary>
+            private static IEnumerable<Geometry> BrandGeometry
+            {
+                get { return _brandGeometry ?? (_brandGeometry = LoadBrandGeometry()); }
+            }
+
+            /// <summary>
+            /// The icon for a dark background is painted in the dark palette's accent and the one
+            /// for a light background in the light palette's accent. Each is built once and shared
+            /// by every window.
+            /// </summary>
+            private static ImageSource BrandDarkIcon
+            {
+                get { return _brandDarkIcon ?? (_brandDarkIcon = CreateBrandIcon(ThemeColors.Brush("#8AA8F8"))); }
+            }
+
+            private static ImageSource BrandLightIcon
+            {
+                get { return _brandLightIcon ?? (_brandLightIcon = CreateBrandIcon(ThemeColors.Brush("#2B50C8"))); }
+            }
+
+            public static readonly DependencyProperty ShowInlineNumberProperty = DependencyProperty.Register("ShowInlineNumber", typeof(bool), typeof(PatentWindow), new PropertyMetadata(false));
+
             /// <summary>
             /// This is a plain CLR wrapper over a dependency property. WPF bindings call GetValue
             /// and SetValue directly, so any logic added here would be skipped by them.
@@ -100,6 +137,17 @@ namespace PatentRuntime
             {
                 get => (bool)GetValue(ShowInlineNumberProperty);
                 set => SetValue(ShowInlineNumberProperty, value);
+            }
+
+            /// <summary>
+            /// The title column shows the application number as an inline badge only while the
+            /// separate application number column is hidden, so the number is always on screen
+            /// once.
+            /// </summary>
+            private void UpdateInlineNumber()
+            {
+                DataGridColumn column = _table.Columns.FirstOrDefault(c => c.SortMemberPath == "ApplicationNumber");
+                ShowInlineNumber = column == null || column.Visibility != Visibility.Visible;
             }
 
             // 工作台壳：顶部标题栏 + 左侧导航 + 右侧圆角正文区(台账)。
@@ -404,6 +452,391 @@ namespace PatentRuntime
             }
 
             /// <summary>
+            /// The caption bar that fills the WindowChrome caption strip: the brand icon and the
+            /// title on the left, the six ledger stats of BuildCaptionMetrics beside them, and the
+            /// minimize, maximize/restore and close buttons on the right. Free parts of the bar
+            /// drag the window and maximize it on double-click through the chrome; only the
+            /// buttons, marked hit-test visible in the chrome, take their own clicks.
+            /// </summary>
+            private FrameworkElement BuildWorkbenchCaption()
+            {
+                var bar = new DockPanel { Height = 44 };
+                bar.SetResourceReference(Panel.BackgroundProperty, "Input");
+                var controls = new StackPanel { Orientation = Orientation.Horizontal };
+                DockPanel.SetDock(controls, Dock.Right);
+                bar.Children.Add(controls);
+                Func<string, Action, Button> captionButton = (hint, action) =>
+                {
+                    var button = WorkbenchButton("", "icon", (_, _) => action());
+                    button.Width = 46;
+                    button.Height = 44;
+                    button.Margin = new Thickness(0);
+                    button.ToolTip = hint;
+                    System.Windows.Automation.AutomationProperties.SetName(button, hint);
+                    WindowChrome.SetIsHitTestVisibleInChrome(button, true);
+                    controls.Children.Add(button);
+                    return button;
+                };
+                captionButton("最小化", () => SystemCommands.MinimizeWindow(this)).Content = PathIcon("M6,12 H18", 14);
+                var maximize = captionButton("最大化", () =>
+                {
+                    if (WindowState == WindowState.Maximized) SystemCommands.RestoreWindow(this);
+                    else SystemCommands.MaximizeWindow(this);
+                });
+                // The glyph and hint follow the window state: a square to maximize, two stacked
+                // squares to restore.
+                Action showState = () =>
+                {
+                    bool maximized = WindowState == WindowState.Maximized;
+                    maximize.Content = PathIcon(maximized ? "M6,9 H15 V18 H6 Z M9,9 V6 H18 V15 H15" : "M6,6 H18 V18 H6 Z", 14);
+                    maximize.ToolTip = maximized ? "还原" : "最大化";
+                };
+                showState();
+                StateChanged += (_, _) => showState();
+                captionButton("关闭", Close).Content = UiIcon("close", 16);
+
+                // The icon follows Window.Icon, which RefreshChildThemes swaps with the theme.
+                var brand = new Image { Width = 20, Height = 20, Margin = new Thickness(18, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
+                brand.SetBinding(Image.SourceProperty, new Binding("Icon") { Source = this });
+                DockPanel.SetDock(brand, Dock.Left);
+                bar.Children.Add(brand);
+                var title = Txt(Title, 13, true, "Fg");
+                title.VerticalAlignment = VerticalAlignment.Center;
+                DockPanel.SetDock(title, Dock.Left);
+                bar.Children.Add(title);
+                // The stats are the last child, so they take the room between title and buttons.
+                bar.Children.Add(BuildCaptionMetrics());
+                return bar;
+            }
+
+            /// <summary>
+            /// Stores the implicit ListBoxItem, CheckBox, ComboBox and ComboBoxItem styles in the
+            /// window resources. Later code reads them back by type (StyleCombo, the column
+            /// manager, the column filter popup, FormDialog), and windows and popups that share
+            /// these resources get them as well. Every colour is a dynamic resource, so the styles
+            /// follow ApplyTheme without being rebuilt.
+            /// </summary>
+            private void InstallSharedUi()
+            {
+                // List items: a rounded surface that shows the hover overlay and the selected
+                // brush; the selected trigger comes last, so it wins while hovered.
+                var itemSurface = new FrameworkElementFactory(typeof(Border), "itemSurface");
+                itemSurface.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
+                itemSurface.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+                itemSurface.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
+                var itemContent = new FrameworkElementFactory(typeof(ContentPresenter));
+                itemContent.SetValue(FrameworkElement.HorizontalAlignmentProperty, new TemplateBindingExtension(Control.HorizontalContentAlignmentProperty));
+                itemContent.SetValue(FrameworkElement.VerticalAlignmentProperty, new TemplateBindingExtension(Control.VerticalContentAlignmentProperty));
+                itemSurface.AppendChild(itemContent);
+                var itemTemplate = new ControlTemplate(typeof(ListBoxItem)) { VisualTree = itemSurface };
+                var itemHover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
+                itemHover.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("HoverOverlay"), "itemSurface"));
+                itemTemplate.Triggers.Add(itemHover);
+                var itemSelected = new Trigger { Property = ListBoxItem.IsSelectedProperty, Value = true };
+                itemSelected.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("Selected"), "itemSurface"));
+                itemTemplate.Triggers.Add(itemSelected);
+                var listItem = new Style(typeof(ListBoxItem));
+                listItem.Setters.Add(new Setter(Control.TemplateProperty, itemTemplate));
+                listItem.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Transparent));
+                listItem.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("Fg")));
+                listItem.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(8, 6, 8, 6)));
+                listItem.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch));
+                listItem.Setters.Add(new Setter(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center));
+                listItem.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, KeyboardFocusStyle()));
+                Resources[typeof(ListBoxItem)] = listItem;
+
+                // Check boxes: a 16-unit rounded box that fills with Primary and shows a tick when
+                // checked, followed by the content.
+                var checkRoot = new FrameworkElementFactory(typeof(StackPanel));
+                checkRoot.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+                // A transparent background lets a click on the gap beside the box count too.
+                checkRoot.SetValue(Panel.BackgroundProperty, Brushes.Transparent);
+                var checkBox = new FrameworkElementFactory(typeof(Border), "checkBox");
+                checkBox.SetValue(FrameworkElement.WidthProperty, 16.0);
+                checkBox.SetValue(FrameworkElement.HeightProperty, 16.0);
+                checkBox.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+                checkBox.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
+                checkBox.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+                checkBox.SetResourceReference(Border.BackgroundProperty, "Input");
+                checkBox.SetResourceReference(Border.BorderBrushProperty, "Muted");
+                var tick = new FrameworkElementFactory(typeof(Path), "checkMark");
+                tick.SetValue(Path.DataProperty, Geometry.Parse("M3,7.5 L6,10.5 11,4.5"));
+                tick.SetValue(Shape.StrokeThicknessProperty, 1.8);
+                tick.SetResourceReference(Shape.StrokeProperty, "AccentText");
+                tick.SetValue(UIElement.VisibilityProperty, Visibility.Collapsed);
+                checkBox.AppendChild(tick);
+                checkRoot.AppendChild(checkBox);
+                var checkContent = new FrameworkElementFactory(typeof(ContentPresenter));
+                checkContent.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 0, 0, 0));
+                checkContent.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+                checkRoot.AppendChild(checkContent);
+                var checkTemplate = new ControlTemplate(typeof(CheckBox)) { VisualTree = checkRoot };
+                var checkHover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
+                checkHover.Setters.Add(new Setter(Border.BorderBrushProperty, new DynamicResourceExtension("Accent"), "checkBox"));
+                checkTemplate.Triggers.Add(checkHover);
+                var checkedState = new Trigger { Property = ToggleButton.IsCheckedProperty, Value = true };
+                checkedState.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("Primary"), "checkBox"));
+                checkedState.Setters.Add(new Setter(Border.BorderBrushProperty, new DynamicResourceExtension("Primary"), "checkBox"));
+                checkedState.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible, "checkMark"));
+                checkTemplate.Triggers.Add(checkedState);
+                var checkDisabled = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
+                checkDisabled.Setters.Add(new Setter(UIElement.OpacityProperty, 0.45));
+                checkTemplate.Triggers.Add(checkDisabled);
+                var check = new Style(typeof(CheckBox));
+                check.Setters.Add(new Setter(Control.TemplateProperty, checkTemplate));
+                check.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("Fg")));
+                check.Setters.Add(new Setter(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center));
+                check.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, KeyboardFocusStyle()));
+                Resources[typeof(CheckBox)] = check;
+
+                // Combo boxes: a rounded toggle surface with an arrow, the selected item over it
+                // and the drop-down in a popup. The toggle and the popup both follow
+                // IsDropDownOpen; Padding leaves room for the arrow on the right.
+                var toggleSurface = new FrameworkElementFactory(typeof(Border), "toggleSurface");
+                toggleSurface.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
+                toggleSurface.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+                toggleSurface.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+                toggleSurface.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
+                var arrow = new FrameworkElementFactory(typeof(Path));
+                arrow.SetValue(Path.DataProperty, Geometry.Parse("M0,0 L4,4 8,0"));
+                arrow.SetValue(Shape.StrokeThicknessProperty, 1.4);
+                arrow.SetResourceReference(Shape.StrokeProperty, "Muted");
+                arrow.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Right);
+                arrow.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+                arrow.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 12, 0));
+                toggleSurface.AppendChild(arrow);
+                var toggleTemplate = new ControlTemplate(typeof(ToggleButton)) { VisualTree = toggleSurface };
+                var toggleHover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
+                toggleHover.Setters.Add(new Setter(Border.BorderBrushProperty, new DynamicResourceExtension("Accent"), "toggleSurface"));
+                toggleTemplate.Triggers.Add(toggleHover);
+                var toggle = new FrameworkElementFactory(typeof(ToggleButton));
+                toggle.SetValue(Control.TemplateProperty, toggleTemplate);
+                toggle.SetValue(UIElement.FocusableProperty, false);
+                toggle.SetValue(ButtonBase.ClickModeProperty, ClickMode.Press);
+                toggle.SetValue(Control.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+                toggle.SetValue(Control.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+                toggle.SetValue(Control.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
+                toggle.SetBinding(ToggleButton.IsCheckedProperty, new Binding("IsDropDownOpen") { RelativeSource = RelativeSource.TemplatedParent, Mode = BindingMode.TwoWay });
+                var site = new FrameworkElementFactory(typeof(ContentPresenter));
+                site.SetValue(ContentPresenter.ContentProperty, new TemplateBindingExtension(ComboBox.SelectionBoxItemProperty));
+                site.SetValue(ContentPresenter.ContentTemplateProperty, new TemplateBindingExtension(ComboBox.SelectionBoxItemTemplateProperty));
+                site.SetValue(ContentPresenter.ContentStringFormatProperty, new TemplateBindingExtension(ComboBox.SelectionBoxItemStringFormatProperty));
+                site.SetValue(FrameworkElement.MarginProperty, new TemplateBindingExtension(Control.PaddingProperty));
+                site.SetValue(FrameworkElement.VerticalAlignmentProperty, new TemplateBindingExtension(Control.VerticalContentAlignmentProperty));
+                // Clicks pass through the selected item to the toggle underneath.
+                site.SetValue(UIElement.IsHitTestVisibleProperty, false);
+                var drop = new FrameworkElementFactory(typeof(Popup), "PART_Popup");
+                drop.SetValue(Popup.AllowsTransparencyProperty, true);
+                drop.SetValue(Popup.PlacementProperty, PlacementMode.Bottom);
+                drop.SetValue(UIElement.FocusableProperty, false);
+                drop.SetBinding(Popup.IsOpenProperty, new Binding("IsDropDownOpen") { RelativeSource = RelativeSource.TemplatedParent });
+                var dropSurface = new FrameworkElementFactory(typeof(Border));
+                dropSurface.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
+                dropSurface.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+                dropSurface.SetValue(Border.PaddingProperty, new Thickness(4));
+                dropSurface.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 4, 0, 0));
+                dropSurface.SetResourceReference(Border.BackgroundProperty, "Input");
+                dropSurface.SetResourceReference(Border.BorderBrushProperty, "Line");
+                dropSurface.SetBinding(FrameworkElement.MinWidthProperty, new Binding("ActualWidth") { RelativeSource = RelativeSource.TemplatedParent });
+                dropSurface.SetBinding(FrameworkElement.MaxHeightProperty, new Binding("MaxDropDownHeight") { RelativeSource = RelativeSource.TemplatedParent });
+                var dropScroll = new FrameworkElementFactory(typeof(ScrollViewer));
+                dropScroll.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled);
+                var dropItems = new FrameworkElementFactory(typeof(ItemsPresenter));
+                dropItems.SetValue(KeyboardNavigation.DirectionalNavigationProperty, KeyboardNavigationMode.Contained);
+                dropScroll.AppendChild(dropItems);
+                dropSurface.AppendChild(dropScroll);
+                drop.AppendChild(dropSurface);
+                var comboRoot = new FrameworkElementFactory(typeof(Grid));
+                comboRoot.AppendChild(toggle);
+                comboRoot.AppendChild(site);
+                comboRoot.AppendChild(drop);
+                var comboTemplate = new ControlTemplate(typeof(ComboBox)) { VisualTree = comboRoot };
+                var comboDisabled = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
+                comboDisabled.Setters.Add(new Setter(UIElement.OpacityProperty, 0.45));
+                comboTemplate.Triggers.Add(comboDisabled);
+                var combo = new Style(typeof(ComboBox));
+                combo.Setters.Add(new Setter(Control.TemplateProperty, comboTemplate));
+                combo.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("Input")));
+                combo.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("Fg")));
+                combo.Setters.Add(new Setter(Control.BorderBrushProperty, new DynamicResourceExtension("Line")));
+                combo.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1)));
+                combo.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(10, 0, 30, 0)));
+                combo.Setters.Add(new Setter(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center));
+                combo.Setters.Add(new Setter(FrameworkElement.MinHeightProperty, 34.0));
+                Resources[typeof(ComboBox)] = combo;
+
+                // Combo items: a rounded surface bound to Background, which the highlighted
+                // trigger (here and in StyleCombo's derived style) switches to Selected.
+                var comboItemSurface = new FrameworkElementFactory(typeof(Border));
+                comboItemSurface.SetValue(Border.CornerRadiusProperty, new CornerRadius(5));
+                comboItemSurface.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+                comboItemSurface.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
+                var comboItemContent = new FrameworkElementFactory(typeof(ContentPresenter));
+                comboItemContent.SetValue(FrameworkElement.HorizontalAlignmentProperty, new TemplateBindingExtension(Control.HorizontalContentAlignmentProperty));
+                comboItemSurface.AppendChild(comboItemContent);
+                var comboItem = new Style(typeof(ComboBoxItem));
+                comboItem.Setters.Add(new Setter(Control.TemplateProperty, new ControlTemplate(typeof(ComboBoxItem)) { VisualTree = comboItemSurface }));
+                comboItem.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Transparent));
+                comboItem.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("Fg")));
+                comboItem.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(10, 6, 10, 6)));
+                comboItem.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch));
+                var comboItemHighlighted = new Trigger { Property = ComboBoxItem.IsHighlightedProperty, Value = true };
+                comboItemHighlighted.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("Selected")));
+                comboItem.Triggers.Add(comboItemHighlighted);
+                Resources[typeof(ComboBoxItem)] = comboItem;
+            }
+
+            /// <summary>
+            /// Replaces the system caption with the window's own caption bar. WindowChrome keeps
+            /// the native resize border, snapping and caption dragging, while the client area
+            /// covers the 44-unit caption strip that BuildWorkbenchCaption fills. A maximized
+            /// window hangs its frame past the screen edges, so while maximized the content gets a
+            /// margin of that frame: the resize border plus the 4-unit padded border.
+            /// </summary>
+            private static void InstallNativeFrame(Window window)
+            {
+                WindowChrome.SetWindowChrome(window, new WindowChrome
+                {
+                    CaptionHeight = 44,
+                    ResizeBorderThickness = new Thickness(6),
+                    GlassFrameThickness = new Thickness(0),
+                    CornerRadius = new CornerRadius(0),
+                    UseAeroCaptionButtons = false
+                });
+                // Content is read when the event fires, since the caller assigns it afterwards.
+                EventHandler fitFrame = (_, _) =>
+                {
+                    var root = window.Content as FrameworkElement;
+                    if (root == null) return;
+                    Thickness frame = SystemParameters.WindowResizeBorderThickness;
+                    root.Margin = window.WindowState == WindowState.Maximized
+                        ? new Thickness(frame.Left + 4, frame.Top + 4, frame.Right + 4, frame.Bottom + 4)
+                        : new Thickness(0);
+                };
+                window.StateChanged += fitFrame;
+                // A window restored as maximized before it is shown gets its margin on first
+                // display.
+                window.SourceInitialized += fitFrame;
+            }
+
+            /// <summary>
+            /// A MakeButton button in a workbench role ("primary", "ghost" or "icon"). It is 34
+            /// units high with no bottom margin, so it sits centred in the 36-unit header and
+            /// filter rows; an icon button is square. Callers adjust the size afterwards.
+            /// </summary>
+            private Button WorkbenchButton(string text, string role, RoutedEventHandler click)
+            {
+                var button = MakeButton(text, role == "primary", click);
+                MakeWorkbenchRole(button, role);
+                button.Height = 34;
+                button.Margin = new Thickness(0, 0, 6, 0);
+                if (role == "icon")
+                {
+                    button.Width = 34;
+                    button.Padding = new Thickness(6);
+                }
+                else if (role == "ghost") button.Padding = new Thickness(10, 0, 10, 0);
+                return button;
+            }
+
+            /// <summary>
+            /// Sets the role in Tag, where ApplyTheme reads it on every theme change, and applies
+            /// the same colours at once when a palette exists. "ghost", "icon" and "chip" buttons
+            /// are transparent, "nav-selected" uses the Selected background and Accent text,
+            /// "primary" the Primary colours, and any other role the Card background. Only
+            /// "secondary" keeps a border. Calling it again switches the role, which is how the
+            /// quick filters and stats show the active filter.
+            /// </summary>
+            private void MakeWorkbenchRole(Button button, string role)
+            {
+                button.Tag = role;
+                button.MinHeight = 0;
+                button.BorderThickness = new Thickness(role == "secondary" ? 1 : 0);
+                if (role == "ghost" || role == "icon" || role == "chip") button.MinWidth = 0;
+                if (_colors == null) return;
+                button.Background = role == "primary" ? _colors.Primary : role == "nav-selected" ? _colors.Selected : role == "ghost" || role == "icon" || role == "chip" ? Brushes.Transparent : _colors.Card;
+                button.Foreground = role == "primary" ? _colors.AccentText : role == "nav-selected" ? _colors.Accent : _colors.Fg;
+                button.BorderBrush = _colors.Line;
+            }
+
+            /// <summary>
+            /// A button that builds a fresh context menu on every click and opens it below itself,
+            /// so the items reflect the state at the moment of the click. The menu shares the
+            /// window resources, so the AddMenu items and the theme references resolve in its
+            /// popup.
+            /// </summary>
+            private Button MenuButton(string text, Action<ContextMenu> build)
+            {
+                Button button = null;
+                button = MakeButton(text, false, (_, _) =>
+                {
+                    var menu = new ContextMenu { Resources = Resources, PlacementTarget = button, Placement = PlacementMode.Bottom };
+                    menu.SetResourceReference(Control.BackgroundProperty, "Input");
+                    menu.SetResourceReference(Control.ForegroundProperty, "Fg");
+                    build(menu);
+                    menu.IsOpen = true;
+                });
+                button.Content = IconLabel(text, "down");
+                return button;
+            }
+
+            /// <summary>
+            /// An icon-only button for the 56-unit rail; the label is its tooltip and automation
+            /// name. The path data is drawn like UiIcon's glyphs and stroked in the button's
+            /// foreground, so the "nav-selected" role recolours it.
+            /// </summary>
+            private Button NavButton(string label, string pathData, Action action)
+            {
+                var button = WorkbenchButton("", "ghost", (_, _) => action());
+                button.Content = PathIcon(pathData, 20);
+                button.Width = 40;
+                button.Height = 40;
+                button.Padding = new Thickness(0);
+                button.Margin = new Thickness(8, 2, 8, 2);
+                button.ToolTip = label;
+                System.Windows.Automation.AutomationProperties.SetName(button, label);
+                return button;
+            }
+
+            /// <summary>
+            /// Draws path data on the same 24-unit canvas and with the same round stroke as UiIcon,
+            /// for glyphs that are not among UiIcon's keys. The stroke follows the Foreground of
+            /// the nearest Control. Empty data gives an empty icon.
+            /// </summary>
+            private static FrameworkElement PathIcon(string data, double size)
+            {
+                var path = new Path { Data = string.IsNullOrEmpty(data) ? Geometry.Empty : Geometry.Parse(data), StrokeThickness = 1.7, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round };
+                path.SetBinding(Shape.StrokeProperty, new Binding("Foreground") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(Control), 1) });
+                var canvas = new Canvas { Width = 24, Height = 24 };
+                canvas.Children.Add(path);
+                return new Viewbox { Width = size, Height = size, Child = canvas, Stretch = Stretch.Uniform, IsHitTestVisible = false };
+            }
+
+            /// <summary>
+            /// Each tick of the search delay stops the timer and refreshes the rows once, so a
+            /// burst of keystrokes ends in a single refresh 150 ms after the last one. Closing the
+            /// window drops a pending tick.
+            /// </summary>
+            private void ConfigureSearchDelay()
+            {
+                _searchDelay.Tick += (_, _) =>
+                {
+                    _searchDelay.Stop();
+                    if (!_closed) RefreshFilteredRows();
+                };
+                Closed += (_, _) => _searchDelay.Stop();
+            }
+
+            /// <summary>
+            /// Restarting the timer moves the pending refresh to 150 ms after this keystroke.
+            /// </summary>
+            private void QueueSearchRefresh()
+            {
+                _searchDelay.Stop();
+                _searchDelay.Start();
+            }
+
+            /// <summary>
             /// The header needs no layout work of its own beyond recomputing the filter overflow.
             /// </summary>
             private void UpdateHeaderLayout()
@@ -426,6 +859,143 @@ namespace PatentRuntime
                 return key != null && key.EndsWith("天内", StringComparison.Ordinal) &&
                     int.TryParse(key.Substring(0, key.Length - 2), NumberStyles.None,
                         CultureInfo.InvariantCulture, out days) && days > 0;
+            }
+
+            /// <summary>
+            /// The strip holds at most this many day shortcuts; the add button is disabled at the
+            /// limit.
+            /// </summary>
+            private const int MaxQuickShortcuts = 8;
+
+            /// <summary>
+            /// The day shortcuts a new ledger starts with, one per default risk band (7, 30 and 90
+            /// days). A fresh array on every read, so the copy in _quickFilterOrder is the only
+            /// one that changes.
+            /// </summary>
+            private static IEnumerable<string> DefaultQuickFilters
+            {
+                get { return new[] { "7天内", "30天内", "90天内" }; }
+            }
+
+            /// <summary>
+            /// Rebuilds the day shortcut strip from _quickFilterOrder and keeps each button in
+            /// _quickFilters under its key. The active quick filter is drawn selected, and clicking
+            /// it again returns to 全部. A shortcut's context menu moves it left or right or deletes
+            /// it; each change is saved with the layout. The add button stays enabled below
+            /// MaxQuickShortcuts.
+            /// </summary>
+            private void RenderQuickShortcuts()
+            {
+                if (_shortcutStrip == null) return;
+                foreach (Button old in _quickFilters.Values) _buttons.Remove(old);
+                _quickFilters.Clear();
+                _shortcutStrip.Children.Clear();
+                foreach (string item in _quickFilterOrder)
+                {
+                    string key = item;
+                    var button = WorkbenchButton(key, key == _quickFilter ? "nav-selected" : "ghost", (_, _) => SetQuickFilter(_quickFilter == key ? "全部" : key));
+                    button.Height = 28;
+                    button.Margin = new Thickness(0, 0, 4, 0);
+                    button.ToolTip = "截止日在" + key + "的待缴专利 · 再次点击取消 · 右键调整";
+                    // Moving past either end does nothing.
+                    Action<int> move = offset =>
+                    {
+                        int from = _quickFilterOrder.IndexOf(key), to = from + offset;
+                        if (from < 0 || to < 0 || to >= _quickFilterOrder.Count) return;
+                        _quickFilterOrder.RemoveAt(from);
+                        _quickFilterOrder.Insert(to, key);
+                        RenderQuickShortcuts();
+                        ScheduleLayoutSave();
+                    };
+                    var menu = new ContextMenu { Resources = Resources };
+                    menu.SetResourceReference(Control.BackgroundProperty, "Input");
+                    menu.SetResourceReference(Control.ForegroundProperty, "Fg");
+                    AddMenu(menu, "左移", () => move(-1));
+                    AddMenu(menu, "右移", () => move(1));
+                    AddMenu(menu, "删除此按钮", () =>
+                    {
+                        _quickFilterOrder.Remove(key);
+                        RenderQuickShortcuts();
+                        ScheduleLayoutSave();
+                    });
+                    button.ContextMenu = menu;
+                    _quickFilters[key] = button;
+                    _shortcutStrip.Children.Add(button);
+                }
+                if (_addShortcut != null) _addShortcut.IsEnabled = _quickFilterOrder.Count < MaxQuickShortcuts;
+            }
+
+            /// <summary>
+            /// Asks for a day count and appends its "N天内" shortcut to the strip; the new order is
+            /// saved with the layout. A count outside 1–3650 or one the strip already has keeps
+            /// the dialog open with a message.
+            /// </summary>
+            private void ShowDeadlineEditor()
+            {
+                if (_quickFilterOrder.Count >= MaxQuickShortcuts) return;
+                FormDialog dialog = NewDialog("添加天数按钮");
+                dialog.AddText("days", "截止日在多少天内（1–3650）", "");
+                dialog.AddInfo("当前按钮：" + (_quickFilterOrder.Count == 0 ? "无" : string.Join("、", _quickFilterOrder)) + "。右键天数按钮可左移、右移或删除。");
+                string key = null;
+                dialog.Validate = form =>
+                {
+                    int days;
+                    if (!int.TryParse(form.Value("days").Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out days) || days < 1 || days > 3650) return "请输入 1–3650 之间的整数天数。";
+                    key = days.ToString(CultureInfo.InvariantCulture) + "天内";
+                    return _quickFilterOrder.Contains(key) ? "已有“" + key + "”按钮。" : null;
+                };
+                if (dialog.ShowDialog() != true) return;
+                _quickFilterOrder.Add(key);
+                RenderQuickShortcuts();
+                ScheduleLayoutSave();
+            }
+
+            /// <summary>
+            /// A plain help page in an auxiliary window: what the rail, the caption stats, the
+            /// tools and menus, the filter row, the table and the drawer do. Escape closes it.
+            /// </summary>
+            private void ShowHelp()
+            {
+                Window window = AuxiliaryWindow("帮助", 680, 720);
+                var page = new StackPanel { Margin = new Thickness(24, 18, 24, 24) };
+                window.Content = new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+                Action<string> section = text =>
+                {
+                    var heading = Txt(text, 14, true, "Fg");
+                    heading.Margin = new Thickness(0, page.Children.Count == 0 ? 0 : 16, 0, 6);
+                    page.Children.Add(heading);
+                };
+                section("左侧导航");
+                AddDetailLine(page, "专利台账", "当前页面，点击回到台账表格。");
+                AddDetailLine(page, "查询任务", "官网核查的任务队列、失败记录与请求日志；可继续、暂停、取消或重试失败项。");
+                AddDetailLine(page, "统计分析", "按月到期、专利类型、权利人，以及资料完整度与官网付款记录。");
+                AddDetailLine(page, "帮助", "本页。");
+                AddDetailLine(page, "设置", "常规、官网账号、自动核查与备份等设置。");
+                section("标题栏统计");
+                AddDetailLine(page, "统计", "总数、30天内、已逾期、待核实、年费与滞纳金均按全部台账计算，点击即按该条件筛选。");
+                section("工具栏");
+                AddDetailLine(page, "搜索", "按专利名称、申请号、权利人、申请人、发明人和备注搜索（Ctrl+F）。");
+                AddDetailLine(page, "添加专利", "粘贴一个或多行申请号添加并查询，也可从申请人提取或从 CSV 导入（Ctrl+N）。");
+                AddDetailLine(page, "智能核查", "核查需要更新的专利；右侧箭头可选择优先高风险、当前筛选、选中专利、快速核查费用，或查看查询任务、重试失败项。");
+                AddDetailLine(page, "核查选中", "立即核查选中专利，忽略缓存、刷新周期及本地筛选规则。");
+                AddDetailLine(page, "核查筛选", "核查当前搜索与筛选结果中的全部专利。");
+                AddDetailLine(page, "更多", "导入 CSV、导出全部、导出当前筛选、统计分析、管理列与视图、恢复推荐布局、切换主题、刷新本地台账（F5）。");
+                section("筛选行");
+                AddDetailLine(page, "天数按钮", "只看截止日在 N 天内的待缴专利，再次点击取消。＋ 添加天数按钮；右键按钮可左移、右移或删除。");
+                AddDetailLine(page, "条件胶囊", "每个生效的条件显示为一个胶囊，点击即移除该条件。");
+                AddDetailLine(page, "视图", "推荐费用视图、权利人和申请人、管理列与顺序、保存与切换我的布局、标准或紧凑行距。");
+                AddDetailLine(page, "更多筛选", "按状态筛选（待缴、滞纳金、已逾期、待核实、本期已缴、不再续费、已归档），显示类型、权利人与缴费状态下拉筛选，添加天数按钮。");
+                AddDetailLine(page, "清除", "右侧 × 一次清除搜索和全部筛选。");
+                AddDetailLine(page, "表头", "点击列标题排序；列标题旁的按钮按值筛选该列。");
+                section("台账与详情");
+                AddDetailLine(page, "详情", "双击或回车打开右侧详情，Esc 收起。详情可固定在右侧并拖动宽度，展开按钮打开完整详情。");
+                AddDetailLine(page, "右键菜单", "查看详情、登记缴费、核查、查看最近失败原因、编辑资料、复制申请号、打开官网、关联票据、续费决定、归档、删除（Delete）。");
+                AddDetailLine(page, "选择栏", "选中多件时底部出现选择栏：批量核查、批量续费决定、批量归档、导出选中。");
+                AddDetailLine(page, "查询进度", "底部显示当前官网核查进度，点击状态查看任务详情与失败记录。");
+                section("说明");
+                AddDetailLine(page, "期限", "标“预计”的截止日按申请日推算；金额与缴费情况以官网为准。");
+                window.PreviewKeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Escape) window.Close(); };
+                window.Show();
             }
         }
     }

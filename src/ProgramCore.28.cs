@@ -82,6 +82,34 @@ namespace PatentRuntime
             }
 
             /// <summary>
+            /// Passes the palette to the window's native frame through DWM: dark mode (attribute
+            /// 20) for a dark background, and the caption (35), caption text (36) and border (34)
+            /// colours from the Input, Fg and Line brushes as 0x00BBGGRR values. Windows versions
+            /// without an attribute reject it and keep their default frame, so the results are not
+            /// checked. A window without a handle yet gets the call again once the handle exists.
+            /// </summary>
+            private void UpdateNativeFrame(Window window)
+            {
+                if (_colors == null) return;
+                IntPtr handle = new WindowInteropHelper(window).Handle;
+                if (handle == IntPtr.Zero)
+                {
+                    EventHandler later = null;
+                    later = delegate { window.SourceInitialized -= later; UpdateNativeFrame(window); };
+                    window.SourceInitialized += later;
+                    return;
+                }
+                int dark = _colors.Bg.Color.R < 100 ? 1 : 0;
+                int caption = ColorRef(_colors.Input.Color), text = ColorRef(_colors.Fg.Color), border = ColorRef(_colors.Line.Color);
+                DwmSetWindowAttribute(handle, 20, ref dark, sizeof(int));
+                DwmSetWindowAttribute(handle, 35, ref caption, sizeof(int));
+                DwmSetWindowAttribute(handle, 36, ref text, sizeof(int));
+                DwmSetWindowAttribute(handle, 34, ref border, sizeof(int));
+            }
+
+            private static int ColorRef(Color color) { return color.R | (color.G << 8) | (color.B << 16); }
+
+            /// <summary>
             /// Coalesces reload requests. The first call sets the flag and queues one background
             /// reload, and later calls return until that queued action runs.
             /// </summary>

@@ -106,44 +106,6 @@ namespace PatentRuntime
 
         // ---- Main window (issue 6) ----
 
-        public sealed partial class PatentWindow : Window
-        {
-            private static IEnumerable<Geometry> BrandGeometry { get { throw Unwritten("PatentWindow.BrandGeometry"); } }
-            private static ImageSource BrandDarkIcon { get { throw Unwritten("PatentWindow.BrandDarkIcon"); } }
-            private static ImageSource BrandLightIcon { get { throw Unwritten("PatentWindow.BrandLightIcon"); } }
-            private static Dictionary<string, Geometry> UiGeometries { get { throw Unwritten("PatentWindow.UiGeometries"); } }
-            private static IEnumerable<string> DefaultQuickFilters { get { throw Unwritten("PatentWindow.DefaultQuickFilters"); } }
-            public static readonly DependencyProperty ShowInlineNumberProperty = DependencyProperty.Register("ShowInlineNumber", typeof(bool), typeof(PatentWindow), new PropertyMetadata(false));
-            private FrameworkElement BuildWorkbenchCaption() { throw Unwritten("PatentWindow.BuildWorkbenchCaption"); }
-            private void InstallSharedUi() { throw Unwritten("PatentWindow.InstallSharedUi"); }
-            private static void InstallNativeFrame(Window window) { throw Unwritten("PatentWindow.InstallNativeFrame"); }
-            private void UpdateNativeFrame(Window window) { throw Unwritten("PatentWindow.UpdateNativeFrame"); }
-            private Button WorkbenchButton(string text, string role, RoutedEventHandler click) { throw Unwritten("PatentWindow.WorkbenchButton"); }
-            private void MakeWorkbenchRole(Button button, string role) { throw Unwritten("PatentWindow.MakeWorkbenchRole"); }
-            private Button MenuButton(string text, Action<ContextMenu> build) { throw Unwritten("PatentWindow.MenuButton"); }
-            private Button NavButton(string label, string pathData, Action action) { throw Unwritten("PatentWindow.NavButton"); }
-            private Window AuxiliaryWindow(string title, double width, double height) { throw Unwritten("PatentWindow.AuxiliaryWindow"); }
-            private static FrameworkElement CopyText(string text) { throw Unwritten("PatentWindow.CopyText"); }
-            private void ShowHelp() { throw Unwritten("PatentWindow.ShowHelp"); }
-            private void ConfigureSearchDelay() { throw Unwritten("PatentWindow.ConfigureSearchDelay"); }
-            private void QueueSearchRefresh() { throw Unwritten("PatentWindow.QueueSearchRefresh"); }
-            private void RefreshFilteredRows() { throw Unwritten("PatentWindow.RefreshFilteredRows"); }
-            private void RenderStats() { throw Unwritten("PatentWindow.RenderStats"); }
-            private void UpdateFilterSummary() { throw Unwritten("PatentWindow.UpdateFilterSummary"); }
-            private void UpdateFilterOverflow() { throw Unwritten("PatentWindow.UpdateFilterOverflow"); }
-            private void RenderQuickShortcuts() { throw Unwritten("PatentWindow.RenderQuickShortcuts"); }
-            private void ShowDeadlineEditor() { throw Unwritten("PatentWindow.ShowDeadlineEditor"); }
-            private void RestoreQuickFilterOrder(List<string> order) { throw Unwritten("PatentWindow.RestoreQuickFilterOrder"); }
-            private void ClearLedgerFilters() { throw Unwritten("PatentWindow.ClearLedgerFilters"); }
-            private void ShowAdvancedFilters(Button anchor) { throw Unwritten("PatentWindow.ShowAdvancedFilters"); }
-            private void ExportFilteredLedger() { throw Unwritten("PatentWindow.ExportFilteredLedger"); }
-            private void UpdateInlineNumber() { throw Unwritten("PatentWindow.UpdateInlineNumber"); }
-            private void CheckDiagnosticWarning() { throw Unwritten("PatentWindow.CheckDiagnosticWarning"); }
-            private void RenderDetail() { throw Unwritten("PatentWindow.RenderDetail"); }
-            private FrameworkElement BuildDetailTabs(PatentRecord record, bool full) { throw Unwritten("PatentWindow.BuildDetailTabs"); }
-            private static string DaysDescription(int? days) { throw Unwritten("PatentWindow.DaysDescription"); }
-        }
-
 
 
 

@@ -251,6 +251,90 @@ namespace PatentRuntime
                 }
 
                 /// <summary>
+                /// Reapplies every filter: RenderRows refreshes the view, then the stats, the
+                /// filter summary and the drawer. A pending search refresh is dropped, since this
+                /// pass already covers it.
+                /// </summary>
+                private void RefreshFilteredRows() {
+                    _searchDelay.Stop();
+                    RenderRows();
+                }
+
+                /// <summary>
+                /// Refreshes everything that shows the current filters: the chip bar, the
+                /// highlighted day shortcut and caption stat, the shown-of-total count beside the
+                /// view menu, and the clear button, which is enabled only while some condition is
+                /// active.
+                /// </summary>
+                private void UpdateFilterSummary() {
+                    RenderFilterTokens();
+                    bool filtered = _quickFilter != "全部" || !string.IsNullOrWhiteSpace(_search.Text) || _columnFilters.Count > 0
+                        || new[] { _typeFilter, _ownerFilter, _paymentFilter }.Any(box => box.SelectedIndex > 0);
+                    foreach (KeyValuePair<string, Button> pair in _quickFilters) MakeWorkbenchRole(pair.Value, pair.Key == _quickFilter ? "nav-selected" : "ghost");
+                    // 全部 is the unfiltered state, so the 总数 stat is never drawn as selected.
+                    foreach (KeyValuePair<string, Button> pair in _statFilters) MakeWorkbenchRole(pair.Value, pair.Key == _quickFilter && _quickFilter != "全部" ? "nav-selected" : "ghost");
+                    // The view's Count is the number of rows left after filtering.
+                    int shown = _rowView == null ? 0 : _rowView.Count;
+                    _filterSummary.Text = filtered ? "显示 " + shown + " / " + _rows.Count + " 件" : "共 " + _rows.Count + " 件";
+                    _filterSummary.ToolTip = _filterSummary.Text;
+                    if (_clearFilters != null) _clearFilters.IsEnabled = filtered;
+                    UpdateFilterOverflow();
+                }
+
+                /// <summary>
+                /// On a narrow window the shown-of-total count beside the view menu goes first and
+                /// the caption stats next, so the shortcut strip, the view and clear buttons and
+                /// the window buttons keep their room. Before the first layout the requested Width
+                /// stands in for ActualWidth.
+                /// </summary>
+                private void UpdateFilterOverflow() {
+                    double width = ActualWidth > 0 ? ActualWidth : Width;
+                    _filterSummary.Visibility = width < 1180 || _filterSummary.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
+                    if (_headerStats != null) _headerStats.Visibility = width < 1000 ? Visibility.Collapsed : Visibility.Visible;
+                }
+
+                /// <summary>
+                /// Resets the search, the quick filter, every column filter and the three combos in
+                /// one pass. _loadingFilters keeps the search box and the combos from starting
+                /// their own refresh, so RefreshFilteredRows runs once at the end.
+                /// </summary>
+                private void ClearLedgerFilters() {
+                    _loadingFilters = true;
+                    try {
+                        _search.Clear();
+                        _quickFilter = "全部";
+                        _columnFilters.Clear();
+                        foreach (ComboBox box in new[] { _typeFilter, _ownerFilter, _paymentFilter })
+                            if (box.Items.Count > 0) box.SelectedIndex = 0;
+                    } finally {
+                        _loadingFilters = false;
+                    }
+                    RefreshFilteredRows();
+                }
+
+                /// <summary>
+                /// Opens the 更多筛选 menu under its button: every status quick filter, with the
+                /// current one marked, then the switch for the type, owner and payment combo row
+                /// and the day shortcut editor.
+                /// </summary>
+                private void ShowAdvancedFilters(Button anchor) {
+                    var menu = new ContextMenu { Resources = Resources, PlacementTarget = anchor, Placement = PlacementMode.Bottom };
+                    menu.SetResourceReference(Control.BackgroundProperty, "Input");
+                    menu.SetResourceReference(Control.ForegroundProperty, "Fg");
+                    foreach (string item in new[] { "全部", "待缴", "已逾期", "滞纳金", "待核实", "本期已缴", "不再续费", "已归档" }) {
+                        string key = item;
+                        AddMenu(menu, "筛选：" + key + (key == _quickFilter ? "（当前）" : ""), () => SetQuickFilter(key));
+                    }
+                    menu.Items.Add(new Separator());
+                    bool extraShown = _extraFilters.Visibility == Visibility.Visible;
+                    AddMenu(menu, extraShown ? "隐藏类型 / 权利人 / 缴费状态筛选" : "按类型 / 权利人 / 缴费状态筛选", () => {
+                        _extraFilters.Visibility = extraShown ? Visibility.Collapsed : Visibility.Visible;
+                    });
+                    AddMenu(menu, "添加天数按钮…", ShowDeadlineEditor);
+                    menu.IsOpen = true;
+                }
+
+                /// <summary>
                 /// Switches to a party-focused layout with no frozen columns. Only the eight listed
                 /// columns stay visible, placed in this order with the widths at the same index in
                 /// the widths array.
@@ -455,6 +539,58 @@ namespace PatentRuntime
                         grid.Children.Add(stat);
                     }
                     return grid;
+                }
+
+                /// <summary>
+                /// Fills the caption stats, in BuildCaptionMetrics order, from every row whatever
+                /// the current filters. The counts use the MatchesQuick rule of the filter each
+                /// stat opens; 年费 sums the known annual fees of the payable rows and 滞纳金 the known
+                /// penalties, and the 年费 tooltip counts the payable rows whose fee is unknown.
+                /// </summary>
+                private void RenderStats() {
+                    if (_statValues.Count < 6) return;
+                    var payable = _rows.Where(r => MatchesQuick(r, "待缴")).ToList();
+                    _statValues[0].Text = _rows.Count.ToString();
+                    _statValues[1].Text = _rows.Count(r => MatchesQuick(r, "30天内")).ToString();
+                    _statValues[2].Text = _rows.Count(r => MatchesQuick(r, "已逾期")).ToString();
+                    _statValues[3].Text = _rows.Count(r => MatchesQuick(r, "待核实")).ToString();
+                    _statValues[4].Text = Money(payable.Sum(r => r.Billing.Annual));
+                    _statValues[5].Text = Money(_rows.Where(r => MatchesQuick(r, "滞纳金")).Sum(r => r.Billing.Penalty));
+                    Button annual;
+                    if (_statFilters.TryGetValue("待缴", out annual))
+                        annual.ToolTip = "年费 · 待缴 " + payable.Count + " 件，其中 " + payable.Count(r => !r.Billing.Annual.HasValue) + " 件金额待核实 · 全台账口径，点击筛选";
+                }
+
+                /// <summary>
+                /// A modeless window owned by the panel. It shares the panel's resource
+                /// dictionary, so resource references and the implicit styles follow ApplyTheme;
+                /// it takes the current colours, font and icon, the compact child chrome and the
+                /// native frame colours. Its height is capped to the work area. Callers set
+                /// Content and call Show.
+                /// </summary>
+                private Window AuxiliaryWindow(string title, double width, double height) {
+                    var window = new Window {
+                        Title = title,
+                        Width = width,
+                        Height = Math.Min(height, SystemParameters.WorkArea.Height - 40),
+                        MinWidth = Math.Min(width, 420),
+                        MinHeight = Math.Min(height, 320),
+                        Owner = this,
+                        WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                        ShowInTaskbar = false,
+                        FontFamily = FontFamily,
+                        FontSize = FontSize,
+                        Icon = Icon,
+                        UseLayoutRounding = true,
+                        Resources = Resources
+                    };
+                    if (_colors != null) {
+                        window.Background = _colors.Bg;
+                        window.Foreground = _colors.Fg;
+                    }
+                    InstallCompactChildChrome(window);
+                    UpdateNativeFrame(window);
+                    return window;
                 }
 
                 /// <summary>
