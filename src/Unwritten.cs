@@ -104,11 +104,6 @@ namespace PatentRuntime
 
 
 
-        // ---- Main window (issue 6) ----
-
-
-
-
         // ---- Settings centre and login accounts (issues 5 and 7) ----
 
         public sealed partial class OfficialLoginSettings
