@@ -139,6 +139,15 @@ namespace PatentRuntime {
                 return stateStore.Load().Job;
             }
 
+            /// <summary>
+            /// Running reports this coordinator's own run, so a window can wait for its queries to
+            /// end; Job is the stored job as it is now.
+            /// </summary>
+            public OfficialQuerySnapshot LoadSnapshot() {
+                bool active; lock (gate) active = running;
+                return new OfficialQuerySnapshot { Running = active, Job = stateStore.Load().Job };
+            }
+
             internal static bool BackgroundRetryable(string code, bool loginEnabled, bool hasDeadline) {
                 // A busy bridge is always retryable. Rate or account-pool limits are retryable
                 // only when a deadline is known. Browser, target page and slider failures are

@@ -195,6 +195,15 @@ namespace PatentRuntime
                 try { return await CallCoreAsync(factory, session, background, timeout, scope, cancel, query, allowTargetRecovery, allowConnectionBootstrap, persistSession, isolatedScript, turn).ConfigureAwait(false); }
                 finally { if (turn != null) turn.Dispose(); }
             }
+            /// <summary>
+            /// A page call on the main channel: not a query, no target recovery or connection
+            /// bootstrap, and an environment learned from the reply is saved with the session.
+            /// </summary>
+            public Task<OfficialBrowserReply> CallAsync(Func<string> factory, OfficialBrowserSession session, bool background, int timeout,
+                OfficialRequestContext scope, CancellationToken cancel)
+            {
+                return CallAsync(factory, session, background, timeout, scope, cancel, false);
+            }
             async Task<OfficialBrowserReply> CallCoreAsync(Func<string> factory, OfficialBrowserSession session, bool background, int timeout,
                 OfficialRequestContext scope, CancellationToken cancel, bool query, bool allowTargetRecovery, bool allowConnectionBootstrap, bool persistSession, bool isolatedScript, OfficialV1BrowserTurn turn)
             {

@@ -24,12 +24,13 @@ namespace PatentRuntime
                 /// ConfigureAwait(false) lets the rest of the method run without returning to the
                 /// WPF UI context.
                 /// </summary>
-                private async System.Threading.Tasks.Task<OfficialBrowserReply> TargetReadinessAsync(OfficialBrowserSession session, OfficialRequestContext scope, System.Threading.CancellationToken cancel)
+                private async System.Threading.Tasks.Task<OfficialBrowserReply> TargetReadinessAsync(OfficialBrowserSession session, OfficialRequestContext scope, System.Threading.CancellationToken cancel, string operation = "target_readiness", OfficialLoginCredential credential = null)
                 {
                     // Every token is replaced before sending, so the text reaches the tab as valid
-                    // JavaScript. The operation token becomes 'target_readiness'. The
-                    // account-type, account and password tokens become JSON string literals that
-                    // this branch never reads, because it returns before they are declared. The
+                    // JavaScript. The operation token becomes 'target_readiness' unless PageAsync
+                    // names another operation. The account-type, account and password tokens
+                    // become JSON string literals, empty without a credential; the readiness
+                    // branch never reads them, because it returns before they are declared. The
                     // protocol and host check runs first, so a plain-http page or one outside the
                     // portal's domain returns wrong_page with no pageKind or documentComplete. For
                     // example, a tab on the query host at /detail/index while readyState is
@@ -134,7 +135,7 @@ namespace PatentRuntime
   try { submit.click(); } catch (_) { return { state: 'login_submission_unknown', requestSent: true }; }
   return { state: 'login_submitted', accountTypeSelected: true, formFilled: true, submitted: true, requestSent: true };
 })();
-".Replace("__PM_LOGIN_OPERATION__", "target_readiness").Replace("__PM_ACCOUNT_TYPE_JSON__", "\"\"").Replace("__PM_ACCOUNT_JSON__", "\"\"").Replace("__PM_PASSWORD_JSON__", "\"\""), session, false, 2000, scope, cancel).ConfigureAwait(false);
+".Replace("__PM_LOGIN_OPERATION__", operation).Replace("__PM_ACCOUNT_TYPE_JSON__", Quote(credential == null ? "" : credential.AccountType)).Replace("__PM_ACCOUNT_JSON__", Quote(credential == null ? "" : credential.Account)).Replace("__PM_PASSWORD_JSON__", Quote(credential == null ? "" : credential.Password)), session, false, 2000, scope, cancel).ConfigureAwait(false);
                     // Runs for every reply CallAsync returns, whatever its state, including
                     // wrong_page and still-loading pages. If CallAsync throws or is cancelled,
                     // this line and the return are skipped, so no diagnostic is recorded for that
@@ -145,6 +146,15 @@ namespace PatentRuntime
                     // is left to the caller, which should read state, pageKind and
                     // documentComplete together.
                     return reply;
+                }
+                /// <summary>
+                /// Runs the login page script on the bound tab with one of its operations:
+                /// "inspect" (any name other than the ones below) observes the page, "select_type"
+                /// picks the credential's account type and "submit" fills and submits the form.
+                /// </summary>
+                public System.Threading.Tasks.Task<OfficialBrowserReply> PageAsync(string operation, OfficialLoginCredential credential, OfficialRequestContext scope, System.Threading.CancellationToken cancel)
+                {
+                    return TargetReadinessAsync(scope.BrowserSession, scope, cancel, operation, credential);
                 }
             }
     }

@@ -24,6 +24,22 @@ namespace PatentRuntime
         public sealed partial class OfficialBrowserTransport
         {
             /// <summary>
+            /// Finds the list page a query is sent from. An explicit authentication recheck or
+            /// login retry with a bound tab first rediscovers it across the verified environment;
+            /// every other request reads the bound tab, or discovers one list page when nothing is
+            /// bound. Either way the page must be the query list.
+            /// </summary>
+            public Task<string> ResolveQueryTargetAsync(OfficialRequestContext scope, CancellationToken cancel)
+            {
+                OfficialBrowserSession session = scope.BrowserSession;
+                if ((scope.RecheckAuthenticationOnly || scope.ExplicitLoginRetry) && session != null && session.EnvironmentKnown && session.TabId > 0)
+                {
+                    scope.TargetDiagnostic("target_rebind_started", "rebind", null, "managed_resolution");
+                    return TargetAsync("rebind", scope, cancel, true);
+                }
+                return TargetAsync("locate", scope, cancel, true);
+            }
+            /// <summary>
             /// Returns a state string: target_selected when a ready target was chosen, otherwise a
             /// failure or wait state. operation stays fixed for the guards and the final checks,
             /// while each loop pass may inject a different script mode. requireQueryList makes a

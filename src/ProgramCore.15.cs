@@ -349,9 +349,9 @@ namespace PatentRuntime {
             }
 
             /// <summary>
-            /// Runs on a child coordinator, and its account comes from
-            /// parent.stateStore.CredentialAccountId(), compared without regard to case. Sessions
-            /// and items are matched on that id.
+            /// Runs on a child coordinator, and its account is the lane's own laneAccountId,
+            /// compared without regard to case. Sessions and items are matched on that id; a lane
+            /// takes pending items that no account has claimed yet or that it claimed itself.
             /// </summary>
             private async Task RunLaneAsync(string jobId) {
                 try {
@@ -361,7 +361,7 @@ namespace PatentRuntime {
                         throw new InvalidOperationException("并行任务已变化。");
                     if (current.Job.Status != "running") return;
                     var mine = current.Job.AccountSessions.First(s => s.AccountId.Equals(
-                        parent.stateStore.CredentialAccountId(), StringComparison.OrdinalIgnoreCase));
+                        laneAccountId, StringComparison.OrdinalIgnoreCase));
                     // A blocked lane exits unless a recovery time is set and fewer than two
                     // attempts were used; otherwise it waits, then retries its recovery item.
                     if (!string.IsNullOrEmpty(mine.QueryBlockReason)) {
@@ -374,16 +374,16 @@ namespace PatentRuntime {
                         // RecoveryAttempts is 2, so a further block ends the lane.
                         var recoveredState = UpdateState(state => {
                             var session = state.Job.AccountSessions.First(s => s.AccountId
-                                .Equals(parent.stateStore.CredentialAccountId(), StringComparison.OrdinalIgnoreCase));
+                                .Equals(laneAccountId, StringComparison.OrdinalIgnoreCase));
                             var item = state.Job.Items.FirstOrDefault(i => i.ApplicationNumber
-                                == session.RecoveryItemNumber && i.AccountId.Equals(
-                                    parent.stateStore.CredentialAccountId(), StringComparison.OrdinalIgnoreCase));
+                                == session.RecoveryItemNumber && string.Equals(i.AccountId,
+                                    laneAccountId, StringComparison.OrdinalIgnoreCase));
                             if (item == null || session.RecoveryNotBeforeUtc == null) return;
                             session.RecoveryAttempts++;
                             session.RecoveryNotBeforeUtc = DateTime.UtcNow.AddMinutes(
                                 SafeDouble(() => state.Settings.LoginWaitMinutes, 30));
                             session.Session = null; item.Status = "pending"; item.ResultCode = "";
-                            item.ListItem = null; item.FinishedAtUtc = null; session.QueryBlockReason = "";
+                            item.RetryNotBeforeUtc = null; item.FinishedAtUtc = null; session.QueryBlockReason = "";
                             recovered = true;
                         }, false);
                         if (recovered) {
@@ -394,10 +394,10 @@ namespace PatentRuntime {
                         // Loops back to re-read state whether or not the recovery applied.
                         continue;
                     }
-                    // Only pending items assigned to this lane's account are taken.
+                    // Only pending items unclaimed or assigned to this lane's account are taken.
                     var next = current.Job.Items.FirstOrDefault(item => item.Status == "pending"
-                        && item.AccountId.Equals(parent.stateStore.CredentialAccountId(),
-                            StringComparison.OrdinalIgnoreCase));
+                        && (string.IsNullOrEmpty(item.AccountId) || string.Equals(item.AccountId, laneAccountId,
+                            StringComparison.OrdinalIgnoreCase)));
                     if (next == null) return;
                     if (ShouldSkipChangedItem(current.Job, next)) continue;
                     // The item retry time, recheck time, background resume time and global rate
@@ -420,6 +420,9 @@ namespace PatentRuntime {
                         await WaitWithControlAsync(current.RateLimitUntilUtc.Value).ConfigureAwait(false);
                         continue;
                     }
+                    // A completed batch pauses every lane for the batch pause.
+                    var allowedAt = NextAllowedAtUtc(current) ?? DateTime.MinValue;
+                    if (DateTime.UtcNow < allowedAt) { await WaitWithControlAsync(allowedAt).ConfigureAwait(false); continue; }
                     string claimedNumber = null;
                     // The claim repeats the checks and picks the target again inside the update,
                     // so the claimed item can differ from the one read above.
@@ -427,12 +430,18 @@ namespace PatentRuntime {
                         if (pauseRequested || cancelRequested || state.Job == null || state.Job.Id != jobId
                             || state.Job.Status != "running") return;
                         var session = state.Job.AccountSessions.First(s => s.AccountId.Equals(
-                            parent.stateStore.CredentialAccountId(), StringComparison.OrdinalIgnoreCase));
+                            laneAccountId, StringComparison.OrdinalIgnoreCase));
                         if (!string.IsNullOrEmpty(session.QueryBlockReason)) return;
                         var target = state.Job.Items.FirstOrDefault(item => item.Status == "pending"
-                            && item.AccountId.Equals(parent.stateStore.CredentialAccountId(),
-                                StringComparison.OrdinalIgnoreCase));
+                            && (string.IsNullOrEmpty(item.AccountId) || string.Equals(item.AccountId, laneAccountId,
+                                StringComparison.OrdinalIgnoreCase)));
                         if (target == null) return;
+                        // The item belongs to the claiming lane from now on. A new batch starts
+                        // once the previous one is complete and nothing is in flight.
+                        target.AccountId = laneAccountId;
+                        if (state.Job.ParallelBatchClaimed >= state.Job.SettingsSnapshot.BatchSize
+                            && !state.Job.Items.Any(item => item.Status == "in_flight")) state.Job.ParallelBatchClaimed = 0;
+                        state.Job.ParallelBatchClaimed++;
                         target.Status = "in_flight";
                         target.AttemptStartedAtUtc = DateTime.UtcNow;
                         state.Job.UpdatedAtUtc = DateTime.UtcNow;
@@ -454,7 +463,7 @@ namespace PatentRuntime {
                     // recovery time is handled at the top of the next pass.
                     var afterAttempt = UpdateState(state => {
                         var session = state.Job.AccountSessions.First(s => s.AccountId.Equals(
-                            parent.stateStore.CredentialAccountId(), StringComparison.OrdinalIgnoreCase));
+                            laneAccountId, StringComparison.OrdinalIgnoreCase));
                         if (!string.IsNullOrEmpty(session.QueryBlockReason)
                             && !session.RecoveryNotBeforeUtc.HasValue) suspended = true;
                     }, false);

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Diagnostics.Eventing;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace PatentRuntime
 {
@@ -66,6 +69,185 @@ namespace PatentRuntime
                     Publish(current);
                 }
                 return scheduled;
+            }
+
+            /// <summary>
+            /// Runs one claimed item from start to end, and is the one place queryAsync is called.
+            /// The request context is bound to the item's account (the lane's own account, or the
+            /// job's account in a single queue) and gets the item's completed stages and browser
+            /// binding; both stay saved with the job while the query runs. A transient failure is
+            /// asked again once per stage when MaxServerRetries allows. A success reaches the
+            /// ledger through OfficialFeeSync.Apply and a failure is recorded on the patent. A
+            /// request whose fate is unknown leaves the item unknown, never retried on its own, and
+            /// a pause or cancellation before anything was sent puts the item back to pending. In
+            /// a parallel lane, a failure of the account's own connection or login suspends the
+            /// lane instead of blocking the job.
+            /// </summary>
+            private async Task QueryOneAsync(string jobId, string number, OfficialQuerySettings settings)
+            {
+                OfficialQueryState start = stateStore.Load();
+                OfficialQueryJob job = start.Job;
+                OfficialQueryItem item = FindInFlight(start, jobId, number);
+                int? intervalSeconds = SecondsSince(start.LastRequestFinishedAtUtc);
+                OfficialRequestContext scope = new OfficialRequestContext(jobId, number, job.Force, httpScheduler, diagnostics,
+                    stage => currentStage = stage ?? "", () => pauseRequested || cancelRequested);
+                // A requeued authentication failure either only rechecks the session or, when the
+                // user asked for a new login, logs in before its first request.
+                scope.RecheckAuthenticationOnly = item.AuthenticationRetryOnly;
+                scope.ExplicitLoginRetry = !item.AuthenticationRetryOnly && OfficialLoginStates.IsAuthentication(item.AuthenticationTrigger);
+                if (scope.RecheckAuthenticationOnly || scope.ExplicitLoginRetry) scope.AuthTrigger = item.AuthenticationTrigger ?? "";
+                scope.CompletedStages = new List<string>(item.CompletedStages ?? new List<string>());
+                foreach (string id in item.AttemptedAccountIds ?? new List<string>()) scope.AttemptedAccountIds.Add(id);
+                lock (gate) { requestScope = scope; currentStage = ""; }
+                OfficialAccountRouter router = new OfficialAccountRouter(stateStore);
+                try { router.Bind(scope, settings, laneAccountId ?? (string.IsNullOrEmpty(job.AccountId) ? stateStore.CredentialAccountId() : job.AccountId), laneAccountId != null); }
+                catch (InvalidDataException error)
+                {
+                    RecordItemException(error);
+                    try { store.RecordQueryFailure(number, "account_configuration_invalid"); } catch (Exception failed) { RecordItemException(failed); }
+                    CompleteItem(jobId, number, "failed", "account_configuration_invalid", true, null);
+                    return;
+                }
+                // A lane keeps its binding on its own session, a single queue on the job as long as
+                // the job's account is the bound one. A binding for another browser or environment
+                // than the account's current one is dropped, so the target is found again.
+                OfficialAccountSession laneSession = laneAccountId == null ? null : job.AccountSessions.FirstOrDefault(s => s.AccountId == laneAccountId);
+                OfficialBrowserSession binding = laneAccountId != null ? (laneSession == null ? null : laneSession.Session)
+                    : string.IsNullOrEmpty(job.AccountId) || job.AccountId == scope.AccountId ? job.BrowserSession : null;
+                if (binding != null && (OfficialManagedBrowser.NormalizeBrowser(binding.Browser) != scope.Browser
+                    || scope.AccountEnvironment.Length > 0 && binding.EnvironmentKnown && binding.Environment != scope.AccountEnvironment)) binding = null;
+                scope.BrowserSession = binding;
+                scope.SessionSaved = session => UpdateState(state => {
+                    if (state.Job == null || state.Job.Id != jobId) return;
+                    if (laneAccountId == null) { state.Job.BrowserSession = session; return; }
+                    OfficialAccountSession own = state.Job.AccountSessions.FirstOrDefault(s => s.AccountId == laneAccountId);
+                    if (own != null) own.Session = session;
+                }, false);
+                scope.StageSaved = stage => UpdateState(state => {
+                    OfficialQueryItem own = state.Job == null || state.Job.Id != jobId ? null : state.Job.Items.FirstOrDefault(i => i.ApplicationNumber == number);
+                    if (own != null && !own.CompletedStages.Contains(stage)) own.CompletedStages.Add(stage);
+                }, false);
+                settings.RequestContext = scope;
+                CancellationTokenSource request = new CancellationTokenSource();
+                lock (gate) activeRequest = request;
+                if (cancelRequested) request.Cancel();
+                CnipaFeeQueryResult result = null; Exception failure = null;
+                try
+                {
+                    while (true)
+                    {
+                        result = await queryAsync(number, settings, request.Token).ConfigureAwait(false);
+                        string retryStage = string.IsNullOrEmpty(scope.QueryStage) ? "fee" : scope.QueryStage;
+                        if (!CanRetryTransient(result) || scope.ServerRetry >= settings.MaxServerRetries || item.TransientRetriedStages.Contains(retryStage)) break;
+                        // The stage is marked before the second request, so a crash or pause in
+                        // between cannot earn it a third one.
+                        item.TransientRetriedStages.Add(retryStage);
+                        scope.ServerRetry++; scope.ServerRetryStage = retryStage;
+                        scope.TransientRetryReason = result.Success ? "missing_information" : IsRequestTimeout(result) ? "timeout"
+                            : result.HttpStatusCode == 404 ? "http_404" : result.HttpStatusCode >= 500 ? "server_5xx" : "network_error";
+                        UpdateState(state => {
+                            OfficialQueryItem own = FindInFlight(state, jobId, number);
+                            if (!own.TransientRetriedStages.Contains(retryStage)) own.TransientRetriedStages.Add(retryStage);
+                        }, false);
+                        RecordDiagnostic(result, intervalSeconds, "failure", "retry_once", retryStage);
+                    }
+                }
+                catch (Exception error) { failure = error; RecordItemException(error); }
+                finally { lock (gate) { if (activeRequest == request) activeRequest = null; } request.Dispose(); }
+                string stageName = string.IsNullOrEmpty(scope.QueryStage) ? "session" : scope.QueryStage;
+                // Nothing reached the service: the item waits for the next run, unclaimed.
+                if (!scope.UnknownTransport && (failure is OperationCanceledException || result != null && !result.AmbiguousRequest
+                    && (result.DeferredForPause || result.FailureKind == CnipaQueryFailureKind.Cancelled)))
+                {
+                    OfficialQueryState back = UpdateState(state => {
+                        OfficialQueryItem own = FindInFlight(state, jobId, number);
+                        own.Status = "pending"; own.AccountId = ""; state.Job.UpdatedAtUtc = DateTime.UtcNow;
+                    }, false);
+                    RecordItem(back.Job, back.Job.Items.First(i => i.ApplicationNumber == number), "item_finished");
+                    Publish(back);
+                    return;
+                }
+                // Every outcome below records the account that answered and the accounts tried.
+                Func<Action<OfficialQueryState, OfficialQueryItem>, OfficialQueryState> settle = change => UpdateState(state => {
+                    OfficialQueryItem own = FindInFlight(state, jobId, number);
+                    own.AccountId = scope.AccountId;
+                    own.AttemptedAccountIds = scope.AttemptedAccountIds.ToList();
+                    own.AccountSwitchUsed |= own.AttemptedAccountIds.Count > 1;
+                    change(state, own);
+                }, false);
+                if (result == null)
+                {
+                    settle((state, own) => { });
+                    try { store.RecordQueryFailure(number, "unknown"); } catch (Exception error) { RecordItemException(error); }
+                    CompleteItem(jobId, number, scope.UnknownTransport ? "unknown" : "failed", "unknown", true, null);
+                    return;
+                }
+                bool uncertain = result.AmbiguousRequest || scope.UnknownTransport;
+                if (result.Success && !uncertain)
+                {
+                    string status = "succeeded", code = "ok", action = result.CacheOnly ? "cached" : "saved"; bool blocked = false;
+                    if (!result.CacheOnly)
+                    {
+                        try
+                        {
+                            OfficialFeeSyncResult sync = OfficialFeeSync.Apply(store, result);
+                            if (!sync.Applied) { status = "failed"; code = "schema_changed"; action = "failed_to_save"; blocked = true; store.RecordQueryFailure(number, code); }
+                            else if (!sync.Mapping.Complete) { status = "failed"; code = "partial_response"; }
+                        }
+                        catch (Exception error) { RecordItemException(error); status = "unknown"; code = "ledger_write_unknown"; action = "failed_to_save"; blocked = true; }
+                    }
+                    // Fees were saved, but the basic or search view failed.
+                    if (status == "succeeded" && result.PartialInformation) { status = "unknown"; code = "partial_information"; }
+                    settle((state, own) => own.AutoRecheckEligible = code == "partial_response" && !own.AutoRecheckUsed);
+                    RecordDiagnostic(result, intervalSeconds, status == "succeeded" ? "success" : "failure", action, stageName);
+                    CompleteItem(jobId, number, status, code, blocked, null);
+                    return;
+                }
+                string failureCode = result.Success ? "unknown" : QueryFailureCode(result);
+                bool blocking = IsBlockingFailure(result, failureCode, settings);
+                DateTime now = DateTime.UtcNow;
+                DateTime? until = failureCode == "rate_limited" ? now.AddSeconds(Math.Max(60, Math.Min(86400, result.RetryAfterSeconds ?? 60))) : (DateTime?)null;
+                // Failover wanted another account for this limit but none was free.
+                if (router.PoolLimitedUntilUtc.HasValue && new[] { "rate_limited", "permission_denied", "http_412", "service_412" }.Contains(failureCode))
+                { failureCode = "account_pool_limited"; until = router.PoolLimitedUntilUtc; blocking = true; }
+                string laneReason = null; bool suspend = false, requeue = false;
+                if (laneAccountId != null)
+                {
+                    if (CanSuspendAccountConnection(result, scope)) { laneReason = failureCode; suspend = true; }
+                    else if (ShouldIsolateAccountFailure(failureCode, blocking)) { laneReason = failureCode; requeue = CanRetryAccountFailure(result, scope); }
+                    if (laneReason != null) blocking = false;
+                }
+                try { store.RecordQueryFailure(number, failureCode); } catch (Exception error) { RecordItemException(error); }
+                double recoveryMinutes = SafeDouble(() => settings.LoginWaitMinutes, 30);
+                OfficialQueryState settled = settle((state, own) => {
+                    own.AutoRecheckEligible = !uncertain && !requeue && IsRecoverableFailure(failureCode) && !own.AutoRecheckUsed;
+                    own.RetryNotBeforeUtc = result.RetryAfterSeconds.HasValue ? now.AddSeconds(Math.Max(0, Math.Min(86400, result.RetryAfterSeconds.Value))) : (DateTime?)null;
+                    // An account-local failure before anything was sent goes back to the queue for
+                    // another lane.
+                    if (requeue) { own.Status = "pending"; own.ResultCode = failureCode; own.AccountId = ""; }
+                    OfficialAccountSession lane = laneReason == null ? null : state.Job.AccountSessions.FirstOrDefault(s => s.AccountId == laneAccountId);
+                    if (lane == null) return;
+                    lane.QueryBlockReason = laneReason;
+                    if (suspend) { lane.RecoveryNotBeforeUtc = now.AddMinutes(recoveryMinutes); lane.RecoveryItemNumber = number; }
+                });
+                RecordDiagnostic(result, intervalSeconds, "failure", uncertain ? "manual_review" : requeue ? "retry_once" : failureCode == "rate_limited" ? "retry_after" : blocking ? "stopped" : "preserved", stageName);
+                if (requeue)
+                {
+                    RecordItem(settled.Job, settled.Job.Items.First(i => i.ApplicationNumber == number), "item_finished");
+                    Publish(settled);
+                    return;
+                }
+                CompleteItem(jobId, number, uncertain ? "unknown" : "failed", failureCode, blocking, until);
+            }
+
+            /// <summary>
+            /// The value read, or the fallback when reading throws or gives a value that is not a
+            /// finite, non-negative number.
+            /// </summary>
+            private static double SafeDouble(Func<double> read, double fallback)
+            {
+                try { double value = read(); return double.IsNaN(value) || double.IsInfinity(value) || value < 0 ? fallback : value; }
+                catch { return fallback; }
             }
 
             private static int? SecondsSince(DateTime? prior)

@@ -295,6 +295,11 @@ namespace PatentRuntime
             public int MaxServerRetries { get; set; }
             public int TransientFailurePauseMinutes { get; set; }
             public bool ContinueOnTransientFailure { get; set; }
+            /// <summary>
+            /// How long a parallel lane whose browser connection failed waits before it retries its
+            /// item, and the wait between such retries.
+            /// </summary>
+            public double LoginWaitMinutes { get; set; }
             [XmlIgnore]
             public OfficialRequestContext RequestContext { get; set; }
             public OfficialQuerySettings()
@@ -320,6 +325,7 @@ namespace PatentRuntime
                 MaxServerRetries = 1;
                 TransientFailurePauseMinutes = 60;
                 ContinueOnTransientFailure = true;
+                LoginWaitMinutes = 30;
             }
             /// <summary>
             /// MemberwiseClone is shallow. ParallelAccountIds is copied into a new list so that
@@ -359,6 +365,7 @@ namespace PatentRuntime
                     BatchSize < 1 || BatchSize > 1000 || BatchPauseSeconds < 0 || BatchPauseSeconds > 3600 ||
                     RequestTimeoutSeconds < 5 || RequestTimeoutSeconds > 120 || MaxServerRetries < 0 || MaxServerRetries > 1 ||
                     TransientFailurePauseMinutes < 0 || TransientFailurePauseMinutes > 1440) throw new InvalidDataException("官网查询设置超出允许范围，原设置未改写。");
+                if (double.IsNaN(LoginWaitMinutes) || LoginWaitMinutes < 1 || LoginWaitMinutes > 1440) throw new InvalidDataException("官网查询设置超出允许范围，原设置未改写。");
             }
         }
 

@@ -437,6 +437,18 @@ namespace PatentRuntime
                 }
             }
             /// <summary>
+            /// The account whose saved login a single-account queue uses: the stored default
+            /// account when it names an enabled profile, otherwise the first enabled profile, and
+            /// "legacy" when none is enabled.
+            /// </summary>
+            public string CredentialAccountId()
+            {
+                OfficialQueryState state = Load();
+                List<OfficialAccountProfile> enabled = OfficialAccountProfile.List(state).Where(p => p.Enabled).ToList();
+                OfficialAccountProfile chosen = enabled.FirstOrDefault(p => p.Id == state.Settings.DefaultAccountId) ?? enabled.FirstOrDefault();
+                return chosen == null ? "legacy" : chosen.Id;
+            }
+            /// <summary>
             /// Read-modify-write under the lock. If mutate or Validate throws, the file stays as it
             /// was. SettleTiming and ContinueTiming use the same timestamp, and the backup mark is
             /// set only when the query signature actually changed.

@@ -210,6 +210,7 @@ namespace PatentRuntime
                 e.DurationMilliseconds = Range(s.DurationMilliseconds, 10 * 60 * 1000);
                 e.IntervalMilliseconds = Range(s.IntervalMilliseconds, 24 * 60 * 60 * 1000);
                 e.Retried = s.Retried;
+                e.Mode = Pick(s.Mode, "retry", "manual", "");
                 e.RetryReason = Pick(s.RetryReason, "token_changed", "login_recovered", "authentication_retry", "server_5xx", "network_error", "timeout", "http_404", "missing_information", "none", "");
                 // RetryAfterSeconds drops only negatives.
                 e.CacheUsed = s.CacheUsed; e.RequestSent = s.RequestSent; e.TransportUncertain = s.TransportUncertain; e.RetryAfterSeconds = s.RetryAfterSeconds >= 0 ? s.RetryAfterSeconds : (int?)null;
@@ -334,6 +335,68 @@ namespace PatentRuntime
             /// CR, LF or NUL. For example, "work" passes, while " work" and "w*" fail.
             /// </summary>
             public static bool ExplicitEnvironment(string env) { return !string.IsNullOrWhiteSpace(env) && string.Equals(env, env.Trim(), StringComparison.Ordinal) && env.IndexOfAny(new[] {'*','?','\r','\n','\0'}) < 0; }
+            /// <summary>
+            /// Copies of the stored profiles in stored order, skipping null entries, so a caller
+            /// can change what it gets without touching the state. A state without accounts gives
+            /// an empty list.
+            /// </summary>
+            public static List<OfficialAccountProfile> List(OfficialQueryState state) { return (state.Accounts ?? new List<OfficialAccountProfile>()).Where(p => p != null).Select(p => p.Copy()).ToList(); }
+            /// <summary>
+            /// Every id must be valid and used once. With failover on, the enabled profiles must
+            /// also each have a browser of their own: distinct binding keys, and an explicit
+            /// environment for any profile without a managed browser, because switching to an
+            /// account in the same browser would reuse the first account's session.
+            /// </summary>
+            public static void ValidatePool(List<OfficialAccountProfile> profiles, bool failover)
+            {
+                if (profiles.Any(p => p == null || !ValidId(p.Id)) || profiles.Select(p => p.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count() != profiles.Count)
+                    throw new InvalidDataException("账号标识无效或重复，原设置未改写。");
+                List<OfficialAccountProfile> enabled = profiles.Where(p => p.Enabled).ToList();
+                if (failover && enabled.Count > 1 && (enabled.Any(p => !p.ManagedBrowser && !ExplicitEnvironment(p.BrowserEnvironment)) || enabled.Select(p => p.BindingKey).Distinct(StringComparer.Ordinal).Count() != enabled.Count))
+                    throw new InvalidDataException("自动切换账号需要每个启用账号使用各自的专用浏览器或扩展环境名，请在官网账号设置中核对。");
+            }
+            /// <summary>
+            /// The accounts a new parallel job runs with. An explicit selection takes the listed
+            /// ids in order; otherwise the default account comes first, then the second account of
+            /// the older two-lane setting, then the other enabled profiles in stored order. Exactly
+            /// ParallelAccountCount enabled profiles must result, and the group must pass
+            /// ValidateParallelGroup; anything else throws InvalidDataException.
+            /// </summary>
+            public static List<OfficialAccountProfile> SelectedParallelAccounts(OfficialQueryState state, OfficialQuerySettings settings)
+            {
+                List<OfficialAccountProfile> enabled = List(state).Where(p => p.Enabled).ToList();
+                List<OfficialAccountProfile> selected;
+                if (settings.ParallelSelectionExplicit)
+                    selected = (settings.ParallelAccountIds ?? new List<string>()).Select(id => enabled.FirstOrDefault(p => p.Id == id)).ToList();
+                else
+                    selected = enabled.OrderBy(p => p.Id == settings.DefaultAccountId ? 0 : p.Id == settings.ParallelSecondAccountId ? 1 : 2).Take(settings.ParallelAccountCount).ToList();
+                if (selected.Any(p => p == null) || selected.Count != settings.ParallelAccountCount)
+                    throw new InvalidDataException("参与并行的账号不足或已停用，请在官网账号设置中勾选2至5个启用账号。");
+                ValidateParallelGroup(selected);
+                return selected;
+            }
+            /// <summary>
+            /// Two to five distinct enabled accounts, each with a browser of its own: a managed
+            /// browser or an explicit environment, and no binding key shared with another lane.
+            /// </summary>
+            public static void ValidateParallelGroup(List<OfficialAccountProfile> profiles)
+            {
+                if (profiles.Count < 2 || profiles.Count > 5 || profiles.Any(p => p == null || !p.Enabled || !ValidId(p.Id))
+                    || profiles.Select(p => p.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count() != profiles.Count)
+                    throw new InvalidDataException("并行需要2至5个不同的启用账号。");
+                if (profiles.Any(p => !p.ManagedBrowser && !ExplicitEnvironment(p.BrowserEnvironment)) || profiles.Select(p => p.BindingKey).Distinct(StringComparer.Ordinal).Count() != profiles.Count)
+                    throw new InvalidDataException("多账号并行需要各账号自己的浏览器会话，请为每个账号使用专用浏览器或不同的扩展环境名。");
+            }
+            /// <summary>
+            /// The browser all accounts use: the stored setting when one is chosen, otherwise the
+            /// browser the enabled profiles share, and Chrome when they differ or there are none.
+            /// </summary>
+            public static string ResolveBrowserMode(OfficialQueryState state)
+            {
+                if (state.Settings != null && !string.IsNullOrEmpty(state.Settings.BrowserMode)) return OfficialManagedBrowser.NormalizeBrowser(state.Settings.BrowserMode);
+                List<string> kinds = List(state).Where(p => p.Enabled).Select(p => p.BrowserKind).Distinct().ToList();
+                return kinds.Count == 1 ? kinds[0] : "chrome";
+            }
         }
     }
 }

@@ -17,6 +17,7 @@ using System.Security;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -70,6 +71,123 @@ namespace PatentRuntime {
                         Outcome = "success"
                     });
                 }
+            }
+            /// <summary>
+            /// The settings and account choice of the last Bind. An explicit account (a parallel
+            /// lane) never switches.
+            /// </summary>
+            private OfficialQuerySettings settings;
+            private bool explicitAccount;
+            /// <summary>
+            /// Set when a switch was wanted for an account limit but no other account was free: the
+            /// earliest moment one of them leaves its cooldown.
+            /// </summary>
+            internal DateTime? PoolLimitedUntilUtc;
+            internal OfficialAccountRouter(OfficialQueryStateStore store) { this.store = store; }
+
+            /// <summary>
+            /// Binds the request to an account: its id, browser, environment and profile folder,
+            /// the managed browser folder when the profile has one, and any cooldown still running.
+            /// An explicit account must exist and be enabled. Otherwise a missing or disabled id
+            /// falls back to the first enabled profile. No usable profile throws
+            /// InvalidDataException.
+            /// </summary>
+            public void Bind(OfficialRequestContext scope, OfficialQuerySettings settings, string accountId, bool explicitAccount) {
+                this.settings = settings; this.explicitAccount = explicitAccount;
+                List<OfficialAccountProfile> profiles = OfficialAccountProfile.List(store.Load()).Where(p => p.Enabled).ToList();
+                OfficialAccountProfile profile = profiles.FirstOrDefault(p => p.Id == (accountId ?? "legacy")) ?? (explicitAccount ? null : profiles.FirstOrDefault());
+                if (profile == null) throw new InvalidDataException("查询账号不存在或已停用，请在官网账号设置中核对。");
+                Apply(scope, profile);
+                scope.AccountRouter = this;
+            }
+
+            /// <summary>
+            /// Moves the request to the profile and drops everything that belonged to the previous
+            /// account: its browser binding and process, and the once-per-request login guards.
+            /// </summary>
+            private void Apply(OfficialRequestContext scope, OfficialAccountProfile profile) {
+                scope.AccountId = profile.Id;
+                scope.Browser = profile.BrowserKind;
+                scope.AccountEnvironment = profile.ManagedBrowser ? "" : profile.BrowserEnvironment;
+                scope.ChromeProfileDirectory = profile.ProfileDirectory;
+                scope.ManagedBrowserDirectory = profile.ManagedBrowser ? store.DataDirectory : "";
+                scope.AccountBlockedUntilUtc = profile.CooldownUntilUtc.HasValue && profile.CooldownUntilUtc.Value > DateTime.UtcNow ? profile.CooldownUntilUtc : null;
+                scope.AttemptedAccountIds.Add(profile.Id);
+            }
+
+            /// <summary>
+            /// Switches a single-account queue to the next enabled account this request has not
+            /// tried and that is not cooling down, when account failover is on and the failure is
+            /// known to come from this account. A rate limit cools the failed account for the
+            /// server's Retry-After (at least 60 seconds, 10 minutes without one); a refused
+            /// permission or request cools it for the transient pause. The job records the chosen
+            /// account as selected, and the request waits one request gap before using it. With no
+            /// account left the job shows the pool as unavailable and false is returned.
+            /// </summary>
+            public async Task<bool> TrySwitchAsync(OfficialRequestContext scope, OfficialQueryDiagnosticEvent attempt, string failureCode, CancellationToken cancel) {
+                if (explicitAccount || settings == null || !settings.AutoAccountFailover || settings.ParallelAccounts) return false;
+                if (scope.UnknownTransport || (attempt != null && attempt.TransportUncertain) || string.IsNullOrEmpty(failureCode)) return false;
+                scope.CheckControl(cancel);
+                DateTime now = DateTime.UtcNow;
+                DateTime? cooldown = failureCode == "rate_limited" ? now.AddSeconds(Math.Max(60, Math.Min(86400, attempt == null || attempt.RetryAfterSeconds == null ? 600 : attempt.RetryAfterSeconds.Value)))
+                    : new[] { "permission_denied", "http_412", "service_412" }.Contains(failureCode) ? now.AddMinutes(Math.Max(1, settings.TransientFailurePauseMinutes)) : (DateTime?)null;
+                string previous = scope.AccountId;
+                OfficialAccountProfile next = null; DateTime? available = null;
+                await Task.Run(() => store.Update(delegate(OfficialQueryState current) {
+                    OfficialAccountProfile failed = current.Accounts.FirstOrDefault(p => p != null && p.Id == previous);
+                    if (failed != null && cooldown.HasValue && (!failed.CooldownUntilUtc.HasValue || failed.CooldownUntilUtc.Value < cooldown.Value)) failed.CooldownUntilUtc = cooldown;
+                    OfficialAccountProfile chosen = current.Accounts.FirstOrDefault(p => p != null && p.Enabled && !scope.AttemptedAccountIds.Contains(p.Id)
+                        && !(p.CooldownUntilUtc.HasValue && p.CooldownUntilUtc.Value > now));
+                    next = chosen == null ? null : chosen.Copy();
+                    available = current.Accounts.Where(p => p != null && p.Enabled && p.CooldownUntilUtc.HasValue && p.CooldownUntilUtc.Value > now).Select(p => p.CooldownUntilUtc).Min();
+                    if (current.Job == null || current.Job.Id != scope.JobId) return;
+                    if (chosen == null) {
+                        current.Job.AccountSwitchState = "unavailable";
+                        current.Job.AccountWaitUntilUtc = available; current.Job.AccountWaitReason = "account_cooldown";
+                    } else {
+                        current.Job.AccountId = chosen.Id; current.Job.AccountSwitchState = "selected"; current.Job.BrowserSession = null;
+                        current.Job.AccountWaitUntilUtc = now.AddSeconds(settings.EffectiveRequestGapSeconds); current.Job.AccountWaitReason = "switch_backoff";
+                    }
+                })).ConfigureAwait(false);
+                if (next == null) {
+                    if (cooldown.HasValue) PoolLimitedUntilUtc = available;
+                    scope.Diagnostic(new OfficialQueryDiagnosticEvent { EventName = "account_switch", Stage = "session", DecisionCode = "account_pool_stopped", RawState = failureCode, FailureKind = failureCode, Outcome = "failure" });
+                    return false;
+                }
+                scope.Diagnostic(new OfficialQueryDiagnosticEvent { EventName = "account_switch", Stage = "session", DecisionCode = "account_fallback_selected", RawState = failureCode, FailureKind = failureCode, Outcome = "info" });
+                Apply(scope, next);
+                scope.BrowserSession = null; scope.ManagedBrowserProcess = null;
+                scope.LoginAttempted = false; scope.LoginVerified = false; scope.AuthTrigger = "";
+                scope.AccountBlockedUntilUtc = now.AddSeconds(settings.EffectiveRequestGapSeconds);
+                scope.ReleaseLoginTurn();
+                switchPending = true;
+                return true;
+            }
+
+            /// <summary>
+            /// The account limit a response proves, or "" when it proves none: only a request that
+            /// surely reached the service counts. 429 is rate_limited, 403 permission_denied and
+            /// 412 http_412 or service_412, read from the HTTP status first and from the service
+            /// code when the HTTP status is 200.
+            /// </summary>
+            public static string FailureCode(OfficialQueryDiagnosticEvent attempt) {
+                if (attempt == null || !attempt.RequestSent || attempt.TransportUncertain) return "";
+                bool http = attempt.HttpStatus != 0 && attempt.HttpStatus != 200;
+                int status = http ? attempt.HttpStatus : attempt.ServiceCode ?? 0;
+                return status == 429 ? "rate_limited" : status == 403 ? "permission_denied" : status == 412 ? (http ? "http_412" : "service_412") : "";
+            }
+
+            /// <summary>
+            /// A login stop may be skipped to another account only when the router may switch,
+            /// nothing of this request is uncertain or already submitted, and the state says only
+            /// that this account's browser connection or target page is not available.
+            /// </summary>
+            public static bool CanSkipUnavailable(OfficialRequestContext scope, string state) {
+                OfficialAccountRouter router = scope.AccountRouter;
+                return router != null && !router.explicitAccount && router.settings != null && router.settings.AutoAccountFailover && !router.settings.ParallelAccounts
+                    && !scope.UnknownTransport && !scope.LoginMutationDispatched
+                    && (OfficialLoginStates.IsAutomaticConnectionRecoveryFailure(state) || OfficialLoginStates.IsAutomaticTargetRecoveryFailure(state)
+                        || OfficialLoginStates.CanLoginAfterPrerequisiteResume(state, true));
             }
         }
         // Dedicated managed Chrome/Edge profiles. The profile is per-account setup state.

@@ -261,5 +261,15 @@ internal static async Task ExtractApplicantAsync(IStepContext context,PatentStor
   }catch(OperationCanceledException){return client.ParseBrowserEnvelope(applicationNumber,null,new CancellationToken(true));
   }catch(Exception failure){if(scope!=null)scope.Diagnostic(new OfficialQueryDiagnosticEvent{EventName="exception",Stage="request",WorkflowPhase=workflowPhase,ExceptionType=failure.GetBaseException().GetType().Name,Outcome="failure",TransportUncertain=scope.UnknownTransport});var result=client.ParseBrowserEnvelope(applicationNumber,"[{\"state\":\"browser_unavailable\"}]",cancellationToken);result.AmbiguousRequest=scope!=null&&scope.UnknownTransport;return result;}
  }
+ /// <summary>
+ /// The interval between this account's last two manual request starts, held to 0 to 24 hours;
+ /// null before a second start.
+ /// </summary>
+ private static long? LimitedSchedulingDuration(string accountId){long? value=OfficialHttpScheduler.Interval(accountId);return value.HasValue?Math.Max(0L,Math.Min(value.Value,24L*60*60*1000)):(long?)null;}
+ /// <summary>
+ /// A search that failed without any readable reply (a transport, HTTP or service failure leaves
+ /// the error empty) may succeed later; a reply the parser rejected will not.
+ /// </summary>
+ internal static bool IsTransientBasicInfoFailure(string error){return string.IsNullOrEmpty(error);}
 }
 }}

@@ -93,6 +93,16 @@ public static partial class ProgramCore {
     public Action AuthenticationAttemptStarted, AuthenticationVerified;
     public DateTime? AccountBlockedUntilUtc;
     public int ApplicantSearchPage;
+    /// <summary>
+    /// Set by the account router for a profile with a managed browser: the data folder under
+    /// which PrepareBrowserAsync starts or reuses that account's browser. Empty otherwise.
+    /// </summary>
+    internal string ManagedBrowserDirectory = "";
+    /// <summary>
+    /// The login gate while this request holds the login turn; EnsureLoginTurnAsync sets it and
+    /// ReleaseLoginTurn gives it back once.
+    /// </summary>
+    internal SemaphoreSlim LoginTurn;
     public OfficialRequestContext(string jobId, string number, bool force, OfficialHttpScheduler scheduler,
       OfficialQueryDiagnostics logs, Action<string> stageChanged, Func<bool> stop) {
       // Key comes from logs.PatentKey on the number, and RunId is read once here, so every event
@@ -128,6 +138,60 @@ public static partial class ProgramCore {
       cancel.ThrowIfCancellationRequested();
     }
     public void ReportStage(string stage) { CurrentReportedStage = stage ?? ""; if (stageChanged != null) stageChanged(stage); }
+    /// <summary>
+    /// Waits out the account's cooldown or switch backoff in slices of at most one second, so a
+    /// pause or cancellation still ends the wait; the block is cleared once it has passed.
+    /// </summary>
+    public async Task WaitForAccountAsync(CancellationToken cancel) {
+      if (AccountBlockedUntilUtc.HasValue && AccountBlockedUntilUtc.Value > DateTime.UtcNow && stageChanged != null) stageChanged("waiting:account");
+      while (AccountBlockedUntilUtc.HasValue && AccountBlockedUntilUtc.Value > DateTime.UtcNow) {
+        CheckControl(cancel);
+        await Task.Delay((int)Math.Max(1, Math.Min(1000, (AccountBlockedUntilUtc.Value - DateTime.UtcNow).TotalMilliseconds)), cancel).ConfigureAwait(false);
+      }
+      CheckControl(cancel);
+      AccountBlockedUntilUtc = null;
+    }
+    /// <summary>
+    /// Only a managed profile owns a browser process. Its process is started or reused once per
+    /// request, and a binding from an earlier browser run keeps only its environment, because the
+    /// tabs it names belong to a process that is gone. Other profiles use whatever browser the
+    /// extension connects to, so nothing happens for them.
+    /// </summary>
+    public async Task PrepareBrowserAsync(CancellationToken cancel) {
+      CheckControl(cancel);
+      if (ManagedBrowserDirectory.Length == 0 || (ManagedBrowserProcess != null && ManagedBrowserProcess.IsAlive)) return;
+      OfficialManagedBrowser browser = new OfficialManagedBrowser(ManagedBrowserDirectory, Browser);
+      string account = AccountId;
+      OfficialManagedBrowserProcess process = await Task.Run(() => browser.Ensure(account, false, false, cancel,
+        (state, error) => LoginEvent(state, "browser_call", null, error, "")), cancel).ConfigureAwait(false);
+      CheckControl(cancel);
+      ManagedBrowserProcess = process;
+      if (BrowserSession != null && !process.OwnsSession(BrowserSession))
+        SaveSession(new OfficialBrowserSession { Browser = Browser, Environment = BrowserSession.Environment, EnvironmentKnown = BrowserSession.EnvironmentKnown });
+    }
+    /// <summary>
+    /// Gives the login turn back if this request holds it; a second call does nothing.
+    /// </summary>
+    public void ReleaseLoginTurn() {
+      SemaphoreSlim held = Interlocked.Exchange(ref LoginTurn, null);
+      if (held != null) held.Release();
+    }
+    /// <summary>
+    /// Read once, just before a manual request goes out. Reading it waits for the account and the
+    /// request gap, commits this start to the scheduler and notes the interval since the previous
+    /// start for LimitedSchedulingDuration. It is true when a previous start existed to measure
+    /// from.
+    /// </summary>
+    public bool AfterHardFailureDelayAndBeforeRequest {
+      get {
+        BeforeAsync("fee", RequestGapSeconds, CancellationToken.None).GetAwaiter().GetResult();
+        DateTime? previous = scheduler.LastStarted;
+        DateTime started = DateTime.UtcNow;
+        CommitManual(started);
+        OfficialHttpScheduler.NoteInterval(AccountId, previous, started);
+        return previous.HasValue;
+      }
+    }
     public void SaveSession(OfficialBrowserSession session) {
       // The browser name is normalized on every save, and the managed process id and start ticks
       // overwrite the session's own values whenever a managed process exists.
@@ -474,6 +538,104 @@ public static partial class ProgramCore {
     private bool? diagnosticAcknowledgeBlock;
     private int diagnosticAttemptedCount;
     private bool diagnosticRunFailed;
+  }
+  /// <summary>
+  /// Paces official requests: it keeps the start of the last request and makes the next one wait
+  /// for the configured gap after it. Built with a data folder, it keeps that start per account
+  /// in a small file there, so the gap also holds across runs; built without one, it keeps it in
+  /// memory only.
+  /// </summary>
+  public sealed partial class OfficialHttpScheduler {
+    static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    /// <summary>
+    /// The interval between the last two manual request starts of each account, for
+    /// LimitedSchedulingDuration.
+    /// </summary>
+    static readonly Dictionary<string, long> Intervals = new Dictionary<string, long>(StringComparer.Ordinal);
+    readonly object gate = new object();
+    /// <summary>
+    /// Null for the in-memory scheduler.
+    /// </summary>
+    readonly string path;
+    DateTime? lastStarted;
+    public OfficialHttpScheduler() { }
+    public OfficialHttpScheduler(string dataDirectory) : this(dataDirectory, null) { }
+    /// <summary>
+    /// A null or empty account shares one record, the one the single-account queue and the
+    /// applicant search use; every other account has its own.
+    /// </summary>
+    public OfficialHttpScheduler(string dataDirectory, string accountId) {
+      path = System.IO.Path.Combine(System.IO.Path.GetFullPath(dataDirectory), string.IsNullOrEmpty(accountId) ? "official-request-pacing.txt" : "official-request-pacing." + accountId + ".txt");
+      Reload();
+    }
+    public DateTime? LastStarted { get { lock (gate) return lastStarted; } }
+    /// <summary>
+    /// Keeps the later of the stored start and this one, so a late or repeated commit never moves
+    /// the record back. The record is written through a temporary file; a failed write throws
+    /// OfficialSchedulerWriteException, while the start still counts in memory.
+    /// </summary>
+    public void Commit(DateTime started) {
+      DateTime value = started.Kind == DateTimeKind.Local ? started.ToUniversalTime() : DateTime.SpecifyKind(started, DateTimeKind.Utc);
+      lock (gate) {
+        if (lastStarted.HasValue && lastStarted.Value >= value) return;
+        lastStarted = value;
+        if (path == null) return;
+        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try {
+          Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+          File.WriteAllText(temporary, UnixMilliseconds(value).ToString(CultureInfo.InvariantCulture));
+          if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
+        } catch (Exception error) {
+          throw new OfficialSchedulerWriteException("官网请求间隔记录无法写入，已停止继续请求。", error);
+        } finally { try { if (File.Exists(temporary)) File.Delete(temporary); } catch { } }
+      }
+    }
+    /// <summary>
+    /// Waits until the gap after the last start has passed, checking stop and cancellation every
+    /// 250 ms at most. A start recorded in the future, as after the clock was set back, waits no
+    /// longer than one gap from now.
+    /// </summary>
+    public async Task WaitAsync(int gapSeconds, Func<bool> stop, CancellationToken cancel) {
+      DateTime now = DateTime.UtcNow;
+      DateTime? last = LastStarted;
+      DateTime due = last.HasValue ? (last.Value > now ? now : last.Value).AddSeconds(Math.Max(0, gapSeconds)) : now;
+      while (true) {
+        if (stop != null && stop()) throw new OfficialPauseBeforeRequestException();
+        cancel.ThrowIfCancellationRequested();
+        TimeSpan remaining = due - DateTime.UtcNow;
+        if (remaining <= TimeSpan.Zero) return;
+        await Task.Delay((int)Math.Max(1, Math.Min(250, Math.Ceiling(remaining.TotalMilliseconds))), cancel).ConfigureAwait(false);
+      }
+    }
+    /// <summary>
+    /// Reads the stored start again. No record means no earlier request; a record that cannot be
+    /// read or parsed counts as a request started now, so the gap still holds.
+    /// </summary>
+    public void Reload() {
+      if (path == null) return;
+      lock (gate) {
+        string text;
+        try { text = File.Exists(path) ? File.ReadAllText(path).Trim() : null; } catch (IOException) { text = ""; } catch (UnauthorizedAccessException) { text = ""; }
+        long value;
+        lastStarted = text == null ? (DateTime?)null :
+          long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value) && value > 0 && value < 253402300800000L ? Epoch.AddMilliseconds(value) : DateTime.UtcNow;
+      }
+    }
+    /// <summary>
+    /// Milliseconds since 1970-01-01 UTC; a local time is converted first.
+    /// </summary>
+    public static long UnixMilliseconds(DateTime value) {
+      return (long)Math.Floor(((value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value) - Epoch).TotalMilliseconds);
+    }
+    internal static void NoteInterval(string accountId, DateTime? previous, DateTime started) {
+      lock (Intervals) {
+        if (previous.HasValue) Intervals[accountId ?? ""] = UnixMilliseconds(started) - UnixMilliseconds(previous.Value);
+        else Intervals.Remove(accountId ?? "");
+      }
+    }
+    internal static long? Interval(string accountId) {
+      lock (Intervals) { long value; return Intervals.TryGetValue(accountId ?? "", out value) ? value : (long?)null; }
+    }
   }
 }
 }

@@ -192,8 +192,8 @@ return (state=="no_target_tab"||state=="target_lookup_failed"||
           // The bridge call is given 5000 ms more than the query's own timeout.
           int queryTimeout=OfficialBrowserTransport.QueryTimeoutMilliseconds(timeoutSeconds);
           // The delegate runs Execute with the normalized number, kind and query timeout inside
-          // the browser call.
-          Func<string> work=delegate{return Execute(normalized,kind,queryTimeout);};
+          // the browser call; the scope adds the applicant and page of an applicant search.
+          Func<string> work=delegate{return Execute(normalized,kind,queryTimeout,scope);};
           reply=null;
           string bridgeFailure=null;
           try{
@@ -307,6 +307,98 @@ return (state=="no_target_tab"||state=="target_lookup_failed"||
           scope.Record(attempt,"not_attempted","preserved");
           throw new OfficialLoginStoppedException(reply.State);}
         return new BrowserAttempt{Raw=reply.Raw,Event=attempt};
+      }
+      /// <summary>
+      /// Builds the page script for one basic, search or fee request to the path PathFor names.
+      /// The number, the kind and, for an applicant search, the page and the applicant's name
+      /// stand in the script as plain constants; anything else in them is dropped, so the text
+      /// cannot leave its string. The timeout and the moment after which the script refuses to
+      /// start are filled in when the bridge reads it. The script checks the page's origin, takes
+      /// the token and user type from the page's storage and sends one POST under an abort timer.
+      /// It returns a one-object array with state, requestSent, httpStatus, serviceCode, timings
+      /// and, for a JSON reply, body; it never returns the token.
+      /// </summary>
+      private static string Execute(string normalized, string kind, int timeoutMs, OfficialRequestContext scope = null) {
+        string name = scope == null ? "" : OfficialBrowserTransport.Quote(scope.ApplicantSearchName ?? "");
+        return @"//.js
+// Official query. Runs in the bound list page of the query site and returns one envelope.
+// The token and user identity stay in the page; only status, timings and the reply body return.
+(async function () {
+  const applicationNumber = '__PM_APPLICATION_NUMBER__';
+  const queryKind = '__PM_QUERY_KIND__';
+  const searchPage = __PM_SEARCH_PAGE__;
+  const applicantName = '__PM_APPLICANT_NAME__';
+  const base = 'https://cpquery.cponline.cnipa.gov.cn';
+  const paths = { basic: '/api/view/gn/sqxx', search: '/api/search/undomestic/publicSearch', fee: '/api/view/gn/fyxx' };
+  const result = (state, extra = {}) => [{ state, requestSent: false, ...extra }];
+  const official = location.protocol === 'https:' &&
+    (location.hostname === 'cponline.cnipa.gov.cn' || location.hostname.endsWith('.cponline.cnipa.gov.cn'));
+  if (!official) return result('wrong_page');
+  if (!Object.prototype.hasOwnProperty.call(paths, queryKind)) return result('invalid_query_kind');
+  const byApplicant = queryKind === 'search' && !applicationNumber;
+  if (byApplicant ? !applicantName || !(searchPage >= 1) : !/^[0-9]{12}[0-9X]$/.test(applicationNumber))
+    return result('invalid_application_number');
+  if (location.origin === base && location.pathname === '/user/login' ||
+      document.querySelector('.loginBg input[placeholder=""请输入密码""],.login-content input[placeholder=""请输入密码""]'))
+    return result('login_page');
+  if (location.origin !== base) return result('page_loading');
+  let token, userType, userId;
+  try {
+    token = (localStorage.getItem('ACCESS_TOKEN') || '').replace(/^Bearer\s+/i, '').trim();
+    userType = (localStorage.getItem('USER_TYPE') || '').trim();
+    userId = (localStorage.getItem('USER_ID') || '').trim();
+  } catch (_) { return result('storage_unavailable'); }
+  if (!token || !userType || token.length > 8192 || userType.length > 64 || userId.length > 256 ||
+      /[\r\n]/.test(token + userType + userId)) return result('authentication_unavailable', { authPresent: !!token });
+  const timeout = Number('__PM_QUERY_TIMEOUT_MS__') || 20000;
+  const expires = Number('__PM_QUERY_EXPIRES_UTC_MS__') || Date.now() + timeout;
+  if (Date.now() >= expires) return result('request_timeout');
+  const payload = byApplicant ? { sqr: applicantName, current: searchPage, size: 50 } :
+    queryKind === 'search' ? { zhuanlisqh: applicationNumber, current: 1, size: 50 } : { zhuanlisqh: applicationNumber };
+  const headers = { Authorization: 'Bearer ' + token, userType, Accept: 'application/json',
+    'Content-Type': 'application/json;charset=UTF-8' };
+  if (userId) headers.userId = userId;
+  const controller = new AbortController();
+  const timer = setTimeout(() => controller.abort(), Math.max(1, Math.min(timeout, expires - Date.now())));
+  let started = 0;
+  try {
+    started = Date.now();
+    const response = await fetch(base + paths[queryKind], { method: 'POST', headers, body: JSON.stringify(payload),
+      credentials: 'include', redirect: 'error', signal: controller.signal });
+    const meta = { requestSent: true, httpStatus: response.status, startedUtcMs: started, authPresent: true };
+    const retryAfter = Number(response.headers.get('Retry-After'));
+    if (response.headers.has('Retry-After') && Number.isSafeInteger(retryAfter) && retryAfter >= 0) meta.retryAfterSeconds = retryAfter;
+    const text = await response.text();
+    meta.durationMs = Date.now() - started;
+    meta.responseLength = text.length;
+    if (text.length > 4194304) return result('response_too_large', meta);
+    let body;
+    try { body = JSON.parse(text); } catch (_) {
+      meta.responseBodyKind = !text.trim() ? 'empty' : /^\s*</.test(text) ? 'html' : 'text';
+      meta.responseType = meta.responseBodyKind;
+      return result('non_json_response', meta);
+    }
+    meta.responseType = 'json';
+    meta.responseBodyKind = Array.isArray(body) ? 'json_array' : body && typeof body === 'object' ? 'json_object' : 'other';
+    meta.responseCodePresent = meta.responseBodyKind === 'json_object' && 'code' in body;
+    const code = Number(meta.responseCodePresent ? body.code : NaN);
+    meta.serviceCode = Number.isSafeInteger(code) ? code : null;
+    if (response.status !== 200) return result('http_error', meta);
+    if (meta.responseBodyKind !== 'json_object') return result('non_json_response', meta);
+    return result('response_received', { ...meta, body });
+  } catch (_) {
+    // A fetch that was started may have reached the service, so it counts as sent.
+    return result(controller.signal.aborted ? 'request_timeout' : 'request_failed',
+      started ? { requestSent: true, startedUtcMs: started, durationMs: Date.now() - started } : {});
+  } finally { clearTimeout(timer); }
+})();
+"
+          .Replace("__PM_APPLICATION_NUMBER__", System.Text.RegularExpressions.Regex.Replace(normalized ?? "", "[^0-9X]", ""))
+          .Replace("__PM_QUERY_KIND__", System.Text.RegularExpressions.Regex.Replace(kind ?? "", "[^a-z]", ""))
+          .Replace("__PM_SEARCH_PAGE__", Math.Max(1, scope == null ? 1 : scope.ApplicantSearchPage).ToString(System.Globalization.CultureInfo.InvariantCulture))
+          .Replace("__PM_QUERY_TIMEOUT_MS__", timeoutMs.ToString(System.Globalization.CultureInfo.InvariantCulture))
+          .Replace("__PM_QUERY_EXPIRES_UTC_MS__", OfficialHttpScheduler.UnixMilliseconds(DateTime.UtcNow.AddMilliseconds(timeoutMs)).ToString(System.Globalization.CultureInfo.InvariantCulture))
+          .Replace("__PM_APPLICANT_NAME__", name.Substring(1, name.Length - 2).Replace("'", "\\u0027"));
       }
       internal static async Task<bool> RecoverTimedOutAuthenticationAsync(OfficialRequestContext scope,
         OfficialQuerySettings options,CancellationToken cancel){
