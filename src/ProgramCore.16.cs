@@ -123,10 +123,15 @@ namespace PatentRuntime
                     OfficialAccountSession own = state.Job.AccountSessions.FirstOrDefault(s => s.AccountId == laneAccountId);
                     if (own != null) own.Session = session;
                 }, false);
-                scope.StageSaved = stage => UpdateState(state => {
+                Action<Action<OfficialQueryItem>> saveItem = change => UpdateState(state => {
                     OfficialQueryItem own = state.Job == null || state.Job.Id != jobId ? null : state.Job.Items.FirstOrDefault(i => i.ApplicationNumber == number);
-                    if (own != null && !own.CompletedStages.Contains(stage)) own.CompletedStages.Add(stage);
+                    if (own != null) change(own);
                 }, false);
+                scope.StageSaved = stage => saveItem(own => { if (!own.CompletedStages.Contains(stage)) own.CompletedStages.Add(stage); });
+                // A login started for an authentication failure is kept on the item, and a
+                // verified login settles the recheck the item was waiting for.
+                scope.AuthenticationAttemptStarted = () => saveItem(own => { if (OfficialLoginStates.IsAuthentication(scope.AuthTrigger)) own.AuthenticationTrigger = scope.AuthTrigger; });
+                scope.AuthenticationVerified = () => saveItem(own => { own.AuthenticationRecheckRequested = false; own.AuthenticationRetryOnly = false; });
                 settings.RequestContext = scope;
                 CancellationTokenSource request = new CancellationTokenSource();
                 lock (gate) activeRequest = request;
@@ -145,14 +150,11 @@ namespace PatentRuntime
                         scope.ServerRetry++; scope.ServerRetryStage = retryStage;
                         scope.TransientRetryReason = result.Success ? "missing_information" : IsRequestTimeout(result) ? "timeout"
                             : result.HttpStatusCode == 404 ? "http_404" : result.HttpStatusCode >= 500 ? "server_5xx" : "network_error";
-                        UpdateState(state => {
-                            OfficialQueryItem own = FindInFlight(state, jobId, number);
-                            if (!own.TransientRetriedStages.Contains(retryStage)) own.TransientRetriedStages.Add(retryStage);
-                        }, false);
+                        saveItem(own => { if (!own.TransientRetriedStages.Contains(retryStage)) own.TransientRetriedStages.Add(retryStage); });
                         RecordDiagnostic(result, intervalSeconds, "failure", "retry_once", retryStage);
                     }
                 }
-                catch (Exception error) { failure = error; RecordItemException(error); }
+                catch (Exception error) { failure = error; result = null; RecordItemException(error); }
                 finally { lock (gate) { if (activeRequest == request) activeRequest = null; } request.Dispose(); }
                 string stageName = string.IsNullOrEmpty(scope.QueryStage) ? "session" : scope.QueryStage;
                 // Nothing reached the service: the item waits for the next run, unclaimed.
@@ -203,7 +205,9 @@ namespace PatentRuntime
                     CompleteItem(jobId, number, status, code, blocked, null);
                     return;
                 }
-                string failureCode = result.Success ? "unknown" : QueryFailureCode(result);
+                // An uncertain transport proves nothing about the reply it carried, so only a
+                // login or bridge stop keeps its own code.
+                string failureCode = uncertain && string.IsNullOrEmpty(result.LoginRecoveryState) || result.Success ? "unknown" : QueryFailureCode(result);
                 bool blocking = IsBlockingFailure(result, failureCode, settings);
                 DateTime now = DateTime.UtcNow;
                 DateTime? until = failureCode == "rate_limited" ? now.AddSeconds(Math.Max(60, Math.Min(86400, result.RetryAfterSeconds ?? 60))) : (DateTime?)null;

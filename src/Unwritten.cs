@@ -16,11 +16,6 @@ namespace PatentRuntime
     {
         static Exception Unwritten(string member) { return new NotImplementedException(member + " is not written yet."); }
 
-        // ---- Official query engine (issue 4) ----
-
-
-
-
         // ---- Main window (issue 6) ----
 
         public sealed partial class PatentWindow : Window

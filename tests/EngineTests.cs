@@ -65,7 +65,7 @@ namespace PatentRuntime.Tests
                 var first = new OfficialHttpScheduler(directory);
                 first.Commit(DateTime.UtcNow);
                 var reloaded = new OfficialHttpScheduler(directory);
-                Assert.Equal(first.LastStarted, reloaded.LastStarted);
+                Assert.Equal(OfficialHttpScheduler.UnixMilliseconds(first.LastStarted.Value), OfficialHttpScheduler.UnixMilliseconds(reloaded.LastStarted.Value));
                 Stopwatch waited = Stopwatch.StartNew();
                 await reloaded.WaitAsync(1, null, CancellationToken.None);
                 Assert.InRange(waited.ElapsedMilliseconds, 900, 5000);
