@@ -151,7 +151,7 @@ namespace PatentRuntime {
                             // leaves the interval open and the next smart run tries again.
                             if (queryResult.Status == "completed")
                                 store.Update(l => l.LastAutoCheckAtUtc = DateTime.UtcNow);
-                            else problem = "后台核查未完成：" + PatentWindow.AutomaticBlockReason(
+                            else problem = "后台核查未完成：" + AutomaticBlockText(
                                 queryResult.BlockReason) + "。请到任务中心处理。";
                         } else problem = busy;
                     } catch {
@@ -168,6 +168,13 @@ namespace PatentRuntime {
                     return problem;
                 }
             }
+
+            /// <summary>
+            /// Kept out of RunAutomaticCoreAsync so that compiling the headless run never loads
+            /// the window type: a host without WPF (the Mono stand-in) can then run --smart-auto.
+            /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            private static string AutomaticBlockText(string code) { return PatentWindow.AutomaticBlockReason(code); }
 
             private static async Task NotifyLocalRisksAsync(PatentStore store, string problem, bool showProblem,
                 Func<string, PatentAutomaticSettings, string, Task<bool>> notify, bool currentStatus = false) {
