@@ -198,7 +198,6 @@ namespace PatentRuntime {
                 _settingsWindow = d;
                 // A new session makes the first-start guide drop a check begun before it.
                 _settingsSessionVersion++;
-                d.Closed += delegate { if (ReferenceEquals(_settingsWindow, d)) _settingsWindow = null; };
                 SettingsLoadSnapshot loaded;
                 try { loaded = await Task.Run(() => ReadSettingsSnapshot(_store.DataDirectory)); }
                 catch (Exception error)

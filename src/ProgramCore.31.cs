@@ -373,8 +373,8 @@ namespace PatentRuntime
                     show();
                 };
                 refresh();
-                // Closing the settings dialog also clears the _taskWindow reference.
-                dialog.Closed += (sender, argument) => { _taskWindow = null; };
+                // Closing the settings dialog clears the _settingsWindow reference.
+                dialog.Closed += (sender, argument) => { _settingsWindow = null; };
                 dialog.AddAction("新增账号", (sender, argument) =>
                 {
                     // The session adds the draft and selects it, unless it refuses; the form fields
