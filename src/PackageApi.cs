@@ -5,9 +5,6 @@
 using System;
 using System.Threading.Tasks;
 
-// GenerateAssemblyInfo is off, so the test project's access to internal types is declared here.
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PatentRuntime.Tests")]
-
 namespace PatentRuntime
 {
     public static class PackageApi
