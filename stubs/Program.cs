@@ -6,12 +6,14 @@
  *
  * Usage:
  *   mono stubs/bin/Debug/net472/Quicker.Host.exe --data <folder> [--action <dll>] [--action-id <guid>]
- *        [--trigger <t>] [--cloud <folder>] [--var name=value ...] [<quicker_in_param>]
+ *        [--trigger <t>] [--cloud <folder>] [--register <file>] [--var name=value ...] [<quicker_in_param>]
  *   --data       the action's data folder (required; answered to GetActionDataDirectory, created if missing)
  *   --action     the built action; default: PatentRuntime.dll in this program's own folder
  *   --action-id  bridge slot 1; default a4cdb8f2-2532-4918-8ae9-2c5a18b7427c (fixed for the stand-in)
  *   --trigger    bridge slot 2 and the variable hostTrigger; default "manual"
  *   --cloud      folder that keeps the cloud backup values; default <data>/stand-in-cloud
+ *   --register   the register (stubs/OfficialRegister.cs) the browser bridge answers query scripts
+ *                from, e.g. stubs/sample-register.json; without it every number is not found
  *   --var        one more variable answered by get variable (repeatable)
  *   <quicker_in_param>  the variable quicker_in_param, e.g. --selfcheck, --authcheck, --feecheck, --scan;
  *                any argument that is not one of the options above counts as it (at most one)
@@ -88,18 +90,19 @@ namespace Quicker.Host
         static int Main(string[] args)
         {
             Console.OutputEncoding = new UTF8Encoding(false);
-            string data = null, action = null, actionId = StandIn.DefaultActionId, trigger = "manual", cloud = null, input = null;
+            string data = null, action = null, actionId = StandIn.DefaultActionId, trigger = "manual", cloud = null, register = null, input = null;
             var variables = new Dictionary<string, object>(StringComparer.Ordinal);
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
-                bool option = arg == "--data" || arg == "--action" || arg == "--action-id" || arg == "--trigger" || arg == "--cloud" || arg == "--var";
+                bool option = arg == "--data" || arg == "--action" || arg == "--action-id" || arg == "--trigger" || arg == "--cloud" || arg == "--register" || arg == "--var";
                 if (option && i + 1 >= args.Length) return Usage(arg + " needs a value.");
                 if (arg == "--data") data = args[++i];
                 else if (arg == "--action") action = args[++i];
                 else if (arg == "--action-id") actionId = args[++i];
                 else if (arg == "--trigger") trigger = args[++i];
                 else if (arg == "--cloud") cloud = args[++i];
+                else if (arg == "--register") register = Path.GetFullPath(args[++i]);
                 else if (arg == "--var")
                 {
                     string pair = args[++i];
@@ -121,7 +124,9 @@ namespace Quicker.Host
 
             try
             {
-                Task<string> task = Start(action, new StandIn(data, cloud, actionId, trigger, variables).CreateBridge());
+                StandIn standIn = new StandIn(data, cloud, actionId, trigger, variables);
+                if (register != null) standIn.SubPrograms.Register = OfficialRegister.Load(register);
+                Task<string> task = Start(action, standIn.CreateBridge());
                 RunDispatcherUntil(task);
                 Console.Out.WriteLine(task.GetAwaiter().GetResult());
                 return 0;
@@ -136,7 +141,7 @@ namespace Quicker.Host
         static int Usage(string problem)
         {
             Console.Error.WriteLine(problem);
-            Console.Error.WriteLine("usage: Quicker.Host.exe --data <folder> [--action <dll>] [--action-id <guid>] [--trigger <t>] [--cloud <folder>] [--var name=value ...] [<quicker_in_param>]");
+            Console.Error.WriteLine("usage: Quicker.Host.exe --data <folder> [--action <dll>] [--action-id <guid>] [--trigger <t>] [--cloud <folder>] [--register <file>] [--var name=value ...] [<quicker_in_param>]");
             return 2;
         }
 

@@ -8,7 +8,7 @@
  *   启动官网Chrome(无需扩展)          in executablePath, launchArguments; out launched = false (nothing is started)
  *   观察官网手动费用请求              in browserKind; out response = [{"state":"timeout"}] (no browser here to observe)
  * An unknown name throws InvalidOperationException naming it. The browser-bridge sub-programs
- * (官网浏览器操作(安全), 查询官网费用(浏览器会话)) go in their own file that implements AddBrowserBridge;
+ * (官网浏览器操作(安全), 查询官网费用(浏览器会话)) go in their own file, BrowserBridge.cs, that implements AddBrowserBridge;
  * they read the script factory the action caches under the input cacheKey through Cache.
  */
 using System;

@@ -17,6 +17,7 @@ namespace PatentRuntime.Tests
     /// Official query engine: a coordinator over a temporary ledger, with a test bridge that answers
     /// the two browser sub-programs as a connected, logged-in tab would.
     /// </summary>
+    [Collection("Official browser")]
     public sealed class EngineTests
     {
         const string Second = "0123456789abcdef0123456789abcdef";
