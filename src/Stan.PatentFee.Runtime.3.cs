@@ -270,6 +270,9 @@ namespace PatentRuntime {
         logActions.Children.Add(TaskButton("复制筛选日志", async (_, __) => await CopyFilteredLogsAsync(), "secondary", "copy"));
         logActions.Children.Add(TaskButton("导出筛选日志", (_, __) => ExportFilteredLogs(), "secondary", "export"));
         logActions.Children.Add(TaskButton("刷新", async (_, __) => await LoadQueryTaskDetailsAsync(), "ghost"));
+        // The manual side of the comparison: one observed request on the site, its result shown
+        // in place of the comparison text.
+        logActions.Children.Add(TaskButton("观察官网手动请求", async (_, __) => { await ObserveManualRequestAsync(); await LoadQueryTaskDetailsAsync(); if (_compareText != null && _queryResult.Text.Length > 0) _compareText.Text = _queryResult.Text; }, "ghost"));
         _compareText = Txt("", 12, false, "Muted");
         _compareText.TextWrapping = TextWrapping.Wrap;
         _compareText.Margin = new Thickness(0, 6, 0, 0);
