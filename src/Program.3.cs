@@ -237,8 +237,8 @@ namespace PatentRuntime
         if (signature == _detailSignature) return;
         _detailSignature = signature;
         // The previous drawer's buttons leave _buttons with it, so theme changes skip them.
-        foreach (var button in _detailButtons) _buttons.Remove(button);
-        _detailButtons.Clear();
+        foreach (var button in _detailButtons) if (button != _addShortcut) _buttons.Remove(button);
+        _detailButtons.RemoveAll(button => button != _addShortcut);
         _detail.Children.Clear();
         if (record != null) {
           var header = RecordHeader(record, false);
@@ -505,7 +505,8 @@ namespace PatentRuntime
       {
         var snapshot = new SettingsLoadSnapshot { State = new OfficialQueryStateStore(directory).Load() };
         snapshot.Accounts = OfficialAccountProfile.List(snapshot.State).Select(p => new LoginProfileDraft { Profile = p }).ToList();
-        snapshot.DefaultAccount = snapshot.Accounts.Select(d => d.Profile).FirstOrDefault(p => p.Id == snapshot.State.Settings.DefaultAccountId);
+        snapshot.DefaultAccount = snapshot.Accounts.Select(d => d.Profile).FirstOrDefault(p => p.Id == snapshot.State.Settings.DefaultAccountId)
+          ?? snapshot.Accounts.Select(d => d.Profile).FirstOrDefault(p => p.Id == "legacy");
         foreach (var draft in snapshot.Accounts) {
           OfficialLoginCredential credential = null;
           try {

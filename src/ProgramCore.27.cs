@@ -971,7 +971,7 @@ namespace PatentRuntime
                 AddDetailLine(page, "查询任务", "官网核查的任务队列、失败记录与请求日志；可继续、暂停、取消或重试失败项。");
                 AddDetailLine(page, "统计分析", "按月到期、专利类型、权利人，以及资料完整度与官网付款记录。");
                 AddDetailLine(page, "帮助", "本页。");
-                AddDetailLine(page, "设置", "常规、官网账号、自动核查与备份等设置。");
+                AddDetailLine(page, "设置", "官网账号、智能核查与高级设置（请求间隔、超时、诊断）。备份在“更多 → 备份与恢复”。");
                 section("标题栏统计");
                 AddDetailLine(page, "统计", "总数、30天内、已逾期、待核实、年费与滞纳金均按全部台账计算，点击即按该条件筛选。");
                 section("工具栏");

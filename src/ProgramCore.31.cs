@@ -238,6 +238,9 @@ namespace PatentRuntime
                 Action updateParallelHint = () => parallelHint.Text = dialog.ParallelLoginAccountIds.Count >= 2 && dialog.ParallelLoginAccountIds.Count <= 5
                         ? "已选" + dialog.ParallelLoginAccountIds.Count + "个账号，将启动" + dialog.ParallelLoginAccountIds.Count + "路。"
                         : "已选" + dialog.ParallelLoginAccountIds.Count + "个账号；需至少2个且不超过5个才能启动并行。";
+                // The check boxes change the selection themselves; the hint follows each tick.
+                parallelChoices.AddHandler(System.Windows.Controls.Primitives.ToggleButton.CheckedEvent, new RoutedEventHandler((sender, argument) => updateParallelHint()));
+                parallelChoices.AddHandler(System.Windows.Controls.Primitives.ToggleButton.UncheckedEvent, new RoutedEventHandler((sender, argument) => updateParallelHint()));
                 // Drops selected ids whose drafts no longer exist, skipping this when the set is
                 // empty, then lists only enabled drafts. An id for a disabled draft stays selected
                 // but unlisted.
@@ -382,7 +385,7 @@ namespace PatentRuntime
                     int count = dialog.LoginDrafts.Count;
                     session.AddAccount(sender, argument);
                     if (dialog.LoginDrafts.Count == count) return;
-                    dialog.Values["profileName"] = "";
+                    dialog.Values["profileName"] = dialog.LoginDrafts.Last().Profile.Name;
                     dialog.Values["profileEnvironment"] = OfficialLoginSettings.GenerateManagedQuickerEnvironment();
                     managed.IsChecked = true;
                     enabled.IsChecked = true;
@@ -441,7 +444,8 @@ namespace PatentRuntime
                     {
                         (bool readySucceeded, string message, string detail) = RunReadyProbeAsCompatibilityFailure(dialog, testSettings, token => _diagnostics.Probe(
                             _context, _store.DataDirectory, testSettings, true, false, 600, cancellation: token), testAutoRecovery ? OfficialQueryDiagnostics.AutoLoginRecoveryBlocker : null);
-                        session.recentLogin = _diagnostics.SnapshotSinceLastReset();
+                        session.recentLogin = _diagnostics.SnapshotSinceLastReset().Where(e => e.RawState == "login_verified")
+                            .Concat(session.recentLogin ?? new List<OfficialQueryDiagnosticEvent>()).ToList();
                         if (readySucceeded)
                         {
                             OfficialLoginSettings verifiedSettings = testSettings;
@@ -878,8 +882,7 @@ namespace PatentRuntime
                         OfficialLoginCredential saved = null;
                         try { saved = new OfficialLoginCredentialStore(directory, draft.Profile.Id).Read(); }
                         catch (Exception) { }
-                        type = saved == null ? "" : saved.AccountType;
-                        account = saved == null ? "" : saved.Account;
+                        if (saved != null) { type = saved.AccountType; account = saved.Account; }
                         if (saved != null) saved.Password = "";
                     }
                     OfficialAccountProfile profile = draft.Profile.Copy();

@@ -61,6 +61,7 @@ namespace PatentRuntime
                     _colors = colors;
                     Owner = owner;
                     Title = title;
+                    if (_panel != null) _panel.UpdateNativeFrame(this);
                     Width = 520;
                     MinWidth = 420;
                     MaxHeight = SystemParameters.WorkArea.Height - 40;
@@ -480,6 +481,7 @@ namespace PatentRuntime
                     _colors = colors;
                     Background = colors.Bg;
                     Foreground = colors.Fg;
+                    if (_panel != null) _panel.UpdateNativeFrame(this);
                     foreach (Window owned in OwnedWindows)
                         if (owned is FormDialog) ((FormDialog)owned).RefreshTheme(colors);
                 }

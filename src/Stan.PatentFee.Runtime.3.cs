@@ -272,7 +272,7 @@ namespace PatentRuntime {
         logActions.Children.Add(TaskButton("刷新", async (_, __) => await LoadQueryTaskDetailsAsync(), "ghost"));
         // The manual side of the comparison: one observed request on the site, its result shown
         // in place of the comparison text.
-        logActions.Children.Add(TaskButton("观察官网手动请求", async (_, __) => { await ObserveManualRequestAsync(); await LoadQueryTaskDetailsAsync(); if (_compareText != null && _queryResult.Text.Length > 0) _compareText.Text = _queryResult.Text; }, "ghost"));
+        logActions.Children.Add(TaskButton("观察官网手动请求", async (_, __) => { await ObserveManualRequestAsync(); await LoadQueryTaskDetailsAsync(); if (_pendingLogFilter != null) await _pendingLogFilter; if (_compareText != null && _queryResult.Text.Length > 0) _compareText.Text = _queryResult.Text; }, "ghost"));
         _compareText = Txt("", 12, false, "Muted");
         _compareText.TextWrapping = TextWrapping.Wrap;
         _compareText.Margin = new Thickness(0, 6, 0, 0);
