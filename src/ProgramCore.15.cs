@@ -383,7 +383,7 @@ namespace PatentRuntime {
                             session.RecoveryNotBeforeUtc = DateTime.UtcNow.AddMinutes(
                                 SafeDouble(() => state.Settings.LoginWaitMinutes, 30));
                             session.Session = null; item.Status = "pending"; item.ResultCode = "";
-                            item.RetryNotBeforeUtc = null; item.FinishedAtUtc = null; session.QueryBlockReason = "";
+                            item.ListItem = null; item.FinishedAtUtc = null; session.QueryBlockReason = "";
                             recovered = true;
                         }, false);
                         if (recovered) {
@@ -436,11 +436,14 @@ namespace PatentRuntime {
                             && (string.IsNullOrEmpty(item.AccountId) || string.Equals(item.AccountId, laneAccountId,
                                 StringComparison.OrdinalIgnoreCase)));
                         if (target == null) return;
-                        // The item belongs to the claiming lane from now on. A new batch starts
-                        // once the previous one is complete and nothing is in flight.
+                        // A full batch claims nothing more until none of it is in flight; then a
+                        // new batch starts. The item belongs to the claiming lane from now on.
+                        if (state.Job.ParallelBatchClaimed >= state.Job.SettingsSnapshot.BatchSize)
+                        {
+                            if (state.Job.Items.Any(item => item.Status == "in_flight")) return;
+                            state.Job.ParallelBatchClaimed = 0;
+                        }
                         target.AccountId = laneAccountId;
-                        if (state.Job.ParallelBatchClaimed >= state.Job.SettingsSnapshot.BatchSize
-                            && !state.Job.Items.Any(item => item.Status == "in_flight")) state.Job.ParallelBatchClaimed = 0;
                         state.Job.ParallelBatchClaimed++;
                         target.Status = "in_flight";
                         target.AttemptStartedAtUtc = DateTime.UtcNow;

@@ -91,6 +91,8 @@ namespace PatentRuntime
                 int? intervalSeconds = SecondsSince(start.LastRequestFinishedAtUtc);
                 OfficialRequestContext scope = new OfficialRequestContext(jobId, number, job.Force, httpScheduler, diagnostics,
                     stage => currentStage = stage ?? "", () => pauseRequested || cancelRequested);
+                // A forced check asks the basic view again too.
+                scope.ForceMetadata = job.Force;
                 // A requeued authentication failure either only rechecks the session or, when the
                 // user asked for a new login, logs in before its first request.
                 scope.RecheckAuthenticationOnly = item.AuthenticationRetryOnly;
@@ -143,6 +145,7 @@ namespace PatentRuntime
                     {
                         result = await queryAsync(number, settings, request.Token).ConfigureAwait(false);
                         string retryStage = string.IsNullOrEmpty(scope.QueryStage) ? "fee" : scope.QueryStage;
+                        if (scope.ServerRetryStage != retryStage) scope.ServerRetry = 0;
                         if (!CanRetryTransient(result) || scope.ServerRetry >= settings.MaxServerRetries || item.TransientRetriedStages.Contains(retryStage)) break;
                         // The stage is marked before the second request, so a crash or pause in
                         // between cannot earn it a third one.

@@ -397,6 +397,12 @@ namespace PatentRuntime
             public List<string> AttemptedAccountIds { get; set; }
             public string AuthenticationTrigger { get; set; }
             public string AccountId { get; set; }
+            /// <summary>
+            /// Cleared when a lane requeues the item after its account recovered; not saved with
+            /// the job.
+            /// </summary>
+            [XmlIgnore]
+            public object ListItem { get; set; }
             public OfficialQueryItem()
             {
                 ApplicationNumber = "";

@@ -116,8 +116,11 @@ namespace PatentRuntime.Tests
             using (var bridge = new EngineBridge(numbers) { QueryDelayMilliseconds = 150 })
             {
                 bridge.TwoAccounts(parallel: true);
+                new OfficialQueryStateStore(bridge.Directory).Update(state => state.Settings.BatchSize = 3);
                 OfficialQueryProgress progress = await bridge.Coordinator().StartAsync(OfficialQueryMode.All, null, false);
                 Assert.Equal("completed", progress.Status);
+                // A full batch took nothing more while part of it was in flight.
+                Assert.InRange(bridge.Job().ParallelBatchClaimed, 1, 3);
                 List<OfficialQueryItem> items = bridge.Job().Items;
                 Assert.All(items, item => Assert.Equal("succeeded", item.Status));
                 Assert.Equal(new[] { "legacy", Second }, items.Select(item => item.AccountId).Distinct().OrderBy(id => id.Length));
