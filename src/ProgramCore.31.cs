@@ -862,8 +862,8 @@ namespace PatentRuntime
                 /// <summary>
                 /// Saves the first selected draft through SaveLoginConfiguration and describes the
                 /// result: the saved profile; the login settings a test runs with, carrying the
-                /// typed account or, with no password typed, the saved one (empty when none can be
-                /// read); and whether the dialog stays open because the account's dedicated browser
+                /// typed account or, with no password typed, the saved one (the draft's own when
+                /// none can be read); and whether the dialog stays open because the account's dedicated browser
                 /// is still to be set up.
                 /// </summary>
                 internal static AccountSaveResult SaveProfileFromEditor(FormDialog dialog, ComboBox browserMode, Func<LoginProfileDraft, bool> selected)
@@ -882,8 +882,7 @@ namespace PatentRuntime
                         OfficialLoginCredential saved = null;
                         try { saved = new OfficialLoginCredentialStore(directory, draft.Profile.Id).Read(); }
                         catch (Exception) { }
-                        if (saved != null) { type = saved.AccountType; account = saved.Account; }
-                        if (saved != null) saved.Password = "";
+                        if (saved != null) { type = saved.AccountType; account = saved.Account; saved.Password = ""; }
                     }
                     OfficialAccountProfile profile = draft.Profile.Copy();
                     bool setup = profile.ManagedBrowser && !Directory.Exists(new OfficialManagedBrowser(directory, profile.BrowserKind).ProfileDirectory(profile.Id));

@@ -458,7 +458,7 @@ namespace PatentRuntime
                 if (profiles.Any(p => p == null || !ValidId(p.Id)) || profiles.Select(p => p.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count() != profiles.Count)
                     throw new InvalidDataException("账号标识无效或重复，原设置未改写。");
                 List<OfficialAccountProfile> enabled = profiles.Where(p => p.Enabled).ToList();
-                if (failover && enabled.Count > 1 && (enabled.Any(p => !p.ManagedBrowser && !ExplicitEnvironment(p.BrowserEnvironment)) || enabled.Select(p => p.BindingKey).Distinct(StringComparer.Ordinal).Count() != enabled.Count))
+                if (failover && enabled.Count > 1 && !OwnBrowsers(enabled))
                     throw new InvalidDataException("自动切换账号需要每个启用账号使用各自的专用浏览器或扩展环境名，请在官网账号设置中核对。");
             }
             /// <summary>
@@ -490,8 +490,17 @@ namespace PatentRuntime
                 if (profiles.Count < 2 || profiles.Count > 5 || profiles.Any(p => p == null || !p.Enabled || !ValidId(p.Id))
                     || profiles.Select(p => p.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count() != profiles.Count)
                     throw new InvalidDataException("并行需要2至5个不同的启用账号。");
-                if (profiles.Any(p => !p.ManagedBrowser && !ExplicitEnvironment(p.BrowserEnvironment)) || profiles.Select(p => p.BindingKey).Distinct(StringComparer.Ordinal).Count() != profiles.Count)
+                if (!OwnBrowsers(profiles))
                     throw new InvalidDataException("多账号并行需要各账号自己的浏览器会话，请为每个账号使用专用浏览器或不同的扩展环境名。");
+            }
+            /// <summary>
+            /// Each profile has a browser of its own: a managed browser or an explicit environment,
+            /// and no binding key shared with another.
+            /// </summary>
+            static bool OwnBrowsers(List<OfficialAccountProfile> profiles)
+            {
+                return profiles.All(p => p.ManagedBrowser || ExplicitEnvironment(p.BrowserEnvironment))
+                    && profiles.Select(p => p.BindingKey).Distinct(StringComparer.Ordinal).Count() == profiles.Count;
             }
             /// <summary>
             /// The browser all accounts use: the stored setting when one is chosen, otherwise the
