@@ -6,15 +6,12 @@
  * service's JSON reply would be:
  *   { "2020106543217": { "basic": { "code": 200, ... }, "search": { ... }, "fee": { ... } }, ... }
  * A number that is not in the register, or a kind its entry lacks, gets NotFound: HTTP 200 with a
- * body of code 200 and no data. An applicant search (no number) lists, 50 to a page, the entries
- * whose basic body names the applicant in data.shenqingren.shenqingrenList[].shenqingrxm, each as
- * the matching row of its search body (or just its number when that body has none).
+ * body of code 200 and no data; so does an applicant search, which names no number.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Text;
 
 namespace Quicker.Host
@@ -53,8 +50,6 @@ namespace Quicker.Host
             return register;
         }
 
-        public int Count { get { return entries.Count; } }
-
         /// <summary>The reply body for one number and kind (basic, search or fee).</summary>
         public string Body(string number, string kind)
         {
@@ -62,46 +57,6 @@ namespace Quicker.Host
             foreach (var entry in entries)
                 if (entry.Key == key && entry.Value.TryGetValue(kind, out body)) return body;
             return NotFound;
-        }
-
-        /// <summary>One page (from 1) of an applicant search over the register.</summary>
-        public string ApplicantSearch(string applicant, int page)
-        {
-            var rows = new List<string>();
-            foreach (var entry in entries)
-            {
-                string basic;
-                if (!entry.Value.TryGetValue("basic", out basic) || !Applicants(basic).Contains(applicant)) continue;
-                string search, row = null;
-                if (entry.Value.TryGetValue("search", out search))
-                    row = Array(Path(search, "data", "records")).FirstOrDefault(r => Normalize(Text(RawJson.Member(r, "zhuanlisqh"))) == entry.Key);
-                rows.Add(row ?? "{\"zhuanlisqh\":\"" + entry.Key + "\"}");
-            }
-            int pages = (rows.Count + 49) / 50;
-            return "{\"code\":200,\"message\":\"success\",\"data\":{\"total\":" + rows.Count.ToString(CultureInfo.InvariantCulture)
-                + ",\"pages\":" + pages.ToString(CultureInfo.InvariantCulture) + ",\"current\":" + page.ToString(CultureInfo.InvariantCulture)
-                + ",\"size\":50,\"records\":[" + string.Join(",", rows.Skip((Math.Max(1, page) - 1) * 50).Take(50)) + "]}}";
-        }
-
-        static IEnumerable<string> Applicants(string basic)
-        {
-            return Array(Path(basic, "data", "shenqingren", "shenqingrenList")).Select(row => Text(RawJson.Member(row, "shenqingrxm")));
-        }
-
-        static string Path(string json, params string[] names)
-        {
-            foreach (string name in names) { if (json == null || !json.StartsWith("{", StringComparison.Ordinal)) return null; json = RawJson.Member(json, name); }
-            return json;
-        }
-
-        static IEnumerable<string> Array(string json)
-        {
-            return json != null && json.StartsWith("[", StringComparison.Ordinal) ? RawJson.Items(json) : Enumerable.Empty<string>();
-        }
-
-        static string Text(string raw)
-        {
-            return raw != null && raw.StartsWith("\"", StringComparison.Ordinal) ? RawJson.String(raw) : "";
         }
 
         static string Normalize(string number)
@@ -138,25 +93,6 @@ namespace Quicker.Host
                 char next = Peek(json, ref i);
                 if (next == '}') return End(json, i + 1, members);
                 if (next != ',') throw Error(json, i, "',' or '}'");
-                i++;
-            }
-        }
-
-        /// <summary>The raw items of an array, in order.</summary>
-        public static List<string> Items(string json)
-        {
-            var items = new List<string>();
-            int i = Start(json, '[');
-            if (Peek(json, ref i) == ']') return End(json, i + 1, items);
-            while (true)
-            {
-                Peek(json, ref i);
-                int end = Skip(json, i);
-                items.Add(json.Substring(i, end - i));
-                i = end;
-                char next = Peek(json, ref i);
-                if (next == ']') return End(json, i + 1, items);
-                if (next != ',') throw Error(json, i, "',' or ']'");
                 i++;
             }
         }
