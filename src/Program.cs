@@ -560,8 +560,10 @@ namespace PatentRuntime {
                     _unrecognizedImportLines = string.Join("\n", accepted.InvalidLines);
                     // Reported duplicates combine the ledger matches skipped here with duplicates
                     // counted by the scan. For example, 2 skipped plus 1 from the scan shows "重复 3
-                    // 件". The status is marked as an error whenever any line was unrecognised.
-                    SetStatus("新增 " + added + " 件 · 重复 " + (skipped + accepted.Duplicates) + " 件 · 无法识别 " + accepted.InvalidLines.Count + " 行", accepted.InvalidLines.Count > 0);
+                    // 件". The status is marked as an error whenever any line was unrecognised. It
+                    // shows only when QueueAddedAsync cleared the line, so the queue's own message
+                    // (unavailable, blocked, paused or failed) stays.
+                    if (_status.Text.Length == 0) SetStatus("新增 " + added + " 件 · 重复 " + (skipped + accepted.Duplicates) + " 件 · 无法识别 " + accepted.InvalidLines.Count + " 行", accepted.InvalidLines.Count > 0);
                 } catch (Exception ex) {
                     SetStatus("批量添加失败：" + ex.Message, true);
                 }

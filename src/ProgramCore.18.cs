@@ -236,7 +236,7 @@ namespace PatentRuntime {
     public static class PatentAutomaticBackup {
       /// <summary>
       /// Shared static message set when Enabled or MarkChanged swallows an error; those methods
-      /// then return without throwing.
+      /// then return without throwing. A backup that succeeds clears it.
       /// </summary>
       public static string LastProblem = "";
 
@@ -405,6 +405,7 @@ namespace PatentRuntime {
                 PatentBackup.WriteAtomic(Path.Combine(directory, "auto-backup-state.xml"), PatentBackup.Serialize(completed));
               }
             }).ConfigureAwait(false);
+            LastProblem = "";
             return null;
           }
           catch (Exception ex) {

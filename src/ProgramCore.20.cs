@@ -400,6 +400,7 @@ public static partial class ProgramCore
         Button _retryAuthenticationButton;
         CancellationTokenSource _loginTestCancellation;
         bool _diagnosticWarningShown;
+        string _backupProblemShown = "";
         bool _onlyFailedLogs;
         bool _preparingBrowser;
         Expander _advancedLogFilters;
@@ -462,10 +463,15 @@ public static partial class ProgramCore
         async Task RunAutomaticBackupAsync(bool flush)
         {
             // The flush flag is passed through unchanged. Both the returned problem and
-            // LastProblem are reported, and only while the window is still open.
+            // LastProblem are reported, and only while the window is still open. Like the
+            // diagnostic warning, LastProblem is shown once: again only after it changed, or after
+            // a successful backup cleared it and it came back.
             string problem = await PatentAutomaticBackup.TryRunAsync(_store.DataDirectory, _context, flush);
             if (!_closed && !string.IsNullOrEmpty(problem)) SetStatus(problem, true);
-            if (!_closed && !string.IsNullOrEmpty(PatentAutomaticBackup.LastProblem)) SetStatus(PatentAutomaticBackup.LastProblem, true);
+            string lastProblem = PatentAutomaticBackup.LastProblem;
+            if (_closed || lastProblem == _backupProblemShown) return;
+            _backupProblemShown = lastProblem;
+            if (lastProblem.Length > 0) SetStatus(lastProblem, true);
         }
     }
 }

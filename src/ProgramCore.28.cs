@@ -181,8 +181,9 @@ namespace PatentRuntime
                 _table.ItemsSource = _rowView;
                 // _updatingRows is set while RenderRowsCore restores the selection, so those
                 // changes neither open the drawer nor re-render it. When the single-click option
-                // is on, selecting exactly one row opens the drawer.
-                _table.SelectionChanged += delegate { if (!_updatingRows) { if (_drawerSingleClick && _table.SelectedItems.Count == 1) ShowDetail(true); RenderDetail(); } };
+                // is on, selecting exactly one row opens the drawer. The selection bar follows
+                // every change, those included.
+                _table.SelectionChanged += delegate { if (!_updatingRows) { if (_drawerSingleClick && _table.SelectedItems.Count == 1) ShowDetail(true); RenderDetail(); } RenderSelectionBar(); };
                 _table.MouseDoubleClick += delegate(object sender, MouseButtonEventArgs e)
                 {
                     // A double-click opens the drawer only when it lands on a row, a record is

@@ -271,8 +271,9 @@ namespace PatentRuntime {
         logActions.Children.Add(TaskButton("导出筛选日志", (_, __) => ExportFilteredLogs(), "secondary", "export"));
         logActions.Children.Add(TaskButton("刷新", async (_, __) => await LoadQueryTaskDetailsAsync(), "ghost"));
         // The manual side of the comparison: one observed request on the site, its result shown
-        // in place of the comparison text.
-        logActions.Children.Add(TaskButton("观察官网手动请求", async (_, __) => { await ObserveManualRequestAsync(); await LoadQueryTaskDetailsAsync(); if (_pendingLogFilter != null) await _pendingLogFilter; if (_compareText != null && _queryResult.Text.Length > 0) _compareText.Text = _queryResult.Text; }, "ghost"));
+        // in place of the comparison text. An observation that ran and was not superseded raised
+        // _diagnosticVersion by exactly one; a refused one left it, and then nothing is copied.
+        logActions.Children.Add(TaskButton("观察官网手动请求", async (_, __) => { int version = _diagnosticVersion; await ObserveManualRequestAsync(); string observed = _diagnosticVersion == version + 1 ? _queryResult.Text : ""; await LoadQueryTaskDetailsAsync(); if (_pendingLogFilter != null) await _pendingLogFilter; if (_compareText != null && observed.Length > 0) _compareText.Text = observed; }, "ghost"));
         _compareText = Txt("", 12, false, "Muted");
         _compareText.TextWrapping = TextWrapping.Wrap;
         _compareText.Margin = new Thickness(0, 6, 0, 0);
@@ -566,8 +567,8 @@ namespace PatentRuntime {
         }
         key = _logPatent.Text.Trim();
         // If the normalized input looks like a full application number (8 or 12 digits followed by
-        // a digit or X), it is converted to a patent key. Any other text is compared with
-        // PatentKey exactly as typed.
+        // a digit or X), it is converted to a patent key. Any other text is looked for in
+        // PatentKey as typed.
         if (Regex.IsMatch(PatentStore.NormalizeApplicationNumber(key), @"^\d{8}[\dX]$|^\d{12}[\dX]$")) key = _diagnostics.PatentKey(key);
         // Dashes are removed so that a pasted job id matches the form stored in events.
         job = _logJob.Text.Trim().Replace("-", "");
@@ -579,19 +580,15 @@ namespace PatentRuntime {
         // codes.
         rawState = _logRawState.SelectedItem as string;
         onlyFailed = _onlyFailedLogs;
+        var filter = new DiagnosticLogFilter { start = start, job = job, key = key, http = http, failure = failure, stage = stage, onlyFailed = onlyFailed, rawState = rawState };
         try {
           // The 120 ms delay lets a burst of edits end in a single run. Only the latest run passes
           // the version check.
           await Task.Delay(120);
           if (_closed || !_showQueryTasks || viewVersion != _taskViewVersion || filterVersion != _logFilterVersion) return;
           var source = _loadedRequestEvents;
-          var result = await Task.Run(() => {
-            // Keeps only the last 200 matches by skipping the excess. For example, 350 matches
-            // skip 150 and leave 200, and 120 matches skip 0. The count is taken by running the
-            // same predicate a second time.
-            var matches = source.Where(e => (!onlyFailed || e.Outcome == "failure") && (key.Length == 0 || e.PatentKey == key) && (job.Length == 0 || e.JobId == job) && (http == "全部HTTP" || e.HttpStatus.ToString() == http) && (failure == "全部失败类型" || e.FailureKind == failure) && (stage == "全部接口" || e.Stage == stage) && (String.IsNullOrEmpty(rawState) || (rawState == "有原始状态" ? !String.IsNullOrEmpty(e.RawState) : rawState == "结果不确定" ? e.FailureKind == "content_unrecognized" || e.FailureKind == "outcome_unknown" : e.DecisionCode == "submit_failed" || e.DecisionCode == "replan_required" || e.DecisionCode == "login_required" || e.DecisionCode == "permission_denied" || e.DecisionCode == "block_detected"))).Skip(Math.Max(0, source.Where(e => (!onlyFailed || e.Outcome == "failure") && (key.Length == 0 || e.PatentKey == key) && (job.Length == 0 || e.JobId == job) && (http == "全部HTTP" || e.HttpStatus.ToString() == http) && (failure == "全部失败类型" || e.FailureKind == failure) && (stage == "全部接口" || e.Stage == stage) && (String.IsNullOrEmpty(rawState) || (rawState == "有原始状态" ? !String.IsNullOrEmpty(e.RawState) : rawState == "结果不确定" ? e.FailureKind == "content_unrecognized" || e.FailureKind == "outcome_unknown" : e.DecisionCode == "submit_failed" || e.DecisionCode == "replan_required" || e.DecisionCode == "login_required" || e.DecisionCode == "permission_denied" || e.DecisionCode == "block_detected"))).Count() - 200)).ToList();
-            return new { Events = matches, Text = matches.Count == 0 ? "当前筛选下暂无日志。" : CompactLogPreview(matches) };
-          });
+          // Every match is kept for copy and export; the preview text holds the last 200.
+          var result = await Task.Run(() => new DiagnosticLogQuery { source = source, filter = filter }.BuildPreview());
           // The checks are repeated because the view or the filter may have changed while the
           // worker ran.
           if (_closed || !_showQueryTasks || viewVersion != _taskViewVersion || filterVersion != _logFilterVersion) return;
@@ -604,13 +601,12 @@ namespace PatentRuntime {
             pair.Value.SetResourceReference(Control.BackgroundProperty, active ? "Selected" : "Transparent");
           }
           _logHint.Text = "匹配 " + _filteredRequestEvents.Count.ToString() + " 条 · 显示最近 " + Math.Min(200, _filteredRequestEvents.Count).ToString() + " 条摘要，完整内容可复制或导出。" + ((job.Length > 0 || key.Length > 0 || stage != "全部接口") ? " 当前已筛选。" : "") + (_onlyFailedLogs ? " 仅失败。" : "") + (String.IsNullOrEmpty(_diagnostics.Warning) ? "" : "\n" + _diagnostics.Warning);
-          // The automatic side is the newest event of any stage in the current job and patent
-          // scope.
-          var latest = _loadedRequestEvents.LastOrDefault(e => (job.Length == 0 || e.JobId == job) && (key.Length == 0 || e.PatentKey == key));
-          // The manual side is the newest fee_flow_snapshot event from the fee stage in retry or
-          // manual mode, within the same scope.
-          var compareTarget = _loadedRequestEvents.LastOrDefault(e => e.Stage == "fee" && e.EventName == "fee_flow_snapshot" && (e.Mode == "retry" || e.Mode == "manual") && (key.Length == 0 || e.PatentKey == key) && (job.Length == 0 || e.JobId == job));
-          // With no automatic event it says there is nothing to compare. With no manual snapshot
+          // The automatic side is the newest automatic fee failure in the current job and patent
+          // scope; the manual side is the newest manual observation there that got HTTP 200 and
+          // service code 200.
+          var latest = _loadedRequestEvents.LastOrDefault(filter.IsFeeFailure);
+          var compareTarget = _loadedRequestEvents.LastOrDefault(filter.IsManualSuccess);
+          // With no automatic failure it says there is nothing to compare. With no manual success
           // it suggests watching one manual fee request on the site. Otherwise it lists HTTP
           // status, service code, response type, authentication and token flags, and dynamic
           // parameter and header flags side by side, and notes that differences are only clues.
