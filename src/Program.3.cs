@@ -474,13 +474,6 @@ namespace PatentRuntime
       }
 
       /// <summary>
-      /// Loads the query state and one LoginProfileDraft per stored profile, then fills each
-      /// draft's type and account from its saved credential. A failed credential read does not stop
-      /// the loop; it sets CredentialProblem, which keeps only the exception type of the last
-      /// failure. The credential's password and account are blanked in finally after copying, so no
-      /// password reaches the snapshot. The method is static and touches no window state.
-      /// </summary>
-      /// <summary>
       /// The badge text of a payment status: the part before the first full-width comma, so
       /// "本期人工已付，待官网核实" shows "本期人工已付"; the tooltip keeps the whole status.
       /// </summary>
@@ -501,6 +494,13 @@ namespace PatentRuntime
         public OfficialAccountProfile DefaultAccount;
       }
 
+      /// <summary>
+      /// Loads the query state and one LoginProfileDraft per stored profile, then fills each
+      /// draft's type and account from its saved credential. A failed credential read does not stop
+      /// the loop; it sets CredentialProblem, which keeps only the exception type of the last
+      /// failure. The credential's password and account are blanked in finally after copying, so no
+      /// password reaches the snapshot. The method is static and touches no window state.
+      /// </summary>
       static SettingsLoadSnapshot ReadSettingsSnapshot(string directory)
       {
         var snapshot = new SettingsLoadSnapshot { State = new OfficialQueryStateStore(directory).Load() };

@@ -402,7 +402,9 @@ namespace PatentRuntime {
                 CnipaClient.JsonSpan value;
                 if (json == null || root.Kind != '{' ||
                     !json.TryGetMember(root, key, out value)) return "";
-                return json.Text(value);
+                return value.Kind == '"'
+                    ? CnipaFeeMapper.DecodeString(json.Slice(value))
+                    : json.Slice(value);
             }
             /// <summary>
             /// Unlike Text, returns an empty string for non-string members. A numeric 5 therefore

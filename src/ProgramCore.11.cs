@@ -105,15 +105,15 @@ namespace PatentRuntime
                 return s * 1000;
             }
             /// <summary>
-            /// At most one query may be in flight for each combination of browser, account and
-            /// environment.
-            /// </summary>
-            /// <summary>
             /// One unfinished query task per browser, account and environment, shared by every
             /// transport of this process; pendingGate guards the map.
             /// </summary>
             static readonly object pendingGate = new object();
             static readonly Dictionary<string, Task> pendingQueries = new Dictionary<string, Task>(StringComparer.Ordinal);
+            /// <summary>
+            /// At most one query may be in flight for each combination of browser, account and
+            /// environment.
+            /// </summary>
             static string PendingKey(OfficialRequestContext scope)
             { return scope.Browser + "|" + scope.AccountId + "|" + scope.AccountEnvironment; }
             /// <summary>

@@ -16,12 +16,6 @@ namespace PatentRuntime
     {
         public sealed partial class PatentWindow : System.Windows.Window
             {
-                /// <summary>
-                /// Splits pasted text into lines and sorts each non-blank line into one of three
-                /// buckets: accepted canonical numbers (in first-seen order), invalid lines, or a
-                /// count of repeats. Repeats are detected after normalization, so
-                /// "ZL202110123456.7" and "2021 1012 3456 7" count as one number.
-                /// </summary>
                 internal sealed class BatchNumberScan
                 {
                     public System.Collections.Generic.List<string> Numbers = new System.Collections.Generic.List<string>();
@@ -29,6 +23,12 @@ namespace PatentRuntime
                     public int Duplicates;
                 }
 
+                /// <summary>
+                /// Splits pasted text into lines and sorts each non-blank line into one of three
+                /// buckets: accepted canonical numbers (in first-seen order), invalid lines, or a
+                /// count of repeats. Repeats are detected after normalization, so
+                /// "ZL202110123456.7" and "2021 1012 3456 7" count as one number.
+                /// </summary>
                 private static ProgramCore.PatentWindow.BatchNumberScan ScanPastedNumbers(string value)
                 {
                     ProgramCore.PatentWindow.BatchNumberScan scan =

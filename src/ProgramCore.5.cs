@@ -255,7 +255,7 @@ namespace PatentRuntime
         /// Persisted with XmlSerializer. Members marked XmlIgnore are neither saved nor restored.
         /// </summary>
         [Serializable]
-        public sealed partial class OfficialQuerySettings
+        public sealed class OfficialQuerySettings
         {
             public bool SmartRefreshEnabled { get; set; }
             public bool TraceApplicantChanges { get; set; }
@@ -366,7 +366,6 @@ namespace PatentRuntime
                     BatchSize < 1 || BatchSize > 1000 || BatchPauseSeconds < 0 || BatchPauseSeconds > 3600 ||
                     RequestTimeoutSeconds < 5 || RequestTimeoutSeconds > 120 || MaxServerRetries < 0 || MaxServerRetries > 1 ||
                     TransientFailurePauseMinutes < 0 || TransientFailurePauseMinutes > 1440) throw new InvalidDataException("官网查询设置超出允许范围，原设置未改写。");
-                if (double.IsNaN(LoginWaitMinutes) || LoginWaitMinutes < 1 || LoginWaitMinutes > 1440) throw new InvalidDataException("官网查询设置超出允许范围，原设置未改写。");
             }
         }
 
@@ -375,7 +374,7 @@ namespace PatentRuntime
         /// result code and empty stage and account lists, so they can be appended to straight away.
         /// </summary>
         [Serializable]
-        public sealed partial class OfficialQueryItem
+        public sealed class OfficialQueryItem
         {
             public string ApplicationNumber { get; set; }
             public string Status { get; set; }

@@ -389,7 +389,7 @@ namespace PatentRuntime
         /// Owns one state file and its .bak copy in a data directory; every public read and write
         /// goes through the directory guard and the path mutex.
         /// </summary>
-        internal sealed partial class OfficialQueryStateStore
+        internal sealed class OfficialQueryStateStore
         {
             /// <summary>
             /// One 16 MiB limit applies both to reading an existing file and to a newly serialized

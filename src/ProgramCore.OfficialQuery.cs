@@ -355,7 +355,7 @@ public static partial class ProgramCore {
     /// </summary>
     private static string Text(CnipaClient.JsonScanner json, CnipaClient.JsonSpan obj, string key) {
       CnipaClient.JsonSpan value;
-      return json.TryGetMember(obj, key, out value) ? json.Text(value) : "";
+      return json.TryGetMember(obj, key, out value) ? (value.Kind == '"' ? CnipaFeeMapper.DecodeString(json.Slice(value)) : json.Slice(value)) : "";
     }
     /// <summary>
     /// A missing member, a JSON null or unparsable text all give null rather than zero.
