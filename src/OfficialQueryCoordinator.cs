@@ -19,8 +19,7 @@ namespace PatentRuntime {
         /// <summary>
         /// What LoadSnapshot read: whether a queue run is active and the stored job.
         /// </summary>
-        public sealed class OfficialQuerySnapshot
-        {
+        public sealed class OfficialQuerySnapshot {
             public bool Running;
             public OfficialQueryJob Job;
         }

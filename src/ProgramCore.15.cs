@@ -436,11 +436,12 @@ namespace PatentRuntime {
                             && (string.IsNullOrEmpty(item.AccountId) || string.Equals(item.AccountId, laneAccountId,
                                 StringComparison.OrdinalIgnoreCase)));
                         if (target == null) return;
-                        // A full batch claims nothing more until none of it is in flight; then a
-                        // new batch starts. The item belongs to the claiming lane from now on.
-                        if (state.Job.ParallelBatchClaimed >= state.Job.SettingsSnapshot.BatchSize)
-                        {
-                            if (state.Job.Items.Any(item => item.Status == "in_flight")) return;
+                        // With a batch pause, a full batch claims nothing more until none of it is
+                        // in flight; then a new batch starts. The item belongs to the claiming lane
+                        // from now on.
+                        if (state.Job.ParallelBatchClaimed >= state.Job.SettingsSnapshot.BatchSize) {
+                            if (state.Job.SettingsSnapshot.BatchPauseSeconds > 0
+                                && state.Job.Items.Any(item => item.Status == "in_flight")) return;
                             state.Job.ParallelBatchClaimed = 0;
                         }
                         target.AccountId = laneAccountId;

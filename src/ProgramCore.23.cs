@@ -232,8 +232,8 @@ namespace PatentRuntime {
                 dialog.SetLabel("farRefresh", "关注范围外（超过" + watchDays + "天）：隔几天核查");
             }
             /// <summary>
-            /// Opens the diagnostic log folder in Explorer, with select marking the newest log
-            /// segment. Returns null once opened, and otherwise the message to show.
+            /// Opens the diagnostic log folder in Explorer; its one caller passes select false, so no
+            /// log segment is marked. Returns null once opened, and otherwise the message to show.
             /// </summary>
             private string OpenLogLocation(bool select)
             {
@@ -241,9 +241,7 @@ namespace PatentRuntime {
                 try
                 {
                     if (!Directory.Exists(folder)) return "日志目录尚未创建；完成一次官网查询后再打开。";
-                    string newest = select ? new DirectoryInfo(folder).GetFiles("requests-*.log").OrderByDescending(f => f.LastWriteTimeUtc).Select(f => f.FullName).FirstOrDefault() : null;
-                    if (newest != null) System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + newest + "\"");
-                    else System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(folder) { UseShellExecute = true });
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(folder) { UseShellExecute = true });
                     return null;
                 }
                 catch (Exception error) { return "日志目录无法打开：" + error.Message; }

@@ -57,17 +57,25 @@ namespace PatentRuntime
                         // diagnostic is set from the final status. Any status other than blocked,
                         // paused or cancelled clears the diagnostic to empty.
                         await LoadLocalAsync();
-                        _sessionDiagnostic = result.Status == "blocked"
-                            ? QueryBlockedText(result.BlockReason)
-                            : result.Status == "paused"
-                                ? "查询任务已暂停；已完成的记录已保存。"
-                                : result.Status == "cancelled"
-                                    ? "查询任务已取消；已完成的记录已保存。"
-                                    : "";
+                        _sessionDiagnostic = QuerySessionText(result);
                     }
                 }
                 catch (Exception exception) { if (!_closed) SetStatus(KnownQueryError(exception), true); }
                 finally { _refreshing = false; if (!_closed) UpdateQueryProgress(); }
+            }
+
+            /// <summary>
+            /// The session diagnostic for a run's final status, shared by resume and re-login.
+            /// </summary>
+            static string QuerySessionText(OfficialQueryProgress result)
+            {
+                return result.Status == "blocked"
+                    ? QueryBlockedText(result.BlockReason)
+                    : result.Status == "paused"
+                        ? "查询任务已暂停；已完成的记录已保存。"
+                        : result.Status == "cancelled"
+                            ? "查询任务已取消；已完成的记录已保存。"
+                            : "";
             }
 
             /// <summary>
@@ -100,11 +108,7 @@ namespace PatentRuntime
                     if (!_closed)
                     {
                         await LoadLocalAsync();
-                        _sessionDiagnostic = result.Status == "blocked"
-                            ? QueryBlockedText(result.BlockReason)
-                            : result.Status == "paused"
-                                ? "查询任务已暂停；已完成的记录已保存。"
-                                : "";
+                        _sessionDiagnostic = QuerySessionText(result);
                     }
                 }
                 catch (InvalidOperationException exception) { if (!_closed) SetStatus(exception.Message, true); }

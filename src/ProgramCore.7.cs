@@ -125,7 +125,6 @@ namespace PatentRuntime {
             /// How the request was started (for example retry or manual); empty for queue runs.
             /// </summary>
             public string Mode { get; set; }
-            public bool ShouldSerializeMode() { return !string.IsNullOrEmpty(Mode); }
             public string Path { get; set; } = "/api/view/gn/fyxx";
             /// <summary>
             /// HttpStatus is not nullable and has no ShouldSerialize method, so it is always
@@ -453,9 +452,9 @@ namespace PatentRuntime {
             /// <summary>
             /// The settings page's login test of one account. It begins a new run, then runs the
             /// action's automatic login test pinned to the account, with account failover off and
-            /// these diagnostics recording. visible first opens the account's query page; without
-            /// verifyLogin nothing is tested and the state is not_checked. The final state is
-            /// returned and kept as the settings' RecoveryPageSignature; a test still running after
+            /// these diagnostics recording; its one caller passes verifyLogin true and visible false,
+            /// so the test always runs and no page is opened first. The final state is returned
+            /// and kept as the settings' RecoveryPageSignature; a test still running after
             /// timeoutSeconds ends as login_timeout, while cancellation throws. An account no longer
             /// stored throws InvalidDataException.
             /// </summary>
@@ -465,8 +464,6 @@ namespace PatentRuntime {
                 OfficialQueryState state = new OfficialQueryStateStore(dataDirectory).Load();
                 OfficialAccountProfile profile = OfficialAccountProfile.List(state).FirstOrDefault(p => p.Id == settings.AccountId);
                 if (profile == null) throw new InvalidDataException("该账号已不在账号列表中，请重新打开账号设置。");
-                if (visible) new OfficialManagedBrowser(dataDirectory, profile.BrowserKind).OpenQueryPage(profile, true);
-                if (!verifyLogin) return settings.RecoveryPageSignature = "not_checked";
                 OfficialQuerySettings login = state.Settings.Copy();
                 login.DefaultAccountId = profile.Id;
                 login.AutoAccountFailover = false;

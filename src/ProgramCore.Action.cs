@@ -197,6 +197,8 @@ internal static async Task ExtractApplicantAsync(IStepContext context,PatentStor
     // failure without sending a request.
     if(options.ParallelAccounts)return new CnipaFeeQueryResult{ApplicationNumber=normalized,LoginRecoveryState="account_configuration_invalid",FailureKind=CnipaQueryFailureKind.MissingAuthentication,Message="多账号并行需要各账号自己的浏览器会话，请清空手动认证输入。"};
     workflowPhase="manual_request";DateTime started=DateTime.UtcNow;long? interval=null;Stopwatch watch=new Stopwatch();
+    // The request gap is the configured one, as on the browser path.
+    scope.RequestGapSeconds=options.EffectiveRequestGapSeconds;
     // The callback runs just before sending. It measures the scheduling interval only after a
     // hard-failure delay, and it starts the stopwatch. If the callback never runs, the event
     // reports RequestSent as false.

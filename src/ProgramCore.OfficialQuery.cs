@@ -177,19 +177,17 @@ public static partial class ProgramCore {
       if (held != null) held.Release();
     }
     /// <summary>
-    /// Read once, just before a manual request goes out. Reading it waits for the account and the
-    /// request gap, commits this start to the scheduler and notes the interval since the previous
-    /// start for LimitedSchedulingDuration. It is true when a previous start existed to measure
-    /// from.
+    /// Read once, just before a manual request goes out. Reading it runs qd.ApplyRequestGap with
+    /// this request's RequestGapSeconds, which waits for the account and the gap and commits this
+    /// start to the scheduler, then notes the interval since the previous start for
+    /// LimitedSchedulingDuration. It is true when a previous start existed to measure from.
     /// </summary>
     public bool AfterHardFailureDelayAndBeforeRequest {
       get {
-        BeforeAsync("fee", RequestGapSeconds, CancellationToken.None).GetAwaiter().GetResult();
-        DateTime? previous = scheduler.LastStarted;
-        DateTime started = DateTime.UtcNow;
-        CommitManual(started);
-        OfficialHttpScheduler.NoteInterval(AccountId, previous, started);
-        return previous.HasValue;
+        ActionEntry.qd gap = new ActionEntry.qd { czd = new ActionEntry.qb { scope = this, options = new OfficialQuerySettings { RequestGapSeconds = RequestGapSeconds } } };
+        gap.ApplyRequestGap();
+        OfficialHttpScheduler.NoteInterval(AccountId, gap.interval);
+        return gap.interval.HasValue;
       }
     }
     public void SaveSession(OfficialBrowserSession session) {
@@ -627,9 +625,9 @@ public static partial class ProgramCore {
     public static long UnixMilliseconds(DateTime value) {
       return (long)Math.Floor(((value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value) - Epoch).TotalMilliseconds);
     }
-    internal static void NoteInterval(string accountId, DateTime? previous, DateTime started) {
+    internal static void NoteInterval(string accountId, long? interval) {
       lock (Intervals) {
-        if (previous.HasValue) Intervals[accountId ?? ""] = UnixMilliseconds(started) - UnixMilliseconds(previous.Value);
+        if (interval.HasValue) Intervals[accountId ?? ""] = interval.Value;
         else Intervals.Remove(accountId ?? "");
       }
     }

@@ -656,26 +656,23 @@ namespace PatentRuntime
                     };
                 }
 
-            /// <summary>
-            /// One value of a column filter list; Selected raises PropertyChanged so the list and
-            /// the summary follow a click or a bulk change.
-            /// </summary>
-            private sealed class FilterChoice : System.ComponentModel.INotifyPropertyChanged
-            {
-                private bool _selected;
-                public string Value { get; set; }
-                public bool Selected
-                {
-                    get { return _selected; }
-                    set
-                    {
-                        if (_selected == value) return;
-                        _selected = value;
-                        if (PropertyChanged != null) PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("Selected"));
+                /// <summary>
+                /// One value of a column filter list; Selected raises PropertyChanged so the list
+                /// and the summary follow a click or a bulk change.
+                /// </summary>
+                private sealed class FilterChoice : System.ComponentModel.INotifyPropertyChanged {
+                    private bool _selected;
+                    public string Value { get; set; }
+                    public bool Selected {
+                        get { return _selected; }
+                        set {
+                            if (_selected == value) return;
+                            _selected = value;
+                            if (PropertyChanged != null) PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("Selected"));
+                        }
                     }
+                    public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
                 }
-                public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-            }
         }
     }
 }

@@ -116,7 +116,7 @@ namespace PatentRuntime.Tests
             using (var bridge = new EngineBridge(numbers) { QueryDelayMilliseconds = 150 })
             {
                 bridge.TwoAccounts(parallel: true);
-                new OfficialQueryStateStore(bridge.Directory).Update(state => state.Settings.BatchSize = 3);
+                new OfficialQueryStateStore(bridge.Directory).Update(state => { state.Settings.BatchSize = 3; state.Settings.BatchPauseSeconds = 1; });
                 OfficialQueryProgress progress = await bridge.Coordinator().StartAsync(OfficialQueryMode.All, null, false);
                 Assert.Equal("completed", progress.Status);
                 // A full batch took nothing more while part of it was in flight.
