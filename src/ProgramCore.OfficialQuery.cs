@@ -184,7 +184,8 @@ public static partial class ProgramCore {
     /// </summary>
     public bool AfterHardFailureDelayAndBeforeRequest {
       get {
-        ActionEntry.qd gap = new ActionEntry.qd { czd = new ActionEntry.qb { scope = this, options = new OfficialQuerySettings { RequestGapSeconds = RequestGapSeconds } } };
+        ActionEntry.qd gap = new ActionEntry.qd { czd = new ActionEntry.qb { scope = this,
+          options = new OfficialQuerySettings { RequestGapSeconds = RequestGapSeconds } } };
         gap.ApplyRequestGap();
         OfficialHttpScheduler.NoteInterval(AccountId, gap.interval);
         return gap.interval.HasValue;

@@ -119,9 +119,12 @@ namespace PatentRuntime.Tests
                 new OfficialQueryStateStore(bridge.Directory).Update(state => { state.Settings.BatchSize = 3; state.Settings.BatchPauseSeconds = 1; });
                 OfficialQueryProgress progress = await bridge.Coordinator().StartAsync(OfficialQueryMode.All, null, false);
                 Assert.Equal("completed", progress.Status);
-                // A full batch took nothing more while part of it was in flight.
+                // A full batch took nothing more while part of it was in flight: the fourth item
+                // started only after the first three had finished and the batch pause had passed.
                 Assert.InRange(bridge.Job().ParallelBatchClaimed, 1, 3);
                 List<OfficialQueryItem> items = bridge.Job().Items;
+                List<OfficialQueryItem> byStart = items.OrderBy(item => item.AttemptStartedAtUtc).ToList();
+                Assert.True(byStart[3].AttemptStartedAtUtc >= byStart.Take(3).Max(item => item.FinishedAtUtc).Value.AddSeconds(1));
                 Assert.All(items, item => Assert.Equal("succeeded", item.Status));
                 Assert.Equal(new[] { "legacy", Second }, items.Select(item => item.AccountId).Distinct().OrderBy(id => id.Length));
                 // Each number was asked once per stage, by the lane that claimed it.
