@@ -6,7 +6,7 @@
  * the ledger and picks a result message. Progress events are moved onto the UI thread and applied,
  * and the ledger is reloaded each time the completed count grows. Diagnostic and backup exports
  * write to a temporary sibling file first, then replace or move it into place. ShowSettingsCenter
- * opens the one settings window that holds the form.
+ * opens the one settings window that holds the form, with the ledger's 常规 page first.
  */
 using System;
 using System.Collections;
@@ -33,6 +33,93 @@ namespace PatentRuntime {
     {
         public sealed partial class PatentWindow : Window
         {
+            /// <summary>
+            /// The 常规 page: the ledger's reminder rules and the automatic check with its notice.
+            /// Each key passed to AddCheck or AddText here must match the key
+            /// TryReadGeneralSettings reads back. Editing the urgent or watch days renames the
+            /// query page's check bands as soon as both read as whole numbers.
+            /// </summary>
+            void AddGeneralSettingsFields(FormDialog d, RiskSettings risk)
+            {
+                PatentAutomaticSettings automatic = risk.Automatic ?? new PatentAutomaticSettings();
+                d.AddCategory("常规");
+                d.AddSection("提醒规则");
+                d.AddText("criticalDays", "最高提醒：截止前几天内", risk.CriticalDays.ToString(CultureInfo.InvariantCulture));
+                TextBox urgent = d.AddText("urgentDays", "紧急提醒：截止前几天内", risk.UrgentDays.ToString(CultureInfo.InvariantCulture));
+                TextBox watch = d.AddText("watchDays", "关注提醒：截止前几天内", risk.WatchDays.ToString(CultureInfo.InvariantCulture));
+                d.AddInfo("天数须满足 0 ≤ 最高 ≤ 紧急 ≤ 关注。“智能核查”页的核查分段跟随紧急、关注天数。");
+                TextChangedEventHandler bands = (a, b) =>
+                {
+                    int urgentDays, watchDays;
+                    if (int.TryParse(urgent.Text.Trim(), out urgentDays) && int.TryParse(watch.Text.Trim(), out watchDays))
+                        UpdateQueryBandLabels(d, urgentDays, watchDays);
+                };
+                urgent.TextChanged += bands;
+                watch.TextChanged += bands;
+                d.AddSection("自动核查");
+                d.AddCheck("autoEnabled", "启用自动核查", automatic.Enabled);
+                d.AddText("autoHours", "定时核查间隔（小时）", automatic.Hours.ToString(CultureInfo.InvariantCulture));
+                d.AddCheck("autoNotify", "核查后显示提醒通知", automatic.Notify);
+                d.AddCheck("autoSound", "通知时播放提示音", automatic.Sound);
+                d.AddCheck("autoNightMute", "夜间（22:00–7:00）不播放提示音", automatic.NightMute);
+                d.AddText("autoSoundPath", "提示音文件（留空使用系统提示音）", automatic.SoundPath ?? "");
+                d.AddInfo("自动核查在 Quicker 启动或定时触发时核查台账，并按提醒规则通知；定时触发距上次核查不足间隔时跳过。恢复备份后自动核查暂停，可在此重新启用。");
+                d.AddAction("预览提醒通知", delegate {
+                    // The preview takes the page's sound choices, which TryReadGeneralSettings
+                    // applies before it reads any number, and the reminders of the loaded ledger;
+                    // it plays its sound during night mute too.
+                    RiskSettings shown;
+                    TryReadGeneralSettings(d, automatic, out shown);
+                    string summary = ActionEntry.BuildAlertSummary(_ledger.Patents.Select(p => PatentStore.CreateReminder(p, DateTime.Today, _ledger.Settings)).Where(a => a != null).ToList());
+                    ShowAutomaticNotice(summary.Length > 0 ? summary : "当前台账暂无达到紧急或最高提醒条件的记录。", shown.Automatic, _ledger.Settings.ThemeMode, () => Activate(), preview: true);
+                });
+            }
+
+            /// <summary>
+            /// Returns null when every number of the 常规 page parses, otherwise a user message.
+            /// The candidate carries the page's members only: the three reminder day counts and a
+            /// copy of original with the form's automatic-check values, the switches and sound file
+            /// applied first. The ledger's own rule checks the day counts when they are saved.
+            /// </summary>
+            static string TryReadGeneralSettings(FormDialog form, PatentAutomaticSettings original, out RiskSettings candidate)
+            {
+                candidate = new RiskSettings { Automatic = original.Copy() };
+                candidate.Automatic.Enabled = form.BoolValue("autoEnabled");
+                candidate.Automatic.Notify = form.BoolValue("autoNotify");
+                candidate.Automatic.Sound = form.BoolValue("autoSound");
+                candidate.Automatic.NightMute = form.BoolValue("autoNightMute");
+                candidate.Automatic.SoundPath = form.Value("autoSoundPath").Trim();
+                string[] names = { "criticalDays", "urgentDays", "watchDays", "autoHours" };
+                int[] values = new int[names.Length];
+                for (int i = 0; i < names.Length; i++)
+                    if (!int.TryParse(form.Value(names[i]).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out values[i]))
+                        return "请将提醒天数和核查间隔填写为整数。";
+                candidate.CriticalDays = values[0]; candidate.UrgentDays = values[1]; candidate.WatchDays = values[2]; candidate.Automatic.Hours = values[3];
+                return null;
+            }
+
+            /// <summary>
+            /// Writes the 常规 page's members into the ledger's settings through PatentStore.Update,
+            /// whose rule 0 ≤ 最高 ≤ 紧急 ≤ 关注 refuses a bad set before anything is written, and
+            /// shows the rows under the new rules. Returns null once saved, otherwise the message to
+            /// show.
+            /// </summary>
+            string SaveGeneralSettings(RiskSettings candidate)
+            {
+                try
+                {
+                    _ledger = _store.Update(l =>
+                    {
+                        l.Settings.CriticalDays = candidate.CriticalDays; l.Settings.UrgentDays = candidate.UrgentDays; l.Settings.WatchDays = candidate.WatchDays;
+                        l.Settings.Automatic = candidate.Automatic;
+                    });
+                }
+                catch (InvalidDataException error) { return error.Message; }
+                catch (Exception error) { return "常规设置保存失败（" + error.GetType().Name + "），请核对后重试。"; }
+                RenderRows();
+                return null;
+            }
+
             /// <summary>
             /// Each key passed to AddCheck or AddText here ("smart", "gap", "timeout" and so on)
             /// must match the key TryReadQuerySettings reads back, or saving will read an empty or
@@ -180,10 +267,12 @@ namespace PatentRuntime {
             /// The 设置 rail button, 去配置 and the first-start account guide all open this one
             /// settings window. A request while it is open or still loading shows the named page
             /// there instead. The stored settings and accounts are read on a pool thread, then the
-            /// pages of AddQuerySettingsFields are built and the named one shown; a name that is no
-            /// page leaves the first. 保存 reads the form through TryReadQuerySettings and saves the
-            /// accounts and settings through SaveLoginConfiguration, and a message keeps the window
-            /// open. _settingsWindow holds the window until it closes.
+            /// 常规 page and the pages of AddQuerySettingsFields are built and the named one shown;
+            /// a name that is no page leaves the first. 保存 reads the form through
+            /// TryReadGeneralSettings and TryReadQuerySettings, saves the 常规 page into the ledger
+            /// through SaveGeneralSettings and the accounts and settings through
+            /// SaveLoginConfiguration, and a message keeps the window open. _settingsWindow holds
+            /// the window until it closes.
             /// </summary>
             private async void ShowSettingsCenter(string category, bool firstAccountSetup = false)
             {
@@ -211,12 +300,15 @@ namespace PatentRuntime {
                 OfficialQuerySettings settings = loaded.State.Settings.Copy();
                 d.EnableCategories();
                 d.SetSubmitText("保存");
+                AddGeneralSettingsFields(d, _ledger.Settings);
                 AddQuerySettingsFields(d, settings, loaded, firstAccountSetup);
                 d.SelectCategory(_requestedSettingsCategory);
                 d.Validate = form =>
                 {
+                    RiskSettings general;
                     OfficialQuerySettings candidate;
-                    return TryReadQuerySettings(form, settings, out candidate) ?? SaveLoginConfiguration(form, true, candidate, null, null, false);
+                    return TryReadGeneralSettings(form, _ledger.Settings.Automatic ?? new PatentAutomaticSettings(), out general) ?? TryReadQuerySettings(form, settings, out candidate)
+                        ?? SaveGeneralSettings(general) ?? SaveLoginConfiguration(form, true, candidate, null, null, false);
                 };
                 d.ShowModeless(saved => { if (saved && !_closed) { SetStatus("设置已保存。", false); UpdateQueryProgress(); } });
             }

@@ -231,27 +231,8 @@ namespace PatentRuntime
                             dialog.ParallelLoginAccountIds.Add(draft.Profile.Id);
                     }
                 }
-                ItemsControl parallelChoices = dialog.AddCheckList("参与并行的账号（勾选2至5个）");
+                StackPanel parallelChoices = dialog.AddCheckList("参与并行的账号（勾选2至5个）");
                 TextBlock parallelHint = dialog.AddPreview();
-                // Two to five ids give the lane count; for example three selected reads as three
-                // lanes. Any other count shows the requirement instead.
-                Action updateParallelHint = () => parallelHint.Text = dialog.ParallelLoginAccountIds.Count >= 2 && dialog.ParallelLoginAccountIds.Count <= 5
-                        ? "已选" + dialog.ParallelLoginAccountIds.Count + "个账号，将启动" + dialog.ParallelLoginAccountIds.Count + "路。"
-                        : "已选" + dialog.ParallelLoginAccountIds.Count + "个账号；需至少2个且不超过5个才能启动并行。";
-                // The check boxes change the selection themselves; the hint follows each tick.
-                parallelChoices.AddHandler(System.Windows.Controls.Primitives.ToggleButton.CheckedEvent, new RoutedEventHandler((sender, argument) => updateParallelHint()));
-                parallelChoices.AddHandler(System.Windows.Controls.Primitives.ToggleButton.UncheckedEvent, new RoutedEventHandler((sender, argument) => updateParallelHint()));
-                // Drops selected ids whose drafts no longer exist, skipping this when the set is
-                // empty, then lists only enabled drafts. An id for a disabled draft stays selected
-                // but unlisted.
-                Action refreshParallel = () =>
-                {
-                    if (dialog.ParallelLoginAccountIds.Count > 0)
-                        dialog.ParallelLoginAccountIds.IntersectWith(dialog.LoginDrafts.Select(item => item.Profile.Id));
-                    parallelChoices.ItemsSource = dialog.LoginDrafts
-                        .Where(item => item.Profile.Enabled).Select(item => new ParallelAccountChoice(item.Profile.Id, ParallelAccountLabel(item.Profile))).ToList();
-                    updateParallelHint();
-                };
                 Action updateParallelControls = () =>
                 {
                     // The check list is disabled, not cleared, in serial mode, so the selection
@@ -259,9 +240,6 @@ namespace PatentRuntime
                     bool parallel = queryMode.SelectedItem as string == "多账号并行";
                     parallelChoices.IsEnabled = parallel;
                 };
-                queryMode.SelectionChanged += (sender, argument) => { updateParallelControls(); refreshParallel(); };
-                // Runs once so the controls match the initial mode before any change event.
-                updateParallelControls(); refreshParallel();
 
                 string editorProblem = loaded.CredentialProblem;
                 var recentLogin = new List<OfficialQueryDiagnosticEvent>();
@@ -298,8 +276,15 @@ namespace PatentRuntime
                 // logins when the dialog closes.
                 var session = new LoginDialogSession { dialog = dialog, owner = this, settings = settings, hint = hint, choices = choices,
                     accountSummary = accountSummary, chromeChoice = chromeChoice, profileLists = profileLists, chromeProfiles = chromeProfiles,
-                    recentLogin = recentLogin, parallelHint = parallelHint, refreshParallel = refreshParallel,
-                    updateParallelHint = updateParallelHint, updateParallelControls = updateParallelControls };
+                    recentLogin = recentLogin, parallelChoices = parallelChoices, parallelHint = parallelHint, updateParallelControls = updateParallelControls };
+                // The session lists every draft in the parallel choices, a selected disabled or
+                // missing account marked so it can be unticked, and counts the ticks in the hint
+                // with a warning while such an account is selected.
+                Action refreshParallel = session.refreshParallel = session.RefreshParallelChoices;
+                session.updateParallelHint = session.UpdateParallelHint;
+                queryMode.SelectionChanged += (sender, argument) => { updateParallelControls(); refreshParallel(); };
+                // Runs once so the controls match the initial mode before any change event.
+                updateParallelControls(); refreshParallel();
                 // Set while refresh repopulates the account list. Setting ItemsSource and
                 // SelectedItem raises SelectionChanged, and without this guard the form would be
                 // captured into the wrong draft.
@@ -348,6 +333,9 @@ namespace PatentRuntime
                 choices.SelectionChanged += (sender, argument) =>
                 {
                     if (loading) return;
+                    // capture() writes the login type, account and password, which
+                    // CaptureProfileDraft does not and show() overwrites; the managed handlers
+                    // below call it for the same reason.
                     capture();
                     AccountProfileEditor.CaptureProfileDraft(dialog.LoginDrafts, dialog.LoginProfileId,
                         dialog.Values["profileName"], dialog.Values["profileEnvironment"], managed.IsChecked == true, enabled.IsChecked == true, chromeProfiles);
@@ -417,6 +405,16 @@ namespace PatentRuntime
                     // On failure the dialog stays open and shows the reason. On success it either
                     // queues browser setup, keeping the dialog open, or closes it.
                     if (!result.Success) { hint.Text = result.Message; return; }
+                    // With the password left empty a changed login type or account is not saved,
+                    // so the dialog stays open with the warning the login test gives.
+                    if (result.CredentialChanged) { hint.Text = "账号已保存；但账户类型或账号已改变，必须重新输入密码后才会保存这些变更。"; return; }
+                    // The default-account tick is saved with the account when it names a stored
+                    // account; the other settings wait for 保存.
+                    OfficialQueryState stored = new OfficialQueryStateStore(_store.DataDirectory).Load();
+                    OfficialQuerySettings kept = stored.Settings.Copy();
+                    if (OfficialAccountProfile.List(stored).Any(profile => profile.Id == dialog.DefaultLoginProfileId)) kept.DefaultAccountId = dialog.DefaultLoginProfileId;
+                    string problem = SaveLoginConfiguration(dialog, false, kept, browserMode, null, false);
+                    if (problem != null) { hint.Text = problem; return; }
                     hint.Text = result.Message;
                     if (result.KeepConfigurationDialog)
                         QueueAccountBrowserSetup(dialog, result.Profile, choices, hint);
@@ -444,8 +442,7 @@ namespace PatentRuntime
                     {
                         (bool readySucceeded, string message, string detail) = RunReadyProbeAsCompatibilityFailure(dialog, testSettings, token => _diagnostics.Probe(
                             _context, _store.DataDirectory, testSettings, true, false, 600, cancellation: token), testAutoRecovery ? OfficialQueryDiagnostics.AutoLoginRecoveryBlocker : null);
-                        session.recentLogin = _diagnostics.SnapshotSinceLastReset().Where(e => e.RawState == "login_verified")
-                            .Concat(session.recentLogin ?? new List<OfficialQueryDiagnosticEvent>()).ToList();
+                        session.recentLogin = _diagnostics.SnapshotSinceLastReset();
                         if (readySucceeded)
                         {
                             OfficialLoginSettings verifiedSettings = testSettings;
@@ -889,6 +886,7 @@ namespace PatentRuntime
                     return new AccountSaveResult
                     {
                         Success = true,
+                        CredentialChanged = type != draft.Type || account != draft.Account,
                         Message = setup ? "账号已保存；请在即将打开的专用浏览器中安装并连接扩展。" : typed ? "账号已保存，密码保存在Windows凭据管理器。" : "账号已保存，沿用已保存的密码。",
                         Profile = profile,
                         LoginSettings = new OfficialLoginSettings(directory, new OfficialAccountOptions { AccountId = profile.Id, AccountName = profile.Name, LoginType = type },
@@ -902,26 +900,18 @@ namespace PatentRuntime
             /// <summary>
             /// What saving the account editor did: on failure only Message is set; on success the
             /// saved profile and login settings, and whether the dialog stays open for browser setup.
+            /// CredentialChanged is set when, with no password typed, the login type or account
+            /// differs from the saved credential's, which stays as it was.
             /// </summary>
             private sealed class AccountSaveResult
             {
                 public bool Success;
+                public bool CredentialChanged;
                 public string Message = "";
                 public OfficialAccountProfile Profile;
                 public OfficialLoginSettings LoginSettings;
                 public bool KeepConfigurationDialog;
                 public bool ReusingSavedPassword;
-            }
-
-            /// <summary>
-            /// One enabled account in the parallel check list; Label is what the check box shows.
-            /// </summary>
-            private sealed class ParallelAccountChoice
-            {
-                public ParallelAccountChoice(string id, string label) { Id = id; Label = label; }
-                public string Id { get; private set; }
-                public string Label { get; private set; }
-                public override string ToString() { return Label; }
             }
         }
     }

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Data;
 using System.Windows.Media;
 
 namespace PatentRuntime
@@ -333,22 +332,11 @@ namespace PatentRuntime
                 }
 
                 /// <summary>
-                /// Each item is drawn as a check box showing the item's Label property; its Id
-                /// property is added to ParallelLoginAccountIds when ticked and removed when
-                /// cleared, and an Id already in the set starts ticked.
+                /// A caption over an empty panel that the caller fills with its check boxes.
                 /// </summary>
-                public ItemsControl AddCheckList(string label)
+                public StackPanel AddCheckList(string label)
                 {
-                    var check = new FrameworkElementFactory(typeof(CheckBox));
-                    check.SetBinding(ContentControl.ContentProperty, new Binding("Label"));
-                    check.SetBinding(FrameworkElement.TagProperty, new Binding("Id"));
-                    check.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 2, 0, 8));
-                    check.SetValue(FrameworkElement.FocusVisualStyleProperty, KeyboardFocusStyle());
-                    check.SetResourceReference(Control.ForegroundProperty, "Fg");
-                    check.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, e) => { var box = (CheckBox)sender; box.IsChecked = ParallelLoginAccountIds.Contains(box.Tag as string ?? ""); }));
-                    check.AddHandler(ToggleButton.CheckedEvent, new RoutedEventHandler((sender, e) => { var id = ((CheckBox)sender).Tag as string; if (id != null) ParallelLoginAccountIds.Add(id); }));
-                    check.AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler((sender, e) => { var id = ((CheckBox)sender).Tag as string; if (id != null) ParallelLoginAccountIds.Remove(id); }));
-                    var list = new ItemsControl { ItemTemplate = new DataTemplate { VisualTree = check } };
+                    var list = new StackPanel();
                     var caption = Txt(label, 12, false, "Muted");
                     caption.Margin = new Thickness(0, 0, 0, 6);
                     _target.Children.Add(caption);

@@ -155,10 +155,19 @@ public static partial class ProgramCore {
     /// Only a managed profile owns a browser process. Its process is started or reused once per
     /// request, and a binding from an earlier browser run keeps only its environment, because the
     /// tabs it names belong to a process that is gone. Other profiles use whatever browser the
-    /// extension connects to, so nothing happens for them.
+    /// extension connects to; one with a chosen personal profile gets that profile started
+    /// through the host's launch sub-program (at most once per 20 seconds), and without one
+    /// nothing is started.
     /// </summary>
     public async Task PrepareBrowserAsync(CancellationToken cancel) {
       CheckControl(cancel);
+      if (ManagedBrowserDirectory.Length == 0 && ChromeProfileDirectory.Length > 0) {
+        OfficialBrowserTransport transport = LoginRecovery.Browser;
+        string profile = ChromeProfileDirectory, kind = Browser;
+        await Task.Run(() => OfficialManagedBrowser.EnsureProfileChrome(profile, (executable, arguments) =>
+          transport.LaunchChromeAsync(executable, arguments, this, cancel).GetAwaiter().GetResult(), kind), cancel).ConfigureAwait(false);
+        CheckControl(cancel);
+      }
       if (ManagedBrowserDirectory.Length == 0 || (ManagedBrowserProcess != null && ManagedBrowserProcess.IsAlive)) return;
       OfficialManagedBrowser browser = new OfficialManagedBrowser(ManagedBrowserDirectory, Browser);
       string account = AccountId;
