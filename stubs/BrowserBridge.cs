@@ -14,7 +14,7 @@
  *                                              select_type / submit: wrong_page (no login form here);
  *                                              any other (inspect): query_candidate_ready
  *   查询官网费用(浏览器会话)  the same inputs but allowConnectionBootstrap
- *     query script (const applicationNumber / queryKind)
+ *     query script (const applicationNumber / queryKind, and for an applicant search searchPage / applicantName)
  *       → [{"state":"response_received","requestSent":true,"httpStatus":200,"serviceCode":<body.code>,
  *           "responseType":"json","body":<body>}], the body taken from the register (OfficialRegister)
  * Outputs: bridgeOk = true, response (the reply above as JSON text), environment = expectedEnvironment,
@@ -23,6 +23,8 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Quicker.Host
 {
@@ -71,10 +73,16 @@ namespace Quicker.Host
             string script = Script(inputs);
             string number = Constant(script, "applicationNumber"), kind = Constant(script, "queryKind");
             if (number == null || kind == null) throw new InvalidOperationException("The host stand-in's browser does not know this script (no applicationNumber or queryKind constant).");
-            string body = Register.Body(number, kind);
-            string code = RawJson.Member(body, "code") ?? "null";
+            JObject body;
+            if (kind == "search" && number.Length == 0)
+            {
+                Match page = Regex.Match(script, @"const searchPage = (\d+);");
+                body = Register.ApplicantSearch((string)OfficialRegister.Read("\"" + (Constant(script, "applicantName") ?? "") + "\""), page.Success ? int.Parse(page.Groups[1].Value) : 1);
+            }
+            else body = Register.Body(number, kind);
+            string code = body["code"] == null ? "null" : body["code"].ToString(Formatting.None);
             return BridgeResult(inputs, "[{\"state\":\"response_received\",\"requestSent\":true,\"httpStatus\":200,\"serviceCode\":" + code
-                + ",\"responseType\":\"json\",\"body\":" + body + "}]");
+                + ",\"responseType\":\"json\",\"body\":" + body.ToString(Formatting.None) + "}]");
         }
 
         // The action caches a script factory under cacheKey; the host invokes it to get the script.

@@ -2,8 +2,7 @@
  * A plain stand-in for the host, not the host. The in-memory cache behind bridge slots 6 to 8: write
  * with a lifetime in seconds, remove (returning the removed value), and read with a fallback. An entry
  * past its lifetime counts as absent and is dropped when next touched. The action's only writer passes
- * 300 seconds and removes its key itself when done, so seconds <= 0 means "no expiry: kept until
- * removed or overwritten".
+ * 300 seconds and removes its key itself when done.
  */
 using System;
 using System.Collections.Generic;
@@ -12,15 +11,14 @@ namespace Quicker.Host
 {
     public sealed class ExpiringCache
     {
-        sealed class Entry { public object Value; public DateTime? ExpiresUtc; }
+        sealed class Entry { public object Value; public DateTime ExpiresUtc; }
 
         readonly Dictionary<string, Entry> entries = new Dictionary<string, Entry>(StringComparer.Ordinal);
 
         public void Write(string key, object value, int seconds)
         {
             if (key == null) throw new ArgumentNullException("key");
-            DateTime? expires = seconds > 0 ? DateTime.UtcNow.AddSeconds(seconds) : (DateTime?)null;
-            lock (entries) entries[key] = new Entry { Value = value, ExpiresUtc = expires };
+            lock (entries) entries[key] = new Entry { Value = value, ExpiresUtc = DateTime.UtcNow.AddSeconds(seconds) };
         }
 
         /// <summary>Returns the removed value, or null when the key was absent or expired.</summary>
@@ -52,7 +50,7 @@ namespace Quicker.Host
         {
             Entry entry;
             if (!entries.TryGetValue(key, out entry)) return null;
-            if (entry.ExpiresUtc.HasValue && entry.ExpiresUtc.Value <= DateTime.UtcNow) { entries.Remove(key); return null; }
+            if (entry.ExpiresUtc <= DateTime.UtcNow) { entries.Remove(key); return null; }
             return entry;
         }
     }

@@ -6,13 +6,18 @@
  * service's JSON reply would be:
  *   { "2020106543217": { "basic": { "code": 200, ... }, "search": { ... }, "fee": { ... } }, ... }
  * A number that is not in the register, or a kind its entry lacks, gets NotFound: HTTP 200 with a
- * body of code 200 and no data; so does an applicant search, which names no number.
+ * body of code 200 and no data. An applicant search (no number) lists, 50 to a page, the entries
+ * whose basic body names the applicant in data.shenqingren.shenqingrenList[].shenqingrxm, each as
+ * the matching row of its search body (or just its number when that body has none). The JSON is
+ * read through Newtonsoft.Json, with dates kept as text and decimals as written.
  */
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Quicker.Host
 {
@@ -21,8 +26,8 @@ namespace Quicker.Host
         /// <summary>The reply body for a number the service does not know.</summary>
         public const string NotFound = "{\"code\":200,\"message\":\"success\",\"data\":null}";
 
-        // number -> kind -> raw body text, in file order.
-        readonly List<KeyValuePair<string, Dictionary<string, string>>> entries = new List<KeyValuePair<string, Dictionary<string, string>>>();
+        // number -> kind -> body, in file order.
+        readonly List<KeyValuePair<string, Dictionary<string, JObject>>> entries = new List<KeyValuePair<string, Dictionary<string, JObject>>>();
 
         /// <summary>An empty register: every number is not found.</summary>
         public OfficialRegister() { }
@@ -33,30 +38,66 @@ namespace Quicker.Host
             var register = new OfficialRegister();
             try
             {
-                foreach (var patent in RawJson.Members(File.ReadAllText(path, Encoding.UTF8)))
+                var file = Read(File.ReadAllText(path, Encoding.UTF8)) as JObject;
+                if (file == null) throw new FormatException("the register is not an object");
+                foreach (JProperty patent in file.Properties())
                 {
-                    var bodies = new Dictionary<string, string>(StringComparer.Ordinal);
-                    foreach (var reply in RawJson.Members(patent.Value))
+                    var replies = patent.Value as JObject;
+                    if (replies == null) throw new FormatException("the entry of " + patent.Name + " is not an object");
+                    var bodies = new Dictionary<string, JObject>(StringComparer.Ordinal);
+                    foreach (JProperty reply in replies.Properties())
                     {
-                        if (reply.Key != "basic" && reply.Key != "search" && reply.Key != "fee")
-                            throw new FormatException("unknown reply kind '" + reply.Key + "' under " + patent.Key);
-                        if (!reply.Value.StartsWith("{", StringComparison.Ordinal)) throw new FormatException("the " + reply.Key + " body of " + patent.Key + " is not an object");
-                        bodies[reply.Key] = reply.Value;
+                        if (reply.Name != "basic" && reply.Name != "search" && reply.Name != "fee")
+                            throw new FormatException("unknown reply kind '" + reply.Name + "' under " + patent.Name);
+                        if (reply.Value.Type != JTokenType.Object) throw new FormatException("the " + reply.Name + " body of " + patent.Name + " is not an object");
+                        bodies[reply.Name] = (JObject)reply.Value;
                     }
-                    register.entries.Add(new KeyValuePair<string, Dictionary<string, string>>(Normalize(patent.Key), bodies));
+                    register.entries.Add(new KeyValuePair<string, Dictionary<string, JObject>>(Normalize(patent.Name), bodies));
                 }
             }
-            catch (FormatException error) { throw new FormatException("Register " + path + ": " + error.Message, error); }
+            catch (Exception error) when (error is FormatException || error is JsonException)
+            {
+                throw new FormatException("Register " + path + ": " + error.Message, error);
+            }
             return register;
         }
 
-        /// <summary>The reply body for one number and kind (basic, search or fee).</summary>
-        public string Body(string number, string kind)
+        /// <summary>Reads JSON text, keeping date-like strings as text and numbers as written.</summary>
+        public static JToken Read(string json)
         {
-            string key = Normalize(number), body;
+            using (var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Decimal })
+            {
+                JToken token = JToken.ReadFrom(reader);
+                if (reader.Read()) throw new FormatException("text after the JSON value at line " + reader.LineNumber);
+                return token;
+            }
+        }
+
+        /// <summary>The reply body for one number and kind (basic, search or fee).</summary>
+        public JObject Body(string number, string kind)
+        {
+            string key = Normalize(number);
+            JObject body;
             foreach (var entry in entries)
                 if (entry.Key == key && entry.Value.TryGetValue(kind, out body)) return body;
-            return NotFound;
+            return (JObject)Read(NotFound);
+        }
+
+        /// <summary>One page (from 1) of an applicant search over the register.</summary>
+        public JObject ApplicantSearch(string applicant, int page)
+        {
+            var rows = new List<JToken>();
+            foreach (var entry in entries)
+            {
+                JObject basic, search;
+                if (!entry.Value.TryGetValue("basic", out basic) || !basic.SelectTokens("data.shenqingren.shenqingrenList[*].shenqingrxm")
+                    .Any(name => name.ToString() == applicant)) continue;
+                JToken row = entry.Value.TryGetValue("search", out search) ? search.SelectTokens("data.records[*]")
+                    .FirstOrDefault(r => r is JObject && Normalize(Convert.ToString(r["zhuanlisqh"])) == entry.Key) : null;
+                rows.Add(row ?? new JObject { { "zhuanlisqh", entry.Key } });
+            }
+            return new JObject { { "code", 200 }, { "message", "success" }, { "data", new JObject { { "total", rows.Count },
+                { "pages", (rows.Count + 49) / 50 }, { "current", page }, { "size", 50 }, { "records", new JArray(rows.Skip((Math.Max(1, page) - 1) * 50).Take(50)) } } } };
         }
 
         static string Normalize(string number)
@@ -64,135 +105,6 @@ namespace Quicker.Host
             var builder = new StringBuilder();
             foreach (char c in (number ?? "").ToUpperInvariant()) if (c != '.' && !char.IsWhiteSpace(c)) builder.Append(c);
             return builder.ToString();
-        }
-    }
-
-    /// <summary>
-    /// Reads JSON text without building objects: members and items come back as their raw text, so a
-    /// body from the register reaches the action exactly as written.
-    /// </summary>
-    public static class RawJson
-    {
-        /// <summary>The members of an object, in order: name (decoded) and raw value.</summary>
-        public static List<KeyValuePair<string, string>> Members(string json)
-        {
-            var members = new List<KeyValuePair<string, string>>();
-            int i = Start(json, '{');
-            if (Peek(json, ref i) == '}') return End(json, i + 1, members);
-            while (true)
-            {
-                if (Peek(json, ref i) != '"') throw Error(json, i, "a member name");
-                int nameEnd = Skip(json, i);
-                string name = String(json.Substring(i, nameEnd - i));
-                i = nameEnd;
-                if (Peek(json, ref i) != ':') throw Error(json, i, "':'");
-                i++; Peek(json, ref i);
-                int valueEnd = Skip(json, i);
-                members.Add(new KeyValuePair<string, string>(name, json.Substring(i, valueEnd - i)));
-                i = valueEnd;
-                char next = Peek(json, ref i);
-                if (next == '}') return End(json, i + 1, members);
-                if (next != ',') throw Error(json, i, "',' or '}'");
-                i++;
-            }
-        }
-
-        /// <summary>The raw value of an object's member, or null when it has none.</summary>
-        public static string Member(string json, string name)
-        {
-            foreach (var member in Members(json)) if (member.Key == name) return member.Value;
-            return null;
-        }
-
-        /// <summary>Decodes one quoted JSON string token.</summary>
-        public static string String(string token)
-        {
-            if (token.Length < 2 || token[0] != '"' || token[token.Length - 1] != '"') throw new FormatException("not a JSON string: " + token);
-            var builder = new StringBuilder();
-            for (int i = 1; i < token.Length - 1; i++)
-            {
-                char c = token[i];
-                if (c != '\\') { builder.Append(c); continue; }
-                char e = token[++i];
-                if (e == 'u') { builder.Append((char)int.Parse(token.Substring(i + 1, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture)); i += 4; }
-                else builder.Append(e == 'n' ? '\n' : e == 't' ? '\t' : e == 'r' ? '\r' : e == 'b' ? '\b' : e == 'f' ? '\f' : e);
-            }
-            return builder.ToString();
-        }
-
-        static int Start(string json, char open)
-        {
-            int i = 0;
-            if (Peek(json, ref i) != open) throw Error(json, i, "'" + open + "'");
-            return i + 1;
-        }
-
-        static T End<T>(string json, int i, T result)
-        {
-            while (i < json.Length && char.IsWhiteSpace(json[i])) i++;
-            if (i != json.Length) throw Error(json, i, "the end");
-            return result;
-        }
-
-        // Moves past whitespace and returns the next character, or '\0' at the end.
-        static char Peek(string json, ref int i)
-        {
-            while (i < json.Length && char.IsWhiteSpace(json[i])) i++;
-            return i < json.Length ? json[i] : '\0';
-        }
-
-        // Returns the index just past the value that starts at i.
-        static int Skip(string json, int i)
-        {
-            if (i >= json.Length) throw Error(json, i, "a value");
-            char c = json[i];
-            if (c == '"')
-            {
-                for (i++; i < json.Length; i++)
-                {
-                    if (json[i] == '\\') i++;
-                    else if (json[i] == '"') return i + 1;
-                    else if (json[i] < ' ') break;
-                }
-                throw Error(json, i, "the end of a string");
-            }
-            if (c == '{' || c == '[')
-            {
-                char close = c == '{' ? '}' : ']';
-                i++;
-                if (Peek(json, ref i) == close) return i + 1;
-                while (true)
-                {
-                    if (c == '{')
-                    {
-                        if (Peek(json, ref i) != '"') throw Error(json, i, "a member name");
-                        i = Skip(json, i);
-                        if (Peek(json, ref i) != ':') throw Error(json, i, "':'");
-                        i++;
-                    }
-                    Peek(json, ref i);
-                    i = Skip(json, i);
-                    char next = Peek(json, ref i);
-                    if (next == close) return i + 1;
-                    if (next != ',') throw Error(json, i, "',' or '" + close + "'");
-                    i++;
-                }
-            }
-            foreach (string literal in new[] { "true", "false", "null" })
-                if (string.CompareOrdinal(json, i, literal, 0, literal.Length) == 0) return i + literal.Length;
-            int start = i;
-            while (i < json.Length && "+-0123456789.eE".IndexOf(json[i]) >= 0) i++;
-            double number;
-            if (i == start || !double.TryParse(json.Substring(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture, out number))
-                throw Error(json, start, "a value");
-            return i;
-        }
-
-        static FormatException Error(string json, int i, string expected)
-        {
-            int line = 1;
-            for (int k = 0; k < i && k < json.Length; k++) if (json[k] == '\n') line++;
-            return new FormatException("expected " + expected + " at line " + line.ToString(CultureInfo.InvariantCulture));
         }
     }
 }

@@ -6,7 +6,7 @@
  *
  * Usage:
  *   mono stubs/bin/Debug/net472/Quicker.Host.exe --data <folder> [--action <dll>] [--action-id <guid>]
- *        [--trigger <t>] [--cloud <folder>] [--register <file>] [--var name=value ...] [<quicker_in_param>]
+ *        [--trigger <t>] [--cloud <folder>] [--register <file>] [<quicker_in_param>]
  *   --data       the action's data folder (required; answered to GetActionDataDirectory, created if missing)
  *   --action     the built action; default: PatentRuntime.dll in this program's own folder
  *   --action-id  bridge slot 1; default a4cdb8f2-2532-4918-8ae9-2c5a18b7427c (fixed for the stand-in)
@@ -14,7 +14,6 @@
  *   --cloud      folder that keeps the cloud backup values; default <data>/stand-in-cloud
  *   --register   the register (stubs/OfficialRegister.cs) the browser bridge answers query scripts
  *                from, e.g. stubs/sample-register.json; without it every number is not found
- *   --var        one more variable answered by get variable (repeatable)
  *   <quicker_in_param>  the variable quicker_in_param, e.g. --selfcheck, --authcheck, --feecheck, --scan;
  *                any argument that is not one of the options above counts as it (at most one)
  * Exit code: 0 with the returned string on stdout; 1 with the exception on stderr; 2 for a bad command line.
@@ -30,18 +29,16 @@ using Quicker.Public;
 
 namespace Quicker.Host
 {
-    /// <summary>The stand-in's state for one run: variables, cache, sub-programs and native context.</summary>
+    /// <summary>The stand-in's state for one run: input and trigger, cache, sub-programs and native context.</summary>
     public sealed class StandIn
     {
         public const string DefaultActionId = "a4cdb8f2-2532-4918-8ae9-2c5a18b7427c";
 
-        readonly Dictionary<string, object> variables = new Dictionary<string, object>(StringComparer.Ordinal);
-
-        public StandIn(string dataDirectory, string cloudDirectory, string actionId, string trigger, IDictionary<string, object> variables)
+        public StandIn(string dataDirectory, string cloudDirectory, string actionId, string trigger, string input)
         {
             ActionId = actionId;
             Trigger = trigger;
-            if (variables != null) foreach (var pair in variables) this.variables[pair.Key] = pair.Value;
+            Input = input ?? "";
             Cache = new ExpiringCache();
             SubPrograms = new SubPrograms(cloudDirectory, Cache);
             Context = new StandInContext(dataDirectory, SubPrograms.Run);
@@ -49,21 +46,15 @@ namespace Quicker.Host
 
         public string ActionId { get; private set; }
         public string Trigger { get; private set; }
+        public string Input { get; private set; }
         public ExpiringCache Cache { get; private set; }
         public SubPrograms SubPrograms { get; private set; }
         public StandInContext Context { get; private set; }
 
-        /// <summary>Returns the variable's value, or null when it was never given or set.</summary>
+        /// <summary>The action reads only quicker_in_param and hostTrigger; any other name is null.</summary>
         public object GetVariable(string name)
         {
-            object value;
-            lock (variables) return name != null && variables.TryGetValue(name, out value) ? value : null;
-        }
-
-        public void SetVariable(string name, object value)
-        {
-            if (name == null) throw new ArgumentNullException("name");
-            lock (variables) variables[name] = value;
+            return name == "quicker_in_param" ? Input : name == "hostTrigger" ? Trigger : null;
         }
 
         /// <summary>The nine slots, in the order and delegate shapes of src/IStepContext.cs.</summary>
@@ -75,7 +66,7 @@ namespace Quicker.Host
                 ActionId,
                 Trigger,
                 new Func<string, object>(GetVariable),
-                new Action<string, object>(SetVariable),
+                new Action<string, object>((name, value) => { }), // the action sets no variable
                 new Func<string, IDictionary<string, object>, IDictionary<string, object>>(SubPrograms.Run),
                 new Action<string, object, int>(Cache.Write),
                 new Func<string, object>(Cache.Remove),
@@ -91,11 +82,10 @@ namespace Quicker.Host
         {
             Console.OutputEncoding = new UTF8Encoding(false);
             string data = null, action = null, actionId = StandIn.DefaultActionId, trigger = "manual", cloud = null, register = null, input = null;
-            var variables = new Dictionary<string, object>(StringComparer.Ordinal);
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
-                bool option = arg == "--data" || arg == "--action" || arg == "--action-id" || arg == "--trigger" || arg == "--cloud" || arg == "--register" || arg == "--var";
+                bool option = arg == "--data" || arg == "--action" || arg == "--action-id" || arg == "--trigger" || arg == "--cloud" || arg == "--register";
                 if (option && i + 1 >= args.Length) return Usage(arg + " needs a value.");
                 if (arg == "--data") data = args[++i];
                 else if (arg == "--action") action = args[++i];
@@ -103,13 +93,6 @@ namespace Quicker.Host
                 else if (arg == "--trigger") trigger = args[++i];
                 else if (arg == "--cloud") cloud = args[++i];
                 else if (arg == "--register") register = Path.GetFullPath(args[++i]);
-                else if (arg == "--var")
-                {
-                    string pair = args[++i];
-                    int equals = pair.IndexOf('=');
-                    if (equals <= 0) return Usage("--var needs name=value.");
-                    variables[pair.Substring(0, equals)] = pair.Substring(equals + 1);
-                }
                 else if (input == null) input = arg;
                 else return Usage("Only one quicker_in_param may be given.");
             }
@@ -119,12 +102,10 @@ namespace Quicker.Host
             cloud = Path.GetFullPath(cloud ?? Path.Combine(data, "stand-in-cloud"));
             string here = Path.GetDirectoryName(typeof(Program).Assembly.Location);
             action = Path.GetFullPath(action ?? Path.Combine(here, "PatentRuntime.dll"));
-            variables["quicker_in_param"] = input ?? "";
-            variables["hostTrigger"] = trigger;
 
             try
             {
-                StandIn standIn = new StandIn(data, cloud, actionId, trigger, variables);
+                StandIn standIn = new StandIn(data, cloud, actionId, trigger, input);
                 if (register != null) standIn.SubPrograms.Register = OfficialRegister.Load(register);
                 Task<string> task = Start(action, standIn.CreateBridge());
                 RunDispatcherUntil(task);
@@ -141,7 +122,7 @@ namespace Quicker.Host
         static int Usage(string problem)
         {
             Console.Error.WriteLine(problem);
-            Console.Error.WriteLine("usage: Quicker.Host.exe --data <folder> [--action <dll>] [--action-id <guid>] [--trigger <t>] [--cloud <folder>] [--register <file>] [--var name=value ...] [<quicker_in_param>]");
+            Console.Error.WriteLine("usage: Quicker.Host.exe --data <folder> [--action <dll>] [--action-id <guid>] [--trigger <t>] [--cloud <folder>] [--register <file>] [<quicker_in_param>]");
             return 2;
         }
 

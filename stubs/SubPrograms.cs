@@ -4,7 +4,7 @@
  *   探测官网会话 / 探测官网费用会话  in browserKind; out probe = {"state":"token_cookie_present","browserKind":<browserKind>}
  *   读取年费云备份                    in cloudKey; out isSuccess, errCode ("" or NoSuchKey), cloudValue (read from a file)
  *   写入年费云备份                    in cloudKey, cloudValue; out isSuccess, errCode (the value is kept as a file)
- *   点赞本动作(动作内副本)            in operation (query/like/hide), legacyHidden; out supported, hidden, rtn
+ *   点赞本动作(动作内副本)            in operation (query/like/hide); out supported, hidden, rtn
  *   启动官网Chrome(无需扩展)          in executablePath, launchArguments; out launched = false (nothing is started)
  *   观察官网手动费用请求              in browserKind; out response = [{"state":"timeout"}] (no browser here to observe)
  * An unknown name throws InvalidOperationException naming it. The browser-bridge sub-programs
@@ -109,13 +109,10 @@ namespace Quicker.Host
         IDictionary<string, object> Like(IDictionary<string, object> inputs)
         {
             string operation = Text(inputs, "operation");
-            bool legacyHidden;
-            bool.TryParse(Text(inputs, "legacyHidden"), out legacyHidden);
             string rtn;
             bool hidden;
             lock (likeGate)
             {
-                if (legacyHidden) likeHidden = true;
                 if (operation == "query") rtn = likeHidden ? "HIDDEN" : "READY";
                 else if (operation == "like") { likeHidden = true; rtn = "LIKED"; }
                 else if (operation == "hide") { likeHidden = true; rtn = "HIDDEN"; }

@@ -8,43 +8,94 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Quicker.Host;
+using Quicker.Public;
 using Xunit;
 using static PatentRuntime.ProgramCore;
 
 namespace PatentRuntime.Tests
 {
     /// <summary>
-    /// Official query engine: a coordinator over a temporary ledger, with a test bridge that answers
-    /// the two browser sub-programs as a connected, logged-in tab would.
+    /// Official query engine: a coordinator over a temporary ledger, with the host stand-in's
+    /// browser bridge answering from a register of the sample replies.
     /// </summary>
     [Collection("Official browser")]
     public sealed class EngineTests
     {
         const string Second = "0123456789abcdef0123456789abcdef";
+        const string First = "2020106543217", Utility = "2020206543211", Unregistered = "2021106543218";
 
         [Fact]
-        public async Task CoordinatorRunFillsFeesAndTitlesAndCompletes()
+        public async Task ApplicantSearchGivesEveryNumberPageByPageAndRefusesMoreThanTenPages()
         {
-            using (var bridge = new EngineBridge("2020106543217", "2020206543211"))
+            string[] copies = Enumerable.Range(0, 58).Select(i => "20221" + i.ToString("D7") + "5").ToArray();
+            using (var bridge = new StandInBridge(copies))
             {
-                OfficialQueryProgress progress = await bridge.Coordinator().StartAsync(OfficialQueryMode.All, null, false);
+                var pages = new List<ApplicantSearchPage>();
+                var recovery = new OfficialLoginRecovery(bridge.Context, bridge.Directory);
+                await ActionEntry.ExtractApplicantAsync(bridge.Context, bridge.Store, recovery, "星河数据科技（杭州）有限公司", 1, 5, pages.Add, CancellationToken.None);
+                Assert.Equal(new[] { "1:50", "2:10" }, pages.Select(page => page.Page + ":" + page.Numbers.Count));
+                Assert.All(pages, page => Assert.Equal(60, page.Total));
+                Assert.Equal(copies.Concat(new[] { First, Utility }).OrderBy(n => n), pages.SelectMany(page => page.Numbers).OrderBy(n => n));
+                Assert.Equal(new[] { "|search", "|search" }, bridge.Queries);
+                await Assert.ThrowsAsync<ArgumentException>(() => ActionEntry.ExtractApplicantAsync(bridge.Context, bridge.Store, recovery, "星河数据科技（杭州）有限公司", 1, 11, pages.Add, CancellationToken.None));
+                Assert.Equal(2, bridge.Queries.Count);
+            }
+        }
+
+        /// <summary>
+        /// The window's query actions, in one sequential job history: a row check and a fees-only
+        /// check, a retry of the failure, pause and resume, cancel, and a login retry refused.
+        /// </summary>
+        [Fact]
+        public async Task WindowQueryActionsRunTheirItemsOnly()
+        {
+            using (var bridge = new StandInBridge(new string[0], First, Utility, Unregistered))
+            {
+                OfficialQueryCoordinator coordinator = bridge.Coordinator();
+                // 核查 on one row.
+                OfficialQueryProgress progress = await coordinator.StartAsync(OfficialQueryMode.All, new[] { First }, true, false);
                 Assert.Equal("completed", progress.Status);
-                Assert.All(bridge.Job().Items, item => Assert.Equal("succeeded", item.Status));
-                foreach (PatentRecord patent in bridge.Store.Load().Patents)
-                {
-                    Assert.Equal("一种年费台账的核对方法及装置", patent.Title);
-                    Assert.Contains(patent.Fees, fee => fee.Source == "cnipa" && fee.Kind == "payable" && fee.YearNo == 8);
-                    Assert.NotNull(patent.LastVerifiedAtUtc);
-                }
-                // The browser binding learned on the first item carried over to the second.
-                Assert.Equal(7, bridge.Job().BrowserSession.TabId);
+                Assert.Equal(new[] { First }, bridge.Job().Items.Select(i => i.ApplicationNumber));
+                Assert.All(bridge.TakeQueries(), query => Assert.StartsWith(First, query));
+                // 快速核查费用: fees only; the number the register lacks fails.
+                progress = await coordinator.StartAsync(OfficialQueryMode.Due, null, false, false, true);
+                Assert.True(progress.FeesOnly);
+                Assert.Equal("completed", progress.Status);
+                Assert.Equal(new[] { Utility + "|fee", Unregistered + "|fee" }, bridge.TakeQueries().OrderBy(q => q));
+                Assert.Equal("failed", bridge.Job().Items.Single(i => i.ApplicationNumber == Unregistered).Status);
+                Assert.True(string.IsNullOrEmpty(bridge.Record(Utility).Title));
+                // 重试勾选项: only the failure runs again, still fees only.
+                bridge.Register(Unregistered);
+                progress = await coordinator.StartAsync(OfficialQueryMode.All, new[] { Utility, Unregistered }, true, true);
+                Assert.True(progress.FeesOnly);
+                Assert.Equal(new[] { Unregistered + "|fee" }, bridge.TakeQueries());
+                Assert.Equal(new[] { "succeeded" }, bridge.Job().Items.Select(i => i.Status));
+                // 暂停 during the first request, then 继续.
+                bridge.Querying = query => coordinator.Pause();
+                Assert.Equal("paused", (await coordinator.StartAsync(OfficialQueryMode.All, null, true)).Status);
+                bridge.Querying = query => { };
+                Assert.Contains(bridge.Job().Items, i => i.Status == "pending");
+                Assert.Equal("completed", (await coordinator.ResumeAsync(false)).Status);
+                Assert.All(bridge.Job().Items, i => Assert.Equal("succeeded", i.Status));
+                // 取消 a paused job.
+                bridge.Querying = query => coordinator.Pause();
+                await coordinator.StartAsync(OfficialQueryMode.All, null, true);
+                coordinator.Cancel();
+                Assert.Equal("cancelled", bridge.Job().Status);
+                Assert.Contains(bridge.Job().Items, i => i.Status == "cancelled");
+                Assert.DoesNotContain(bridge.Job().Items, i => i.Status == "pending");
+                // 重新登录 with no authentication failure.
+                await Assert.ThrowsAsync<InvalidOperationException>(() => coordinator.RetryAuthenticationAsync(true));
+                Assert.Equal("cancelled", bridge.Job().Status);
             }
         }
 
         [Fact]
         public async Task ReplyWithoutRequestSentLeavesItemUncertainAndUnsent()
         {
-            using (var bridge = new EngineBridge("2020106543217") { DropRequestSent = true })
+            using (var bridge = new StandInBridge(new string[0], First) { DropRequestSent = true })
             {
                 OfficialQueryCoordinator coordinator = bridge.Coordinator();
                 await coordinator.StartAsync(OfficialQueryMode.All, null, false);
@@ -86,7 +137,7 @@ namespace PatentRuntime.Tests
         [InlineData("target_private_session", false)]
         public async Task LoginStopSwitchesAccountOnlyWhenTheRouterMaySkipIt(string stop, bool skippable)
         {
-            using (var bridge = new EngineBridge("2020106543217"))
+            using (var bridge = new StandInBridge(new string[0], First))
             {
                 bridge.TwoAccounts(parallel: false);
                 bridge.TargetState = environment => environment == "a" ? stop : null;
@@ -112,8 +163,8 @@ namespace PatentRuntime.Tests
         [Fact]
         public async Task TwoLanesTakeDifferentItems()
         {
-            string[] numbers = { "2020106543217", "2020206543211", "2021106543218", "2021206543212" };
-            using (var bridge = new EngineBridge(numbers) { QueryDelayMilliseconds = 150 })
+            string[] numbers = { First, Utility, Unregistered, "2021206543212" };
+            using (var bridge = new StandInBridge(numbers.Skip(2).ToArray(), numbers) { QueryDelayMilliseconds = 150 })
             {
                 bridge.TwoAccounts(parallel: true);
                 new OfficialQueryStateStore(bridge.Directory).Update(state => state.Settings.BatchSize = 3);
@@ -134,43 +185,58 @@ namespace PatentRuntime.Tests
     }
 
     /// <summary>
-    /// A temporary data folder with a ledger and query state, and a host bridge whose browser
-    /// sub-programs read the script from the cache the way the host does. Target scripts select
-    /// list tab 7 (or the pinned tab), page scripts report a ready, logged-in query page, and query
-    /// scripts get the sample reply for their number and kind.
+    /// A temporary data folder with a ledger and query state, and the host stand-in's bridge over a
+    /// register of stubs/sample-register.json in which each further number answers as a copy of the
+    /// first entry. The test may drop requestSent from query replies, answer target scripts with a
+    /// stop state by environment, delay queries, or act on each query as it is answered.
     /// </summary>
-    sealed class EngineBridge : IDisposable
+    sealed class StandInBridge : IDisposable
     {
         static readonly MethodInfo QueryOfficial = typeof(ActionEntry).GetMethod("QueryOfficialAsync", BindingFlags.NonPublic | BindingFlags.Static);
-        const string Detail = "{\"code\":200,\"message\":\"success\",\"data\":{\"zhuluxmxx\":{\"isShow\":true,\"zhuluxmxx\":{\"zhuanlisqh\":\"NUMBER\",\"zhuanlimc\":\"一种年费台账的核对方法及装置\",\"shenqingr\":\"2020-06-18\",\"falvzt\":\"专利权维持\",\"anjianywzt\":\"专利权维持\"}},\"shenqingren\":{\"isShow\":true,\"shenqingrenList\":[{\"shenqingrxm\":\"星河数据科技（杭州）有限公司\"}]},\"famingren\":{\"isShow\":true,\"famingrenList\":[{\"famingrxm\":\"李明\"}]},\"dailijg\":{\"isShow\":true,\"dailijgList\":[]}}}";
-        const string Fee = "{\"code\":200,\"message\":\"success\",\"data\":{\"yijiaofei\":{\"svYijfList\":[{\"yijiaofjfzlmc\":\"发明专利第6年年费\",\"yijiaofjfje\":\"1200.00\",\"yijiaofjfrq\":\"2025-06-05\",\"yijiaofpjhm\":\"44010025060500012\"}]},\"yingjiaofei\":{\"svYingjfList\":[{\"yingjiaofjfzlmc\":\"发明专利第8年年费\",\"yingjiaofjfje\":\"2000.00\",\"yingjiaofjfjzr\":\"2027-06-18\",\"yingjiaofjfzt\":\"未缴费\"}]},\"zhinajin\":{\"svZnjList\":[]},\"shoujufawen\":{\"svSjfwList\":[{\"shoujufwpjhm\":\"44010025060500012\",\"shoujufwjfzlmc\":\"发明专利第6年年费\",\"shoujufwjfje\":\"1200.00\",\"shoujufwjfrq\":\"2025-06-05\",\"shoujufwfwrq\":\"2025-06-20\"}]}}}";
-        readonly ConcurrentDictionary<string, object> cache = new ConcurrentDictionary<string, object>();
-        readonly IStepContext context;
+        static readonly string Stubs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs");
+        readonly StandIn standIn;
+        readonly JObject register = JObject.Parse(File.ReadAllText(Path.Combine(Stubs, "sample-register.json")));
+        readonly ConcurrentDictionary<string, string> scripts = new ConcurrentDictionary<string, string>();
+        public readonly IStepContext Context;
         public readonly string Directory = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
         public readonly PatentStore Store;
         public readonly ConcurrentQueue<string> Queries = new ConcurrentQueue<string>();
         public readonly ConcurrentDictionary<string, string> QueryEnvironments = new ConcurrentDictionary<string, string>();
         public bool DropRequestSent;
         public int QueryDelayMilliseconds;
-        /// <summary>
-        /// A target state to answer instead of a selected tab, by the environment asked for.
-        /// </summary>
         public Func<string, string> TargetState = environment => null;
+        public Action<string> Querying = query => { };
 
-        public EngineBridge(params string[] numbers)
+        public StandInBridge(string[] copies, params string[] ledger)
         {
             Store = new PatentStore(Directory);
-            Store.Update(ledger => { foreach (string number in numbers) ledger.Patents.Add(new PatentRecord { ApplicationNumber = number }); });
+            Store.Update(l => { foreach (string number in ledger) l.Patents.Add(new PatentRecord { ApplicationNumber = number }); });
             new OfficialQueryStateStore(Directory).Update(state => {
                 state.Accounts = new List<OfficialAccountProfile> { new OfficialAccountProfile { Name = "主账号", ManagedBrowser = false } };
                 state.Settings.RequestGapSeconds = 0;
             });
-            context = new IStepContext(new object[] {
-                new object(), Guid.NewGuid().ToString(), "", (Func<string, object>)(key => null), (Action<string, object>)((key, value) => { }),
-                (Func<string, IDictionary<string, object>, IDictionary<string, object>>)RunSp,
-                (Action<string, object, int>)((key, value, seconds) => cache[key] = value),
-                (Func<string, object>)(key => { object value; cache.TryRemove(key, out value); return value; }),
-                (Func<string, object, object>)((key, fallback) => { object value; return cache.TryGetValue(key, out value) ? value : fallback; }) });
+            standIn = new StandIn(Directory, Path.Combine(Directory, "stand-in-cloud"), StandIn.DefaultActionId, "manual", "");
+            Register(copies);
+            object[] bridge = standIn.CreateBridge();
+            bridge[0] = new StandInContext(Directory, RunSp);
+            bridge[5] = new Func<string, IDictionary<string, object>, IDictionary<string, object>>(RunSp);
+            // The script each factory gives the stand-in is kept, so the answer can be told apart.
+            bridge[6] = new Action<string, object, int>((key, value, seconds) => {
+                var factory = value as Func<string>;
+                standIn.Cache.Write(key, factory == null ? value : (Func<string>)(() => scripts[key] = factory()), seconds);
+            });
+            Context = new IStepContext(bridge);
+        }
+
+        /// <summary>Adds copies of the first sample entry under these numbers and reloads the register.</summary>
+        public void Register(params string[] numbers)
+        {
+            string template = register["2020106543217"].ToString();
+            foreach (string number in numbers)
+                register[number] = JToken.Parse(template.Replace("2020106543217", number).Replace("202010654321.7", number.Insert(12, ".")));
+            string file = Path.Combine(Directory, "register.json");
+            File.WriteAllText(file, register.ToString());
+            standIn.SubPrograms.Register = OfficialRegister.Load(file);
         }
 
         public void TwoAccounts(bool parallel)
@@ -190,14 +256,25 @@ namespace PatentRuntime.Tests
         /// </summary>
         public OfficialQueryCoordinator Coordinator()
         {
-            var recovery = new OfficialLoginRecovery(context, Directory);
+            var recovery = new OfficialLoginRecovery(Context, Directory);
             return new OfficialQueryCoordinator(Store, (number, options, cancel) => {
                 options.RequestContext.LoginRecovery = recovery;
-                return (Task<CnipaFeeQueryResult>)QueryOfficial.Invoke(null, new object[] { context, number, "", "", cancel, options, Store, null });
+                return (Task<CnipaFeeQueryResult>)QueryOfficial.Invoke(null, new object[] { Context, number, "", "", cancel, options, Store, null });
             });
         }
 
         public OfficialQueryJob Job() { return new OfficialQueryStateStore(Directory).Load().Job; }
+
+        public PatentRecord Record(string number) { return Store.Load().Patents.Single(p => p.ApplicationNumber == number); }
+
+        /// <summary>The queries answered since the last call, as number|kind.</summary>
+        public List<string> TakeQueries()
+        {
+            var taken = new List<string>();
+            string query;
+            while (Queries.TryDequeue(out query)) taken.Add(query);
+            return taken;
+        }
 
         static string Constant(string script, string name)
         {
@@ -205,32 +282,25 @@ namespace PatentRuntime.Tests
             return match.Success ? match.Groups[1].Value : null;
         }
 
-        IDictionary<string, object> RunSp(string name, IDictionary<string, object> args)
+        IDictionary<string, object> RunSp(string name, IDictionary<string, object> inputs)
         {
-            string script = ((Func<string>)cache[(string)args["cacheKey"]])();
-            string environment = Convert.ToString(args["expectedEnvironment"]);
-            string response;
+            IDictionary<string, object> outputs = standIn.SubPrograms.Run(name, inputs);
+            object key;
+            string script;
+            if (!inputs.TryGetValue("cacheKey", out key) || !scripts.TryGetValue(Convert.ToString(key), out script)) return outputs;
+            string environment = Convert.ToString(inputs["expectedEnvironment"]);
             if (name == "查询官网费用(浏览器会话)")
             {
-                string number = Constant(script, "applicationNumber"), kind = Constant(script, "queryKind");
-                Queries.Enqueue(number + "|" + kind);
-                QueryEnvironments[number + "|" + kind] = environment;
+                string query = Constant(script, "applicationNumber") + "|" + Constant(script, "queryKind");
+                Queries.Enqueue(query);
+                QueryEnvironments[query] = environment;
+                Querying(query);
                 Thread.Sleep(QueryDelayMilliseconds);
-                response = "[{\"state\":\"response_received\"," + (DropRequestSent ? "" : "\"requestSent\":true,") + "\"httpStatus\":200,\"serviceCode\":200,\"responseType\":\"json\",\"body\":"
-                    + (kind == "fee" ? Fee : Detail.Replace("NUMBER", number)) + "}]";
+                if (DropRequestSent) outputs["response"] = Convert.ToString(outputs["response"]).Replace("\"requestSent\":true,", "");
             }
-            else if (Constant(script, "mode") != null)
-            {
-                string tab = Convert.ToString(args["targetTabId"]), window = Convert.ToString(args["expectedWindowId"]);
-                string stop = TargetState(environment);
-                response = stop != null ? "{\"state\":\"" + stop + "\",\"requestSent\":false}"
-                    : "{\"state\":\"target_selected\",\"tabId\":\"" + (tab.Length > 0 ? tab : "7") + "\",\"windowId\":\"" + (window != "0" ? window : "1")
-                        + "\",\"cookieStoreId\":\"0\",\"pageKind\":\"list\",\"browserTabStatus\":\"complete\",\"requestSent\":false}";
-            }
-            else response = Constant(script, "operation") == "target_readiness"
-                ? "{\"state\":\"target_document_ready\",\"pageKind\":\"list\",\"documentComplete\":true,\"requestSent\":false}"
-                : "{\"state\":\"query_candidate_ready\",\"pageKind\":\"query\",\"documentComplete\":true,\"requestSent\":false}";
-            return new Dictionary<string, object> { { "bridgeOk", true }, { "response", response }, { "environment", environment.Length > 0 ? environment : "test" } };
+            else if (Constant(script, "mode") != null && TargetState(environment) != null)
+                outputs["response"] = "{\"state\":\"" + TargetState(environment) + "\",\"requestSent\":false}";
+            return outputs;
         }
 
         public void Dispose() { try { System.IO.Directory.Delete(Directory, true); } catch (IOException) { } }

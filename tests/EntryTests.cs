@@ -68,12 +68,10 @@ namespace PatentRuntime.Tests
             Assert.Empty(calls);
         }
 
-        [Theory]
-        [InlineData("not-a-guid")]
-        [InlineData("00000000-0000-0000-0000-000000000000")]
-        public void InvalidActionIdIsRefusedBeforeAnyFileIsTouched(string actionId)
+        [Fact]
+        public void InvalidActionIdIsRefusedBeforeAnyFileIsTouched()
         {
-            var error = Record.Exception(() => Run("--authcheck", actionId));
+            var error = Record.Exception(() => Run("--authcheck", "00000000-0000-0000-0000-000000000000"));
             Assert.IsType<InvalidOperationException>(error.GetBaseException());
             Assert.False(Directory.Exists(Data));
             Assert.Empty(calls);

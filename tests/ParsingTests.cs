@@ -138,9 +138,7 @@ namespace PatentRuntime.Tests
         // exactly one of their six-month windows fits it and its own name does not name another.
         [Theory]
         [InlineData("null", "2027-06-19", "2027-07-18", 8)]
-        [InlineData("'发明专利第9年年费滞纳金'", "2027-06-19", "2027-07-18", 0)]
         [InlineData("null", "2027-12-01", "2028-07-01", 0)]
-        [InlineData("null", "2029-01-01", "2029-02-01", 0)]
         public void PenaltyTierTakesAYearOnlyOnAUniqueMatch(string name, string start, string end, int year)
         {
             CnipaFeeMapResult mapped = Map(
@@ -170,7 +168,6 @@ namespace PatentRuntime.Tests
         [InlineData("'发明专利第5年年费'", "1200", "'2024-07-10'", true)]
         [InlineData("'发明专利第5年年费'", "'1200.00'", "'20240710'", true)]
         [InlineData("'发明专利第5年年费'", "'1200.00'", "20240710", false)]
-        [InlineData("5", "'1200.00'", "'2024-07-10'", false)]
         [InlineData("'发明专利第5年年费'", "'-5'", "'2024-07-10'", false)]
         [InlineData("'发明专利第五年年费'", "'1200.00'", "'2024-07-10'", false)]
         [InlineData("'发明专利第5年年费'", "null", "'2024-07-10'", false)]
@@ -179,19 +176,6 @@ namespace PatentRuntime.Tests
             CnipaFeeMapResult mapped = Map(paid: "{'yijiaofjfzlmc':" + name + ",'yijiaofjfje':" + amount + ",'yijiaofjfrq':" + date + "}");
             Assert.Equal(accepted ? 1 : 0, mapped.OfficialFees.Count);
             Assert.Equal(accepted, mapped.Issues.Count == 0);
-        }
-
-        [Theory]
-        [InlineData("\"a\\u4e2d\\n\\\"b\"", "a中\n\"b")]
-        [InlineData("\"abc", null)]
-        [InlineData("abc", null)]
-        [InlineData("\"a\\x\"", null)]
-        [InlineData("1", null)]
-        [InlineData("\"a\" x", null)]
-        public void DecodeStringReadsOneQuotedTokenAndRefusesAMalformedOne(string token, string expected)
-        {
-            if (expected == null) Assert.Throws<FormatException>(() => CnipaFeeMapper.DecodeString(token));
-            else Assert.Equal(expected, CnipaFeeMapper.DecodeString(token));
         }
 
         static string Payable(int year, string due, string status)

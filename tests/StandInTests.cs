@@ -79,8 +79,7 @@ namespace PatentRuntime.Tests
                 foreach (string file in System.IO.Directory.GetFiles(Path.Combine(Stubs, "example")))
                     File.Copy(file, Path.Combine(Directory, Path.GetFileName(file)));
                 Store = new PatentStore(Directory);
-                standIn = new StandIn(Directory, Path.Combine(Directory, "stand-in-cloud"), StandIn.DefaultActionId, "manual",
-                    new Dictionary<string, object> { { "quicker_in_param", "--smart-auto" }, { "hostTrigger", "manual" } });
+                standIn = new StandIn(Directory, Path.Combine(Directory, "stand-in-cloud"), StandIn.DefaultActionId, "manual", "--smart-auto");
                 standIn.SubPrograms.Register = OfficialRegister.Load(Path.Combine(Stubs, "sample-register.json"));
             }
 
