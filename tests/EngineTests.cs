@@ -58,7 +58,9 @@ namespace PatentRuntime.Tests
                 OfficialQueryProgress progress = await coordinator.StartAsync(OfficialQueryMode.All, new[] { First }, true, false);
                 Assert.Equal("completed", progress.Status);
                 Assert.Equal(new[] { First }, bridge.Job().Items.Select(i => i.ApplicationNumber));
-                Assert.All(bridge.TakeQueries(), query => Assert.StartsWith(First, query));
+                List<string> queries = bridge.TakeQueries();
+                Assert.Contains(First + "|fee", queries);
+                Assert.All(queries, query => Assert.StartsWith(First, query));
                 // 快速核查费用: fees only; the number the register lacks fails.
                 progress = await coordinator.StartAsync(OfficialQueryMode.Due, null, false, false, true);
                 Assert.True(progress.FeesOnly);
