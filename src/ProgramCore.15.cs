@@ -424,6 +424,7 @@ namespace PatentRuntime {
                     var allowedAt = NextAllowedAtUtc(current) ?? DateTime.MinValue;
                     if (DateTime.UtcNow < allowedAt) { await WaitWithControlAsync(allowedAt).ConfigureAwait(false); continue; }
                     string claimedNumber = null;
+                    DateTime? pauseEnd = null;
                     // The claim repeats the checks and picks the target again inside the update,
                     // so the claimed item can differ from the one read above.
                     var claimed = UpdateState(state => {
@@ -437,11 +438,14 @@ namespace PatentRuntime {
                                 StringComparison.OrdinalIgnoreCase)));
                         if (target == null) return;
                         // With a batch pause, a full batch claims nothing more until none of it is
-                        // in flight; then a new batch starts. The item belongs to the claiming lane
-                        // from now on.
+                        // in flight and the pause after its last finish has passed; then a new
+                        // batch starts. The item belongs to the claiming lane from now on.
                         if (state.Job.ParallelBatchClaimed >= state.Job.SettingsSnapshot.BatchSize) {
-                            if (state.Job.SettingsSnapshot.BatchPauseSeconds > 0
-                                && state.Job.Items.Any(item => item.Status == "in_flight")) return;
+                            if (state.Job.SettingsSnapshot.BatchPauseSeconds > 0) {
+                                if (state.Job.Items.Any(item => item.Status == "in_flight")) return;
+                                var batchAllowedAt = NextAllowedAtUtc(state) ?? DateTime.MinValue;
+                                if (DateTime.UtcNow < batchAllowedAt) { pauseEnd = batchAllowedAt; return; }
+                            }
                             state.Job.ParallelBatchClaimed = 0;
                         }
                         target.AccountId = laneAccountId;
@@ -451,8 +455,9 @@ namespace PatentRuntime {
                         state.Job.UpdatedAtUtc = DateTime.UtcNow;
                         claimedNumber = target.ApplicationNumber;
                     }, false);
-                    // When nothing was claimed, a 100 ms pause keeps the lane from spinning before
-                    // it re-reads state.
+                    // A batch pause is waited out; otherwise, when nothing was claimed, a 100 ms
+                    // pause keeps the lane from spinning before it re-reads state.
+                    if (pauseEnd.HasValue) { await WaitWithControlAsync(pauseEnd.Value).ConfigureAwait(false); continue; }
                     if (claimedNumber == null) { await Task.Delay(100).ConfigureAwait(false); continue; }
                     // Lanes run concurrently and share the parent's counter, so the increment is
                     // atomic.

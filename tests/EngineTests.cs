@@ -74,9 +74,13 @@ namespace PatentRuntime.Tests
                 Assert.True(progress.FeesOnly);
                 Assert.Equal(new[] { Unregistered + "|fee" }, bridge.TakeQueries());
                 Assert.Equal(new[] { "succeeded" }, bridge.Job().Items.Select(i => i.Status));
-                // 暂停 during the first request, then 继续.
-                bridge.Querying = query => coordinator.Pause();
+                // 暂停 once the first item has finished, at the next item's target selection where no
+                // query is pending, then 继续.
+                string lastQuery = null;
+                bridge.Querying = query => lastQuery = query;
+                bridge.TargetState = environment => { if (lastQuery == First + "|fee") coordinator.Pause(); return null; };
                 Assert.Equal("paused", (await coordinator.StartAsync(OfficialQueryMode.All, null, true)).Status);
+                bridge.TargetState = environment => null;
                 bridge.Querying = query => { };
                 Assert.Contains(bridge.Job().Items, i => i.Status == "pending");
                 Assert.Equal("completed", (await coordinator.ResumeAsync(false)).Status);
@@ -170,7 +174,13 @@ namespace PatentRuntime.Tests
             {
                 bridge.TwoAccounts(parallel: true);
                 new OfficialQueryStateStore(bridge.Directory).Update(state => { state.Settings.BatchSize = 3; state.Settings.BatchPauseSeconds = 1; });
-                OfficialQueryProgress progress = await bridge.Coordinator().StartAsync(OfficialQueryMode.All, null, false);
+                OfficialQueryCoordinator coordinator = bridge.Coordinator();
+                // A lane's first query is answered only once the other lane has asked for an item
+                // too (two in flight), or after 10 s, however the lanes' threads start.
+                var bothAsked = new ManualResetEventSlim();
+                coordinator.ProgressChanged += update => { if (update.ActiveRequests == 2) bothAsked.Set(); };
+                bridge.Querying = query => bothAsked.Wait(TimeSpan.FromSeconds(10));
+                OfficialQueryProgress progress = await coordinator.StartAsync(OfficialQueryMode.All, null, false);
                 Assert.Equal("completed", progress.Status);
                 // A full batch took nothing more while part of it was in flight: the fourth item
                 // started only after the first three had finished and the batch pause had passed.
