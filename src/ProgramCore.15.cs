@@ -424,7 +424,6 @@ namespace PatentRuntime {
                     var allowedAt = NextAllowedAtUtc(current) ?? DateTime.MinValue;
                     if (DateTime.UtcNow < allowedAt) { await WaitWithControlAsync(allowedAt).ConfigureAwait(false); continue; }
                     string claimedNumber = null;
-                    DateTime? pauseEnd = null;
                     // The claim repeats the checks and picks the target again inside the update,
                     // so the claimed item can differ from the one read above.
                     var claimed = UpdateState(state => {
@@ -443,8 +442,7 @@ namespace PatentRuntime {
                         if (state.Job.ParallelBatchClaimed >= state.Job.SettingsSnapshot.BatchSize) {
                             if (state.Job.SettingsSnapshot.BatchPauseSeconds > 0) {
                                 if (state.Job.Items.Any(item => item.Status == "in_flight")) return;
-                                var batchAllowedAt = NextAllowedAtUtc(state) ?? DateTime.MinValue;
-                                if (DateTime.UtcNow < batchAllowedAt) { pauseEnd = batchAllowedAt; return; }
+                                if (DateTime.UtcNow < (NextAllowedAtUtc(state) ?? DateTime.MinValue)) return;
                             }
                             state.Job.ParallelBatchClaimed = 0;
                         }
@@ -455,9 +453,8 @@ namespace PatentRuntime {
                         state.Job.UpdatedAtUtc = DateTime.UtcNow;
                         claimedNumber = target.ApplicationNumber;
                     }, false);
-                    // A batch pause is waited out; otherwise, when nothing was claimed, a 100 ms
-                    // pause keeps the lane from spinning before it re-reads state.
-                    if (pauseEnd.HasValue) { await WaitWithControlAsync(pauseEnd.Value).ConfigureAwait(false); continue; }
+                    // When nothing was claimed, a 100 ms pause keeps the lane from spinning before
+                    // it re-reads state, where a batch pause is waited out with the other waits.
                     if (claimedNumber == null) { await Task.Delay(100).ConfigureAwait(false); continue; }
                     // Lanes run concurrently and share the parent's counter, so the increment is
                     // atomic.
