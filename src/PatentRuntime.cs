@@ -136,13 +136,21 @@ namespace PatentRuntime {
             box.Foreground = _colors.Fg;
             box.BorderBrush = _colors.Line;
             box.MinHeight = 34;
-            var itemStyle = new Style(typeof(ComboBoxItem), Resources[typeof(ComboBoxItem)] as Style);
+            box.ItemContainerStyle = ThemedComboItemStyle(Resources);
+        }
+
+        /// <summary>
+        /// Drop-down rows in the theme's input colours, highlighted in its selection colour; the
+        /// colours follow ApplyTheme. Shared by StyleCombo and FormDialog.AddChoice.
+        /// </summary>
+        private static Style ThemedComboItemStyle(ResourceDictionary resources) {
+            var itemStyle = new Style(typeof(ComboBoxItem), resources[typeof(ComboBoxItem)] as Style);
             itemStyle.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("Input")));
             itemStyle.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("Fg")));
             var highlighted = new Trigger { Property = ComboBoxItem.IsHighlightedProperty, Value = true };
             highlighted.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("Selected")));
             itemStyle.Triggers.Add(highlighted);
-            box.ItemContainerStyle = itemStyle;
+            return itemStyle;
         }
 
         /// <summary>

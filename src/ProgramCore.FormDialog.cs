@@ -311,13 +311,7 @@ namespace PatentRuntime
                     box.SetResourceReference(Control.BackgroundProperty, "Input");
                     box.SetResourceReference(Control.ForegroundProperty, "Fg");
                     box.SetResourceReference(Control.BorderBrushProperty, "Line");
-                    var itemStyle = new Style(typeof(ComboBoxItem), Resources[typeof(ComboBoxItem)] as Style);
-                    itemStyle.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("Input")));
-                    itemStyle.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("Fg")));
-                    var highlighted = new Trigger { Property = ComboBoxItem.IsHighlightedProperty, Value = true };
-                    highlighted.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("Selected")));
-                    itemStyle.Triggers.Add(highlighted);
-                    box.ItemContainerStyle = itemStyle;
+                    box.ItemContainerStyle = ThemedComboItemStyle(Resources);
                     AddField(key, label, box);
                     return box;
                 }
