@@ -527,7 +527,14 @@ namespace PatentRuntime
                             if (dialog.HasContent) hint.Text = message + (detail.Length == 0 ? "" : Environment.NewLine + Environment.NewLine + detail);
                             if (!dialog.HasContent) ShowSettingsCenter(OfficialSettingsSectionKey);
                         });
-                    });
+                    }).ContinueWith(failed =>
+                    {
+                        string failure = "后台测试登录未完成（" + failed.Exception.GetBaseException().GetType().Name + "），请稍后重试。";
+                        PostSettingsUi(dialog, () =>
+                        {
+                            if (dialog.HasContent) hint.Text = failure; else SetStatus(failure, true);
+                        });
+                    }, TaskContinuationOptions.OnlyOnFaulted);
                 });
                 dialog.AddAction("清除当前账号凭据", (sender, argument) =>
                 {
