@@ -30,9 +30,9 @@ namespace PatentRuntime {
         public static partial class ActionEntry {
             /// <summary>
             /// Looks for RunSpAsync(string, IDictionary) on each interface the native context
-            /// implements and returns its task when the result is a Task&lt;IDictionary&lt;string,
-            /// object&gt;&gt;; otherwise it tries the next interface, and if none fits, the
-            /// synchronous RunSp runs on the thread pool.
+            /// implements and, when it is declared to return a Task&lt;IDictionary&lt;string,
+            /// object&gt;&gt;, calls it and returns its task; otherwise it tries the next interface
+            /// without calling it, and if none fits, the synchronous RunSp runs on the thread pool.
             /// </summary>
             internal static Task<IDictionary<string, object>> RunSpCompatAsync(IStepContext context,
                 string name, IDictionary<string, object> args) {
@@ -40,6 +40,7 @@ namespace PatentRuntime {
                     var method = contract.GetMethod("RunSpAsync", new[] { typeof(string),
                         typeof(IDictionary<string, object>) });
                     if (method == null) continue;
+                    if (!typeof(Task<IDictionary<string, object>>).IsAssignableFrom(method.ReturnType)) continue;
                     var awaitable = method.Invoke(context.NativeContext, new object[] { name, args });
                     var task = awaitable as Task<IDictionary<string, object>>;
                     if (task != null) return task;
