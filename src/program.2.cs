@@ -36,9 +36,9 @@ namespace PatentRuntime
                     HashSet<string> selected;
                     _columnFilters.TryGetValue(key, out selected);
                     // Distinct values are sorted case-insensitively in the current culture, and
-                    // every choice starts unticked each time the popup opens.
+                    // a choice starts ticked only when the column's stored filter holds its value.
                     var choices = _rows.Select(r => ColumnValue(r, key)).Distinct().OrderBy(v => v, StringComparer.CurrentCultureIgnoreCase)
-                        .Select(v => new FilterChoice { Value = v, Selected = false }).ToList();
+                        .Select(v => new FilterChoice { Value = v, Selected = selected != null && selected.Contains(v) }).ToList();
                     var popup = new Popup {
                         PlacementTarget = anchor,
                         Placement = PlacementMode.Bottom,
