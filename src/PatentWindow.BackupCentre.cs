@@ -164,7 +164,7 @@ namespace PatentRuntime
                 cloudWarning.Text = "Quicker 免费版的云端存储容量和每日调用额度有限，不建议手动备份到云端。建议导出配置文件。";
                 // The mode and both passwords are read before the save-file picker opens. The
                 // suggested name carries today's date, e.g. 专利年费配置-20240315.pfbackup.
-                d.AddActionRow("导出配置文件…", delegate(object a, System.Windows.RoutedEventArgs b)
+                d.AddActionRow("导出配置文件…", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     var selected = d.Value("backupMode");
                     var secret = password.Password;
@@ -210,7 +210,7 @@ namespace PatentRuntime
                             if (bytes != null) Array.Clear(bytes, 0, bytes.Length);
                         }
                     });
-                }, "备份到 Quicker 云端", delegate(object a, System.Windows.RoutedEventArgs b)
+                }, "备份到 Quicker 云端", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     var selected = d.Value("backupMode");
                     var secret = password.Password;
@@ -309,17 +309,17 @@ namespace PatentRuntime
                         await stage(data, false);
                     });
                 };
-                d.AddActionRow("刷新本机备份", delegate(object a, System.Windows.RoutedEventArgs b)
+                d.AddActionRow("刷新本机备份", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     run(() => refreshLocal(null));
-                }, "读取所选本机备份", delegate(object a, System.Windows.RoutedEventArgs b)
+                }, "读取所选本机备份", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     var selected = localChoice.SelectedItem as PatentLocalBackupFile;
                     // Reports an error instead of starting work when nothing is selected.
                     if (selected == null) { d.ShowError("请选择本机备份，或浏览其他备份文件。"); return; }
                     readLocalFile(selected.FilePath);
                 });
-                d.AddAction("浏览其他备份文件…", delegate(object a, System.Windows.RoutedEventArgs b)
+                d.AddAction("浏览其他备份文件…", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     // Opens in the local backup folder only if it exists; otherwise the picker
                     // keeps its default location.
@@ -331,7 +331,7 @@ namespace PatentRuntime
                 // The list shows each entry's ToString text, and the read button maps the selected
                 // index back to cloud.Backups, so both must always be replaced together.
                 var cloudChoice = d.AddChoice("cloudVersion", CloudBackupDestination, cloud.Backups.Select(x => x.ToString()), cloud.Backups.Count > 0 ? cloud.Backups[0].ToString() : null);
-                d.AddActionRow("刷新云端备份", delegate(object a, System.Windows.RoutedEventArgs b)
+                d.AddActionRow("刷新云端备份", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     run(async delegate()
                     {
@@ -345,7 +345,7 @@ namespace PatentRuntime
                             status.Text = cloud.Backups.Count == 0 ? "当前 Quicker 账户尚无云端备份。" : "已读取云端备份列表。";
                         }
                     });
-                }, "读取所选云端备份", delegate(object a, System.Windows.RoutedEventArgs b)
+                }, "读取所选云端备份", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     int index = cloudChoice.SelectedIndex;
                     // Guards against no selection or an index beyond the current list.
@@ -367,7 +367,7 @@ namespace PatentRuntime
                 d.AddCategory("本机旧记录");
                 d.AddInfo("重装后只查找本机仍保留的专利年费数据目录，不删除旧记录。删除动作时已清除的数据，需要从文件或云端备份恢复。");
                 var oldChoice = d.AddChoice("oldDirectory", "旧配置目录", old, old.FirstOrDefault());
-                d.AddActionRow("查找旧记录", delegate(object a, System.Windows.RoutedEventArgs b)
+                d.AddActionRow("查找旧记录", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     run(async delegate()
                     {
@@ -381,7 +381,7 @@ namespace PatentRuntime
                             status.Text = old.Count == 0 ? "未找到保留的旧配置目录。" : "找到 " + old.Count + " 份旧记录，请选择后读取摘要。";
                         }
                     });
-                }, "读取所选记录", delegate(object a, System.Windows.RoutedEventArgs b)
+                }, "读取所选记录", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     var source = oldChoice.SelectedItem as string;
                     if (string.IsNullOrEmpty(source)) { d.ShowError("请先选择旧配置目录。"); return; }
@@ -396,7 +396,7 @@ namespace PatentRuntime
                 d.AddInfo("旧台账备份 XML 可从“备份与恢复 → 浏览其他备份文件…”导入；仅含台账，不含账号配置和密码。");
 
                 d.AddCheck("confirmRollback", "确认撤销上一次恢复，覆盖当前修改", false);
-                d.AddAction("回退到上次恢复前", delegate(object a, System.Windows.RoutedEventArgs b)
+                d.AddAction("回退到上次恢复前", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     // The checkbox must be ticked first, because rollback overwrites changes made
                     // since the last restore.
@@ -439,7 +439,7 @@ namespace PatentRuntime
                 savedProtection.SelectionChanged += (a, b) => showSavedProtection();
                 showSavedProtection();
                 d.AddInfo("固定密码仅保存在当前 Windows 用户的凭据管理器，手动和自动备份共用。关闭自动备份不会删除固定密码。更改密码只影响以后的备份，旧加密备份仍需要原密码。选择不加密也会保留已有固定密码，便于读取旧备份。");
-                d.AddAction("保存备份密码设置", delegate(object a, System.Windows.RoutedEventArgs b)
+                d.AddAction("保存备份密码设置", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     bool plain = d.Value("savedProtection") == "不加密（无密码）";
                     var secret = fixedPassword.Password;
@@ -488,7 +488,7 @@ namespace PatentRuntime
                 d.AddText("autoBackupDays", "每隔几天备份（1–365）", "7");
                 var autoStatus = d.AddPreview();
                 d.AddInfo("首次启用即为备份日。到期日的配置变更或新增专利会触发备份，连续修改合并。错过到期日时，下次打开会补备份。\n自动备份使用“备份密码”页保存的保护方式。关闭动作会完成已触发的备份。恢复后需重新启用，不加密方式需重新确认风险。");
-                d.AddAction("保存自动备份设置", delegate(object a, System.Windows.RoutedEventArgs b)
+                d.AddAction("保存自动备份设置", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     int days;
                     // Rejects anything that is not a whole number from 1 to 365, e.g. "0", "400"

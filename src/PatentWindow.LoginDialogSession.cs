@@ -43,18 +43,18 @@ internal sealed class DiagnosticLogPreview
 	public string Text { get; }
 }
 
-internal sealed class ls
+internal sealed class SavedViewReplacement
 {
-	public System.Func<PatentRuntime.ProgramCore.LedgerSavedView, bool> cgp;
+	public System.Func<PatentRuntime.ProgramCore.LedgerSavedView, bool> matchesReplaced;
 
 	public string replacedId;
 
 	public PatentRuntime.ProgramCore.LedgerSavedView snapshot;
 }
 
-internal sealed partial class lt
+internal sealed partial class SavedViewUpdate
 {
-	public PatentRuntime.ProgramCore.PatentWindow.ls cgr;
+	public PatentRuntime.ProgramCore.PatentWindow.SavedViewReplacement replacement;
 
 	public System.Collections.Generic.List<PatentRuntime.ProgramCore.LedgerSavedView> saved;
 
@@ -71,23 +71,23 @@ internal sealed partial class lt
 		}
 		System.Collections.Generic.List<PatentRuntime.ProgramCore.LedgerSavedView> views = l.Settings.SavedViews;
 		System.Func<PatentRuntime.ProgramCore.LedgerSavedView, bool> matchesReplaced;
-		// The predicate is cached in cgr.cgp and reused on later calls. It reads replacedId when
-		// it runs, so a changed replacedId still takes effect.
-		if ((matchesReplaced = this.cgr.cgp) == null)
+		// The predicate is cached in replacement.matchesReplaced and reused on later calls. It
+		// reads replacedId when it runs, so a changed replacedId still takes effect.
+		if ((matchesReplaced = this.replacement.matchesReplaced) == null)
 		{
-			matchesReplaced = (this.cgr.cgp = ((PatentRuntime.ProgramCore.LedgerSavedView v) => v.Id == this.cgr.replacedId));
+			matchesReplaced = (this.replacement.matchesReplaced = ((PatentRuntime.ProgramCore.LedgerSavedView v) => v.Id == this.replacement.replacedId));
 		}
 		PatentRuntime.ProgramCore.LedgerSavedView ledgerSavedView = System.Linq.Enumerable.FirstOrDefault<PatentRuntime.ProgramCore.LedgerSavedView>(views, matchesReplaced);
 		if (ledgerSavedView != null)
 		{
 			// The snapshot takes over the old Id, so a later lookup by that Id finds the new view
 			// in the same slot.
-			this.cgr.snapshot.Id = ledgerSavedView.Id;
-			l.Settings.SavedViews[l.Settings.SavedViews.IndexOf(ledgerSavedView)] = this.cgr.snapshot;
+			this.replacement.snapshot.Id = ledgerSavedView.Id;
+			l.Settings.SavedViews[l.Settings.SavedViews.IndexOf(ledgerSavedView)] = this.replacement.snapshot;
 		}
 		else
 		{
-			l.Settings.SavedViews.Add(this.cgr.snapshot);
+			l.Settings.SavedViews.Add(this.replacement.snapshot);
 		}
 		// ToList makes a separate copy, so later changes to the settings list do not show up in
 		// saved.
@@ -174,16 +174,16 @@ internal sealed class DiagnosticLogQuery
 /// Holds the two projections RefreshParallelChoices lists: a draft's profile, and a stand-in
 /// profile for a selected id that no draft has, shown as not enabled.
 /// </summary>
-private sealed class ic
+private sealed class ParallelChoiceProfiles
 {
-	public static readonly PatentRuntime.ProgramCore.PatentWindow.ic big = new PatentRuntime.ProgramCore.PatentWindow.ic();
+	public static readonly PatentRuntime.ProgramCore.PatentWindow.ParallelChoiceProfiles Instance = new PatentRuntime.ProgramCore.PatentWindow.ParallelChoiceProfiles();
 
-	internal PatentRuntime.ProgramCore.OfficialAccountProfile btx(PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d)
+	internal PatentRuntime.ProgramCore.OfficialAccountProfile DraftProfile(PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d)
 	{
 		return d.Profile;
 	}
 
-	internal PatentRuntime.ProgramCore.OfficialAccountProfile bty(string id)
+	internal PatentRuntime.ProgramCore.OfficialAccountProfile MissingProfile(string id)
 	{
 		return new PatentRuntime.ProgramCore.OfficialAccountProfile { Id = id, Name = id, Enabled = false };
 	}
@@ -193,9 +193,9 @@ private sealed class ic
 /// One parallel-account check box: checking adds its id to the dialog's selection and unchecking
 /// removes it, then the count text is refreshed.
 /// </summary>
-internal sealed class my
+internal sealed class ParallelAccountChoice
 {
-	public PatentRuntime.ProgramCore.PatentWindow.LoginDialogSession cmk;
+	public PatentRuntime.ProgramCore.PatentWindow.LoginDialogSession session;
 
 	public PatentRuntime.ProgramCore.OfficialAccountProfile profile;
 
@@ -203,16 +203,16 @@ internal sealed class my
 
 	public System.Windows.Controls.CheckBox box;
 
-	internal void cml(object a, System.Windows.RoutedEventArgs b)
+	internal void AccountChecked(object sender, System.Windows.RoutedEventArgs e)
 	{
-		this.cmk.dialog.ParallelLoginAccountIds.Add(this.id);
-		this.cmk.updateParallelHint();
+		this.session.dialog.ParallelLoginAccountIds.Add(this.id);
+		this.session.updateParallelHint();
 	}
 
-	internal void cmm(object a, System.Windows.RoutedEventArgs b)
+	internal void AccountUnchecked(object sender, System.Windows.RoutedEventArgs e)
 	{
-		this.cmk.dialog.ParallelLoginAccountIds.Remove(this.id);
-		this.cmk.updateParallelHint();
+		this.session.dialog.ParallelLoginAccountIds.Remove(this.id);
+		this.session.updateParallelHint();
 	}
 }
 
@@ -303,12 +303,12 @@ internal sealed partial class LoginDialogSession
 	internal void RefreshParallelChoices()
 	{
 		this.parallelChoices.Children.Clear();
-		foreach (PatentRuntime.ProgramCore.OfficialAccountProfile profile in System.Linq.Enumerable.Concat<PatentRuntime.ProgramCore.OfficialAccountProfile>(System.Linq.Enumerable.Select<PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft, PatentRuntime.ProgramCore.OfficialAccountProfile>(this.dialog.LoginDrafts, new System.Func<PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft, PatentRuntime.ProgramCore.OfficialAccountProfile>(PatentRuntime.ProgramCore.PatentWindow.ic.big.btx)), System.Linq.Enumerable.Select<string, PatentRuntime.ProgramCore.OfficialAccountProfile>(System.Linq.Enumerable.Where<string>(this.dialog.ParallelLoginAccountIds, this.missingFilter ?? (this.missingFilter = new System.Func<string, bool>(this.IsMissingAccount))), new System.Func<string, PatentRuntime.ProgramCore.OfficialAccountProfile>(PatentRuntime.ProgramCore.PatentWindow.ic.big.bty))))
+		foreach (PatentRuntime.ProgramCore.OfficialAccountProfile profile in System.Linq.Enumerable.Concat<PatentRuntime.ProgramCore.OfficialAccountProfile>(System.Linq.Enumerable.Select<PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft, PatentRuntime.ProgramCore.OfficialAccountProfile>(this.dialog.LoginDrafts, new System.Func<PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft, PatentRuntime.ProgramCore.OfficialAccountProfile>(PatentRuntime.ProgramCore.PatentWindow.ParallelChoiceProfiles.Instance.DraftProfile)), System.Linq.Enumerable.Select<string, PatentRuntime.ProgramCore.OfficialAccountProfile>(System.Linq.Enumerable.Where<string>(this.dialog.ParallelLoginAccountIds, this.missingFilter ?? (this.missingFilter = new System.Func<string, bool>(this.IsMissingAccount))), new System.Func<string, PatentRuntime.ProgramCore.OfficialAccountProfile>(PatentRuntime.ProgramCore.PatentWindow.ParallelChoiceProfiles.Instance.MissingProfile))))
 		{
-			// Each checkbox gets its own my instance holding the profile and id, so its Checked
-			// and Unchecked handlers know which account they belong to.
-			PatentRuntime.ProgramCore.PatentWindow.my choice = new PatentRuntime.ProgramCore.PatentWindow.my();
-			choice.cmk = this;
+			// Each checkbox gets its own ParallelAccountChoice holding the profile and id, so its
+			// Checked and Unchecked handlers know which account they belong to.
+			PatentRuntime.ProgramCore.PatentWindow.ParallelAccountChoice choice = new PatentRuntime.ProgramCore.PatentWindow.ParallelAccountChoice();
+			choice.session = this;
 			choice.profile = profile;
 			choice.id = choice.profile.Id;
 			choice.box = new System.Windows.Controls.CheckBox
@@ -318,8 +318,8 @@ internal sealed partial class LoginDialogSession
 				Foreground = this.owner._colors.Fg,
 				Margin = new System.Windows.Thickness(0.0, 2.0, 0.0, 8.0)
 			};
-			choice.box.Checked += new System.Windows.RoutedEventHandler(choice.cml);
-			choice.box.Unchecked += new System.Windows.RoutedEventHandler(choice.cmm);
+			choice.box.Checked += new System.Windows.RoutedEventHandler(choice.AccountChecked);
+			choice.box.Unchecked += new System.Windows.RoutedEventHandler(choice.AccountUnchecked);
 			this.parallelChoices.Children.Add(choice.box);
 		}
 		// Refreshes the count text after the rebuild, because the set of choices may have changed.
@@ -341,7 +341,7 @@ internal sealed partial class LoginDialogSession
 		this.parallelChoices.IsEnabled = (this.dialog.Value("accountQueryMode") == "多账号并行");
 	}
 
-	internal void AccountQueryModeChanged(object a, System.Windows.Controls.SelectionChangedEventArgs b)
+	internal void AccountQueryModeChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
 	{
 		this.updateParallelControls();
 	}
@@ -395,7 +395,7 @@ internal sealed partial class LoginDialogSession
 		}
 	}
 
-	internal void ProfileOptionChecked(object a, System.Windows.RoutedEventArgs b)
+	internal void ProfileOptionChecked(object sender, System.Windows.RoutedEventArgs e)
 	{
 		if (this.loading)
 		{
@@ -407,7 +407,7 @@ internal sealed partial class LoginDialogSession
 		this.refreshParallel();
 	}
 
-	internal void ProfileOptionUnchecked(object a, System.Windows.RoutedEventArgs b)
+	internal void ProfileOptionUnchecked(object sender, System.Windows.RoutedEventArgs e)
 	{
 		if (this.loading)
 		{
@@ -492,7 +492,7 @@ internal sealed partial class LoginDialogSession
 		}
 	}
 
-	internal void BrowserModeChanged(object a, System.Windows.Controls.SelectionChangedEventArgs b)
+	internal void BrowserModeChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
 	{
 		if (this.loading)
 		{
@@ -523,7 +523,7 @@ internal sealed partial class LoginDialogSession
 		this.show();
 	}
 
-	internal void AccountChoiceChanged(object a, System.Windows.Controls.SelectionChangedEventArgs b)
+	internal void AccountChoiceChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
 	{
 		// A negative index happens while the list is being replaced. It is ignored so that no
 		// draft is looked up at -1.
@@ -538,7 +538,7 @@ internal sealed partial class LoginDialogSession
 		this.show();
 	}
 
-	internal void ManagedBrowserChecked(object a, System.Windows.RoutedEventArgs b)
+	internal void ManagedBrowserChecked(object sender, System.Windows.RoutedEventArgs e)
 	{
 		// A managed browser turns off manual entry of both the environment and the profile
 		// binding.
@@ -546,7 +546,7 @@ internal sealed partial class LoginDialogSession
 		this.dialog.SetEnabled("profileChrome", false);
 	}
 
-	internal void ManagedBrowserUnchecked(object a, System.Windows.RoutedEventArgs b)
+	internal void ManagedBrowserUnchecked(object sender, System.Windows.RoutedEventArgs e)
 	{
 		this.dialog.SetEnabled("profileEnvironment", true);
 		this.dialog.SetEnabled("profileChrome", true);
@@ -556,7 +556,7 @@ internal sealed partial class LoginDialogSession
 	/// Blanks every draft's account and password in memory when the dialog closes, and detaches
 	/// CaptureLoginDraft.
 	/// </summary>
-	internal void DialogClosed(object a, System.EventArgs b)
+	internal void DialogClosed(object sender, System.EventArgs e)
 	{
 		foreach (PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d in this.dialog.LoginDrafts)
 		{
@@ -566,7 +566,7 @@ internal sealed partial class LoginDialogSession
 		this.dialog.CaptureLoginDraft = null;
 	}
 
-	internal void AddAccount(object a, System.Windows.RoutedEventArgs b)
+	internal void AddAccount(object sender, System.Windows.RoutedEventArgs e)
 	{
 		// Adding an account is refused while preparation, refresh, diagnosis, a login test or the
 		// worker is active.
@@ -602,7 +602,7 @@ internal sealed partial class LoginDialogSession
 		this.hint.Text = "新增账号沿用上方统一浏览器模式。填写账号后保存，或点击“打开专用浏览器／安装扩展”。";
 	}
 
-	internal void SaveAccounts(object a, System.Windows.RoutedEventArgs b)
+	internal void SaveAccounts(object sender, System.Windows.RoutedEventArgs e)
 	{
 		// A null result means the save succeeded. Any other result is shown as the message, and
 		// then the list is not refreshed.
@@ -624,7 +624,7 @@ internal sealed partial class LoginDialogSession
 		}));
 	}
 
-	internal void ClearCredentials(object a, System.Windows.RoutedEventArgs b)
+	internal void ClearCredentials(object sender, System.Windows.RoutedEventArgs e)
 	{
 		// Uses the same busy check as AddAccount.
 		if (this.owner._preparingBrowser || this.owner._refreshing || this.owner._diagnosing || this.owner._loginTestCancellation != null || this.owner._coordinator.WorkerActive)

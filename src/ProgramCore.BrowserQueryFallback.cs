@@ -73,16 +73,16 @@ namespace PatentRuntime
                 }
             }
 
-            internal sealed class qb
+            internal sealed class RequestGapSettings
             {
                 public OfficialRequestContext scope;
                 public OfficialQuerySettings options;
                 public CancellationToken cancellationToken;
             }
 
-            internal sealed partial class qd
+            internal sealed partial class RequestGap
             {
-                public qb czd;
+                public RequestGapSettings settings;
                 public DateTime started;
                 public long? interval;
                 public System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
@@ -91,34 +91,34 @@ namespace PatentRuntime
                 {
                     // This blocks synchronously on the scope's gap wait for fee requests, so
                     // timing starts only after the wait.
-                    czd.scope.BeforeAsync("fee", czd.options.EffectiveRequestGapSeconds, czd.cancellationToken).GetAwaiter().GetResult();
+                    settings.scope.BeforeAsync("fee", settings.options.EffectiveRequestGapSeconds, settings.cancellationToken).GetAwaiter().GetResult();
                     started = DateTime.UtcNow;
                     long previousMilliseconds;
                     // The interval is set only when the previous value parses as a positive
                     // number. For example, a previous value of 1000 and a start of 1600 ms gives
                     // 600. Otherwise the interval keeps its prior value.
-                    if (long.TryParse(czd.scope.PreviousMilliseconds, out previousMilliseconds) && previousMilliseconds > 0L)
+                    if (long.TryParse(settings.scope.PreviousMilliseconds, out previousMilliseconds) && previousMilliseconds > 0L)
                     {
                         interval = new long?(OfficialHttpScheduler.UnixMilliseconds(started) - previousMilliseconds);
                     }
 
                     // The start time is committed after the interval has been computed from the
                     // previous value.
-                    czd.scope.CommitManual(started);
+                    settings.scope.CommitManual(started);
                     watch.Start();
                 }
             }
 
-            internal sealed class qc
+            internal sealed class BasicInfoFailureTarget
             {
                 public string normalized;
-                public Func<PatentRecord, bool> cyz;
+                public Func<PatentRecord, bool> matchesNumber;
             }
 
             internal sealed class BasicInfoFailureScope
             {
                 public CnipaBasicInfoResult search;
-                public qc outer;
+                public BasicInfoFailureTarget target;
 
                 public BasicInfoFailureScope()
                 {
@@ -127,14 +127,14 @@ namespace PatentRuntime
                 internal void MarkBasicInfoFailed(PatentLedger ledger)
                 {
                     List<PatentRecord> patents = ledger.Patents;
-                    // The predicate is cached on outer.cyz, so later calls reuse it. It matches
-                    // records whose normalized application number equals outer.normalized.
-                    Func<PatentRecord, bool> matches = outer.cyz;
+                    // The predicate is cached on target.matchesNumber, so later calls reuse it. It
+                    // matches records whose normalized application number equals target.normalized.
+                    Func<PatentRecord, bool> matches = target.matchesNumber;
                     if (matches == null)
                     {
-                        matches = outer.cyz = new Func<PatentRecord, bool>((PatentRecord record) =>
+                        matches = target.matchesNumber = new Func<PatentRecord, bool>((PatentRecord record) =>
                         {
-                            return PatentStore.NormalizeApplicationNumber(record.ApplicationNumber) == outer.normalized;
+                            return PatentStore.NormalizeApplicationNumber(record.ApplicationNumber) == target.normalized;
                         });
                     }
 

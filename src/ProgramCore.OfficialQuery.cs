@@ -186,14 +186,14 @@ public static partial class ProgramCore {
       if (held != null) held.Release();
     }
     /// <summary>
-    /// Read once, just before a manual request goes out. Reading it runs qd.ApplyRequestGap with
-    /// this request's RequestGapSeconds, which waits for the account and the gap and commits this
-    /// start to the scheduler, then notes the interval since the previous start for
-    /// LimitedSchedulingDuration. It is true when a previous start existed to measure from.
+    /// Read once, just before a manual request goes out. Reading it runs
+    /// RequestGap.ApplyRequestGap with this request's RequestGapSeconds, which waits for the
+    /// account and the gap and commits this start to the scheduler, then notes the interval since
+    /// the previous start for LimitedSchedulingDuration. It is true when a previous start existed to measure from.
     /// </summary>
     public bool AfterHardFailureDelayAndBeforeRequest {
       get {
-        ActionEntry.qd gap = new ActionEntry.qd { czd = new ActionEntry.qb { scope = this,
+        ActionEntry.RequestGap gap = new ActionEntry.RequestGap { settings = new ActionEntry.RequestGapSettings { scope = this,
           options = new OfficialQuerySettings { RequestGapSeconds = RequestGapSeconds } } };
         gap.ApplyRequestGap();
         OfficialHttpScheduler.NoteInterval(AccountId, gap.interval);
