@@ -98,7 +98,7 @@ namespace PatentRuntime
                         ? "不加密备份会包含可直接读取的账号、登录密码、监控申请号及台账。任何取得配置文件或云端备份内容的人都能查看这些信息，也可修改内容。请只保存在自己可信的位置。"
                         : "固定密码可在“备份密码”页设置。恢复旧备份时可输入其原密码，留空则尝试固定密码。";
                 };
-                mode.SelectionChanged += (a, b) => showProtection();
+                mode.SelectionChanged += (sender, argument) => showProtection();
                 showProtection();
                 var password = d.AddPassword("backupPassword", "本次密码／解密密码（固定密码方式可留空）");
                 var repeat = d.AddPassword("backupRepeat", "再次输入（仅本次输入密码备份时）");
@@ -241,7 +241,7 @@ namespace PatentRuntime
                 var localChoice = d.AddChoice("localVersion", "本机配置备份", new string[0], null);
                 var localHint = d.AddPreview();
                 localHint.Text = "正在读取本机备份…";
-                localChoice.SelectionChanged += (a, b) =>
+                localChoice.SelectionChanged += (sender, argument) =>
                 {
                     var current = localChoice.SelectedItem as PatentLocalBackupFile;
                     localChoice.ToolTip = current == null ? null : current.FilePath;
@@ -436,7 +436,7 @@ namespace PatentRuntime
                     d.SetEnabled("fixedBackupPassword", !plain);
                     d.SetEnabled("fixedBackupRepeat", !plain);
                 };
-                savedProtection.SelectionChanged += (a, b) => showSavedProtection();
+                savedProtection.SelectionChanged += (sender, argument) => showSavedProtection();
                 showSavedProtection();
                 d.AddInfo("固定密码仅保存在当前 Windows 用户的凭据管理器，手动和自动备份共用。关闭自动备份不会删除固定密码。更改密码只影响以后的备份，旧加密备份仍需要原密码。选择不加密也会保留已有固定密码，便于读取旧备份。");
                 d.AddAction("保存备份密码设置", delegate(object sender, System.Windows.RoutedEventArgs e)
@@ -483,7 +483,7 @@ namespace PatentRuntime
                         ? "Quicker 免费版的云端存储容量和每日调用额度有限，不建议开启自动云备份。建议使用本地备份。云端保留最近两份。"
                         : "本机保留最近两份配置备份，可直接从“本机配置备份”下拉列表读取。\n" + localBackupFolder;
                 };
-                autoDestination.SelectionChanged += (a, b) => showAutoDestination();
+                autoDestination.SelectionChanged += (sender, argument) => showAutoDestination();
                 showAutoDestination();
                 d.AddText("autoBackupDays", "每隔几天备份（1–365）", "7");
                 var autoStatus = d.AddPreview();

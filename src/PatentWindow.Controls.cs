@@ -221,7 +221,7 @@ namespace PatentRuntime {
             CancellationTokenSource cancellation = null;
             // Editing the name starts a new search from pages 1–10. This is skipped while busy so
             // an active fetch keeps its range and status text.
-            name.TextChanged += (a, b) => { if (!busy) { from.Text = "1"; to.Text = "10"; status.Text = "按官网检索结果追加，自动去重。"; } };
+            name.TextChanged += (sender, argument) => { if (!busy) { from.Text = "1"; to.Text = "10"; status.Text = "按官网检索结果追加，自动去重。"; } };
             // A close during a fetch is refused and turned into a cancel. The finally block of the
             // Click handler calls Close again once the fetch has unwound.
             dialog.Closing += (sender, e) => {
@@ -232,7 +232,7 @@ namespace PatentRuntime {
                     status.Text = "正在结束提取…";
                 }
             };
-            dialog.Closed += (a, b) => closed = true;
+            dialog.Closed += (sender, argument) => closed = true;
             // Enter raises the same Click event, so the keyboard path runs exactly the validation
             // and fetch logic of the button.
             name.PreviewKeyDown += (sender, e) => { if (e.Key == Key.Return) { e.Handled = true; fetch.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); } };
@@ -240,7 +240,7 @@ namespace PatentRuntime {
             // The button works as a toggle: while busy its content reads as cancel, and a click
             // only signals the token. The running fetch then ends through the
             // OperationCanceledException branch.
-            fetch.Click += async (a, b) => {
+            fetch.Click += async (sender, argument) => {
                 if (busy) {
                     cancellation.Cancel();
                     status.Text = "正在取消提取…";
@@ -446,12 +446,12 @@ namespace PatentRuntime {
         /// calls the action.
         /// </summary>
         private static Button UiButton(string text, Action click, bool primary=false){
-            var b=new Button{Content=text,Height=36,MinWidth=70,Padding=new Thickness(12,0,12,0),Margin=new Thickness(0,0,8,0),Template=RoundedButtonTemplate(),FocusVisualStyle=KeyboardFocusStyle(),BorderThickness=new Thickness(primary?0:1),VerticalContentAlignment=VerticalAlignment.Center,Style=new Style(typeof(Button))};
-            b.SetResourceReference(Control.BackgroundProperty, primary ? "Primary" : "Card");
-            b.SetResourceReference(Control.ForegroundProperty, primary ? "AccentText" : "Fg");
-            b.SetResourceReference(Control.BorderBrushProperty, "Line");
-            b.Click+=(a,e)=>click();
-            return b;
+            var button=new Button{Content=text,Height=36,MinWidth=70,Padding=new Thickness(12,0,12,0),Margin=new Thickness(0,0,8,0),Template=RoundedButtonTemplate(),FocusVisualStyle=KeyboardFocusStyle(),BorderThickness=new Thickness(primary?0:1),VerticalContentAlignment=VerticalAlignment.Center,Style=new Style(typeof(Button))};
+            button.SetResourceReference(Control.BackgroundProperty, primary ? "Primary" : "Card");
+            button.SetResourceReference(Control.ForegroundProperty, primary ? "AccentText" : "Fg");
+            button.SetResourceReference(Control.BorderBrushProperty, "Line");
+            button.Click+=(sender,e)=>click();
+            return button;
         }
 
         /// <summary>
