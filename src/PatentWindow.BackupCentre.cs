@@ -63,11 +63,11 @@ namespace PatentRuntime
                     return;
                 }
 
-                var d = NewDialog("备份与恢复");
-                _backupWindow = d;
-                d.EnableCategories();
-                d.SetActionOnly();
-                d.SetCancelText("关闭");
+                var dialog = NewDialog("备份与恢复");
+                _backupWindow = dialog;
+                dialog.EnableCategories();
+                dialog.SetActionOnly();
+                dialog.SetCancelText("关闭");
                 // The main window stays disabled until the dialog closes. The layout timer is
                 // stopped and the view-save counter is bumped atomically, so anything compared
                 // against the earlier value sees a change.
@@ -81,18 +81,18 @@ namespace PatentRuntime
                 var old = initialOld ?? new List<string>();
                 var cloud = initialCloud ?? new PatentCloudIndex();
 
-                d.AddCategory("备份与恢复");
-                d.AddInfo("包含已保存的配置、监控申请号、完整台账和登录密码。票据文件、浏览器 Cookie 和登录会话不打包。可使用固定密码、临时密码或不加密备份。");
-                var mode = d.AddChoice("backupMode", "创建备份方式",
+                dialog.AddCategory("备份与恢复");
+                dialog.AddInfo("包含已保存的配置、监控申请号、完整台账和登录密码。票据文件、浏览器 Cookie 和登录会话不打包。可使用固定密码、临时密码或不加密备份。");
+                var mode = dialog.AddChoice("backupMode", "创建备份方式",
                     new[] { "使用固定密码", "本次输入密码", "不加密（无密码）" }, "本次输入密码");
 
-                var protectionHint = d.AddPreview();
+                var protectionHint = dialog.AddPreview();
                 // A plain backup turns the hint to the danger colour with a disclosure warning;
                 // other modes show a muted note about the fixed password. It is called once right
                 // away so the hint matches the default choice.
                 Action showProtection = delegate
                 {
-                    bool plain = d.Value("backupMode") == "不加密（无密码）";
+                    bool plain = dialog.Value("backupMode") == "不加密（无密码）";
                     protectionHint.Foreground = plain ? _colors.Danger : _colors.Muted;
                     protectionHint.Text = plain
                         ? "不加密备份会包含可直接读取的账号、登录密码、监控申请号及台账。任何取得配置文件或云端备份内容的人都能查看这些信息，也可修改内容。请只保存在自己可信的位置。"
@@ -100,9 +100,9 @@ namespace PatentRuntime
                 };
                 mode.SelectionChanged += (sender, argument) => showProtection();
                 showProtection();
-                var password = d.AddPassword("backupPassword", "本次密码／解密密码（固定密码方式可留空）");
-                var repeat = d.AddPassword("backupRepeat", "再次输入（仅本次输入密码备份时）");
-                var status = d.AddPreview();
+                var password = dialog.AddPassword("backupPassword", "本次密码／解密密码（固定密码方式可留空）");
+                var repeat = dialog.AddPassword("backupRepeat", "再次输入（仅本次输入密码备份时）");
+                var status = dialog.AddPreview();
                 status.Text = initialMessage;
 
                 // Shared final step for every restore source. The dialog or main window can close
@@ -115,18 +115,18 @@ namespace PatentRuntime
                 {
                     try
                     {
-                        if (_closed || !d.IsVisible) return;
+                        if (_closed || !dialog.IsVisible) return;
                         var plan = await Task.Run(() => PatentBackupBrowsers.Plan(_store.DataDirectory, data));
-                        if (_closed || !d.IsVisible || cancel.IsCancellationRequested) return;
-                        if (!await ConfirmBackupRestoreAsync(d, data, plan)) return;
-                        if (_closed || !d.IsVisible || cancel.IsCancellationRequested) return;
+                        if (_closed || !dialog.IsVisible || cancel.IsCancellationRequested) return;
+                        if (!await ConfirmBackupRestoreAsync(dialog, data, plan)) return;
+                        if (_closed || !dialog.IsVisible || cancel.IsCancellationRequested) return;
 
                         // While set, the Closing handler refuses to close the dialog, so a
                         // half-finished restore cannot be abandoned.
                         _backupCommitting = true;
                         try
                         {
-                            d.SelectCategory("备份与恢复");
+                            dialog.SelectCategory("备份与恢复");
                             status.Text = "正在恢复配置…";
                             // Waits for any running automatic backup, so it cannot write into the
                             // data directory while the restore replaces it.
@@ -135,7 +135,7 @@ namespace PatentRuntime
                             // Marks that data was replaced; the Closed handler then closes the
                             // main window instead of re-enabling it.
                             _backupRestored = true;
-                            d.SelectCategory("备份与恢复");
+                            dialog.SelectCategory("备份与恢复");
                             status.Text = "恢复完成。关闭本窗口后，请重新打开动作。\n" + plan.Summary;
                         }
                         finally { _backupCommitting = false; }
@@ -150,7 +150,7 @@ namespace PatentRuntime
                 Action<Func<Task>> run = delegate(Func<Task> work)
                 {
                     if (_backupBusy) return;
-                    _backupWork = RunBackupOperationAsync(d, status, work);
+                    _backupWork = RunBackupOperationAsync(dialog, status, work);
                 };
 
                 var localBackupFolder = PatentAutomaticBackup.LocalBackupDirectory(_store.DataDirectory);
@@ -158,19 +158,19 @@ namespace PatentRuntime
                 // Declared first as null so the export handler can capture it; it is assigned
                 // below before the dialog is shown, so no click can reach it while it is null.
                 Func<string, Task> refreshLocal = null;
-                var cloudWarning = d.AddPreview();
+                var cloudWarning = dialog.AddPreview();
                 cloudWarning.Foreground = _colors.Danger;
                 cloudWarning.FontWeight = FontWeights.SemiBold;
                 cloudWarning.Text = "Quicker 免费版的云端存储容量和每日调用额度有限，不建议手动备份到云端。建议导出配置文件。";
                 // The mode and both passwords are read before the save-file picker opens. The
                 // suggested name carries today's date, e.g. 专利年费配置-20240315.pfbackup.
-                d.AddActionRow("导出配置文件…", delegate(object sender, System.Windows.RoutedEventArgs e)
+                dialog.AddActionRow("导出配置文件…", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
-                    var selected = d.Value("backupMode");
+                    var selected = dialog.Value("backupMode");
                     var secret = password.Password;
                     var again = repeat.Password;
                     var picker = new SaveFileDialog { Filter = "专利年费配置备份|*.pfbackup", FileName = "专利年费配置-" + DateTime.Now.ToString("yyyyMMdd") + ".pfbackup" };
-                    if (!picker.ShowDialog(d).GetValueOrDefault()) return;
+                    if (!picker.ShowDialog(dialog).GetValueOrDefault()) return;
                     run(async delegate()
                     {
                         byte[] bytes = null;
@@ -178,14 +178,14 @@ namespace PatentRuntime
                         {
                             // The false argument marks this as a local export. A null result ends
                             // the work with no file written.
-                            bytes = await CreateBackupForUiAsync(d, selected, secret, again, false, cancel.Token);
+                            bytes = await CreateBackupForUiAsync(dialog, selected, secret, again, false, cancel.Token);
                             if (bytes == null) return;
                             // Closing the dialog between building the backup and choosing to write
                             // it stops here, so nothing reaches the disk.
                             cancel.Token.ThrowIfCancellationRequested();
                             var file = picker.FileName;
                             await Task.Run(() => PatentBackup.WriteAtomic(file, bytes));
-                            if (d.IsVisible)
+                            if (dialog.IsVisible)
                                 status.Text = PatentBackup.IsPlaintext(bytes) ? "未加密配置文件已导出，请妥善保管。" : "加密配置文件已导出。";
                             // A failure to record the export only adds a note to the status; the
                             // file already written stays.
@@ -195,11 +195,11 @@ namespace PatentRuntime
                             }
                             catch (Exception ex)
                             {
-                                if (d.IsVisible) status.Text += " 未能加入本机备份列表：" + ex.Message;
+                                if (dialog.IsVisible) status.Text += " 未能加入本机备份列表：" + ex.Message;
                             }
                             // Passes the new file's path so the refreshed list selects the backup
                             // just exported.
-                            if (d.IsVisible) await refreshLocal(file);
+                            if (dialog.IsVisible) await refreshLocal(file);
                         }
                         finally
                         {
@@ -212,7 +212,7 @@ namespace PatentRuntime
                     });
                 }, "备份到 Quicker 云端", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
-                    var selected = d.Value("backupMode");
+                    var selected = dialog.Value("backupMode");
                     var secret = password.Password;
                     var again = repeat.Password;
                     run(async delegate()
@@ -222,10 +222,10 @@ namespace PatentRuntime
                         {
                             // The true argument marks this as a cloud backup. Bytes are zeroed in
                             // the finally whether or not the upload succeeds.
-                            bytes = await CreateBackupForUiAsync(d, selected, secret, again, true, cancel.Token);
+                            bytes = await CreateBackupForUiAsync(dialog, selected, secret, again, true, cancel.Token);
                             if (bytes == null) return;
                             var message = await new PatentBackupCloud(_context).UploadAsync(bytes, cancel.Token);
-                            if (d.IsVisible)
+                            if (dialog.IsVisible)
                                 status.Text = message + (PatentBackup.IsPlaintext(bytes) ? " 本次未加密，请注意账号密码可被读取。" : "");
                         }
                         finally
@@ -238,8 +238,8 @@ namespace PatentRuntime
                 });
                 // Items are PatentLocalBackupFile objects; the tooltip shows the full path of the
                 // selected one.
-                var localChoice = d.AddChoice("localVersion", "本机配置备份", new string[0], null);
-                var localHint = d.AddPreview();
+                var localChoice = dialog.AddChoice("localVersion", "本机配置备份", new string[0], null);
+                var localHint = dialog.AddPreview();
                 localHint.Text = "正在读取本机备份…";
                 localChoice.SelectionChanged += (sender, argument) =>
                 {
@@ -258,7 +258,7 @@ namespace PatentRuntime
                     {
                         var files = await Task.Run(() => PatentBackup.ListLocalFiles(_store.DataDirectory));
                         // Results arriving after the dialog closed are discarded.
-                        if (!d.IsVisible || cancel.IsCancellationRequested) return;
+                        if (!dialog.IsVisible || cancel.IsCancellationRequested) return;
                         localChoice.ItemsSource = files;
                         localChoice.SelectedItem = files.FirstOrDefault(f => string.Equals(f.FilePath, selectedPath, StringComparison.OrdinalIgnoreCase)) ?? files.FirstOrDefault();
                         // The hint is only visible when there are no files or reading failed;
@@ -269,7 +269,7 @@ namespace PatentRuntime
                     }
                     catch (Exception ex)
                     {
-                        if (!d.IsVisible || cancel.IsCancellationRequested) return;
+                        if (!dialog.IsVisible || cancel.IsCancellationRequested) return;
                         localHint.Text = "读取本机备份列表失败：" + ex.Message;
                         localHint.Foreground = _colors.Danger;
                         localHint.Visibility = Visibility.Visible;
@@ -309,36 +309,36 @@ namespace PatentRuntime
                         await stage(data, false);
                     });
                 };
-                d.AddActionRow("刷新本机备份", delegate(object sender, System.Windows.RoutedEventArgs e)
+                dialog.AddActionRow("刷新本机备份", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     run(() => refreshLocal(null));
                 }, "读取所选本机备份", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     var selected = localChoice.SelectedItem as PatentLocalBackupFile;
                     // Reports an error instead of starting work when nothing is selected.
-                    if (selected == null) { d.ShowError("请选择本机备份，或浏览其他备份文件。"); return; }
+                    if (selected == null) { dialog.ShowError("请选择本机备份，或浏览其他备份文件。"); return; }
                     readLocalFile(selected.FilePath);
                 });
-                d.AddAction("浏览其他备份文件…", delegate(object sender, System.Windows.RoutedEventArgs e)
+                dialog.AddAction("浏览其他备份文件…", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     // Opens in the local backup folder only if it exists; otherwise the picker
                     // keeps its default location.
-                    var p = new OpenFileDialog { Filter = "专利年费配置备份|*.pfbackup|旧版台账（不含账号密码）|*.xml" };
-                    if (Directory.Exists(localBackupFolder)) p.InitialDirectory = localBackupFolder;
-                    if (p.ShowDialog(d).GetValueOrDefault()) readLocalFile(p.FileName);
+                    var picker = new OpenFileDialog { Filter = "专利年费配置备份|*.pfbackup|旧版台账（不含账号密码）|*.xml" };
+                    if (Directory.Exists(localBackupFolder)) picker.InitialDirectory = localBackupFolder;
+                    if (picker.ShowDialog(dialog).GetValueOrDefault()) readLocalFile(picker.FileName);
                 });
 
                 // The list shows each entry's ToString text, and the read button maps the selected
                 // index back to cloud.Backups, so both must always be replaced together.
-                var cloudChoice = d.AddChoice("cloudVersion", CloudBackupDestination, cloud.Backups.Select(x => x.ToString()), cloud.Backups.Count > 0 ? cloud.Backups[0].ToString() : null);
-                d.AddActionRow("刷新云端备份", delegate(object sender, System.Windows.RoutedEventArgs e)
+                var cloudChoice = dialog.AddChoice("cloudVersion", CloudBackupDestination, cloud.Backups.Select(x => x.ToString()), cloud.Backups.Count > 0 ? cloud.Backups[0].ToString() : null);
+                dialog.AddActionRow("刷新云端备份", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     run(async delegate()
                     {
                         // Reassigning cloud updates the variable the read handler captures,
                         // keeping indexes aligned with the new list.
                         cloud = await new PatentBackupCloud(_context).ListAsync();
-                        if (d.IsVisible)
+                        if (dialog.IsVisible)
                         {
                             cloudChoice.ItemsSource = cloud.Backups.Select(x => x.ToString()).ToList();
                             cloudChoice.SelectedIndex = cloud.Backups.Count > 0 ? 0 : -1;
@@ -349,7 +349,7 @@ namespace PatentRuntime
                 {
                     int index = cloudChoice.SelectedIndex;
                     // Guards against no selection or an index beyond the current list.
-                    if (index < 0 || index >= cloud.Backups.Count) { d.ShowError("请先刷新并选择云端备份。"); return; }
+                    if (index < 0 || index >= cloud.Backups.Count) { dialog.ShowError("请先刷新并选择云端备份。"); return; }
                     var version = cloud.Backups[index];
                     var secret = password.Password;
                     run(async delegate()
@@ -364,17 +364,17 @@ namespace PatentRuntime
                     });
                 });
 
-                d.AddCategory("本机旧记录");
-                d.AddInfo("重装后只查找本机仍保留的专利年费数据目录，不删除旧记录。删除动作时已清除的数据，需要从文件或云端备份恢复。");
-                var oldChoice = d.AddChoice("oldDirectory", "旧配置目录", old, old.FirstOrDefault());
-                d.AddActionRow("查找旧记录", delegate(object sender, System.Windows.RoutedEventArgs e)
+                dialog.AddCategory("本机旧记录");
+                dialog.AddInfo("重装后只查找本机仍保留的专利年费数据目录，不删除旧记录。删除动作时已清除的数据，需要从文件或云端备份恢复。");
+                var oldChoice = dialog.AddChoice("oldDirectory", "旧配置目录", old, old.FirstOrDefault());
+                dialog.AddActionRow("查找旧记录", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     run(async delegate()
                     {
                         // Searches for retained data directories relative to the current data
                         // directory; the result replaces the list the read button uses.
                         old = await Task.Run(() => PatentBackup.FindOldDirectories(_store.DataDirectory));
-                        if (d.IsVisible)
+                        if (dialog.IsVisible)
                         {
                             oldChoice.ItemsSource = old;
                             oldChoice.SelectedIndex = old.Count > 0 ? 0 : -1;
@@ -384,7 +384,7 @@ namespace PatentRuntime
                 }, "读取所选记录", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     var source = oldChoice.SelectedItem as string;
-                    if (string.IsNullOrEmpty(source)) { d.ShowError("请先选择旧配置目录。"); return; }
+                    if (string.IsNullOrEmpty(source)) { dialog.ShowError("请先选择旧配置目录。"); return; }
                     run(async delegate()
                     {
                         // Captures the chosen directory into a document and stages it with local
@@ -393,14 +393,14 @@ namespace PatentRuntime
                         await stage(data, true);
                     });
                 });
-                d.AddInfo("旧台账备份 XML 可从“备份与恢复 → 浏览其他备份文件…”导入；仅含台账，不含账号配置和密码。");
+                dialog.AddInfo("旧台账备份 XML 可从“备份与恢复 → 浏览其他备份文件…”导入；仅含台账，不含账号配置和密码。");
 
-                d.AddCheck("confirmRollback", "确认撤销上一次恢复，覆盖当前修改", false);
-                d.AddAction("回退到上次恢复前", delegate(object sender, System.Windows.RoutedEventArgs e)
+                dialog.AddCheck("confirmRollback", "确认撤销上一次恢复，覆盖当前修改", false);
+                dialog.AddAction("回退到上次恢复前", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     // The checkbox must be ticked first, because rollback overwrites changes made
                     // since the last restore.
-                    if (!d.BoolValue("confirmRollback")) { d.ShowError("回退会覆盖恢复后的修改，请先勾选确认。"); return; }
+                    if (!dialog.BoolValue("confirmRollback")) { dialog.ShowError("回退会覆盖恢复后的修改，请先勾选确认。"); return; }
                     run(async delegate()
                     {
                         // Uses the same commit guard and wait on automatic backup as stage, but
@@ -411,67 +411,67 @@ namespace PatentRuntime
                             await _automaticBackupWork;
                             await Task.Run(() => PatentBackup.RestorePrevious(_store.DataDirectory));
                             _backupRestored = true;
-                            d.SelectCategory("备份与恢复");
+                            dialog.SelectCategory("备份与恢复");
                             status.Text = "已回退。关闭本窗口后，请重新打开动作。";
                         }
                         finally { _backupCommitting = false; }
                     });
                 });
 
-                d.AddCategory("备份密码");
-                var savedProtection = d.AddChoice("savedProtection", "默认备份保护方式", new[] { "固定密码加密", "不加密（无密码）" }, "固定密码加密");
-                var fixedPassword = d.AddPassword("fixedBackupPassword", "固定备份密码（已设置时留空保留）");
-                var fixedRepeat = d.AddPassword("fixedBackupRepeat", "再次输入新密码");
-                var fixedStatus = d.AddPreview();
-                var fixedWarning = d.AddPreview();
+                dialog.AddCategory("备份密码");
+                var savedProtection = dialog.AddChoice("savedProtection", "默认备份保护方式", new[] { "固定密码加密", "不加密（无密码）" }, "固定密码加密");
+                var fixedPassword = dialog.AddPassword("fixedBackupPassword", "固定备份密码（已设置时留空保留）");
+                var fixedRepeat = dialog.AddPassword("fixedBackupRepeat", "再次输入新密码");
+                var fixedStatus = dialog.AddPreview();
+                var fixedWarning = dialog.AddPreview();
                 fixedWarning.Foreground = _colors.Danger;
                 // Choosing plain disables both fixed-password fields and shows the disclosure
                 // warning; it also runs once at start-up.
                 Action showSavedProtection = delegate
                 {
-                    bool plain = d.Value("savedProtection") == "不加密（无密码）";
+                    bool plain = dialog.Value("savedProtection") == "不加密（无密码）";
                     fixedWarning.Text = plain
                         ? "不加密备份会包含可直接读取的账号、登录密码、监控申请号及台账。任何取得配置文件或云端备份内容的人都能查看这些信息，也可修改内容。请只保存在自己可信的位置。"
                         : "";
-                    d.SetEnabled("fixedBackupPassword", !plain);
-                    d.SetEnabled("fixedBackupRepeat", !plain);
+                    dialog.SetEnabled("fixedBackupPassword", !plain);
+                    dialog.SetEnabled("fixedBackupRepeat", !plain);
                 };
                 savedProtection.SelectionChanged += (sender, argument) => showSavedProtection();
                 showSavedProtection();
-                d.AddInfo("固定密码仅保存在当前 Windows 用户的凭据管理器，手动和自动备份共用。关闭自动备份不会删除固定密码。更改密码只影响以后的备份，旧加密备份仍需要原密码。选择不加密也会保留已有固定密码，便于读取旧备份。");
-                d.AddAction("保存备份密码设置", delegate(object sender, System.Windows.RoutedEventArgs e)
+                dialog.AddInfo("固定密码仅保存在当前 Windows 用户的凭据管理器，手动和自动备份共用。关闭自动备份不会删除固定密码。更改密码只影响以后的备份，旧加密备份仍需要原密码。选择不加密也会保留已有固定密码，便于读取旧备份。");
+                dialog.AddAction("保存备份密码设置", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
-                    bool plain = d.Value("savedProtection") == "不加密（无密码）";
+                    bool plain = dialog.Value("savedProtection") == "不加密（无密码）";
                     var secret = fixedPassword.Password;
                     // The match check is skipped for plain; two blank entries also pass.
-                    if (!plain && secret != fixedRepeat.Password) { d.ShowError("两次输入的固定密码不一致。"); return; }
+                    if (!plain && secret != fixedRepeat.Password) { dialog.ShowError("两次输入的固定密码不一致。"); return; }
                     run(async delegate()
                     {
                         try
                         {
                             // Saving plain needs ConfirmPlainBackupAsync; declining ends the work
                             // without saving.
-                            if (plain && !await ConfirmPlainBackupAsync(d, "保存后，手动备份默认不加密；已启用的自动备份也将按此方式执行。")) return;
-                            if (!d.IsVisible) return;
+                            if (plain && !await ConfirmPlainBackupAsync(dialog, "保存后，手动备份默认不加密；已启用的自动备份也将按此方式执行。")) return;
+                            if (!dialog.IsVisible) return;
                             await _automaticBackupWork;
                             // Waits for automatic backup first, then saves with an empty password
                             // whenever plain is chosen.
                             await Task.Run(() => PatentBackupSettings.Save(_store.DataDirectory, plain, plain ? "" : secret, plain));
-                            if (!d.IsVisible) return;
+                            if (!dialog.IsVisible) return;
                             fixedPassword.Clear();
                             fixedRepeat.Clear();
                             // Switches the manual backup mode to match the protection just saved.
-                            d.SetChoice("backupMode", plain ? "不加密（无密码）" : "使用固定密码");
+                            dialog.SetChoice("backupMode", plain ? "不加密（无密码）" : "使用固定密码");
                             fixedStatus.Text = plain ? "已保存不加密方式；后续自动备份无需逐次确认风险。" : "固定密码已保存，可直接备份或恢复，无需反复输入。";
                         }
                         finally { secret = ""; }
                     });
                 });
 
-                d.AddCategory("自动备份");
-                d.AddCheck("autoBackupEnabled", "启用自动备份", false);
-                var autoDestination = d.AddChoice("autoBackupDestination", "备份位置", new[] { LocalBackupDestination, CloudBackupDestination }, LocalBackupDestination);
-                var autoDestinationHint = d.AddPreview();
+                dialog.AddCategory("自动备份");
+                dialog.AddCheck("autoBackupEnabled", "启用自动备份", false);
+                var autoDestination = dialog.AddChoice("autoBackupDestination", "备份位置", new[] { LocalBackupDestination, CloudBackupDestination }, LocalBackupDestination);
+                var autoDestinationHint = dialog.AddPreview();
                 // A cloud destination shows a bold danger-coloured warning; local shows the
                 // retention note and the folder path.
                 Action showAutoDestination = delegate
@@ -485,20 +485,20 @@ namespace PatentRuntime
                 };
                 autoDestination.SelectionChanged += (sender, argument) => showAutoDestination();
                 showAutoDestination();
-                d.AddText("autoBackupDays", "每隔几天备份（1–365）", "7");
-                var autoStatus = d.AddPreview();
-                d.AddInfo("首次启用即为备份日。到期日的配置变更或新增专利会触发备份，连续修改合并。错过到期日时，下次打开会补备份。\n自动备份使用“备份密码”页保存的保护方式。关闭动作会完成已触发的备份。恢复后需重新启用，不加密方式需重新确认风险。");
-                d.AddAction("保存自动备份设置", delegate(object sender, System.Windows.RoutedEventArgs e)
+                dialog.AddText("autoBackupDays", "每隔几天备份（1–365）", "7");
+                var autoStatus = dialog.AddPreview();
+                dialog.AddInfo("首次启用即为备份日。到期日的配置变更或新增专利会触发备份，连续修改合并。错过到期日时，下次打开会补备份。\n自动备份使用“备份密码”页保存的保护方式。关闭动作会完成已触发的备份。恢复后需重新启用，不加密方式需重新确认风险。");
+                dialog.AddAction("保存自动备份设置", delegate(object sender, System.Windows.RoutedEventArgs e)
                 {
                     int days;
                     // Rejects anything that is not a whole number from 1 to 365, e.g. "0", "400"
                     // or "7.5".
-                    if (!int.TryParse(d.Value("autoBackupDays"), out days) || days < 1 || days > 365) { d.ShowError("间隔请输入 1–365 天。"); return; }
+                    if (!int.TryParse(dialog.Value("autoBackupDays"), out days) || days < 1 || days > 365) { dialog.ShowError("间隔请输入 1–365 天。"); return; }
                     // Built on the UI thread before run starts, so later edits to the fields do
                     // not affect this save.
                     var policy = new PatentAutoBackupPolicy
                     {
-                        Enabled = d.BoolValue("autoBackupEnabled"),
+                        Enabled = dialog.BoolValue("autoBackupEnabled"),
                         Days = days,
                         UseCloud = (string)autoDestination.SelectedItem == CloudBackupDestination
                     };
@@ -506,23 +506,23 @@ namespace PatentRuntime
                     {
                         await _automaticBackupWork;
                         await Task.Run(() => PatentAutomaticBackup.SavePolicy(_store.DataDirectory, policy, ""));
-                        if (d.IsVisible)
+                        if (dialog.IsVisible)
                         {
                             autoStatus.Text = policy.Enabled ? "自动备份已启用。关闭备份窗口后，到期的变更会自动备份。" : "自动备份已关闭。";
                         }
                     });
                 });
 
-                d.SelectCategory("备份与恢复");
-                d.Closing += delegate(object sender, CancelEventArgs args)
+                dialog.SelectCategory("备份与恢复");
+                dialog.Closing += delegate(object sender, CancelEventArgs args)
                 {
                     // Refuses to close while a restore or rollback is being written.
-                    if (_backupCommitting) { args.Cancel = true; d.ShowError("正在提交恢复，请稍候。"); }
+                    if (_backupCommitting) { args.Cancel = true; dialog.ShowError("正在提交恢复，请稍候。"); }
                 };
                 // Clears every password box and frees _backupWindow so the dialog can be reopened.
                 // After a restore or rollback the main window closes; otherwise it is re-enabled
                 // unless it has already closed.
-                d.Closed += delegate
+                dialog.Closed += delegate
                 {
                     cancel.Cancel();
                     password.Clear();
@@ -533,30 +533,30 @@ namespace PatentRuntime
                     if (_backupRestored) { Close(); return; }
                     if (!_closed) IsEnabled = true;
                 };
-                d.ShowModeless(null);
+                dialog.ShowModeless(null);
                 // Initial load: the local list first, then the saved policy, state and password
                 // flag, each off the UI thread, applied only if the dialog is still open.
                 run(async delegate()
                 {
                     await refreshLocal(null);
-                    if (!d.IsVisible) return;
+                    if (!dialog.IsVisible) return;
                     var policy = await Task.Run(() => PatentAutomaticBackup.Policy(_store.DataDirectory));
                     var state = await Task.Run(() => PatentAutomaticBackup.State(_store.DataDirectory));
                     var hasPassword = await Task.Run(() => PatentBackupSettings.HasPassword(_store.DataDirectory));
-                    if (!d.IsVisible) return;
+                    if (!dialog.IsVisible) return;
                     // Unencrypted policy selects plain; otherwise fixed if a password is saved,
                     // else per-backup. For example, an encrypted policy with no saved password
                     // selects 本次输入密码.
-                    d.SetChoice("backupMode", policy.Unencrypted ? "不加密（无密码）" : (hasPassword ? "使用固定密码" : "本次输入密码"));
-                    d.SetChoice("savedProtection", policy.Unencrypted ? "不加密（无密码）" : "固定密码加密");
+                    dialog.SetChoice("backupMode", policy.Unencrypted ? "不加密（无密码）" : (hasPassword ? "使用固定密码" : "本次输入密码"));
+                    dialog.SetChoice("savedProtection", policy.Unencrypted ? "不加密（无密码）" : "固定密码加密");
                     fixedStatus.Text = hasPassword ? "已保存固定密码；留空即可沿用，输入新密码可更换。" : "尚未设置固定密码。";
                     // A plain policy whose risk was not accepted gets a note to confirm and save
                     // again.
                     if (policy.Unencrypted && !policy.UnencryptedRiskAccepted)
                         fixedStatus.Text += " 不加密风险需重新确认并保存。";
-                    d.SetCheck("autoBackupEnabled", policy.Enabled);
-                    d.SetFieldText("autoBackupDays", policy.Days.ToString());
-                    d.SetChoice("autoBackupDestination", policy.UseCloud ? CloudBackupDestination : LocalBackupDestination);
+                    dialog.SetCheck("autoBackupEnabled", policy.Enabled);
+                    dialog.SetFieldText("autoBackupDays", policy.Days.ToString());
+                    dialog.SetChoice("autoBackupDestination", policy.UseCloud ? CloudBackupDestination : LocalBackupDestination);
                     // A stored error is shown only if it came from the destination now configured;
                     // e.g. a cloud failure with a local policy shows the last backup day instead.
                     if (!string.IsNullOrEmpty(state.Error) && state.FailureToCloud == policy.UseCloud)
