@@ -77,13 +77,13 @@ internal sealed partial class SavedViewUpdate
 		{
 			matchesReplaced = (this.replacement.matchesReplaced = ((PatentRuntime.ProgramCore.LedgerSavedView v) => v.Id == this.replacement.replacedId));
 		}
-		PatentRuntime.ProgramCore.LedgerSavedView ledgerSavedView = System.Linq.Enumerable.FirstOrDefault<PatentRuntime.ProgramCore.LedgerSavedView>(views, matchesReplaced);
-		if (ledgerSavedView != null)
+		PatentRuntime.ProgramCore.LedgerSavedView replacedView = System.Linq.Enumerable.FirstOrDefault<PatentRuntime.ProgramCore.LedgerSavedView>(views, matchesReplaced);
+		if (replacedView != null)
 		{
 			// The snapshot takes over the old Id, so a later lookup by that Id finds the new view
 			// in the same slot.
-			this.replacement.snapshot.Id = ledgerSavedView.Id;
-			l.Settings.SavedViews[l.Settings.SavedViews.IndexOf(ledgerSavedView)] = this.replacement.snapshot;
+			this.replacement.snapshot.Id = replacedView.Id;
+			l.Settings.SavedViews[l.Settings.SavedViews.IndexOf(replacedView)] = this.replacement.snapshot;
 		}
 		else
 		{
@@ -165,8 +165,8 @@ internal sealed class DiagnosticLogQuery
 		}
 		// The matches are put into a list once, so the preview text and the Events list come from
 		// the same pass.
-		System.Collections.Generic.List<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent> list = System.Linq.Enumerable.ToList<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent>(System.Linq.Enumerable.Where<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent>(this.source, matches));
-		return new PatentRuntime.ProgramCore.PatentWindow.DiagnosticLogPreview(list, PatentRuntime.ProgramCore.PatentWindow.CompactLogPreview(list));
+		System.Collections.Generic.List<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent> matched = System.Linq.Enumerable.ToList<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent>(System.Linq.Enumerable.Where<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent>(this.source, matches));
+		return new PatentRuntime.ProgramCore.PatentWindow.DiagnosticLogPreview(matched, PatentRuntime.ProgramCore.PatentWindow.CompactLogPreview(matched));
 	}
 }
 
@@ -178,9 +178,9 @@ private sealed class ParallelChoiceProfiles
 {
 	public static readonly PatentRuntime.ProgramCore.PatentWindow.ParallelChoiceProfiles Instance = new PatentRuntime.ProgramCore.PatentWindow.ParallelChoiceProfiles();
 
-	internal PatentRuntime.ProgramCore.OfficialAccountProfile DraftProfile(PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d)
+	internal PatentRuntime.ProgramCore.OfficialAccountProfile DraftProfile(PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft draft)
 	{
-		return d.Profile;
+		return draft.Profile;
 	}
 
 	internal PatentRuntime.ProgramCore.OfficialAccountProfile MissingProfile(string id)
@@ -260,9 +260,9 @@ internal sealed partial class LoginDialogSession
 
 	public System.Func<string, bool> missingFilter;
 
-	private bool IsActiveParallelAccount(PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d)
+	private bool IsActiveParallelAccount(PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft draft)
 	{
-		return d.Profile.Enabled && (d.Profile.Id == this.settings.DefaultAccountId || d.Profile.Id == this.settings.ParallelSecondAccountId);
+		return draft.Profile.Enabled && (draft.Profile.Id == this.settings.DefaultAccountId || draft.Profile.Id == this.settings.ParallelSecondAccountId);
 	}
 
 	/// <summary>
@@ -346,9 +346,9 @@ internal sealed partial class LoginDialogSession
 		this.updateParallelControls();
 	}
 
-	private bool IsDefaultDraft(PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d)
+	private bool IsDefaultDraft(PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft draft)
 	{
-		return d.Profile.Id == this.dialog.DefaultLoginProfileId;
+		return draft.Profile.Id == this.dialog.DefaultLoginProfileId;
 	}
 
 	/// <summary>
@@ -362,36 +362,36 @@ internal sealed partial class LoginDialogSession
 		{
 			return;
 		}
-		PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft loginProfileDraft = this.dialog.LoginDrafts.First((PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d) => d.Profile.Id == this.dialog.LoginProfileId);
-		loginProfileDraft.Profile.Name = this.dialog.Value("profileName").Trim();
-		loginProfileDraft.Profile.BrowserEnvironment = this.dialog.Value("profileEnvironment").Trim();
-		loginProfileDraft.Profile.ManagedBrowser = this.dialog.BoolValue("profileManaged");
+		PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft draft = this.dialog.LoginDrafts.First((PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d) => d.Profile.Id == this.dialog.LoginProfileId);
+		draft.Profile.Name = this.dialog.Value("profileName").Trim();
+		draft.Profile.BrowserEnvironment = this.dialog.Value("profileEnvironment").Trim();
+		draft.Profile.ManagedBrowser = this.dialog.BoolValue("profileManaged");
 		string chromeValue = this.dialog.Value("profileChrome");
 		// The unbound label clears the directory. Any other label is looked up in reverse, from
 		// display text back to directory key.
 		if (chromeValue == "未绑定（环境已连接时仍可使用）")
 		{
-			loginProfileDraft.Profile.ProfileDirectory = "";
+			draft.Profile.ProfileDirectory = "";
 		}
 		else
 		{
-			System.Collections.Generic.KeyValuePair<string, string> keyValuePair = System.Linq.Enumerable.FirstOrDefault<System.Collections.Generic.KeyValuePair<string, string>>(this.chromeProfiles, (System.Collections.Generic.KeyValuePair<string, string> p) => p.Value == chromeValue);
+			System.Collections.Generic.KeyValuePair<string, string> binding = System.Linq.Enumerable.FirstOrDefault<System.Collections.Generic.KeyValuePair<string, string>>(this.chromeProfiles, (System.Collections.Generic.KeyValuePair<string, string> p) => p.Value == chromeValue);
 			// When no label matches, the default pair has a null Key, and the stored directory is
 			// left as it was.
-			if (keyValuePair.Key != null)
+			if (binding.Key != null)
 			{
-				loginProfileDraft.Profile.ProfileDirectory = keyValuePair.Key;
+				draft.Profile.ProfileDirectory = binding.Key;
 			}
 		}
-		loginProfileDraft.Profile.Enabled = this.dialog.BoolValue("profileEnabled");
-		loginProfileDraft.Type = this.dialog.Value("loginType");
-		loginProfileDraft.Account = this.dialog.Value("loginAccount").Trim();
-		loginProfileDraft.Password = this.dialog.PasswordValue("loginPassword");
+		draft.Profile.Enabled = this.dialog.BoolValue("profileEnabled");
+		draft.Type = this.dialog.Value("loginType");
+		draft.Account = this.dialog.Value("loginAccount").Trim();
+		draft.Password = this.dialog.PasswordValue("loginPassword");
 		// The default is only ever set here, never cleared. Unticking the box on the current
 		// default leaves DefaultLoginProfileId unchanged.
 		if (this.dialog.BoolValue("profileDefault"))
 		{
-			this.dialog.DefaultLoginProfileId = loginProfileDraft.Profile.Id;
+			this.dialog.DefaultLoginProfileId = draft.Profile.Id;
 		}
 	}
 
@@ -432,18 +432,18 @@ internal sealed partial class LoginDialogSession
 		this.chromeProfiles = this.profileLists[draft.Profile.BrowserKind];
 		this.dialog.SetCheck("profileManaged", draft.Profile.ManagedBrowser);
 		this.dialog.SetEnabled("profileEnvironment", !draft.Profile.ManagedBrowser);
-		string text = draft.Profile.ProfileDirectory;
+		string directory = draft.Profile.ProfileDirectory;
 		// A saved directory that is not in the map is added under a "saved" label. The stored
 		// binding can still be selected and shown.
-		if (text.Length > 0 && !this.chromeProfiles.ContainsKey(text))
+		if (directory.Length > 0 && !this.chromeProfiles.ContainsKey(directory))
 		{
-			this.chromeProfiles[text] = text + "（已保存）";
+			this.chromeProfiles[directory] = directory + "（已保存）";
 		}
 		this.chromeChoice.ItemsSource = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.Concat<string>(new string[]
 		{
 			"未绑定（环境已连接时仍可使用）"
 		}, this.chromeProfiles.Values));
-		this.dialog.SetChoice("profileChrome", (text.Length == 0) ? "未绑定（环境已连接时仍可使用）" : this.chromeProfiles[text]);
+		this.dialog.SetChoice("profileChrome", (directory.Length == 0) ? "未绑定（环境已连接时仍可使用）" : this.chromeProfiles[directory]);
 		this.dialog.SetEnabled("profileChrome", !draft.Profile.ManagedBrowser);
 		this.dialog.SetCheck("profileEnabled", draft.Profile.Enabled);
 		this.dialog.SetCheck("profileDefault", draft.Profile.Id == this.dialog.DefaultLoginProfileId);
@@ -452,14 +452,14 @@ internal sealed partial class LoginDialogSession
 		this.dialog.SetPassword("loginPassword", draft.Password);
 		// recentLogin is sorted newest first, so the first match is the latest verification. It
 		// must already be set, because FirstOrDefault rejects a null source.
-		PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent officialQueryDiagnosticEvent = System.Linq.Enumerable.FirstOrDefault<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent>(this.recentLogin, (PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent e) => e.AccountId == draft.Profile.Id);
+		PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent lastVerified = System.Linq.Enumerable.FirstOrDefault<PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent>(this.recentLogin, (PatentRuntime.ProgramCore.OfficialQueryDiagnosticEvent e) => e.AccountId == draft.Profile.Id);
 		this.accountSummary.Text = string.Concat(new string[]
 		{
 			"当前编辑：",
 			draft.Profile.Name,
 			(draft.Profile.Id == this.dialog.DefaultLoginProfileId) ? " · 新任务默认账号" : "",
 			"\n",
-			(officialQueryDiagnosticEvent != null) ? ("最近验证：" + officialQueryDiagnosticEvent.TimeUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm") + "（历史结果，当前在线状态尚未检查）") : "暂无该账号的成功验证记录。"
+			(lastVerified != null) ? ("最近验证：" + lastVerified.TimeUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm") + "（历史结果，当前在线状态尚未检查）") : "暂无该账号的成功验证记录。"
 		});
 		// loading is cleared before refreshParallel, so the rebuild and the handlers after it run
 		// as normal.
@@ -585,7 +585,7 @@ internal sealed partial class LoginDialogSession
 		}
 		// The Id is a new GUID in "N" form, which is 32 hex digits with no dashes. The name counts
 		// from the current total, so with 3 drafts the new one is "账号4".
-		PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft loginProfileDraft = new PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft
+		PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft draft = new PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft
 		{
 			Profile = new PatentRuntime.ProgramCore.OfficialAccountProfile
 			{
@@ -595,9 +595,9 @@ internal sealed partial class LoginDialogSession
 				Browser = ((this.dialog.Value("browserMode") == "Edge") ? "msedge" : "chrome")
 			}
 		};
-		this.dialog.LoginDrafts.Add(loginProfileDraft);
+		this.dialog.LoginDrafts.Add(draft);
 		// The new draft becomes the current one, so refresh selects and shows it.
-		this.dialog.LoginProfileId = loginProfileDraft.Profile.Id;
+		this.dialog.LoginProfileId = draft.Profile.Id;
 		this.refresh();
 		this.hint.Text = "新增账号沿用上方统一浏览器模式。填写账号后保存，或点击“打开专用浏览器／安装扩展”。";
 	}
@@ -606,9 +606,9 @@ internal sealed partial class LoginDialogSession
 	{
 		// A null result means the save succeeded. Any other result is shown as the message, and
 		// then the list is not refreshed.
-		string text = this.owner.SaveLoginConfiguration(this.dialog, true, null, null, null, true);
-		this.hint.Text = (text ?? "账号配置已保存，密码保存在Windows凭据管理器。");
-		if (text == null)
+		string problem = this.owner.SaveLoginConfiguration(this.dialog, true, null, null, null, true);
+		this.hint.Text = (problem ?? "账号配置已保存，密码保存在Windows凭据管理器。");
+		if (problem == null)
 		{
 			this.refresh();
 		}
@@ -637,9 +637,9 @@ internal sealed partial class LoginDialogSession
 			// Clears the stored credential first. Because of that, a failure there leaves the
 			// draft and form as they were, and the catch shows only the exception type name.
 			new PatentRuntime.ProgramCore.OfficialLoginCredentialStore(this.owner._store.DataDirectory, this.dialog.LoginProfileId, false).Clear();
-			PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft loginProfileDraft = this.dialog.LoginDrafts.First((PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d) => d.Profile.Id == this.dialog.LoginProfileId);
-			loginProfileDraft.Account = "";
-			loginProfileDraft.Password = "";
+			PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft draft = this.dialog.LoginDrafts.First((PatentRuntime.ProgramCore.PatentWindow.LoginProfileDraft d) => d.Profile.Id == this.dialog.LoginProfileId);
+			draft.Account = "";
+			draft.Password = "";
 			this.dialog.SetFieldText("loginAccount", "");
 			this.dialog.ClearPassword("loginPassword");
 			this.hint.Text = "当前账号凭据已清除；官网已有登录态仍由对应Profile管理。";
