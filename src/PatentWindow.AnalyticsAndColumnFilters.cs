@@ -162,8 +162,8 @@ public static partial class ProgramCore
         {
             // The key is treated as a PatentRow property name through reflection; an unknown key
             // or a null value becomes the blank label.
-            var p = typeof(PatentRow).GetProperty(key);
-            var raw = p == null ? null : p.GetValue(row, null);
+            var property = typeof(PatentRow).GetProperty(key);
+            var raw = property == null ? null : property.GetValue(row, null);
             // Null and whitespace-only values both map to the same placeholder, so blank cells
             // appear as one filter choice and match it.
             return raw == null || string.IsNullOrWhiteSpace(Convert.ToString(raw)) ? "（空白）" : Convert.ToString(raw);
@@ -219,9 +219,9 @@ public static partial class ProgramCore
                 // itself.
                 button.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((sender, e) =>
                 {
-                    var b = (Button)sender;
-                    var header = Ancestor<DataGridColumnHeader>(b);
-                    if (header != null) { ShowColumnFilter(header.Column, b); e.Handled = true; }
+                    var clicked = (Button)sender;
+                    var header = Ancestor<DataGridColumnHeader>(clicked);
+                    if (header != null) { ShowColumnFilter(header.Column, clicked); e.Handled = true; }
                 }));
                 root.AppendChild(button);
                 // The accessible name joins the column's header text with the filter label, so

@@ -328,7 +328,7 @@ namespace PatentRuntime
             /// Both sides go through `PatentStore.NormalizeApplicationNumber`. An empty normalised
             /// left side never matches, so two blank numbers are not treated as the same patent.
             /// </summary>
-            static bool SameNumber(string left, string right) { string a = PatentStore.NormalizeApplicationNumber(left); return a.Length > 0 && a == PatentStore.NormalizeApplicationNumber(right); }
+            static bool SameNumber(string left, string right) { string normalizedLeft = PatentStore.NormalizeApplicationNumber(left); return normalizedLeft.Length > 0 && normalizedLeft == PatentStore.NormalizeApplicationNumber(right); }
             static string Empty(string value) { return string.IsNullOrWhiteSpace(value) ? "未录入" : value; }
             /// <summary>
             /// Culture-aware and case-insensitive. A null value counts as empty, but `query` must
@@ -431,7 +431,7 @@ namespace PatentRuntime
                 // Button colours follow the `Tag` kind. Tags not listed here, including
                 // "secondary", get the `Card` background, so a button's colours can change from
                 // what `MakeButton` first set once a theme is applied.
-                foreach (var b in _buttons) { string kind = Convert.ToString(b.Tag); var primary = kind=="primary"; b.Background = primary ? _colors.Primary : kind=="nav-selected" ? _colors.Selected : kind=="ghost" || kind=="icon" || kind=="chip" ? Brushes.Transparent : _colors.Card; b.Foreground = primary ? _colors.AccentText : kind == "nav-selected" ? _colors.Accent : _colors.Fg; b.BorderBrush = _colors.Line; }
+                foreach (var button in _buttons) { string kind = Convert.ToString(button.Tag); var primary = kind=="primary"; button.Background = primary ? _colors.Primary : kind=="nav-selected" ? _colors.Selected : kind=="ghost" || kind=="icon" || kind=="chip" ? Brushes.Transparent : _colors.Card; button.Foreground = primary ? _colors.AccentText : kind == "nav-selected" ? _colors.Accent : _colors.Fg; button.BorderBrush = _colors.Line; }
                 StyleInput(_search); _search.Background = _colors.Card;
                 StyleInput(_queryResult);
                 _queueProgress.Background = _colors.Input; _queueProgress.Foreground = _colors.Accent; _queueProgress.BorderBrush = _colors.Line;

@@ -369,7 +369,7 @@ namespace PatentRuntime
                 /// baseline to PatentMetadata.ApplyManualEdits. The target is also returned, though
                 /// EditPatent ignores the return value.
                 /// </summary>
-                private static ProgramCore.PatentRecord ReadPatentForm(ProgramCore.PatentWindow.FormDialog f, ProgramCore.PatentRecord target, string originalNumber, string number, System.Collections.Generic.IDictionary<string, string> baseline)
+                private static ProgramCore.PatentRecord ReadPatentForm(ProgramCore.PatentWindow.FormDialog form, ProgramCore.PatentRecord target, string originalNumber, string number, System.Collections.Generic.IDictionary<string, string> baseline)
                 {
                     string[] fieldKeys = { "Title", "PatentType", "Applicant",
                         "Inventors", "Owner", "ApplicationDate", "GrantDate", "LegalStatus", "Notes" };
@@ -379,7 +379,7 @@ namespace PatentRuntime
                         new System.Collections.Generic.Dictionary<string, string>();
                     for (int i = 0; i < fieldKeys.Length; i++)
                     {
-                        edits[fieldKeys[i]] = f.Value(formKeys[i]).Trim();
+                        edits[fieldKeys[i]] = form.Value(formKeys[i]).Trim();
                     }
                     ProgramCore.PatentMetadata.ApplyManualEdits(target, originalNumber, number, baseline, edits);
                     return target;
