@@ -394,14 +394,14 @@ namespace PatentRuntime
                     // Saves the current account first, then prepares the browser for the saved
                     // profile; the returned task is not awaited. A refused save has no profile.
                     AccountSaveResult saved = AccountProfileEditor.SaveProfileFromEditor(dialog, browserMode,
-                        (Func<LoginProfileDraft, bool>)(draft => draft.Profile.Id == dialog.LoginProfileId));
+                        draft => draft.Profile.Id == dialog.LoginProfileId);
                     if (!saved.Success) { hint.Text = saved.Message; return; }
                     PrepareAccountBrowserAsync(dialog, saved.Profile, choices, hint);
                 });
                 dialog.AddAction("保存账号与登录配置", (sender, argument) =>
                 {
                     AccountSaveResult result = AccountProfileEditor.SaveProfileFromEditor(dialog, browserMode,
-                        (Func<LoginProfileDraft, bool>)(draft => draft.Profile.Id == dialog.LoginProfileId));
+                        draft => draft.Profile.Id == dialog.LoginProfileId);
                     // On failure the dialog stays open and shows the reason. On success it either
                     // queues browser setup, keeping the dialog open, or closes it.
                     if (!result.Success) { hint.Text = result.Message; return; }
@@ -424,7 +424,7 @@ namespace PatentRuntime
                 dialog.AddAction("保存账号并测试登录", (sender, argument) =>
                 {
                     AccountSaveResult result = AccountProfileEditor.SaveProfileFromEditor(dialog, browserMode,
-                        (Func<LoginProfileDraft, bool>)(draft => draft.Profile.Id == dialog.LoginProfileId));
+                        draft => draft.Profile.Id == dialog.LoginProfileId);
                     if (!result.Success) { hint.Text = result.Message; return; }
                     hint.Text = result.Message + " 后台测试中…";
 

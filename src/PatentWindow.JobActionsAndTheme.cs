@@ -407,9 +407,8 @@ namespace PatentRuntime
                 Resources["AccentText"] = _colors.AccentText;
                 Resources["Transparent"] = Brushes.Transparent;
                 Resources["Selected"] = _colors.Selected;
-                // The theme counts as dark when the background's red channel is below 100. The
-                // cast requires `Bg` to be a `SolidColorBrush`.
-                bool darkTheme = ((SolidColorBrush)_colors.Bg).Color.R < 100;
+                // The theme counts as dark when the background's red channel is below 100.
+                bool darkTheme = _colors.Bg.Color.R < 100;
                 Resources["HoverOverlay"] = ThemeColors.Brush(darkTheme ? "#12FFFFFF" : "#0C2038B1");
                 Resources["PressOverlay"] = ThemeColors.Brush(darkTheme ? "#20FFFFFF" : "#182038B1");
                 Resources["RowLine"] = ThemeColors.Brush(darkTheme ? "#2B2B2B" : "#F0F2F6");

@@ -314,7 +314,7 @@ internal sealed partial class LoginDialogSession
 			choice.box = new System.Windows.Controls.CheckBox
 			{
 				Content = PatentRuntime.ProgramCore.PatentWindow.ParallelAccountLabel(choice.profile) + (choice.profile.Enabled ? "" : " · 已停用"),
-				IsChecked = new System.Nullable<bool>(this.dialog.ParallelLoginAccountIds.Contains(choice.id)),
+				IsChecked = this.dialog.ParallelLoginAccountIds.Contains(choice.id),
 				Foreground = this.owner._colors.Fg,
 				Margin = new System.Windows.Thickness(0.0, 2.0, 0.0, 8.0)
 			};
