@@ -563,8 +563,7 @@ namespace PatentRuntime
                     if (_closed) { _preparingBrowser = false; return; }
                     // Owned by the dialog while it is visible, otherwise by the main window; with
                     // no list or hint, progress goes through the fallback reporting.
-                    Window window = dialog.IsVisible ? dialog : (Window)this;
-                    await PrepareAccountBrowserAsync(window, profile, null, null);
+                    await PrepareAccountBrowserAsync(dialog.IsVisible ? dialog : (Window)this, profile, null, null);
                 }));
             }
             private async Task PrepareAccountBrowserAsync(Window dialog, OfficialAccountProfile profile,

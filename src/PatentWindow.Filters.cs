@@ -649,8 +649,7 @@ namespace PatentRuntime
                         var content = new Border { CornerRadius = new CornerRadius(12, 12, 0, 0), Child = child };
                         content.SetResourceReference(Border.BackgroundProperty, "Bg");
                         shell.Children.Add(content);
-                        var rounded = RoundSurface(shell, 12);
-                        window.Content = rounded;
+                        window.Content = RoundSurface(shell, 12);
                         // Corners are squared while maximized and rounded again on restore.
                         window.StateChanged += (__, ___) => chrome.CornerRadius = new CornerRadius(window.WindowState == WindowState.Maximized ? 0 : 12);
                     };

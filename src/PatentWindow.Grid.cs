@@ -249,8 +249,7 @@ namespace PatentRuntime
                 _emptyHint.HorizontalAlignment = HorizontalAlignment.Center; _emptyHint.VerticalAlignment = VerticalAlignment.Center;
                 _emptyHint.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
                 left.Children.Add(_emptyHint);
-                Border leftSurface = RoundSurface(left, 9);
-                center.Children.Add(leftSurface);
+                center.Children.Add(RoundSurface(left, 9));
                 ConfigureDrawer(center);
                 PreviewKeyDown += delegate(object sender, KeyEventArgs e)
                 {

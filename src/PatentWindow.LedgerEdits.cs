@@ -433,8 +433,7 @@ namespace PatentRuntime
                         return;
                     }
                     int year = int.Parse(yearText, System.Globalization.CultureInfo.InvariantCulture);
-                    System.DateTime? parsedDue = ParseOptionalDate(dueText);
-                    System.DateTime due = parsedDue.Value;
+                    System.DateTime due = ParseOptionalDate(dueText).Value;
                     decimal amount = 0;
                     // A blank amount is stored as 0 with AmountKnown false, so the form shows it
                     // blank again rather than showing zero.
