@@ -42,9 +42,9 @@ namespace PatentRuntime {
                     // Nullable.Compare puts a null before any value, so rows with no amount, date
                     // or days come first in ascending order.
                     case "PenaltyLabel": c = Nullable.Compare<decimal>(a.Billing.Penalty, b.Billing.Penalty); break;
-                    case "ReceiptCount": int e = a.ReceiptCount; c = e.CompareTo(b.ReceiptCount); break;
+                    case "ReceiptCount": c = a.ReceiptCount.CompareTo(b.ReceiptCount); break;
                     case "DaysLabel": c = Nullable.Compare<int>(a.Risk.DaysRemaining, b.Risk.DaysRemaining); break;
-                    case "YearLabel": int f = a.Risk.YearNo; c = f.CompareTo(b.Risk.YearNo); break;
+                    case "YearLabel": c = a.Risk.YearNo.CompareTo(b.Risk.YearNo); break;
                     case "VerifiedLabel": c = Nullable.Compare<DateTime>(a.Record.LastVerifiedAtUtc, b.Record.LastVerifiedAtUtc); break;
                     case "Title": c = string.Compare(a.Title, b.Title, StringComparison.CurrentCulture); break;
                     case "AnnualLabel": c = Nullable.Compare<decimal>(a.Billing.Annual, b.Billing.Annual); break;
@@ -54,7 +54,7 @@ namespace PatentRuntime {
 // The payment-status column and the blank key share one ordering. Rows are sorted by
 // PaymentPriority first, then by days remaining, with a missing value read as Int32.MaxValue so it
 // sorts last. Example: equal priorities with 5 days versus no days gives the 5-day row first.
-case "": int g = PaymentPriority(a); c = g.CompareTo(PaymentPriority(b)); if (c != 0) break; int h = a.Risk.DaysRemaining.GetValueOrDefault(Int32.MaxValue); c = h.CompareTo(b.Risk.DaysRemaining.GetValueOrDefault(Int32.MaxValue)); break;
+case "": c = PaymentPriority(a).CompareTo(PaymentPriority(b)); if (c != 0) break; c = a.Risk.DaysRemaining.GetValueOrDefault(Int32.MaxValue).CompareTo(b.Risk.DaysRemaining.GetValueOrDefault(Int32.MaxValue)); break;
                     // Any other key is looked up as a PatentRow property by name and compared by
                     // its string form; an unknown name gives 0. Equal results then fall back to an
                     // ordinal application-number compare, so the order is total. The descending
