@@ -48,7 +48,7 @@ public sealed partial class PatentWindow : Window
                 else core += "\n当前：— · 阶段：" + (p.Status == "blocked" ? "已暂停，等待处理" : "等待");
                 // The estimate is shown as hours, minutes and seconds, so 3725 seconds appears as
                 // 01:02:05 together with the number of samples behind it.
-                if (p.EstimatedRemainingSeconds.HasValue) core += " · 预计剩余 " + TimeSpan.FromSeconds((double)p.EstimatedRemainingSeconds.Value).ToString("hh\\:mm\\:ss") + "（" + p.DurationSampleCount + "个有效样本）";
+                if (p.EstimatedRemainingSeconds.HasValue) core += " · 预计剩余 " + TimeSpan.FromSeconds(p.EstimatedRemainingSeconds.Value).ToString("hh\\:mm\\:ss") + "（" + p.DurationSampleCount + "个有效样本）";
                 if (p.Status == "blocked") core += p.BlockUntilUtc.HasValue ? ("\n官网等待至：" + p.BlockUntilUtc.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss")) : "";
                 // The tooltip carries the full multi-line text, and for a blocked job the readable
                 // block reason is appended.

@@ -94,9 +94,8 @@ namespace PatentRuntime
             private ImageSource LoadWorkbenchIcon()
             {
                 // The red channel of the Bg brush decides the icon. A red value of 30 picks
-                // BrandDarkIcon, while 245 or a null _colors picks BrandLightIcon. Bg must be a
-                // SolidColorBrush for the cast to work.
-                return _colors != null && ((SolidColorBrush)_colors.Bg).Color.R < 100 ? BrandDarkIcon : BrandLightIcon;
+                // BrandDarkIcon, while 245 or a null _colors picks BrandLightIcon.
+                return _colors != null && _colors.Bg.Color.R < 100 ? BrandDarkIcon : BrandLightIcon;
             }
 
             private static Geometry[] _brandGeometry;
