@@ -38,28 +38,28 @@ namespace PatentRuntime {
                     }
                 }
                 // methods
-                public int Compare(object left, object right) { PatentWindow.PatentRow a = ((PatentWindow.PatentRow)left); PatentWindow.PatentRow b = ((PatentWindow.PatentRow)right); int c; PropertyInfo d;switch (key) {
+                public int Compare(object left, object right) { PatentWindow.PatentRow a = ((PatentWindow.PatentRow)left); PatentWindow.PatentRow b = ((PatentWindow.PatentRow)right); int result; PropertyInfo property;switch (key) {
                     // Nullable.Compare puts a null before any value, so rows with no amount, date
                     // or days come first in ascending order.
-                    case "PenaltyLabel": c = Nullable.Compare<decimal>(a.Billing.Penalty, b.Billing.Penalty); break;
-                    case "ReceiptCount": c = a.ReceiptCount.CompareTo(b.ReceiptCount); break;
-                    case "DaysLabel": c = Nullable.Compare<int>(a.Risk.DaysRemaining, b.Risk.DaysRemaining); break;
-                    case "YearLabel": c = a.Risk.YearNo.CompareTo(b.Risk.YearNo); break;
-                    case "VerifiedLabel": c = Nullable.Compare<DateTime>(a.Record.LastVerifiedAtUtc, b.Record.LastVerifiedAtUtc); break;
-                    case "Title": c = string.Compare(a.Title, b.Title, StringComparison.CurrentCulture); break;
-                    case "AnnualLabel": c = Nullable.Compare<decimal>(a.Billing.Annual, b.Billing.Annual); break;
-                    case "TotalLabel": c = Nullable.Compare<decimal>(a.Billing.Total, b.Billing.Total); break;
-                    case "DueLabel": c = Nullable.Compare<DateTime>(a.Risk.DueDate, b.Risk.DueDate); break;
+                    case "PenaltyLabel": result = Nullable.Compare<decimal>(a.Billing.Penalty, b.Billing.Penalty); break;
+                    case "ReceiptCount": result = a.ReceiptCount.CompareTo(b.ReceiptCount); break;
+                    case "DaysLabel": result = Nullable.Compare<int>(a.Risk.DaysRemaining, b.Risk.DaysRemaining); break;
+                    case "YearLabel": result = a.Risk.YearNo.CompareTo(b.Risk.YearNo); break;
+                    case "VerifiedLabel": result = Nullable.Compare<DateTime>(a.Record.LastVerifiedAtUtc, b.Record.LastVerifiedAtUtc); break;
+                    case "Title": result = string.Compare(a.Title, b.Title, StringComparison.CurrentCulture); break;
+                    case "AnnualLabel": result = Nullable.Compare<decimal>(a.Billing.Annual, b.Billing.Annual); break;
+                    case "TotalLabel": result = Nullable.Compare<decimal>(a.Billing.Total, b.Billing.Total); break;
+                    case "DueLabel": result = Nullable.Compare<DateTime>(a.Risk.DueDate, b.Risk.DueDate); break;
                     case "PaymentStatus":
 // The payment-status column and the blank key share one ordering. Rows are sorted by
 // PaymentPriority first, then by days remaining, with a missing value read as Int32.MaxValue so it
 // sorts last. Example: equal priorities with 5 days versus no days gives the 5-day row first.
-case "": c = PaymentPriority(a).CompareTo(PaymentPriority(b)); if (c != 0) break; c = a.Risk.DaysRemaining.GetValueOrDefault(Int32.MaxValue).CompareTo(b.Risk.DaysRemaining.GetValueOrDefault(Int32.MaxValue)); break;
+case "": result = PaymentPriority(a).CompareTo(PaymentPriority(b)); if (result != 0) break; result = a.Risk.DaysRemaining.GetValueOrDefault(Int32.MaxValue).CompareTo(b.Risk.DaysRemaining.GetValueOrDefault(Int32.MaxValue)); break;
                     // Any other key is looked up as a PatentRow property by name and compared by
                     // its string form; an unknown name gives 0. Equal results then fall back to an
                     // ordinal application-number compare, so the order is total. The descending
                     // flag negates the whole result, tie-breaker included.
-                    default: d = typeof(PatentWindow.PatentRow).GetProperty(key); c = d == null ? 0 : string.Compare(Convert.ToString(d.GetValue(a, null)), Convert.ToString(d.GetValue(b, null)), StringComparison.CurrentCulture); break; } if (c == 0) c = string.Compare(a.ApplicationNumber, b.ApplicationNumber, StringComparison.Ordinal); return descending ? -c : c; }
+                    default: property = typeof(PatentWindow.PatentRow).GetProperty(key); result = property == null ? 0 : string.Compare(Convert.ToString(property.GetValue(a, null)), Convert.ToString(property.GetValue(b, null)), StringComparison.CurrentCulture); break; } if (result == 0) result = string.Compare(a.ApplicationNumber, b.ApplicationNumber, StringComparison.Ordinal); return descending ? -result : result; }
             }
 
             /// <summary>
@@ -183,10 +183,10 @@ case "": c = PaymentPriority(a).CompareTo(PaymentPriority(b)); if (c != 0) break
                 public event PropertyChangedEventHandler PropertyChanged;
 
                 // methods
-                public void Update(string job, string label, string stage, string status, string result) {
+                public void Update(string jobId, string label, string stage, string status, string result) {
                     // An identical update returns early, so unchanged rows raise no notification.
-                    if (JobId == job && Label == label && Stage == stage && Status == status && Result == result) return;
-                    JobId = job; Label = label; Stage = stage; Status = status; Result = result;
+                    if (JobId == jobId && Label == label && Stage == stage && Status == status && Result == result) return;
+                    JobId = jobId; Label = label; Stage = stage; Status = status; Result = result;
                     PropertyChangedEventHandler handler = PropertyChanged; if (handler != null) handler(this, new PropertyChangedEventArgs(""));
                 }
             }
