@@ -36,8 +36,8 @@ public static partial class ProgramCore {
             // The icon strip is docked right and added before the title, because with
             // LastChildFill the title, as the last child, takes whatever width is left.
             if(!full){var icons=new StackPanel{Orientation=Orientation.Horizontal};DockPanel.SetDock(icons,Dock.Right);top.Children.Add(icons);
-                icons.Children.Add(DetailIcon("pin",_drawerPinned?"取消固定":"固定详情",(a,b)=>ToggleDrawerPin()));
-                icons.Children.Add(DetailIcon("expand","打开完整详情",(a,b)=>ShowFullDetails()));icons.Children.Add(DetailIcon("close","收起详情",(a,b)=>ShowDetail(false)));}
+                icons.Children.Add(DetailIcon("pin",_drawerPinned?"取消固定":"固定详情",(s,e)=>ToggleDrawerPin()));
+                icons.Children.Add(DetailIcon("expand","打开完整详情",(s,e)=>ShowFullDetails()));icons.Children.Add(DetailIcon("close","收起详情",(s,e)=>ShowDetail(false)));}
             // The title wraps, but MaxHeight (60 or 46) caps it at a few lines and cuts it with an
             // ellipsis. The tooltip still shows the whole text.
             var title=Txt(Empty(p.Title),full?20:16,true,"Fg");title.TextWrapping=TextWrapping.Wrap;title.TextTrimming=TextTrimming.CharacterEllipsis;title.MaxHeight=full?60:46;title.ToolTip=p.Title;top.Children.Add(title);
@@ -49,14 +49,14 @@ public static partial class ProgramCore {
             // Billing is evaluated against DateTime.Today each time the header is built, so the
             // status, days and amounts match the day it was drawn.
             var billing=PatentBilling.Evaluate(p,DateTime.Today,_ledger.Settings);
-            var d=billing.Risk;var status=Txt(billing.Status,13,true,"Fg");status.TextWrapping=TextWrapping.Wrap;wrap.Children.Add(status);
+            var risk=billing.Risk;var status=Txt(billing.Status,13,true,"Fg");status.TextWrapping=TextWrapping.Wrap;wrap.Children.Add(status);
             // The "（预计）" marker is added only when the risk's Basis is exactly "predicted".
-            wrap.Children.Add(CopyText("截止 "+DateText(d.DueDate)+(d.Basis=="predicted"?"（预计）":"")+" · "+DaysDescription(d.DaysRemaining)));
+            wrap.Children.Add(CopyText("截止 "+DateText(risk.DueDate)+(risk.Basis=="predicted"?"（预计）":"")+" · "+DaysDescription(risk.DaysRemaining)));
             var amounts=new System.Windows.Controls.Primitives.UniformGrid{Columns=3,Margin=new Thickness(0,8,0,8)};
             foreach(var item in new[]{new KeyValuePair<string,string>("年费",Money(billing.Annual)),new KeyValuePair<string,string>("滞纳金",Money(billing.Penalty)),new KeyValuePair<string,string>("合计",Money(billing.Total))}){
                 // A Viewbox with DownOnly shrinks a long amount to fit the fixed height (26 or 22)
                 // and never enlarges a short one.
-                var c=new StackPanel();c.Children.Add(Txt(item.Key,11.5,false,"Muted"));var t=Txt(item.Value,full?18:14,true,"Fg");c.Children.Add(new Viewbox{Child=t,Stretch=Stretch.Uniform,StretchDirection=StretchDirection.DownOnly,Height=full?26:22,HorizontalAlignment=HorizontalAlignment.Left});amounts.Children.Add(c);
+                var cell=new StackPanel();cell.Children.Add(Txt(item.Key,11.5,false,"Muted"));var valueText=Txt(item.Value,full?18:14,true,"Fg");cell.Children.Add(new Viewbox{Child=valueText,Stretch=Stretch.Uniform,StretchDirection=StretchDirection.DownOnly,Height=full?26:22,HorizontalAlignment=HorizontalAlignment.Left});amounts.Children.Add(cell);
             }
             wrap.Children.Add(amounts);
             var actions=new StackPanel{Orientation=Orientation.Horizontal};wrap.Children.Add(actions);
