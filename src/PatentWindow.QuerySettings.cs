@@ -48,7 +48,7 @@ namespace PatentRuntime {
                 TextBox urgent = d.AddText("urgentDays", "紧急提醒：截止前几天内", risk.UrgentDays.ToString(CultureInfo.InvariantCulture));
                 TextBox watch = d.AddText("watchDays", "关注提醒：截止前几天内", risk.WatchDays.ToString(CultureInfo.InvariantCulture));
                 d.AddInfo("天数须满足 0 ≤ 最高 ≤ 紧急 ≤ 关注。“智能核查”页的核查分段跟随紧急、关注天数。");
-                TextChangedEventHandler bands = (a, b) =>
+                TextChangedEventHandler bands = (sender, e) =>
                 {
                     int urgentDays, watchDays;
                     if (int.TryParse(urgent.Text.Trim(), out urgentDays) && int.TryParse(watch.Text.Trim(), out watchDays))
@@ -136,7 +136,7 @@ namespace PatentRuntime {
                 sessionState.Text = "官网连接尚未检查。";
                 // The preview TextBlock is captured by the closure, so CheckOfficialSessionAsync
                 // writes its result straight into this dialog.
-                d.AddAction("检查默认账号官网连接", async (a, b) => { await CheckOfficialSessionAsync(sessionState); });
+                d.AddAction("检查默认账号官网连接", async (sender, e) => { await CheckOfficialSessionAsync(sessionState); });
                 d.AddAction("打开国知局官网", async delegate {
                     try {
                         // Pending login edits are pushed into LoginDrafts before the lookup. First
