@@ -361,8 +361,8 @@ namespace PatentRuntime {
             _unrecognizedImportBox.Text = "导入时无法识别的行（未加入台账）：\n" + _unrecognizedImportLines;
             _unrecognizedImportBox.Visibility = string.IsNullOrWhiteSpace(_unrecognizedImportLines) ? Visibility.Collapsed : Visibility.Visible;
           }
-          var oldRejected = new HashSet<string>(_failureChoices.Select(f => f.Number));
-          var oldRecoverable = new HashSet<string>(_failureChoices.Where(f => f.Selected).Select(f => f.Number));
+          var previouslyListed = new HashSet<string>(_failureChoices.Select(f => f.Number));
+          var previouslyChecked = new HashSet<string>(_failureChoices.Where(f => f.Selected).Select(f => f.Number));
 
           _failureChoices = new List<FailureChoice>();
           foreach (var patent in _ledger == null ? new List<PatentRecord>() : _ledger.Patents) {
@@ -401,7 +401,7 @@ namespace PatentRuntime {
           // A row is checked if it was not listed before or if it was checked before. For example,
           // with A checked and B unchecked earlier and now A, B and C listed, A and C are checked
           // and B stays unchecked.
-          foreach (var failure in _failureChoices) failure.Selected = !oldRejected.Contains(failure.Number) || oldRecoverable.Contains(failure.Number);
+          foreach (var failure in _failureChoices) failure.Selected = !previouslyListed.Contains(failure.Number) || previouslyChecked.Contains(failure.Number);
           _failureTable.ItemsSource = _failureChoices;
           if (_failureEmpty != null) _failureEmpty.Visibility = _failureChoices.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
           if (_failureCount != null) _failureCount.Text = _failureChoices.Count == 0 ? "失败记录" : _failureChoices.Count.ToString() + " 件 · 勾选需要重试的专利";
