@@ -233,7 +233,7 @@ namespace PatentRuntime {
             public async Task<OfficialQueryProgress> ResumeInBackgroundAsync() {
                 // The worker lock is taken before any state is prepared. The finally block
                 // releases it even on failure, and exceptions are recorded, then rethrown.
-                FileStream worker = BeginRun("resume", false);
+                FileStream workerLock = BeginRun("resume", false);
                 try {
                     // Preparation runs off the caller's thread. The result is published before the
                     // loop starts, so listeners see the resumed job at once.
@@ -242,7 +242,7 @@ namespace PatentRuntime {
                     return await RunLoopAsync(state.Job.Id).ConfigureAwait(false);
                 } catch (Exception error) {
                     RecordRunException(error); throw;
-                } finally { EndRun(worker); }
+                } finally { EndRun(workerLock); }
             }
 
             private OfficialQueryState UpdateState(Action<OfficialQueryState> mutate, bool recoverTime = false) {
@@ -266,7 +266,7 @@ namespace PatentRuntime {
             }
 
             public async Task<OfficialQueryProgress> RetryAuthenticationAsync(bool submitLogin) {
-                FileStream worker = BeginRun(submitLogin ? "retry_auth" : "verify_auth");
+                FileStream workerLock = BeginRun(submitLogin ? "retry_auth" : "verify_auth");
                 try {
                     OfficialQueryState state = await Task.Run(delegate {
                         return UpdateState(delegate(OfficialQueryState current) {
@@ -290,7 +290,7 @@ namespace PatentRuntime {
                     RecordQueue(state.Job, "queue_transition", "eligible", null, null);
                     Publish(state);
                     return await RunLoopAsync(state.Job.Id).ConfigureAwait(false);
-                } catch (Exception error) { RecordRunException(error); throw; } finally { EndRun(worker); }
+                } catch (Exception error) { RecordRunException(error); throw; } finally { EndRun(workerLock); }
             }
 
             private static bool RequeueAuthentication(OfficialQueryJob job, bool recheckOnly, bool all) {
@@ -340,10 +340,10 @@ namespace PatentRuntime {
             public async Task RunExclusiveLoginTestAsync(Func<OfficialQueryDiagnostics, Task> test) {
                 // The login test holds the same worker lock as query runs, so the two cannot
                 // overlap.
-                FileStream worker = BeginRun("login_test");
+                FileStream workerLock = BeginRun("login_test");
                 try { await test(diagnostics).ConfigureAwait(false); }
                 catch (Exception error) { RecordRunException(error); throw; }
-                finally { EndRun(worker); }
+                finally { EndRun(workerLock); }
             }
 
             /// <summary>
