@@ -438,9 +438,9 @@ public static partial class ProgramCore {
         // The shape is set to "array" before unwrapping, so an array with more or fewer than one
         // item is logged as "array", and the FormatException skips the rest of the parsing.
         if (root.Kind == '[') { System.Collections.Generic.IList<string> outer = json.GetArrayItems(root); if (outer.Count != 1) throw new FormatException(); json = new CnipaClient.JsonScanner(outer[0]); root = json.ParseDocument(); }
-        var requestMode = Text(json, root, "requestSent"); var state = Text(json, root, "state");
-        transportLabel = requestMode == "true" || requestMode == "false" || new[] { "authentication_unavailable", "storage_unavailable", "wrong_page", "invalid_query_kind", "invalid_application_number" }.Contains(state);
-        requestSent = requestMode == "true"; diagnostic.RequestSent = requestSent;
+        var requestSentText = Text(json, root, "requestSent"); var state = Text(json, root, "state");
+        transportLabel = requestSentText == "true" || requestSentText == "false" || new[] { "authentication_unavailable", "storage_unavailable", "wrong_page", "invalid_query_kind", "invalid_application_number" }.Contains(state);
+        requestSent = requestSentText == "true"; diagnostic.RequestSent = requestSent;
         diagnostic.HttpStatus = IntValue(json, root, "httpStatus") ?? 0;
         diagnostic.ServiceCode = IntValue(json, root, "serviceCode");
         diagnostic.HttpStatusValueKind = NumberKind(json, root, "httpStatus");
