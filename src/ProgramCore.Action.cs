@@ -26,9 +26,9 @@ internal static async Task ExtractApplicantAsync(IStepContext context,PatentStor
  // FileShare.None makes this file an exclusive lock across processes. A second opener gets
  // IOException, which is reported as "query already running". The using block below keeps the lock
  // until every page has been handled.
- FileStream worker;try{worker=new FileStream(Path.Combine(store.DataDirectory,"official-query-worker.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}
+ FileStream workerLock;try{workerLock=new FileStream(Path.Combine(store.DataDirectory,"official-query-worker.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}
  catch(IOException){throw new InvalidOperationException("官网查询任务正在运行，请暂停并等待当前请求结束后再提取。");}
- using(worker){
+ using(workerLock){
   // Settings are validated before any request, so a bad stored configuration fails here without
   // contacting the site.
   OfficialQueryStateStore states=new OfficialQueryStateStore(store.DataDirectory);OfficialQuerySettings options=states.Load().Settings.Copy();options.Validate();

@@ -67,10 +67,10 @@ namespace PatentRuntime {
                                 // recovery share the store's data folder; every query the
                                 // coordinator issues gets this recovery object on its request
                                 // context.
-                                var log = new OfficialLoginRecovery(context, store.DataDirectory);
+                                var recovery = new OfficialLoginRecovery(context, store.DataDirectory);
                                 coordinator = new OfficialQueryCoordinator(store,
                                     async (number, options, cancellation) => {
-                                        options.RequestContext.LoginRecovery = log;
+                                        options.RequestContext.LoginRecovery = recovery;
                                         return await QueryOfficialAsync(context, number, "", "", cancellation,
                                             options, store, null).ConfigureAwait(false);
                                     });

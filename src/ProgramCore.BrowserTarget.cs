@@ -614,8 +614,8 @@ namespace PatentRuntime
                         // The script names the mode that resumes the work. Only the known resuming
                         // modes are honoured, and during replacement the loop always returns to
                         // locate.
-                        string readinessOperation = result.Text("resumeOperation");
-                        currentOperation = !replacing && (new[] { "resume_login", "query_authorize", "watch_login", "login", "query", "activate" }.Contains(readinessOperation)) ? readinessOperation : "locate";
+                        string resumeOperation = result.Text("resumeOperation");
+                        currentOperation = !replacing && (new[] { "resume_login", "query_authorize", "watch_login", "login", "query", "activate" }.Contains(resumeOperation)) ? resumeOperation : "locate";
                         // Fixed 250 ms poll interval; cancellation during the delay surfaces from
                         // Task.Delay.
                         await Task.Delay(250, cancel).ConfigureAwait(false);

@@ -304,9 +304,9 @@ namespace PatentRuntime
                     // the finish diagnostic.
                     resultPresent = response != null; string envelope = Convert.ToString(response) ?? ""; observedEnvelope = envelope; OfficialBrowserReply reply = new OfficialBrowserReply(envelope);
                     observedReply = reply;
-                    if (result.TryGetValue("environment", out object agent))
+                    if (result.TryGetValue("environment", out object environment))
                     {
-                        string observed = Convert.ToString(agent) ?? "";
+                        string observed = Convert.ToString(environment) ?? "";
                         reply.Environment = observed;
                         // The reported environment is compared only when the bridge succeeded. A
                         // mismatch with a known or non-empty expectation stops the call. An
