@@ -191,9 +191,9 @@ return (state=="no_target_tab"||state=="target_lookup_failed"||
           DateTime started=DateTime.UtcNow;Stopwatch watch=Stopwatch.StartNew();
           // The bridge call is given 5000 ms more than the query's own timeout.
           int queryTimeout=OfficialBrowserTransport.QueryTimeoutMilliseconds(timeoutSeconds);
-          // The delegate runs Execute with the normalized number, kind and query timeout inside
+          // The delegate runs QueryScript with the normalized number, kind and query timeout inside
           // the browser call; the scope adds the applicant and page of an applicant search.
-          Func<string> work=delegate{return Execute(normalized,kind,queryTimeout,scope);};
+          Func<string> work=delegate{return QueryScript(normalized,kind,queryTimeout,scope);};
           reply=null;
           string bridgeFailure=null;
           try{
@@ -318,7 +318,7 @@ return (state=="no_target_tab"||state=="target_lookup_failed"||
       /// It returns a one-object array with state, requestSent, httpStatus, serviceCode, timings
       /// and, for a JSON reply, body; it never returns the token.
       /// </summary>
-      private static string Execute(string normalized, string kind, int timeoutMs, OfficialRequestContext scope = null) {
+      private static string QueryScript(string normalized, string kind, int timeoutMs, OfficialRequestContext scope = null) {
         string name = scope == null ? "" : OfficialBrowserTransport.Quote(scope.ApplicantSearchName ?? "");
         return @"//.js
 // Official query. Runs in the bound list page of the query site and returns one envelope.
