@@ -99,7 +99,7 @@ namespace PatentRuntime
                     // 600. Otherwise the interval keeps its prior value.
                     if (long.TryParse(settings.scope.PreviousMilliseconds, out previousMilliseconds) && previousMilliseconds > 0L)
                     {
-                        interval = new long?(OfficialHttpScheduler.UnixMilliseconds(started) - previousMilliseconds);
+                        interval = OfficialHttpScheduler.UnixMilliseconds(started) - previousMilliseconds;
                     }
 
                     // The start time is committed after the interval has been computed from the

@@ -101,8 +101,7 @@ namespace PatentRuntime
             {
                 // Clamps the timeout to 5–20 seconds. For example, 3 gives 5000 ms, 30 gives 20000
                 // ms and 12 gives 12000 ms.
-                int s = Math.Max(5, Math.Min(20, seconds));
-                return s * 1000;
+                return Math.Max(5, Math.Min(20, seconds)) * 1000;
             }
             /// <summary>
             /// One unfinished query task per browser, account and environment, shared by every

@@ -187,7 +187,7 @@ public static partial class ProgramCore
                 TaskCreationOptions.DenyChildAttach, TaskScheduler.Default);
             // Reading the exception marks a fault as observed, so a query abandoned after a
             // timeout or cancellation does not surface later as an unobserved task exception.
-            query.ContinueWith(t => { var fault = t.Exception; },
+            query.ContinueWith(t => { _ = t.Exception; },
                 TaskContinuationOptions.OnlyOnFaulted);
             Stopwatch waited = Stopwatch.StartNew();
             while (!query.IsCompleted)
