@@ -190,8 +190,8 @@ namespace PatentRuntime
                 // Header cells are trimmed and matched case-insensitively; if two header cells
                 // carry the same name, the later column wins.
                 for (int i = 0; i < rows[0].Count; i++) columns[rows[0][i].Trim()] = i;
-                int number = FindColumn(columns, "申请号", "申请编号", "ApplicationNumber");
-                if (number < 0) throw new InvalidDataException("CSV 缺少申请号列。");
+                int numberColumn = FindColumn(columns, "申请号", "申请编号", "ApplicationNumber");
+                if (numberColumn < 0) throw new InvalidDataException("CSV 缺少申请号列。");
                 var result = new List<PatentRecord>();
                 var seen = new HashSet<string>(StringComparer.Ordinal);
                 // Row 0 is the header, so messages report line + 1, which matches spreadsheet row
@@ -202,7 +202,7 @@ namespace PatentRuntime
                     // Rows whose cells are all blank, such as a trailing ",,," or an empty line,
                     // are skipped without error.
                     if (row.All(value => string.IsNullOrWhiteSpace(value))) continue;
-                    var appNumber = Cell(row, number).Trim();
+                    var appNumber = Cell(row, numberColumn).Trim();
                     // Duplicates are judged on the normalized number, but the record keeps the
                     // trimmed number as it was typed.
                     var normalized = PatentStore.NormalizeApplicationNumber(appNumber);
@@ -342,7 +342,7 @@ namespace PatentRuntime
             }
             /// <summary>
             /// Works as a small state machine: quoted means the reader is inside a quoted cell, and
-            /// escapedQuote means a quoted cell has just closed, after which only whitespace may
+            /// quoteClosed means a quoted cell has just closed, after which only whitespace may
             /// come before the next delimiter.
             /// </summary>
             private static List<List<string>> Parse(string text)
@@ -351,7 +351,7 @@ namespace PatentRuntime
                 var row = new List<string>();
                 var cell = new StringBuilder();
                 bool quoted = false;
-                bool escapedQuote = false;
+                bool quoteClosed = false;
                 for (int i = 0; i < text.Length; i++)
                 {
                     char ch = text[i];
@@ -362,26 +362,26 @@ namespace PatentRuntime
                             // A doubled quote inside a quoted cell becomes one literal quote, so
                             // "a""b" reads as a"b; a single quote ends the quoted part.
                             if (i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); i++; }
-                            else { quoted = false; escapedQuote = true; }
+                            else { quoted = false; quoteClosed = true; }
                         }
                         else cell.Append(ch);
                     }
-                    else if (ch == '"' && cell.Length == 0 && !escapedQuote) quoted = true;
-                    else if (ch == ',') { row.Add(cell.ToString()); cell.Clear(); escapedQuote = false; }
+                    else if (ch == '"' && cell.Length == 0 && !quoteClosed) quoted = true;
+                    else if (ch == ',') { row.Add(cell.ToString()); cell.Clear(); quoteClosed = false; }
                     else if (ch == '\r' || ch == '\n')
                     {
                         // Every CR or LF outside quotes ends a row, and a CRLF pair is consumed as
                         // one break; a blank line therefore yields a row with one empty cell,
                         // which Import skips.
-                        row.Add(cell.ToString()); cell.Clear(); escapedQuote = false; rows.Add(row); row = new List<string>();
+                        row.Add(cell.ToString()); cell.Clear(); quoteClosed = false; rows.Add(row); row = new List<string>();
                         if (ch == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
                     }
                     else
                     {
                         // After a closing quote, whitespace is dropped and anything else throws:
                         // "ab"  , gives ab, while "ab"x is rejected.
-                        if (escapedQuote && !char.IsWhiteSpace(ch)) throw new InvalidDataException("CSV 引号后存在无效字符。");
-                        if (!escapedQuote) cell.Append(ch);
+                        if (quoteClosed && !char.IsWhiteSpace(ch)) throw new InvalidDataException("CSV 引号后存在无效字符。");
+                        if (!quoteClosed) cell.Append(ch);
                     }
                 }
                 // A quote still open at the end of the text throws, and a last row with no
@@ -559,21 +559,21 @@ namespace PatentRuntime
                 string before = Read(p, key);
                 if (p.FieldSources == null) p.FieldSources = new List<PatentFieldSource>();
                 if (p.Changes == null) p.Changes = new List<PatentChange>();
-                var source0 = p.FieldSources.FirstOrDefault(s => s.Field == key);
-                if (source0 == null) { source0 = new PatentFieldSource { Field = key }; p.FieldSources.Add(source0); }
+                var fieldSource = p.FieldSources.FirstOrDefault(s => s.Field == key);
+                if (fieldSource == null) { fieldSource = new PatentFieldSource { Field = key }; p.FieldSources.Add(fieldSource); }
                 if (source == "official")
                 {
-                    source0.OfficialValue = value;
-                    if (source0.Source == "manual") return;
+                    fieldSource.OfficialValue = value;
+                    if (fieldSource.Source == "manual") return;
                     // Example: Owner is "X" with no recorded source and the official value is "Y";
                     // the source becomes "unverified" and Owner stays "X". A later official "X"
                     // then passes, marks the field official and logs no change.
-                    if ((source0.Source == "manual" || (source0.Source == "" && before.Length > 0)) && before != value)
+                    if ((fieldSource.Source == "manual" || (fieldSource.Source == "" && before.Length > 0)) && before != value)
                     {
-                        if (source0.Source == "") source0.Source = "unverified";
+                        if (fieldSource.Source == "") fieldSource.Source = "unverified";
                         return;
                     }
-                    if (source0.Source == "unverified" && before.Length > 0 && before != value) return;
+                    if (fieldSource.Source == "unverified" && before.Length > 0 && before != value) return;
                     if (value.Length == 0) return;
                 }
                 DateTime parsedDate;
@@ -601,8 +601,8 @@ namespace PatentRuntime
                 // The source and time are updated even when the value is unchanged, so an official
                 // confirmation of an equal value promotes the field; a change entry is logged only
                 // when the text differs.
-                source0.Source = source;
-                source0.UpdatedAtUtc = DateTime.UtcNow;
+                fieldSource.Source = source;
+                fieldSource.UpdatedAtUtc = DateTime.UtcNow;
                 if (before != value)
                     p.Changes.Add(new PatentChange { AtUtc = DateTime.UtcNow, Field = key, Before = before, After = value, Source = source });
             }
