@@ -210,7 +210,7 @@ namespace PatentRuntime
             /// </summary>
             private static byte[] ReadBounded(HttpWebResponse response)
             {
-                if (response.ContentLength > 4194304L) throw new ResponseTooLargeException();
+                if (response.ContentLength > MaxResponseBytes) throw new ResponseTooLargeException();
                 using (var stream = response.GetResponseStream())
                 using (var output = new System.IO.MemoryStream())
                 {
@@ -222,7 +222,7 @@ namespace PatentRuntime
                     {
                         // Checking before each Write keeps output within the cap: with 4,190,000
                         // bytes buffered, a further 8,192-byte read throws.
-                        if (output.Length + count > 4194304L) throw new ResponseTooLargeException();
+                        if (output.Length + count > MaxResponseBytes) throw new ResponseTooLargeException();
                         output.Write(buffer, 0, count);
                     }
                     return output.ToArray();

@@ -409,7 +409,7 @@ namespace PatentRuntime {
                 try {
                     foreach (FileInfo file in Segments()) {
                         // A segment larger than the size cap plus one line is skipped whole.
-                        if (file.Length > (500L * 1024) + (8L * 1024)) continue;
+                        if (file.Length > MaxSegmentBytes + (8L * 1024)) continue;
                         foreach (string line in File.ReadLines(file.FullName)) if (line.Length <= 8 * 1024) try { using (StringReader source = new StringReader(line)) using (XmlReader xml = XmlReader.Create(source, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                                         result.Add(Sanitize((OfficialQueryDiagnosticEvent)EventSerializer.Deserialize(xml))); } catch (Exception error) { Warn("读取", error); }
                     }

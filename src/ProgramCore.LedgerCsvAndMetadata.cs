@@ -125,7 +125,7 @@ namespace PatentRuntime
                 if (ledger == null) throw new InvalidDataException("台账内容为空。");
                 // The null and version checks come before any normalizing, so a ledger with an
                 // unknown format is refused as it stands and never reaches WriteUnlocked.
-                if (ledger.SchemaVersion != 1) throw new InvalidDataException("台账格式版本不受当前动作支持，原文件未改写。");
+                if (ledger.SchemaVersion != CurrentSchemaVersion) throw new InvalidDataException("台账格式版本不受当前动作支持，原文件未改写。");
                 if (ledger.Patents == null) ledger.Patents = new List<PatentRecord>();
                 if (ledger.Settings == null) ledger.Settings = new RiskSettings();
                 // Thresholds must satisfy 0 <= CriticalDays <= UrgentDays <= WatchDays, and equal
