@@ -61,33 +61,33 @@ namespace PatentRuntime
                         var matches = new List<string>();
                         foreach (var record in json.GetArrayItems(records))
                         {
-                            var rs = new CnipaClient.JsonScanner(record);
-                            if (PatentStore.NormalizeApplicationNumber(Text(rs, rs.ParseDocument(), "zhuanlisqh")) == result.Number) matches.Add(record);
+                            var rowScanner = new CnipaClient.JsonScanner(record);
+                            if (PatentStore.NormalizeApplicationNumber(Text(rowScanner, rowScanner.ParseDocument(), "zhuanlisqh")) == result.Number) matches.Add(record);
                         }
                         // Zero matches or several rows with the same normalized number both fail,
                         // so an ambiguous search never writes fields.
                         if (matches.Count != 1) { result.Error = "官网搜索未唯一匹配申请号，资料待核实"; return result; }
-                        var ms = new CnipaClient.JsonScanner(matches[0]);
-                        var item = ms.ParseDocument();
-                        Add(result, "Title", Text(ms, item, "zhuanlimc"));
-                        Add(result, "ApplicationDate", Text(ms, item, "shenqingr"));
-                        Add(result, "GrantPublicationNumber", Text(ms, item, "shouquanggh"));
+                        var matchScanner = new CnipaClient.JsonScanner(matches[0]);
+                        var item = matchScanner.ParseDocument();
+                        Add(result, "Title", Text(matchScanner, item, "zhuanlimc"));
+                        Add(result, "ApplicationDate", Text(matchScanner, item, "shenqingr"));
+                        Add(result, "GrantPublicationNumber", Text(matchScanner, item, "shouquanggh"));
                         // A grant date is recorded only when the grant publication number fits the
                         // pattern (optional CN, digits, one kind letter from B, C, U, Y or S,
                         // optional digit) and the date parses as yyyy-MM-dd. For example,
                         // "CN123456B" with "2021-03-05" yields GrantDate "2021-03-05".
-                        if (Regex.IsMatch(Text(ms, item, "shouquanggh"), @"^(CN)?\d+[BCUYS]\d?$", RegexOptions.IgnoreCase) &&
-                            DateTime.TryParseExact(Text(ms, item, "gongkaiggr"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime gd))
-                            Add(result, "GrantDate", gd.ToString("yyyy-MM-dd"));
+                        if (Regex.IsMatch(Text(matchScanner, item, "shouquanggh"), @"^(CN)?\d+[BCUYS]\d?$", RegexOptions.IgnoreCase) &&
+                            DateTime.TryParseExact(Text(matchScanner, item, "gongkaiggr"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime grantDate))
+                            Add(result, "GrantDate", grantDate.ToString("yyyy-MM-dd"));
                         // Set even when no grant date was found, so a search hit with no grant
                         // still counts as checked.
                         result.GrantDateChecked = true;
-                        Add(result, "PublicationNumber", Text(ms, item, "gongkaiggh"));
-                        Add(result, "LegalStatus", Text(ms, item, "falvzt"));
-                        Add(result, "CaseStatus", Text(ms, item, "anjianywzt"));
+                        Add(result, "PublicationNumber", Text(matchScanner, item, "gongkaiggh"));
+                        Add(result, "LegalStatus", Text(matchScanner, item, "falvzt"));
+                        Add(result, "CaseStatus", Text(matchScanner, item, "anjianywzt"));
                         // Only a zhuanlilx value of 2 sets PatentType. Any other value leaves the
                         // type for Apply to infer from the number.
-                        int type; if (CnipaClient.TryParseInt32Value(Text(ms, item, "zhuanlilx"), out type) && type == 2) Add(result, "PatentType", "实用新型");
+                        int type; if (CnipaClient.TryParseInt32Value(Text(matchScanner, item, "zhuanlilx"), out type) && type == 2) Add(result, "PatentType", "实用新型");
                         result.Success = true; result.Error = "";
                         return result;
                     }
@@ -118,8 +118,8 @@ namespace PatentRuntime
                         bool complete = true; var names = new List<string>();
                         foreach (var row in json.GetArrayItems(rows))
                         {
-                            var rs = new CnipaClient.JsonScanner(row);
-                            string name = Text(rs, rs.ParseDocument(), "shenqingrxm");
+                            var rowScanner = new CnipaClient.JsonScanner(row);
+                            string name = Text(rowScanner, rowScanner.ParseDocument(), "shenqingrxm");
                             if (name.Length > 0) names.Add(name); else complete = false;
                         }
                         if (complete && names.Count > 0)
@@ -151,8 +151,8 @@ namespace PatentRuntime
                         bool complete = true; var names = new List<string>();
                         foreach (var row in json.GetArrayItems(rows))
                         {
-                            var rs = new CnipaClient.JsonScanner(row);
-                            string name = Text(rs, rs.ParseDocument(), "famingrxm");
+                            var rowScanner = new CnipaClient.JsonScanner(row);
+                            string name = Text(rowScanner, rowScanner.ParseDocument(), "famingrxm");
                             if (name.Length > 0) names.Add(name); else complete = false;
                         }
                         // Inventor names keep their order and duplicates, unlike owners and
@@ -165,8 +165,8 @@ namespace PatentRuntime
                         var agencies = new List<string>(); var agents = new List<string>();
                         foreach (var row in json.GetArrayItems(rows))
                         {
-                            var rs = new CnipaClient.JsonScanner(row); var item = rs.ParseDocument();
-                            string code = Text(rs, item, "dailijgdm"), name = Text(rs, item, "diyidlrxm");
+                            var rowScanner = new CnipaClient.JsonScanner(row); var item = rowScanner.ParseDocument();
+                            string code = Text(rowScanner, item, "dailijgdm"), name = Text(rowScanner, item, "diyidlrxm");
                             if (code.Length > 0) agencies.Add(code);
                             if (name.Length > 0) agents.Add(name);
                         }
@@ -188,28 +188,28 @@ namespace PatentRuntime
                 return result;
             }
             /// <summary>
-            /// False when obj is not an object or has no member called key.
+            /// False when objectSpan is not an object or has no member called key.
             /// </summary>
-            static bool Member(CnipaClient.JsonScanner json, CnipaClient.JsonSpan obj, string key, out CnipaClient.JsonSpan value)
+            static bool Member(CnipaClient.JsonScanner json, CnipaClient.JsonSpan objectSpan, string key, out CnipaClient.JsonSpan value)
             {
-                return json.TryGetMember(obj, key, out value);
+                return json.TryGetMember(objectSpan, key, out value);
             }
             /// <summary>
             /// Reads a member as OfficialRequestContext and OfficialBrowserReply do, through the
             /// scanner's Text, except that a JSON null gives "" like a missing member.
             /// </summary>
-            static string Text(CnipaClient.JsonScanner json, CnipaClient.JsonSpan obj, string key)
+            static string Text(CnipaClient.JsonScanner json, CnipaClient.JsonSpan objectSpan, string key)
             {
                 CnipaClient.JsonSpan value;
-                return Member(json, obj, key, out value) && json.Slice(value) != "null" ? json.Text(value) : "";
+                return Member(json, objectSpan, key, out value) && json.Slice(value) != "null" ? json.Text(value) : "";
             }
             /// <summary>
             /// True only for a JSON number equal to expected; the string "200" does not count.
             /// </summary>
-            static bool NumberEquals(CnipaClient.JsonScanner json, CnipaClient.JsonSpan obj, string key, int expected)
+            static bool NumberEquals(CnipaClient.JsonScanner json, CnipaClient.JsonSpan objectSpan, string key, int expected)
             {
                 CnipaClient.JsonSpan value; int number;
-                return Member(json, obj, key, out value) && value.Kind == 'n' &&
+                return Member(json, objectSpan, key, out value) && value.Kind == 'n' &&
                     CnipaClient.TryParseInt32Value(json.Slice(value), out number) && number == expected;
             }
             /// <summary>
@@ -279,14 +279,14 @@ namespace PatentRuntime
                 var events = new List<PartyChange>();
                 foreach (var row in json.GetArrayItems(rows))
                 {
-                    var rs = new CnipaClient.JsonScanner(row); var item = rs.ParseDocument();
-                    string before = Text(rs, item, "zhulubgq"), after = Text(rs, item, "zhulubgh"), type = Text(rs, item, "zhulubgsx");
+                    var rowScanner = new CnipaClient.JsonScanner(row); var item = rowScanner.ParseDocument();
+                    string before = Text(rowScanner, item, "zhulubgq"), after = Text(rowScanner, item, "zhulubgh"), type = Text(rowScanner, item, "zhulubgsx");
                     // Skips rows whose before and after names match under PartyKey. It also skips
                     // rows whose non-empty change type contains none of the four listed labels. An
                     // empty type is kept.
                     if (PartyKey(before) == PartyKey(after) ||
                         (type.Length > 0 && !type.Contains("申请人") && !type.Contains("专利权人") && !type.Contains("姓名") && !type.Contains("名称"))) continue;
-                    if (!DateTime.TryParseExact(Text(rs, item, "zhulubgsxr"), new[] { "yyyyMMdd", "yyyy-MM-dd" },
+                    if (!DateTime.TryParseExact(Text(rowScanner, item, "zhulubgsxr"), new[] { "yyyyMMdd", "yyyy-MM-dd" },
                             CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))
                     {
                         // An undated change that produced the whole current owner string cannot be
@@ -368,8 +368,8 @@ namespace PatentRuntime
                         {
                             // The fallback type is inferred from the application number and tagged
                             // "inferred", so it stays distinct from official values.
-                            string compatibleType = PatentMetadata.TypeFromNumber(record.ApplicationNumber);
-                            if (compatibleType.Length > 0) PatentMetadata.Write(record, "PatentType", compatibleType, "inferred");
+                            string inferredType = PatentMetadata.TypeFromNumber(record.ApplicationNumber);
+                            if (inferredType.Length > 0) PatentMetadata.Write(record, "PatentType", inferredType, "inferred");
                         }
                         // A secondary success does not hide an earlier primary failure. That
                         // failure's message is carried forward, and the status cannot become
@@ -557,8 +557,8 @@ namespace PatentRuntime
                         {
                             if (tier.YearNo > 0) disputedYears.Add(tier.YearNo);
                             else
-                                foreach (CnipaYearAssessment unknown in target.OfficialAnnualYears.Where(y => y != null))
-                                    disputedYears.Add(unknown.YearNo);
+                                foreach (CnipaYearAssessment storedYear in target.OfficialAnnualYears.Where(y => y != null))
+                                    disputedYears.Add(storedYear.YearNo);
                         }
                         foreach (CnipaYearAssessment year in target.OfficialAnnualYears.Where(y => y != null && disputedYears.Contains(y.YearNo)))
                             year.Status = "partial_or_adjusted";
