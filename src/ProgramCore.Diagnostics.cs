@@ -323,14 +323,14 @@ namespace PatentRuntime {
                 // The sequence is taken before Sanitize runs, so events that fail to reach disk
                 // still use up a number.
                 candidate.Sequence = Interlocked.Increment(ref sequence);
-                OfficialQueryDiagnosticEvent event_ = Sanitize(candidate); if (string.IsNullOrEmpty(event_.RequestId)) event_.RequestId = Guid.NewGuid().ToString("N");
+                OfficialQueryDiagnosticEvent sanitized = Sanitize(candidate); if (string.IsNullOrEmpty(sanitized.RequestId)) sanitized.RequestId = Guid.NewGuid().ToString("N");
                 // Trims from the front so the newest 300 stay. For example, a 301st event removes
                 // exactly one, the oldest.
-                lock (RecentGate) { Memory.Items.Add(event_); if (Memory.Items.Count > 300) Memory.Items.RemoveRange(0, Memory.Items.Count - 300); }
+                lock (RecentGate) { Memory.Items.Add(sanitized); if (Memory.Items.Count > 300) Memory.Items.RemoveRange(0, Memory.Items.Count - 300); }
                 try {
                     Directory.CreateDirectory(directory);
                     using (AcquireLock()) {
-                        OfficialQueryDiagnosticEvent serialized = event_;
+                        OfficialQueryDiagnosticEvent serialized = sanitized;
                         string text; StringBuilder builder = new StringBuilder();
                         // The XML is written with no declaration, indentation or newline handling,
                         // so each event fits on one line. Read depends on this because it parses
