@@ -330,12 +330,11 @@ namespace PatentRuntime {
                 try {
                     Directory.CreateDirectory(directory);
                     using (AcquireLock()) {
-                        OfficialQueryDiagnosticEvent serialized = sanitized;
                         string text; StringBuilder builder = new StringBuilder();
                         // The XML is written with no declaration, indentation or newline handling,
                         // so each event fits on one line. Read depends on this because it parses
                         // the segments line by line.
-                        using (XmlWriter xml = XmlWriter.Create(builder, new XmlWriterSettings { OmitXmlDeclaration = true, Indent = false, NewLineHandling = NewLineHandling.None })) EventSerializer.Serialize(xml, serialized);
+                        using (XmlWriter xml = XmlWriter.Create(builder, new XmlWriterSettings { OmitXmlDeclaration = true, Indent = false, NewLineHandling = NewLineHandling.None })) EventSerializer.Serialize(xml, sanitized);
                         text = builder.ToString();
                         // Lines over 8 KiB are rejected here. Read also skips any line of 8,192
                         // characters or more, so such lines never reach the disk.
