@@ -59,66 +59,66 @@ namespace PatentRuntime
                 // The risk result is computed from the settings as passed, before the null
                 // substitution further down, and PenaltyBasis starts as the "to be verified" text
                 // until a branch below confirms a basis.
-                var b = new PatentBilling { Risk = PatentRiskCalculator.Evaluate(p, today, settings), PenaltyBasis = "待核实" };
-                if (IsTerminated(p)) { b.Status = "专利权失效"; b.Severity = "muted"; b.PenaltyBasis = "官网法律状态已终止"; return b; }
+                var billing = new PatentBilling { Risk = PatentRiskCalculator.Evaluate(p, today, settings), PenaltyBasis = "待核实" };
+                if (IsTerminated(p)) { billing.Status = "专利权失效"; billing.Severity = "muted"; billing.PenaltyBasis = "官网法律状态已终止"; return billing; }
                 var preGrant = PreGrantStatus(p);
                 // A non-empty pre-grant text means no annual-fee stage has started yet; archived
                 // records show the archived text in its place.
-                if (preGrant.Length > 0) { b.Status = p.IsArchived ? "已归档" : preGrant; b.Severity = "muted"; b.PenaltyBasis = "官网案件状态尚未进入授权年费阶段"; return b; }
-                var r = b.Risk; settings = settings ?? new RiskSettings();
+                if (preGrant.Length > 0) { billing.Status = p.IsArchived ? "已归档" : preGrant; billing.Severity = "muted"; billing.PenaltyBasis = "官网案件状态尚未进入授权年费阶段"; return billing; }
+                var risk = billing.Risk; settings = settings ?? new RiskSettings();
                 int current = PatentRiskCalculator.CurrentAnnualYear(p, today);
                 // CurrentPeriodPaid is about the year that today falls in, while OfficialPaid is
                 // about the year the risk calculator picked, which can be a later year once the
                 // current one is paid.
-                b.CurrentPeriodPaid = current > 0 && PatentRiskCalculator.IsOfficiallyConfirmedYear(p, current);
-                b.Annual = r.Amount;
-                b.OfficialPaid = r.YearNo > 0 && PatentRiskCalculator.IsOfficiallyConfirmedYear(p, r.YearNo);
+                billing.CurrentPeriodPaid = current > 0 && PatentRiskCalculator.IsOfficiallyConfirmedYear(p, current);
+                billing.Annual = risk.Amount;
+                billing.OfficialPaid = risk.YearNo > 0 && PatentRiskCalculator.IsOfficiallyConfirmedYear(p, risk.YearNo);
                 // A recorded paid amount for the risk year that is not officially confirmed counts
                 // as partial payment. Annual is then cleared to null, which blocks Total and sends
                 // the record to review.
-                bool partial = !b.OfficialPaid && (p.OfficialAnnualYears ?? new List<CnipaYearAssessment>()).Any(y => y.YearNo == r.YearNo && y.PaidAmount > 0M);
-                if (partial) b.Annual = null;
-                if (b.OfficialPaid) { b.Penalty = 0M; b.PenaltyBasis = "本期官网确认已缴"; }
-                else if (r.YearNo > 0 && r.DueDate.HasValue)
+                bool partial = !billing.OfficialPaid && (p.OfficialAnnualYears ?? new List<CnipaYearAssessment>()).Any(y => y.YearNo == risk.YearNo && y.PaidAmount > 0M);
+                if (partial) billing.Annual = null;
+                if (billing.OfficialPaid) { billing.Penalty = 0M; billing.PenaltyBasis = "本期官网确认已缴"; }
+                else if (risk.YearNo > 0 && risk.DueDate.HasValue)
                 {
                     List<CnipaPenaltyTier> tiers = (p.OfficialPenaltyTiers ?? new List<CnipaPenaltyTier>()).Where(t => t != null).ToList();
-                    List<CnipaPenaltyTier> currentTiers = tiers.Where(t => t.YearNo == r.YearNo && t.PeriodStart.Date <= today.Date && t.PeriodEnd.Date >= today.Date).ToList();
+                    List<CnipaPenaltyTier> currentTiers = tiers.Where(t => t.YearNo == risk.YearNo && t.PeriodStart.Date <= today.Date && t.PeriodEnd.Date >= today.Date).ToList();
                     // The official surcharge is used only when exactly one tier for this year
                     // covers today, its base equals the computed annual amount, and no year-0 tier
                     // covers today. Two overlapping tiers or a base mismatch leave Penalty null.
-                    if (currentTiers.Count == 1 && b.Annual.HasValue && currentTiers[0].AnnualBaseAmount == b.Annual.Value && !tiers.Any(t => t.YearNo == 0 && t.PeriodStart.Date <= today.Date && t.PeriodEnd.Date >= today.Date)) { b.Penalty = currentTiers[0].PenaltyAmount; b.PenaltyBasis = "官网当前档位"; }
-                    else if (r.Basis == "official_payable" && p.LastVerifiedAtUtc.HasValue && string.IsNullOrWhiteSpace(p.LastQueryError) && today.Date <= r.DueDate.Value.Date && !tiers.Any(t => t.YearNo == 0 || t.YearNo == r.YearNo)) { b.Penalty = 0M; b.PenaltyBasis = "官网期限内，未见补缴档位"; }
+                    if (currentTiers.Count == 1 && billing.Annual.HasValue && currentTiers[0].AnnualBaseAmount == billing.Annual.Value && !tiers.Any(t => t.YearNo == 0 && t.PeriodStart.Date <= today.Date && t.PeriodEnd.Date >= today.Date)) { billing.Penalty = currentTiers[0].PenaltyAmount; billing.PenaltyBasis = "官网当前档位"; }
+                    else if (risk.Basis == "official_payable" && p.LastVerifiedAtUtc.HasValue && string.IsNullOrWhiteSpace(p.LastQueryError) && today.Date <= risk.DueDate.Value.Date && !tiers.Any(t => t.YearNo == 0 || t.YearNo == risk.YearNo)) { billing.Penalty = 0M; billing.PenaltyBasis = "官网期限内，未见补缴档位"; }
                 }
                 // The guard keeps the decimal sum from overflowing; when either part is null or
                 // the sum would overflow, Total stays null.
-                if (b.Annual.HasValue && b.Penalty.HasValue && b.Annual.Value <= decimal.MaxValue - b.Penalty.Value) b.Total = b.Annual.Value + b.Penalty.Value;
+                if (billing.Annual.HasValue && billing.Penalty.HasValue && billing.Annual.Value <= decimal.MaxValue - billing.Penalty.Value) billing.Total = billing.Annual.Value + billing.Penalty.Value;
                 // "Future" means this year is paid and the next due year is still outside the
                 // watch window. Example: WatchDays 60 and DaysRemaining 200 counts as future,
                 // while DaysRemaining 45 does not, provided there is no partial payment and no
                 // positive penalty.
-                bool future = b.CurrentPeriodPaid && r.YearNo > current && r.DaysRemaining > settings.WatchDays && !partial && b.Penalty.GetValueOrDefault() <= 0M;
-                b.ActivePayable = !p.IsArchived && r.Level != "stopped" && !b.OfficialPaid && !future && r.PaymentStatus != "manual_paid";
+                bool future = billing.CurrentPeriodPaid && risk.YearNo > current && risk.DaysRemaining > settings.WatchDays && !partial && billing.Penalty.GetValueOrDefault() <= 0M;
+                billing.ActivePayable = !p.IsArchived && risk.Level != "stopped" && !billing.OfficialPaid && !future && risk.PaymentStatus != "manual_paid";
                 // A query error alone forces review even for a paid record. Otherwise review is
                 // needed only for an unpaid, non-future period missing an amount, due date or
                 // penalty, or having unverified history.
-                b.NeedsReview = !p.IsArchived && (!string.IsNullOrWhiteSpace(p.LastQueryError) || (!b.OfficialPaid && !future && (!b.Annual.HasValue || !r.DueDate.HasValue || !b.Penalty.HasValue || r.HasUnverifiedHistory || !string.IsNullOrWhiteSpace(p.LastQueryError))));
-                b.Severity = "neutral";
+                billing.NeedsReview = !p.IsArchived && (!string.IsNullOrWhiteSpace(p.LastQueryError) || (!billing.OfficialPaid && !future && (!billing.Annual.HasValue || !risk.DueDate.HasValue || !billing.Penalty.HasValue || risk.HasUnverifiedHistory || !string.IsNullOrWhiteSpace(p.LastQueryError))));
+                billing.Severity = "neutral";
                 // The first matching branch sets the status, so archived, stopped and query-error
                 // states hide every payment detail. Severity stays "neutral" unless a later branch
                 // changes it.
-                if (p.IsArchived) b.Status = "已归档"; else if (r.Level == "stopped") b.Status = "用户决定不续费"; else if (!string.IsNullOrWhiteSpace(p.LastQueryError)) { b.Status = "官网数据异常"; b.Severity = "muted"; }
-                else if (future) { b.Status = "下期待缴"; b.Severity = "upcoming"; } else if (b.OfficialPaid) { b.Status = "本期官网确认已缴"; b.Severity = "paid"; }
-                else if (r.PaymentStatus == "manual_paid") b.Status = "本期人工已付，待官网核实";
-                else if (partial) b.Status = "部分缴纳或补缴金额待核实";
-                else if (!r.DueDate.HasValue) b.Status = "本期待核实";
-                else if (r.DaysRemaining < 0) { b.Severity = "danger"; b.Status = today.Date > r.DueDate.Value.Date.AddMonths(6) ? "严重逾期，需核实法律状态" : (b.Penalty.GetValueOrDefault() > 0M ? "补缴及滞纳金风险" : "已过正常缴费截止日"); }
-                else if (b.Penalty.GetValueOrDefault() > 0M) { b.Status = "补缴及滞纳金风险"; b.Severity = "danger"; }
-                else if (r.DaysRemaining <= 30) { b.Status = "临近截止日"; b.Severity = "urgent"; }
-                else b.Status = b.CurrentPeriodPaid && r.YearNo > current ? "下期待缴" : "本期待缴";
+                if (p.IsArchived) billing.Status = "已归档"; else if (risk.Level == "stopped") billing.Status = "用户决定不续费"; else if (!string.IsNullOrWhiteSpace(p.LastQueryError)) { billing.Status = "官网数据异常"; billing.Severity = "muted"; }
+                else if (future) { billing.Status = "下期待缴"; billing.Severity = "upcoming"; } else if (billing.OfficialPaid) { billing.Status = "本期官网确认已缴"; billing.Severity = "paid"; }
+                else if (risk.PaymentStatus == "manual_paid") billing.Status = "本期人工已付，待官网核实";
+                else if (partial) billing.Status = "部分缴纳或补缴金额待核实";
+                else if (!risk.DueDate.HasValue) billing.Status = "本期待核实";
+                else if (risk.DaysRemaining < 0) { billing.Severity = "danger"; billing.Status = today.Date > risk.DueDate.Value.Date.AddMonths(6) ? "严重逾期，需核实法律状态" : (billing.Penalty.GetValueOrDefault() > 0M ? "补缴及滞纳金风险" : "已过正常缴费截止日"); }
+                else if (billing.Penalty.GetValueOrDefault() > 0M) { billing.Status = "补缴及滞纳金风险"; billing.Severity = "danger"; }
+                else if (risk.DaysRemaining <= 30) { billing.Status = "临近截止日"; billing.Severity = "urgent"; }
+                else billing.Status = billing.CurrentPeriodPaid && risk.YearNo > current ? "下期待缴" : "本期待缴";
                 // Predicted amounts get a "(predicted)" suffix appended to whatever status was
                 // chosen, except for future or officially paid periods.
-                if (r.Basis == "predicted" && !future && !b.OfficialPaid) b.Status += "（预计）";
-                return b;
+                if (risk.Basis == "predicted" && !future && !billing.OfficialPaid) billing.Status += "（预计）";
+                return billing;
             }
         }
         /// <summary>
