@@ -36,21 +36,21 @@ namespace PatentRuntime {
             // The guard stays held until the credential, the policy file and the change mark are
             // all written, so other users of the guard never see half of a switch.
             using (global::PatentRuntime.ProgramCore.BackupDataGuard.Enter(directory)) {
-                global::PatentRuntime.ProgramCore.PatentAutoBackupPolicy p = global::PatentRuntime.ProgramCore.PatentAutomaticBackup.Policy(directory);
-                global::PatentRuntime.ProgramCore.OfficialLoginCredentialStore cs = new global::PatentRuntime.ProgramCore.OfficialLoginCredentialStore(directory, "legacy", true);
+                global::PatentRuntime.ProgramCore.PatentAutoBackupPolicy policy = global::PatentRuntime.ProgramCore.PatentAutomaticBackup.Policy(directory);
+                global::PatentRuntime.ProgramCore.OfficialLoginCredentialStore store = new global::PatentRuntime.ProgramCore.OfficialLoginCredentialStore(directory, "legacy", true);
                 global::PatentRuntime.ProgramCore.OfficialLoginCredential old = null; bool changedCredential = false;
                 try {
                     if (!unencrypted) {
                         // The previous credential is kept in old so the catch can put it back. An
                         // empty password with a credential already stored keeps that credential.
-                        if (!global::System.String.IsNullOrEmpty(password)) { old = cs.Read(); cs.Save(new global::PatentRuntime.ProgramCore.OfficialLoginCredential { Account = "固定备份密码", Password = password }); changedCredential = true; }
-                        else if (!cs.HasSavedConfiguration()) throw new global::System.IO.InvalidDataException("请填写固定备份密码；也可以选择不加密并确认风险。");
+                        if (!global::System.String.IsNullOrEmpty(password)) { old = store.Read(); store.Save(new global::PatentRuntime.ProgramCore.OfficialLoginCredential { Account = "固定备份密码", Password = password }); changedCredential = true; }
+                        else if (!store.HasSavedConfiguration()) throw new global::System.IO.InvalidDataException("请填写固定备份密码；也可以选择不加密并确认风险。");
                     }
                     // UnencryptedRiskAccepted can only be true while Unencrypted is true, so
                     // switching back to encryption clears the acknowledgement.
-                    p.Unencrypted = unencrypted; p.UnencryptedRiskAccepted = unencrypted && riskAccepted;
-                    byte[] ps = global::PatentRuntime.ProgramCore.PatentBackup.Serialize(p);
-                    global::PatentRuntime.ProgramCore.PatentBackup.WriteAtomic(global::System.IO.Path.Combine(directory, "auto-backup.xml"), ps);
+                    policy.Unencrypted = unencrypted; policy.UnencryptedRiskAccepted = unencrypted && riskAccepted;
+                    byte[] policyXml = global::PatentRuntime.ProgramCore.PatentBackup.Serialize(policy);
+                    global::PatentRuntime.ProgramCore.PatentBackup.WriteAtomic(global::System.IO.Path.Combine(directory, "auto-backup.xml"), policyXml);
                     // Moving between plaintext and encrypted settings must force one local
                     // rewrite even if the data generation did not change since the last sync.
                     global::PatentRuntime.ProgramCore.PatentAutomaticBackup.MarkChanged(directory);
@@ -58,7 +58,7 @@ namespace PatentRuntime {
                 catch {
                     // Rolls back only a credential written in this call: an old value is restored,
                     // and the store is cleared if there was none before.
-                    if (changedCredential) { if (old == null) cs.Clear(); else cs.Save(old); }
+                    if (changedCredential) { if (old == null) store.Clear(); else store.Save(old); }
                     // Rethrows the original exception after the rollback.
                     throw;
                 }
@@ -71,19 +71,19 @@ namespace PatentRuntime {
         /// The finally block blanks the credential copy whether or not encryption succeeds.
         /// </summary>
         public static byte[] EncodeFixed(string directory, global::PatentRuntime.ProgramCore.PatentBackupDocument data) {
-            global::PatentRuntime.ProgramCore.OfficialLoginCredential cfg = new global::PatentRuntime.ProgramCore.OfficialLoginCredentialStore(directory, "legacy", true).Read();
-            if (cfg == null) throw new global::System.IO.InvalidDataException("尚未设置固定备份密码，请先在“备份密码”中保存，或选择本次输入密码／不加密。");
-            try { return global::PatentRuntime.ProgramCore.PatentBackup.Encrypt(data, cfg.Password); }
-            finally { cfg.Password = ""; cfg.Account = ""; }
+            global::PatentRuntime.ProgramCore.OfficialLoginCredential credential = new global::PatentRuntime.ProgramCore.OfficialLoginCredentialStore(directory, "legacy", true).Read();
+            if (credential == null) throw new global::System.IO.InvalidDataException("尚未设置固定备份密码，请先在“备份密码”中保存，或选择本次输入密码／不加密。");
+            try { return global::PatentRuntime.ProgramCore.PatentBackup.Encrypt(data, credential.Password); }
+            finally { credential.Password = ""; credential.Account = ""; }
         }
 
         /// <summary>
         /// Reads the saved policy on every call, so a new Save takes effect on the next backup.
         /// </summary>
         public static byte[] EncodeConfigured(string directory, global::PatentRuntime.ProgramCore.PatentBackupDocument data) {
-            global::PatentRuntime.ProgramCore.PatentAutoBackupPolicy p = global::PatentRuntime.ProgramCore.PatentAutomaticBackup.Policy(directory);
-            if (!p.Unencrypted) return EncodeFixed(directory, data);
-            return global::PatentRuntime.ProgramCore.PatentBackup.EncodePlaintext(data, p.UnencryptedRiskAccepted);
+            global::PatentRuntime.ProgramCore.PatentAutoBackupPolicy policy = global::PatentRuntime.ProgramCore.PatentAutomaticBackup.Policy(directory);
+            if (!policy.Unencrypted) return EncodeFixed(directory, data);
+            return global::PatentRuntime.ProgramCore.PatentBackup.EncodePlaintext(data, policy.UnencryptedRiskAccepted);
         }
 
         /// <summary>
@@ -94,10 +94,10 @@ namespace PatentRuntime {
         public static global::PatentRuntime.ProgramCore.PatentBackupDocument Decode(string directory, byte[] bytes, string password) {
             if (global::PatentRuntime.ProgramCore.PatentBackup.IsPlaintext(bytes)) return global::PatentRuntime.ProgramCore.PatentBackup.ReadBackup(bytes, "");
             if (!global::System.String.IsNullOrEmpty(password)) return global::PatentRuntime.ProgramCore.PatentBackup.ReadBackup(bytes, password);
-            global::PatentRuntime.ProgramCore.OfficialLoginCredential cfg = new global::PatentRuntime.ProgramCore.OfficialLoginCredentialStore(directory, "legacy", true).Read();
-            if (cfg == null) throw new global::System.IO.InvalidDataException("此备份已加密，请输入创建它时使用的密码。");
-            try { return global::PatentRuntime.ProgramCore.PatentBackup.ReadBackup(bytes, cfg.Password); }
-            finally { cfg.Password = ""; cfg.Account = ""; }
+            global::PatentRuntime.ProgramCore.OfficialLoginCredential credential = new global::PatentRuntime.ProgramCore.OfficialLoginCredentialStore(directory, "legacy", true).Read();
+            if (credential == null) throw new global::System.IO.InvalidDataException("此备份已加密，请输入创建它时使用的密码。");
+            try { return global::PatentRuntime.ProgramCore.PatentBackup.ReadBackup(bytes, credential.Password); }
+            finally { credential.Password = ""; credential.Account = ""; }
         }
     }
     
@@ -165,10 +165,10 @@ namespace PatentRuntime {
           static Boolean LocalPath(String path) { return !String.IsNullOrWhiteSpace(path) && path.Length < 1024 && Path.IsPathRooted(path) && !path.StartsWith(@"\\", StringComparison.Ordinal) && path.IndexOfAny(new[] { '\0', '\r', '\n' }) < 0; }
           static bool ExistingDirectory(string directory) {
               if (!LocalPath(directory) || !Directory.Exists(directory)) return false;
-              DirectoryInfo d = new DirectoryInfo(Path.GetFullPath(directory));
+              DirectoryInfo current = new DirectoryInfo(Path.GetFullPath(directory));
               // Walks from the full path up to the drive root and rejects the directory if it or
               // any parent is a reparse point.
-              while (d != null) { if ((d.Attributes & FileAttributes.ReparsePoint) != 0) return false; d = d.Parent; }
+              while (current != null) { if ((current.Attributes & FileAttributes.ReparsePoint) != 0) return false; current = current.Parent; }
               return true;
           }
           /// <summary>
@@ -176,7 +176,7 @@ namespace PatentRuntime {
           /// holds both "Local State" and Default\Preferences.
           /// </summary>
           static bool UsableManaged(string root, string browser) {
-              if (!ExistingDirectory(root)) return false; string d = Path.Combine(root, browser); return ExistingDirectory(d) && File.Exists(Path.Combine(d, "Local State")) && File.Exists(Path.Combine(d, "Default", "Preferences"));
+              if (!ExistingDirectory(root)) return false; string browserDirectory = Path.Combine(root, browser); return ExistingDirectory(browserDirectory) && File.Exists(Path.Combine(browserDirectory, "Local State")) && File.Exists(Path.Combine(browserDirectory, "Default", "Preferences"));
           }
       }
   }
