@@ -152,20 +152,20 @@ namespace PatentRuntime
             }
             /// <summary>
             /// Writes an unencrypted backup, but only when the caller passes confirmation that the
-            /// risk was accepted. The serialized JSON is zeroed once it has been copied into the
+            /// risk was accepted. The serialized XML is zeroed once it has been copied into the
             /// output.
             /// </summary>
             public static byte[] EncodePlaintext(PatentBackupDocument data, bool riskAccepted)
             {
                 if (!riskAccepted) throw new InvalidOperationException("未确认不加密备份的风险，未创建备份。");
-                Validate(data); byte[] json = Serialize(data);
+                Validate(data); byte[] xml = Serialize(data);
                 try {
-                    // The layout is the nine-byte header, then the hash text of the JSON, a
-                    // newline, and the JSON itself. ReadBackup relies on that hash text being 64
+                    // The layout is the nine-byte header, then the hash text of the XML, a
+                    // newline, and the XML itself. ReadBackup relies on that hash text being 64
                     // characters.
-                    byte[] header = Encoding.ASCII.GetBytes("SPFP0001\n" + Hash(json) + "\n"); if (header.Length + json.Length > MaxBytes) throw new InvalidDataException("备份超过 64 MB。");
-                    byte[] output = new byte[header.Length + json.Length]; Buffer.BlockCopy(header, 0, output, 0, header.Length); Buffer.BlockCopy(json, 0, output, header.Length, json.Length); return output;
-                } finally { Clear(json); }
+                    byte[] header = Encoding.ASCII.GetBytes("SPFP0001\n" + Hash(xml) + "\n"); if (header.Length + xml.Length > MaxBytes) throw new InvalidDataException("备份超过 64 MB。");
+                    byte[] output = new byte[header.Length + xml.Length]; Buffer.BlockCopy(header, 0, output, 0, header.Length); Buffer.BlockCopy(xml, 0, output, header.Length, xml.Length); return output;
+                } finally { Clear(xml); }
             }
             /// <summary>
             /// Opens a backup of either kind. Plain files are checked against their stored hash and
@@ -174,18 +174,18 @@ namespace PatentRuntime
             public static PatentBackupDocument ReadBackup(byte[] file, string password)
             {
                 if (!IsPlaintext(file)) return Decrypt(file, password);
-                // The hash sits at bytes 9 to 72, byte 73 must be a newline (10), and the JSON
+                // The hash sits at bytes 9 to 72, byte 73 must be a newline (10), and the XML
                 // starts at 74. A 75-byte minimum therefore requires at least one byte of content.
                 if (file.Length < 75 || file.Length > MaxBytes || file[73] != 10) throw new InvalidDataException("未加密备份格式不正确或已截断。");
-                byte[] json = new byte[file.Length - 74]; Buffer.BlockCopy(file, 74, json, 0, json.Length);
+                byte[] xml = new byte[file.Length - 74]; Buffer.BlockCopy(file, 74, xml, 0, xml.Length);
                 PatentBackupDocument data = null;
                 try {
-                    if (Hash(json) != Encoding.ASCII.GetString(file, 9, 64)) throw new InvalidDataException("未加密备份内容校验失败，未恢复数据。");
-                    data = Deserialize<PatentBackupDocument>(json); Validate(data); data.UnencryptedFile = true; return data;
-                } catch { if (data != null) data.ClearSecrets(); throw; } finally { Clear(json); }
+                    if (Hash(xml) != Encoding.ASCII.GetString(file, 9, 64)) throw new InvalidDataException("未加密备份内容校验失败，未恢复数据。");
+                    data = Deserialize<PatentBackupDocument>(xml); Validate(data); data.UnencryptedFile = true; return data;
+                } catch { if (data != null) data.ClearSecrets(); throw; } finally { Clear(xml); }
             }
             /// <summary>
-            /// Encrypts a validated document: JSON, then gzip, then AES with a key derived from the
+            /// Encrypts a validated document: XML, then gzip, then AES with a key derived from the
             /// password, then an HMAC tag over the whole file. Passwords must be 10 to 1024
             /// characters. The intermediate buffers and derived keys are zeroed in the finally
             /// block.
@@ -193,15 +193,15 @@ namespace PatentRuntime
             public static byte[] Encrypt(PatentBackupDocument data, string password)
             {
                 if (string.IsNullOrEmpty(password) || password.Length < 10 || password.Length > 1024) throw new InvalidDataException("请使用 10–1024 个字符的独立备份密码。");
-                Validate(data); byte[] json = null, compressed = null, derived = null;
+                Validate(data); byte[] xml = null, compressed = null, derived = null;
                 try {
-                    json = Serialize(data);
+                    xml = Serialize(data);
                     using (MemoryStream output = new MemoryStream())
                     {
                         // The GZipStream is disposed before ToArray so its final block is flushed
                         // into the MemoryStream. leaveOpen keeps the MemoryStream usable after
                         // that.
-                        using (GZipStream gzip = new GZipStream(output, CompressionMode.Compress, true)) gzip.Write(json, 0, json.Length);
+                        using (GZipStream gzip = new GZipStream(output, CompressionMode.Compress, true)) gzip.Write(xml, 0, xml.Length);
                         compressed = output.ToArray();
                     }
                     // A fresh salt and IV are drawn for every backup, so encrypting the same data
@@ -228,7 +228,7 @@ namespace PatentRuntime
                         return output.ToArray();
                     }
                 }
-                finally { Clear(json); Clear(compressed); Clear(derived); }
+                finally { Clear(xml); Clear(compressed); Clear(derived); }
             }
             /// <summary>
             /// Reverses Encrypt. The tag is verified before any decryption, so a wrong password and
@@ -241,7 +241,7 @@ namespace PatentRuntime
                 // possible file.
                 if (file == null || file.Length < 104 || file.Length > MaxBytes || (!file.Take(8).SequenceEqual(Magic)) || (file.Length - 88) % 16 != 0) throw new InvalidDataException("备份格式不正确或文件已截断。");
                 if (string.IsNullOrEmpty(password) || password.Length > 1024) throw new InvalidDataException("请输入备份密码。");
-                byte[] derived = null, plain = null, json = null; PatentBackupDocument data = null;
+                byte[] derived = null, plain = null, xml = null; PatentBackupDocument data = null;
                 try
                 {
                     using (Rfc2898DeriveBytes key = new Rfc2898DeriveBytes(password, file.Skip(8).Take(32).ToArray(), Iterations, HashAlgorithmName.SHA256)) derived = key.GetBytes(64);
@@ -259,13 +259,13 @@ namespace PatentRuntime
                         using (ICryptoTransform decryptor = aes.CreateDecryptor()) plain = decryptor.TransformFinalBlock(file, 56, file.Length - 88);
                     }
                     using (MemoryStream input = new MemoryStream(plain))
-                    using (GZipStream gzip = new GZipStream(input, CompressionMode.Decompress)) json = ReadBounded(gzip);
-                    data = Deserialize<PatentBackupDocument>(json);
+                    using (GZipStream gzip = new GZipStream(input, CompressionMode.Decompress)) xml = ReadBounded(gzip);
+                    data = Deserialize<PatentBackupDocument>(xml);
                     Validate(data);
                     return data;
                 }
                 catch { if (data != null) data.ClearSecrets(); throw; }
-                finally { Clear(derived); Clear(plain); Clear(json); }
+                finally { Clear(derived); Clear(plain); Clear(xml); }
             }
             /// <summary>
             /// The journal holds plaintext logins, so it is stored encrypted with Windows DPAPI for
