@@ -352,13 +352,13 @@ namespace PatentRuntime {
       /// null quietly.
       /// </summary>
       public static async Task<string> TryRunAsync(string directory, IStepContext context, bool flush) {
-        FileStream mutex;
+        FileStream lockFile;
         try {
           Directory.CreateDirectory(directory);
-          mutex = new FileStream(Path.Combine(directory, "auto-backup.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+          lockFile = new FileStream(Path.Combine(directory, "auto-backup.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         }
         catch (IOException) { return null; }
-        using (mutex) {
+        using (lockFile) {
           bool useCloud = false;
           byte[] backup = null;
           try {
