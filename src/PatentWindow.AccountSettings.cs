@@ -524,15 +524,15 @@ namespace PatentRuntime
                         // official-account section.
                         PostSettingsUi(dialog, () =>
                         {
-                            if (dialog.HasContent) hint.Text = message + (detail.Length == 0 ? "" : Environment.NewLine + Environment.NewLine + detail);
-                            if (!dialog.HasContent) ShowSettingsCenter(OfficialSettingsSectionKey);
+                            if (dialog.IsOpen) hint.Text = message + (detail.Length == 0 ? "" : Environment.NewLine + Environment.NewLine + detail);
+                            if (!dialog.IsOpen) ShowSettingsCenter(OfficialSettingsSectionKey);
                         });
                     }).ContinueWith(failed =>
                     {
                         string failure = "后台测试登录未完成（" + failed.Exception.GetBaseException().GetType().Name + "），请稍后重试。";
                         PostSettingsUi(dialog, () =>
                         {
-                            if (dialog.HasContent) hint.Text = failure; else SetStatus(failure, true);
+                            if (dialog.IsOpen) hint.Text = failure; else SetStatus(failure, true);
                         });
                     }, TaskContinuationOptions.OnlyOnFaulted);
                 });
@@ -548,7 +548,7 @@ namespace PatentRuntime
                     // that it started.
                     QueueBackgroundTask(() => new OfficialLoginCredentialStore(_store.DataDirectory, targetId).Clear());
                     SetStatus("已开始后台清除当前账号凭据。", false);
-                    if (!dialog.HasContent) ShowSettingsCenter(OfficialSettingsSectionKey);
+                    if (!dialog.IsOpen) ShowSettingsCenter(OfficialSettingsSectionKey);
                 });
             }
             private void QueueFirstAccountBrowserSetup(FormDialog dialog, OfficialAccountProfile profile)
@@ -752,7 +752,7 @@ namespace PatentRuntime
                 using (var cancellation = new CancellationTokenSource())
                 {
                     EventHandler closed = (sender, argument) => cancellation.Cancel();
-                    dialog.Dispatcher.Invoke(() => { if (dialog.HasContent) dialog.Closed += closed; else cancellation.Cancel(); });
+                    dialog.Dispatcher.Invoke(() => { if (dialog.IsOpen) dialog.Closed += closed; else cancellation.Cancel(); });
                     string state = "";
                     try
                     {

@@ -141,7 +141,7 @@ namespace PatentRuntime
                 /// <summary>
                 /// True until the dialog has closed.
                 /// </summary>
-                public new bool HasContent { get { return !_closed; } }
+                public bool IsOpen { get { return !_closed; } }
 
                 // The login editor's state, shared by the settings centre's account fields and
                 // TryReadQuerySettings.
