@@ -280,8 +280,8 @@ namespace PatentRuntime
                 _layoutTimer.Interval = TimeSpan.FromMilliseconds(650);
                 _layoutTimer.Tick += async delegate(object sender, EventArgs e) { _layoutTimer.Stop(); await SaveLayoutAsync(); };
                 // On close, a pending debounced save is dropped and a final save is started. Its
-                // task is kept in _backupFinalLayout.
-                Closed += async delegate(object sender, EventArgs e) { _layoutTimer.Stop(); _backupFinalLayout = SaveLayoutAsync(); await _backupFinalLayout; };
+                // task is kept in _finalLayoutSave.
+                Closed += async delegate(object sender, EventArgs e) { _layoutTimer.Stop(); _finalLayoutSave = SaveLayoutAsync(); await _finalLayoutSave; };
             }
 
             /// <summary>

@@ -153,7 +153,7 @@ namespace PatentRuntime
                 }
                 await _backupWork;
                 await _automaticBackupWork;
-                await _backupFinalLayout;
+                await _finalLayoutSave;
                 if (!_backupRestored) await RunAutomaticBackupAsync(true);
                 // Token and user type are cleared last, after every backup task has finished.
                 _token.Clear();

@@ -151,7 +151,7 @@ namespace PatentRuntime {
             /// </summary>
             Task _backupWork = Task.FromResult(true);
             Task _automaticBackupWork = Task.FromResult(true);
-            Task _backupFinalLayout = Task.FromResult(true);
+            Task _finalLayoutSave = Task.FromResult(true);
 
             readonly DataGrid _table = new DataGrid();
             readonly TextBlock _emptyHint = new TextBlock();
