@@ -75,14 +75,15 @@ namespace PatentRuntime
 
                 internal async void TestSelectedLogin()
                 {
-                    // These are the only checks made before saving, so a click during a running
-                    // test still saves.
-                    if (owner._refreshing || owner._diagnosing) { hint.Text = "当前任务或手动观察仍在执行，请先暂停并等待结束。"; return; }
+                    // Like Login, the test is refused before anything is saved while a browser is
+                    // being prepared, a refresh or diagnosis runs, a test is pending, or the
+                    // coordinator worker is active.
+                    if (owner._preparingBrowser || owner._refreshing || owner._diagnosing || owner._coordinator.WorkerActive) { hint.Text = "当前任务或手动观察仍在执行，请先暂停并等待结束。"; return; }
+                    if (owner._loginTestCancellation != null) { hint.Text = "已有登录测试正在执行。"; return; }
                     // The dialog's edits are saved before the test so the coordinator reads the
                     // current configuration.
                     var saveError = owner.SaveLoginConfiguration(dialog, true, null, null, null, false);
                     if (saveError != null) { hint.Text = saveError; return; }
-                    if (owner._loginTestCancellation != null) { hint.Text = "已有登录测试正在执行。"; return; }
                     owner._loginTestCancellation = new CancellationTokenSource();
                     var cancellation = owner._loginTestCancellation;
                     // Closing the dialog cancels the running test through this token.
