@@ -30,12 +30,17 @@ namespace PatentRuntime.Tests
         {
             using (var example = new Example())
             {
+                // One number is held as typed with a dot, as CSV import keeps it.
+                example.Store.Update(ledger => ledger.Patents.Single(p => p.ApplicationNumber == "2020206543211").ApplicationNumber = "202020654321.1");
                 Assert.Equal("", await example.RunAsync());
                 Assert.Equal("completed", example.Job().Status);
                 Assert.All(example.Job().Items, item => Assert.Equal("succeeded", item.Status));
-                var titles = new Dictionary<string, string> { { "2020106543217", "一种年费台账的核对方法及装置" }, { "2020206543211", "一种台账核对装置" } };
+                var titles = new Dictionary<string, string> { { "2020106543217", "一种年费台账的核对方法及装置" }, { "202020654321.1", "一种台账核对装置" } };
                 List<PatentRecord> patents = example.Store.Load().Patents;
                 Assert.Equal(titles.Keys.OrderBy(n => n), patents.Select(p => p.ApplicationNumber).OrderBy(n => n));
+                PatentRecord typed = patents.Single(p => p.ApplicationNumber == "202020654321.1");
+                Assert.Equal("李明", typed.Inventors);
+                Assert.Equal("星河数据科技（杭州）有限公司", typed.Applicant);
                 foreach (PatentRecord patent in patents)
                 {
                     Assert.Equal(titles[patent.ApplicationNumber], patent.Title);
