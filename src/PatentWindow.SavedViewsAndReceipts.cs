@@ -139,9 +139,10 @@ namespace PatentRuntime
                     _store.Update(l =>
                     {
                         var current = l.Settings.SavedViews ?? new List<LedgerSavedView>();
-                        // When replacing, the old entry with that Id is removed first, so the
-                        // updated view takes the top slot instead of appearing twice.
-                        if (replacedId != null) current.RemoveAll(v => v.Id == replacedId);
+                        // When replacing, the old entry with that Id is removed first and the
+                        // snapshot takes over its Id, so the updated view takes the top slot
+                        // instead of appearing twice, and a lookup by that Id finds it.
+                        if (replacedId != null && current.RemoveAll(v => v.Id == replacedId) > 0) snapshot.Id = replacedId;
                         current.Insert(0, snapshot);
                         while (current.Count > 12) current.RemoveAt(current.Count - 1);
                         l.Settings.SavedViews = current;
@@ -222,8 +223,8 @@ namespace PatentRuntime
                         if (name.Length == 0 || name.Length > 30) return "请输入 1–30 字的布局名称。";
                         if (SavedViews().Any(v => v.Id != selected.Id && string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase))) return "已存在同名布局。";
                         // Every field except Id is copied to a new object, and that object
-                        // replaces the selected entry by Id, which also moves it to the top of the
-                        // list.
+                        // replaces the selected entry by Id and takes over that Id, which also
+                        // moves it to the top of the list.
                         LedgerSavedView renamed = new LedgerSavedView { FiltersCaptured = selected.FiltersCaptured, SearchText = selected.SearchText, QuickFilter = selected.QuickFilter, TypeFilter = selected.TypeFilter, OwnerFilter = selected.OwnerFilter, PaymentFilter = selected.PaymentFilter, Filters = selected.Filters, Name = name, Columns = selected.Columns, SortKey = selected.SortKey, SortDescending = selected.SortDescending, Density = selected.Density, FrozenColumnCount = selected.FrozenColumnCount };
                         return PersistSavedView(renamed, selected.Id);
                     };
