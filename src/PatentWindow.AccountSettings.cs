@@ -442,7 +442,7 @@ namespace PatentRuntime
                     {
                         (bool readySucceeded, string message, string detail) = RunReadyProbeAsCompatibilityFailure(dialog, testSettings, token => _diagnostics.Probe(
                             _context, _store.DataDirectory, testSettings, true, false, 600, cancellation: token), testAutoRecovery ? OfficialQueryDiagnostics.AutoLoginRecoveryBlocker : null);
-                        session.recentLogin = _diagnostics.SnapshotSinceLastReset();
+                        session.recentLogin = _diagnostics.SnapshotSinceLastReset().Where(e => e.RawState == "login_verified").Concat(session.recentLogin).ToList();
                         if (readySucceeded)
                         {
                             OfficialLoginSettings verifiedSettings = testSettings;
