@@ -133,6 +133,9 @@ namespace PatentRuntime
             /// </summary>
             private string PersistSavedView(LedgerSavedView snapshot, string replacedId)
             {
+                // A failed save gives the snapshot back its own Id, so the dialog's next try under
+                // another name does not reuse the Id of the layout it meant to replace.
+                string ownId = snapshot.Id;
                 try
                 {
                     List<LedgerSavedView> saved = null;
@@ -153,7 +156,7 @@ namespace PatentRuntime
                     _ledger.Settings.SavedViews = saved;
                     return null;
                 }
-                catch { return "布局保存失败，原布局保留。"; }
+                catch { snapshot.Id = ownId; return "布局保存失败，原布局保留。"; }
             }
 
             private void SaveNamedView(Action changed)
